@@ -1,0 +1,115 @@
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using UnityEngine;
+
+// Autonomous spectator mode (for streaming the game untouched, no commentary):
+// -broadcast (or env CYBERSTRIKE_BROADCAST=1) switches it on. Tunables:
+// -bspeed= start speed 1..16 (default 1.5), -bteam= team size 0..3 (default 3,
+// 0 = random), -bshot= seconds per exchange 4..60 (14), -bresults= results
+// pause in seconds 3..120 (8), -bmax= match limit in minutes 5..90 (25).
+public static class BroadcastMode
+{
+    /// <summary>
+    /// Read once in the static constructor; set only by the environment switch or the -broadcast
+    /// flag.
+    /// </summary>
+    public static readonly bool Active;
+    public static readonly float StartSpeed;
+    public static readonly int TeamSize;
+    public static readonly float ShotSeconds;
+    public static readonly float ResultsSeconds;
+    // The broadcast's full-screen curtain texture, drawn by BroadcastCurtain.
+    public static Texture2D Curtain;
+    // When the curtain shows (0 = hidden).
+    public static float CurtainSince;
+    public const float CurtainMaxSeconds = 75f;
+
+    public static readonly float MaxMatchMinutes;
+
+    public static int MatchNumber;
+
+    static BroadcastMode()
+    {
+        string[] argv = Environment.GetCommandLineArgs();
+        // The environment switch is checked first; a -broadcast argument can still turn the mode
+        // on, but nothing turns it off.
+        Active = Environment.GetEnvironmentVariable("CYBERSTRIKE_BROADCAST") == "1";
+        StartSpeed = 1.5f;
+        TeamSize = 3;
+        ShotSeconds = 14f;
+        ResultsSeconds = 8f;
+        MaxMatchMinutes = 25f;
+        // Later arguments overwrite earlier ones, so repeating a flag keeps the last valid value.
+        // Unparsable values are skipped and the default stays.
+        foreach (string a in argv)
+        {
+            if (a == "-broadcast") { Active = true; continue; }
+            float f; int k;
+            // The invariant culture makes "-bspeed=2.5" parse as 2.5 on any system locale. The
+            // substring offset equals the prefix length, here 8 for "-bspeed=".
+            if (a.StartsWith("-bspeed=") && float.TryParse(a.Substring(8), NumberStyles.Float, CultureInfo.InvariantCulture, out f)) StartSpeed = Mathf.Clamp(f, 1f, 16f);
+            else if (a.StartsWith("-bteam=") && int.TryParse(a.Substring(7), out k)) TeamSize = Mathf.Clamp(k, 0, 3);
+            else if (a.StartsWith("-bshot=") && float.TryParse(a.Substring(7), NumberStyles.Float, CultureInfo.InvariantCulture, out f)) ShotSeconds = Mathf.Clamp(f, 4f, 60f);
+            else if (a.StartsWith("-bresults=") && float.TryParse(a.Substring(10), NumberStyles.Float, CultureInfo.InvariantCulture, out f)) ResultsSeconds = Mathf.Clamp(f, 3f, 120f);
+            else if (a.StartsWith("-bmax=") && float.TryParse(a.Substring(6), NumberStyles.Float, CultureInfo.InvariantCulture, out f)) MaxMatchMinutes = Mathf.Clamp(f, 5f, 90f);
+        }
+    }
+
+    // Random match shape: the configured team size, or with -bteam=0 a roll
+    // (1v1 20%, 2v2 30%, 3v3 50%); each of the six seats gets a random race
+    // among the implemented ones in RaceCatalog.All, styled "Random".
+    public static void RandomMatch(out int perTeam, out int[] seatRaces, out string[] seatStyles)
+    {
+        float roll = UnityEngine.Random.value;
+        // One roll covers all three bands: below 0.2 gives 1, 0.2 to 0.5 gives 2, the rest gives
+        // 3.
+        perTeam = TeamSize > 0 ? TeamSize : roll < 0.2f ? 1 : roll < 0.5f ? 2 : 3;
+        RaceDef[] all = RaceCatalog.All;
+        List<int> mixable = new List<int>();
+        for (int i = 0; i < all.Length; i++)
+            if (all[i].implemented) mixable.Add(i);
+        // With no implemented race, every seat falls back to index 0 so the seats are still
+        // filled.
+        if (mixable.Count == 0) mixable.Add(0);
+        seatRaces = new int[6];
+        seatStyles = new string[6];
+        for (int i = 0; i < 6; i++)
+        {
+            // The int overload of Range excludes the maximum, so the index stays within mixable.
+            seatRaces[i] = mixable[UnityEngine.Random.Range(0, mixable.Count)];
+            seatStyles[i] = "Random";
+        }
+    }
+}
+
+// Renders the broadcast's full-screen curtain texture from OnGUI. Created on
+// demand and kept across scene loads; Drop() destroys the texture.
+public class BroadcastCurtain : MonoBehaviour
+{
+    static BroadcastCurtain instance;
+
+    public static void Ensure()
+    {
+        // Only one curtain object exists per process.
+        if (instance != null) return;
+        GameObject go = new GameObject("BroadcastCurtain");
+        UnityEngine.Object.DontDestroyOnLoad(go);
+        instance = go.AddComponent<BroadcastCurtain>();
+    }
+
+    void OnGUI()
+    {
+        if (BroadcastMode.Curtain == null) return;
+        // A lower depth draws on top, so the curtain covers other OnGUI output.
+        GUI.depth = -10000;
+        GUI.DrawTexture(new Rect(0f, 0f, Screen.width, Screen.height), BroadcastMode.Curtain, ScaleMode.StretchToFill, false);
+    }
+
+    public static void Drop()
+    {
+        if (BroadcastMode.Curtain != null) UnityEngine.Object.Destroy(BroadcastMode.Curtain);
+        // Cleared so that OnGUI stops drawing at once, even though Destroy runs later.
+        BroadcastMode.Curtain = null;
+    }
+}

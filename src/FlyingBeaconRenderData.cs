@@ -1,0 +1,14 @@
+using Unity.Entities;
+using UnityEngine;
+using UnityEngine.Scripting;
+using Unity.Collections;
+using Unity.Mathematics;
+using Unity.Rendering;
+
+public class FlyingBeaconRenderData : IComponentData
+{
+    /// <summary>
+    /// Class component to hold the managed RenderMeshArray.
+    /// </summary>
+    public RenderMeshArray RenderMeshArray;
+}

@@ -1,0 +1,6 @@
+public enum MountKind : byte
+{
+    RampBeam,
+    LobbedCannon,
+    ClusterMissile
+}

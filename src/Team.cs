@@ -1,0 +1,10 @@
+using UnityEngine;
+
+[DisallowMultipleComponent]
+public class Team : MonoBehaviour
+{
+    /// <summary>
+    /// Set by Spawner right after instantiation.
+    /// </summary>
+    public TeamID Id;
+}
