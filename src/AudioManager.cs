@@ -118,7 +118,7 @@ public class AudioManager : MonoBehaviour
         if (instance.matchClient == null)
             instance.matchClient = UnityEngine.Object.FindAnyObjectByType<LockstepClient>();
         // When no LockstepClient is found, ownTeam is true and no shot is softened.
-        bool ownTeam = instance.matchClient == null || instance.matchClient.LocalTeam == evt.Team;
+        bool ownTeam = instance.matchClient == null || (byte)instance.matchClient.LocalTeam == evt.Team;
         if (instance.combat != null)
             instance.combat.Play(in evt, race, unitIndex, unitName, ownTeam);
     }
@@ -129,7 +129,7 @@ public class AudioManager : MonoBehaviour
         if (instance == null || instance.combat == null) return;
         if (instance.matchClient == null)
             instance.matchClient = UnityEngine.Object.FindAnyObjectByType<LockstepClient>();
-        bool ownTeam = instance.matchClient == null || instance.matchClient.LocalTeam == team;
+        bool ownTeam = instance.matchClient == null || (byte)instance.matchClient.LocalTeam == team;
         instance.combat.PlayAbility(worldPos, race, unitName, ownTeam);
     }
 

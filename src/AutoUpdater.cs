@@ -11,6 +11,7 @@ using UnityEngine;
 using UnityEngine.Networking;
 using UnityEngine.SceneManagement;
 using UnityEngine.UIElements;
+using Debug = UnityEngine.Debug;
 
 /// <summary>
 /// Checks for a newer build of the game and, once the player agrees, downloads it, verifies

@@ -682,8 +682,8 @@ public class BroadcastOverlay
             for (int i = 0; i < hp.Length; i++)
             {
                 if (hp[i].IsDead) continue;
-                // Any team id other than Team.A is counted as team B.
-                int team = tm[i].Id == Team.A ? 0 : 1;
+                // Any team id other than TeamID.A is counted as team B.
+                int team = tm[i].Id == TeamID.A ? 0 : 1;
                 count[team]++;
                 // A type id past the end of the unit catalog still counts as a unit but adds
                 // nothing to the army value.
@@ -702,7 +702,7 @@ public class BroadcastOverlay
         using (var hp = bq.ToComponentDataArray<UnitHealth>(Allocator.Temp))
             for (int i = 0; i < obj.Length; i++)
             {
-                int team = tm[i].Id == Team.A ? 0 : 1;
+                int team = tm[i].Id == TeamID.A ? 0 : 1;
                 int o = obj[i].IsMainBase ? 0 : 4;
                 // A dead objective adds nothing to current but still adds its maximum. A destroyed
                 // base therefore shows an empty bar instead of vanishing.

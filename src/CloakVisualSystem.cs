@@ -222,7 +222,7 @@ public partial class CloakVisualSystem : SystemBase
                     EntityManager.AddComponent<URPMaterialPropertyBaseColor>(entity);
                 EntityManager.SetComponentData(entity, new URPMaterialPropertyBaseColor
                 {
-                    Value = team == TeamID.Player ? PurpleBody : GreenBody
+                    Value = team == TeamID.A ? PurpleBody : GreenBody
                 });
                 applied.Tinted.Add(entity);
             }
@@ -451,7 +451,7 @@ public partial class CloakVisualSystem : SystemBase
 
         // The phase per entity index keeps neighbouring units from breathing and swaying in step.
         float phase = unit.Index * 0.73f;
-        float4 col = a.Team == TeamID.Player ? PurpleBody : GreenBody;
+        float4 col = a.Team == TeamID.A ? PurpleBody : GreenBody;
         // Alpha swings between BodyAlpha and BodyAlpha minus BreathDepth, that is 0.92 down to
         // 0.57, at 1.6 radians per second.
         col.w = BodyAlpha - BreathDepth * (0.5f + 0.5f * math.sin(time * 1.6f + phase));

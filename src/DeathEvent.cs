@@ -32,5 +32,8 @@ public enum HitKind : byte
     Bounce,
     Burn,
     Poison,
-    Wipe
+    Wipe,
+    Retaliation,
+    Death,
+    Magic,
 }

@@ -4,7 +4,8 @@ using Unity.Collections;
 using Unity.Burst;
 using Unity.Mathematics;
 
-// Calculates VisibilityMask bits for every unit.
+// Calculates DetectedByMask bits for every cloaked unit: bit 0 when a living detector of team A
+// sees it, bit 1 for team B.
 
 [BurstCompile]
 [UpdateInGroup(typeof(FixedStepSimulationSystemGroup))]
@@ -15,10 +16,7 @@ public partial struct DetectionSystem : ISystem
     [BurstCompile]
     public void OnUpdate(ref SystemState state)
     {
-        var matchQuery = SystemAPI.QueryBuilder().WithAll<MatchState>().WithOptions(EntityQueryOptions.IncludeSystems).Build();
-        if (matchQuery.IsEmptyIgnoreFilter) return;
-        var matchState = matchQuery.GetSingleton<MatchState>();
-        if (matchState.Phase != MatchPhase.Combat) return;
+        if (!SystemAPI.TryGetSingleton<MatchPhase>(out var phase) || !phase.Running) return;
 
         var detectors = new NativeList<Detector>(128, Allocator.TempJob);
 
@@ -26,41 +24,35 @@ public partial struct DetectionSystem : ISystem
         {
             // Masks are rebuilt from scratch each tick; without this reset, a team would keep
             // seeing a unit after losing sight of it.
-            defense.ValueRW.VisibilityMask = 0;
+            defense.ValueRW.DetectedByMask = 0;
         }
 
         foreach (var (defense, simPos, team, health, entity) in SystemAPI.Query<RefRO<UnitDefense>, RefRO<SimPosition>, RefRO<UnitTeam>, RefRO<UnitHealth>>().WithEntityAccess())
         {
             // Dead units give no sight; the second pass also skips them, so their mask stays zero.
-            if (health.ValueRO.CurrentHP <= fp.zero) continue;
+            if (health.ValueRO.IsDead) continue;
 
-            fp baseSight = defense.ValueRO.IsBuilding ? (fp)35 : (fp)22;
-
-            // Height above 10 adds sight and below 10 removes it, e.g. y = 20 gives +3, so a
-            // non-building reaches 25.
-            fp heightBonus = (simPos.ValueRO.Position.y - (fp)10.0f) * (fp)0.3f;
-            fp debuff = (fp)1.0f;
-
-            if (SystemAPI.HasBuffer<ActiveStatusEffect>(entity))
+            // A detector is a unit that detects by itself or under a Detection effect (an aura).
+            bool detects = defense.ValueRO.CanDetect;
+            if (!detects && SystemAPI.HasBuffer<ActiveStatusEffect>(entity))
             {
-                var buffs = SystemAPI.GetBufferLookup<ActiveStatusEffect>(true)[entity];
+                var buffs = SystemAPI.GetBuffer<ActiveStatusEffect>(entity);
                 foreach (var b in buffs)
                 {
-                    // Recon magnitudes add to a multiplier starting at 1, e.g. two effects of 0.5
-                    // double the sight.
-                    if (b.StatusType == StatusEffectType.Recon) debuff += b.Magnitude;
+                    if (b.Type == StatusEffectType.Detection) detects = true;
                 }
             }
+            if (!detects) continue;
 
-            fp finalSight = (baseSight + heightBonus) * debuff;
-            // Floors sight at 1 so a deep, low unit still has a positive range before squaring.
-            if (finalSight < (fp)1.0f) finalSight = (fp)1.0f;
+            fp finalSight = defense.ValueRO.SightRange;
+            // Floors sight at 1 so a detector with no sight range set still sees what touches it.
+            if (finalSight < fp.FromFloat(1.0f)) finalSight = fp.FromFloat(1.0f);
 
             detectors.Add(new Detector
             {
-                Position = simPos.ValueRO.Position.xz,
+                Position = simPos.ValueRO.Value,
                 SightSq = finalSight * finalSight,
-                Team = team.ValueRO.Team
+                Team = team.ValueRO.Id
             });
         }
 
@@ -71,44 +63,23 @@ public partial struct DetectionSystem : ISystem
         {
             var entity = units[i];
             var health = SystemAPI.GetComponentRO<UnitHealth>(entity);
-            if (health.ValueRO.CurrentHP <= fp.zero) continue;
+            if (health.ValueRO.IsDead) continue;
 
             var simPos = SystemAPI.GetComponentRO<SimPosition>(entity);
             var team = SystemAPI.GetComponentRO<UnitTeam>(entity);
             var defense = SystemAPI.GetComponentRW<UnitDefense>(entity);
+            if (!defense.ValueRO.IsCloaked) continue;
 
             for (int d = 0; d < detectors.Length; d++)
             {
                 var det = detectors[d];
 
-                // Own team units are visible to their own team
-                if (det.Team == team.ValueRO.Team)
-                {
-                    // Team1..Team4 map to bits Team0..Team3; any other team value sets no bit.
-                    switch (team.ValueRO.Team)
-                    {
-                        case TeamID.Team1: defense.ValueRW.VisibilityMask |= VisibilityMaskBits.Team0; break;
-                        case TeamID.Team2: defense.ValueRW.VisibilityMask |= VisibilityMaskBits.Team1; break;
-                        case TeamID.Team3: defense.ValueRW.VisibilityMask |= VisibilityMaskBits.Team2; break;
-                        case TeamID.Team4: defense.ValueRW.VisibilityMask |= VisibilityMaskBits.Team3; break;
-                    }
-                    continue;
-                }
+                // A team always knows where its own cloaked units are; only enemies detect.
+                if (det.Team == team.ValueRO.Id) continue;
 
-                // Distance is measured on the ground plane only; height counts only through the
-                // sight bonus.
-                var dx = det.Position - simPos.ValueRO.Position.xz;
-                var distSq = math.dot(dx, dx);
-
-                if (distSq <= det.SightSq)
+                if (fp2.DistanceSq(det.Position, simPos.ValueRO.Value) <= det.SightSq)
                 {
-                    switch (det.Team)
-                    {
-                        case TeamID.Team1: defense.ValueRW.VisibilityMask |= VisibilityMaskBits.Team0; break;
-                        case TeamID.Team2: defense.ValueRW.VisibilityMask |= VisibilityMaskBits.Team1; break;
-                        case TeamID.Team3: defense.ValueRW.VisibilityMask |= VisibilityMaskBits.Team2; break;
-                        case TeamID.Team4: defense.ValueRW.VisibilityMask |= VisibilityMaskBits.Team3; break;
-                    }
+                    defense.ValueRW.DetectedByMask |= (byte)(1 << (int)det.Team);
                 }
             }
         }
@@ -117,7 +88,7 @@ public partial struct DetectionSystem : ISystem
     }
 
     /// <summary>
-    /// Snapshot of one living unit's sight, built once per tick so the visibility pass doesn't
+    /// Snapshot of one living detector's sight, built once per tick so the visibility pass doesn't
     /// re-read buffers per pair.
     /// </summary>
     private struct Detector

@@ -1,14 +1,6 @@
 using Unity.Collections;
 using Unity.Entities;
 
-/// <summary>
-/// Singleton that records disconnected players as a bitmask.
-/// </summary>
-public struct DisconnectedPlayers : IComponentData
-{
-    public int Mask;
-}
-
 public struct DisconnectStateSystem : ISystem
 {
     public void OnCreate(ref SystemState state)

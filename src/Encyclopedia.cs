@@ -277,7 +277,7 @@ public class Encyclopedia
     /// the game's own icon, drawn on the dark translucent chip the unit cards use so it reads
     /// the same as on the battlefield. <paramref name="icon"/> is null for entries with no
     /// symbol of their own, which get a plain marker.</summary>
-    private static VisualElement EntryRow(string term, string text, CardStatusIcon.Kind? icon,
+    private static VisualElement EntryRow(string term, string text, CardStatusIcon.Kind? icon = null,
         bool active = true, CardStatusIcon.Kind[] more = null)
     {
         VisualElement row = new VisualElement();

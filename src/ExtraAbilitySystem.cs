@@ -268,7 +268,7 @@ public partial struct ExtraAbilitySystem : ISystem
                                     // lands unmitigated. Its owner and payload unit come from the
                                     // status, not from this caster.
                                     CombatDamage.Apply(ref oh, marked.Magnitude, 1, fp.zero,
-                                        marked.OwnerPlusOne, default, (byte)HitKind.Death, default, -1,
+                                        marked.OwnerPlusOne, default, DamageCat.Other, default, -1,
                                         marked.PayloadUnit);
                                     // Counts only targets that had a mark consumed. Unmarked units
                                     // hit by the base burst are not counted.
@@ -279,7 +279,7 @@ public partial struct ExtraAbilitySystem : ISystem
                             // Base burst (Magnitude 0 => skip).
                             if (ability.Magnitude.Raw > 0)
                                 CombatDamage.Apply(ref oh, ability.Magnitude, 1, effectiveArmor,
-                                    ownerPlusOne, default, (byte)HitKind.Death);
+                                    ownerPlusOne, default, DamageCat.Other);
 
                             HitRecord.Mark(ref oh, HitKind.Death, default, default);
                             // Death is flagged here, within the same tick, so later systems see

@@ -16,6 +16,9 @@ public static class GameVersion
     /// <summary>Where the latest build can be downloaded.</summary>
     public const string DownloadUrl = "downloads.example/CyberStrike";
 
+    /// <summary>The install folder's name: the player is InstallFolder.exe beside InstallFolder_Data.</summary>
+    public const string InstallFolder = "CyberStrike";
+
     static string[] names;
 
     /// <summary>This build's version, as the players name it.</summary>

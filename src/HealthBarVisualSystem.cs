@@ -27,7 +27,7 @@ public partial struct HealthBarVisualSystem : ISystem
     public void OnUpdate(ref SystemState state)
     {
         // Config entity must exist before any bar spawns.
-        if (!SystemAPI.ManagedAPI.HasSingleton<FlyingBeaconConfig>()) return;
+        if (!SystemAPI.HasSingleton<FlyingBeaconConfig>()) return;
 
         // Bars face the main camera; wait until one exists.
         if (Camera.main == null) return;
@@ -38,7 +38,7 @@ public partial struct HealthBarVisualSystem : ISystem
         // error again until the shader is set.
         if (!built)
         {
-            var config = SystemAPI.ManagedAPI.GetSingleton<FlyingBeaconConfig>();
+            var config = SystemAPI.GetSingleton<FlyingBeaconConfig>();
             var shader = config.UnlitShader.Value;
             if (shader == null)
             {

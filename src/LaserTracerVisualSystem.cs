@@ -384,13 +384,13 @@ public partial struct LaserTracerVisualSystem : ISystem
             Mesh mesh = renderData.BeamMesh;
             uint color = TracerPalette.TeamColor(evt.Team);
             SpawnSegment(em, desc, new RenderMeshArray(
-                new[] { FxMeshes.GetMaterial(shader, color, 1.3f, additive: true, queue: 0) },
+                new[] { FxMeshes.GetMaterial(shader, color, 1.3f, overlay: true, queueBump: 0) },
                 new[] { mesh }), evt.From, evt.To, BeamWidth * 3.2f, LifetimeSeconds);
             SpawnSegment(em, desc, new RenderMeshArray(
-                new[] { FxMeshes.GetMaterial(shader, color, 3.5f, additive: true, queue: 1) },
+                new[] { FxMeshes.GetMaterial(shader, color, 3.5f, overlay: true, queueBump: 1) },
                 new[] { mesh }), evt.From, evt.To, BeamWidth * 1.4f, LifetimeSeconds);
             SpawnSegment(em, desc, new RenderMeshArray(
-                new[] { FxMeshes.GetMaterial(shader, evt.Color, 1f, additive: true, queue: 2) },
+                new[] { FxMeshes.GetMaterial(shader, evt.Color, 1f, overlay: true, queueBump: 2) },
                 new[] { mesh }), evt.From, evt.To, BeamWidth * 0.7f, LifetimeSeconds);
             return;
         }
@@ -482,7 +482,7 @@ public partial struct LaserTracerVisualSystem : ISystem
         LaserTracerEvent evt, uint color, float boost, float speed, float length, float width,
         float delay, float lag, float side, int queue = 0, bool trail = false)
     {
-        Material mat = FxMeshes.GetMaterial(renderData.UnlitShader, color, boost, additive: true, queue: queue);
+        Material mat = FxMeshes.GetMaterial(renderData.UnlitShader, color, boost, overlay: true, queueBump: queue);
         RenderMeshArray array = new RenderMeshArray(new[] { mat }, new[] { renderData.BeamMesh });
         Entity streak = em.CreateEntity();
         RenderMeshUtility.AddComponents(streak, em, in desc, array,
@@ -532,10 +532,10 @@ public partial struct LaserTracerVisualSystem : ISystem
         LaserTracerEvent evt)
     {
         Material outerMat = evt.Color != 0
-            ? FxMeshes.GetMaterial(renderData.UnlitShader, evt.Color, 3.5f, additive: true)
+            ? FxMeshes.GetMaterial(renderData.UnlitShader, evt.Color, 3.5f, overlay: true)
             : TeamMaterial(renderData, evt.Team);
         Material coreMat = FxMeshes.GetMaterial(renderData.UnlitShader,
-            TracerPalette.TeamColor(evt.Team), 4f, additive: true);
+            TracerPalette.TeamColor(evt.Team), 4f, overlay: true);
         RenderMeshArray outer = new RenderMeshArray(new[] { outerMat }, new[] { renderData.BeamMesh });
         RenderMeshArray core = new RenderMeshArray(new[] { coreMat }, new[] { renderData.BeamMesh });
 
@@ -576,7 +576,7 @@ public partial struct LaserTracerVisualSystem : ISystem
                 float progress = math.saturate(((i - 0.5f) / steps) * 1.6f);
                 uint color = TracerPalette.Mix(evt.Color, team, progress);
                 Material mat = FxMeshes.GetMaterial(renderData.UnlitShader, color,
-                    math.lerp(1f, 3.5f, progress), additive: true);
+                    math.lerp(1f, 3.5f, progress), overlay: true);
                 RenderMeshArray array = new RenderMeshArray(new[] { mat }, new[] { renderData.BeamMesh });
                 SpawnSegment(em, desc, array, prev, point, BoltWidth * 1.25f, BoltLife);
             }
@@ -634,7 +634,7 @@ public partial struct LaserTracerVisualSystem : ISystem
         CurvedStreak shell, float landIn = 0f)
     {
         Material sparkMat = FxMeshes.GetMaterial(renderData.UnlitShader,
-            shell.TeamColor != 0 ? shell.TeamColor : 0xFFFFE9C0u, 4f, additive: true);
+            shell.TeamColor != 0 ? shell.TeamColor : 0xFFFFE9C0u, 4f, overlay: true);
         RenderMeshArray sparkArray = new RenderMeshArray(new[] { sparkMat }, new[] { FxMeshes.Sphere() });
         Entity spark = em.CreateEntity();
         RenderMeshUtility.AddComponents(spark, em, in desc, sparkArray,
@@ -714,7 +714,7 @@ public partial struct LaserTracerVisualSystem : ISystem
         EntityManager em, RenderMeshDescription desc, LaserTracerRenderData renderData,
         CurvedStreak streak, float life)
     {
-        Material mat = FxMeshes.GetMaterial(renderData.UnlitShader, streak.Color, 3.5f, additive: true);
+        Material mat = FxMeshes.GetMaterial(renderData.UnlitShader, streak.Color, 3.5f, overlay: true);
         RenderMeshArray array = new RenderMeshArray(new[] { mat }, new[] { renderData.BeamMesh });
         Entity streakEntity = em.CreateEntity();
         RenderMeshUtility.AddComponents(streakEntity, em, in desc, array,
@@ -797,5 +797,181 @@ public partial struct LaserTracerVisualSystem : ISystem
         triangles.Add(start);
         triangles.Add(start + 2);
         triangles.Add(start + 3);
+    }
+
+    /// <summary>
+    /// Ages every tracer entity: counts <see cref="LaserTracerLifetime"/> down and destroys the
+    /// expired ones, moves the travelling <see cref="BulletTracer"/> streaks along their shot (and
+    /// lays the path ribbon behind the ones that trail), and flies the curved flak streaks along
+    /// their arc, bursting a shell when it reaches its burst point.
+    /// </summary>
+    private void TickLifetimes(ref SystemState state, EntityManager em)
+    {
+        float dt = state.WorldUnmanaged.Time.DeltaTime;
+        NativeList<Entity> expired = new NativeList<Entity>(Allocator.Temp);
+        List<PathRibbon> ribbons = new List<PathRibbon>();
+        List<CurvedStreak> bursts = new List<CurvedStreak>();
+
+        foreach (var (tracer, xform, matrix) in SystemAPI
+            .Query<RefRW<BulletTracer>, RefRW<LocalTransform>, RefRW<PostTransformMatrix>>())
+        {
+            tracer.ValueRW.Elapsed += dt;
+            BulletTracer t = tracer.ValueRO;
+            float total = math.length(t.To - t.From);
+            // Still in its delay, or a zero-length shot: nothing to show.
+            if (t.Elapsed <= 0f || total < 1e-4f || t.Duration <= 0f)
+            {
+                matrix.ValueRW.Value = float4x4.Scale(0f, 0f, 0f);
+                continue;
+            }
+
+            float speed = total / t.Duration;
+            // The head runs at the shot speed and waits at the hit point; the streak trails it by
+            // its lag and is at most its length long, so it shrinks into the hit point once the
+            // head has arrived.
+            float headDist = math.clamp(t.Elapsed * speed - t.Lag, 0f, total);
+            float tailDist = math.clamp(t.Elapsed * speed - t.Lag - t.Length, 0f, total);
+            float3 head = StreakPoint(in t, headDist, total);
+            float3 tail = StreakPoint(in t, tailDist, total);
+            float3 span = head - tail;
+            float spanLength = math.length(span);
+            if (spanLength < 1e-4f)
+            {
+                matrix.ValueRW.Value = float4x4.Scale(0f, 0f, 0f);
+            }
+            else
+            {
+                xform.ValueRW.Position = tail;
+                xform.ValueRW.Rotation = quaternion.LookRotationSafe(span, math.up());
+                matrix.ValueRW.Value = float4x4.Scale(t.Width, t.Width, spanLength);
+            }
+
+            // A trailing streak on a curved path leaves a ribbon along the arc it flew, one piece
+            // per PathTrailStep of head travel (and a last piece when it arrives).
+            if (t.Trail)
+            {
+                if (!t.HaveLast)
+                {
+                    tracer.ValueRW.LastHeadDist = headDist;
+                    tracer.ValueRW.HaveLast = true;
+                }
+                else if (headDist - t.LastHeadDist >= PathTrailStep
+                    || (headDist >= total && headDist > t.LastHeadDist))
+                {
+                    ribbons.Add(new PathRibbon
+                    {
+                        From = StreakPoint(in t, t.LastHeadDist, total),
+                        To = head,
+                        Color = t.TrailColor,
+                        Width = t.Width * 0.8f
+                    });
+                    tracer.ValueRW.LastHeadDist = headDist;
+                }
+            }
+        }
+
+        foreach (var (streak, xform, matrix) in SystemAPI
+            .Query<RefRW<CurvedStreak>, RefRW<LocalTransform>, RefRW<PostTransformMatrix>>())
+        {
+            streak.ValueRW.Elapsed += dt;
+            CurvedStreak s = streak.ValueRO;
+            if (s.Elapsed <= 0f || s.Duration <= 0f)
+            {
+                matrix.ValueRW.Value = float4x4.Scale(0f, 0f, 0f);
+                continue;
+            }
+
+            // A burst shell vanishes at its burst point; Burst 2 marks one that has burst.
+            if (s.Burst == 2)
+            {
+                matrix.ValueRW.Value = float4x4.Scale(0f, 0f, 0f);
+                continue;
+            }
+
+            if (s.Burst == 1 && s.Elapsed >= s.Duration)
+            {
+                bursts.Add(s);
+                streak.ValueRW.Burst = 2;
+                matrix.ValueRW.Value = float4x4.Scale(0f, 0f, 0f);
+                continue;
+            }
+
+            float chord = math.max(0.01f, math.length(s.To - s.From));
+            // The streak's length as a share of the flight, so the tail follows the head along the
+            // same arc and the streak shrinks into its landing point.
+            float lengthShare = s.Length / chord;
+            float headT = math.saturate(s.Elapsed / s.Duration);
+            float tailT = math.saturate(s.Elapsed / s.Duration - lengthShare);
+            float3 head = PathPoint(in s, headT);
+            float3 tail = PathPoint(in s, tailT);
+            float3 span = head - tail;
+            float spanLength = math.length(span);
+            if (spanLength < 1e-4f)
+            {
+                matrix.ValueRW.Value = float4x4.Scale(0f, 0f, 0f);
+                continue;
+            }
+
+            xform.ValueRW.Position = tail;
+            xform.ValueRW.Rotation = quaternion.LookRotationSafe(span, math.up());
+            matrix.ValueRW.Value = float4x4.Scale(s.Width, s.Width, spanLength);
+        }
+
+        foreach (var (life, entity) in SystemAPI.Query<RefRW<LaserTracerLifetime>>().WithEntityAccess())
+        {
+            life.ValueRW.Remaining -= dt;
+            if (life.ValueRO.Remaining <= 0f)
+            {
+                expired.Add(entity);
+            }
+        }
+
+        // Structural changes wait until every query above has finished.
+        for (int i = 0; i < expired.Length; i++)
+        {
+            em.DestroyEntity(expired[i]);
+        }
+        expired.Dispose();
+
+        if (ribbons.Count == 0 && bursts.Count == 0)
+        {
+            return;
+        }
+
+        LaserTracerRenderData renderData = em.GetComponentData<LaserTracerRenderData>(renderDataEntity);
+        RenderMeshDescription desc = new RenderMeshDescription(ShadowCastingMode.Off, receiveShadows: false);
+        for (int i = 0; i < ribbons.Count; i++)
+        {
+            PathRibbon ribbon = ribbons[i];
+            Material mat = FxMeshes.GetMaterial(renderData.UnlitShader, ribbon.Color, 2.6f, overlay: true);
+            RenderMeshArray array = new RenderMeshArray(new[] { mat }, new[] { renderData.BeamMesh });
+            SpawnSegment(em, desc, array, ribbon.From, ribbon.To, ribbon.Width, PathTrailLife);
+        }
+
+        for (int i = 0; i < bursts.Count; i++)
+        {
+            SpawnFlakBurst(em, desc, renderData, bursts[i]);
+        }
+    }
+
+    /// <summary>
+    /// The point a distance along a streak's shot, bent off the straight line by its shot path.
+    /// </summary>
+    private static float3 StreakPoint(in BulletTracer t, float distance, float total)
+    {
+        float3 dir = (t.To - t.From) / total;
+        float3 point = t.From + dir * distance;
+        if (t.ShotPath == 0)
+        {
+            return point;
+        }
+
+        // Across is horizontal and square to the shot, falling back to +X for a vertical shot.
+        float3 across = math.normalizesafe(math.cross(math.up(), dir), new float3(1f, 0f, 0f));
+        float p = ShotPaths.Ease(t.ShotPath, distance / total);
+        // The same closed-form offset RaceShotFx gives the flying body, over the shot's length, so
+        // the streak and the body follow one path.
+        return point + ShotPaths.Offset(t.ShotPath, p, total, across, math.up(), t.Side,
+            t.PathWidth, t.PathCycle);
     }
 }

@@ -212,7 +212,7 @@ public class LockstepClient : MonoBehaviour
             int start = part * chunkBytes;
             // Only the last slice can be shorter than 900 bytes. Its length travels as a ushort.
             int length = System.Math.Min(chunkBytes, blob.Length - start);
-            w.WriteByte((byte)MessageType.TelemetryUpload);
+            w.WriteByte((byte)MessageType.TelemetryChunk);
             w.WriteByte((byte)part);
             w.WriteByte((byte)total);
             w.WriteUShort((ushort)length);

@@ -1033,7 +1033,7 @@ public class LockstepServer : MonoBehaviour
         Debug.LogWarning($"[LockstepServer] Rejected connection ({reason}): {why}.");
         if (driver.BeginSend(reliablePipeline, conn, out var writer) == 0)
         {
-            writer.WriteByte((byte)MessageType.HelloRejected);
+            writer.WriteByte((byte)MessageType.AuthRejected);
             writer.WriteByte((byte)reason);
             driver.EndSend(writer);
         }
@@ -1193,7 +1193,7 @@ public class LockstepServer : MonoBehaviour
             previewKnown[playerId] = true;
         }
         if (driver.BeginSend(reliablePipeline, connections[playerId], out var writer) != 0) return;
-        writer.WriteByte((byte)MessageType.RandomRaceResult);
+        writer.WriteByte((byte)MessageType.RandomRace);
         writer.WriteByte(race);
         driver.EndSend(writer);
     }
@@ -1833,7 +1833,7 @@ public class LockstepServer : MonoBehaviour
     void SendDesyncNotice(NetworkConnection conn)
     {
         if (driver.BeginSend(reliablePipeline, conn, out var writer) != 0) return;
-        writer.WriteByte((byte)MessageType.DesyncDetected);
+        writer.WriteByte((byte)MessageType.DesyncNotice);
         writer.WriteInt(desyncTick);
         driver.EndSend(writer);
     }

@@ -132,6 +132,29 @@ public partial struct MarkerPlacementSystem : ISystem
                 continue;
             }
 
+            // Find the matching spawn strip for world position. Fault fixed: this lookup ran after
+            // the charge and the cell mark, so a team without a strip lost the money and the cell
+            // and got no marker; it now runs before either.
+            bool foundStrip = false;
+            fp2 stripOrigin = default;
+            fp2 stripSize = default;
+            foreach (var stripRO in
+                SystemAPI.Query<RefRO<SpawnStrip>>())
+            {
+                // The first strip found for the team is used. Strips are not matched by player
+                // slot.
+                if (stripRO.ValueRO.Team != placement.Team) continue;
+                stripOrigin = stripRO.ValueRO.Origin;
+                stripSize = stripRO.ValueRO.Size;
+                foundStrip = true;
+                break;
+            }
+            if (!foundStrip)
+            {
+                Debug.LogWarning($"[MarkerPlacement] REJECTED no-spawn-strip team={placement.Team} slot={placement.PlayerSlot}");
+                continue;
+            }
+
             fp cost = catalog[placement.UnitType].Cost;
             var economy = economies[playerId];
             if (economy.Currency < cost)
@@ -163,23 +186,6 @@ public partial struct MarkerPlacementSystem : ISystem
             // The cell is tagged only after currency has been deducted, so a rejected request
             // never blocks a cell.
             occupied[linearIndex] = new OccupiedCell { Value = true };
-
-            // Find the matching spawn strip for world position.
-            bool foundStrip = false;
-            fp2 stripOrigin = default;
-            fp2 stripSize = default;
-            foreach (var stripRO in
-                SystemAPI.Query<RefRO<SpawnStrip>>())
-            {
-                // The first strip found for the team is used. Strips are not matched by player
-                // slot.
-                if (stripRO.ValueRO.Team != placement.Team) continue;
-                stripOrigin = stripRO.ValueRO.Origin;
-                stripSize = stripRO.ValueRO.Size;
-                foundStrip = true;
-                break;
-            }
-            if (!foundStrip) continue;
 
             // Create marker entity at cell position.
             var em = state.EntityManager;

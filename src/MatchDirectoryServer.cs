@@ -388,7 +388,7 @@ public class MatchDirectoryServer : MonoBehaviour
     private static bool IsListed(HostedMatch match, string viewerParty)
     {
         // Open means joinable: only games still in their pre-game phase are shown.
-        if (match.Relay == null || match.Relay.IsClosed || match.Relay.Phase != LockstepServer.RelayPhase.Pregame)
+        if (match.Relay == null || match.Relay.IsClosed || match.Relay.Phase != LockstepServer.RelayPhase.Lobby)
             return false;
         if (match.Relay.IsQueueMatch)
             return false;
@@ -481,7 +481,7 @@ public class MatchDirectoryServer : MonoBehaviour
             Debug.LogWarning($"[{nameof(MatchDirectoryServer)}] Turned away a watch-list "
                 + $"request from protocol {clientProtocol} (this server runs {CurrentProtocol}).");
             driver.BeginSend(reliablePipeline, conn, out var updateWriter);
-            updateWriter.WriteByte((byte)MessageType.UpdateRequired);
+            updateWriter.WriteByte((byte)MessageType.VersionMismatch);
             updateWriter.WriteInt(CurrentProtocol);
             driver.EndSend(updateWriter);
             return;
@@ -541,7 +541,7 @@ public class MatchDirectoryServer : MonoBehaviour
         }
         else
         {
-            writer.WriteByte((byte)MessageType.UpdateRequired);
+            writer.WriteByte((byte)MessageType.VersionMismatch);
             writer.WriteInt(CurrentProtocol);
         }
         driver.EndSend(writer);
@@ -581,7 +581,7 @@ public class MatchDirectoryServer : MonoBehaviour
         }
         else
         {
-            writer.WriteByte((byte)MessageType.UpdateRequired);
+            writer.WriteByte((byte)MessageType.VersionMismatch);
             writer.WriteInt(CurrentProtocol);
         }
         driver.EndSend(writer);

@@ -195,7 +195,7 @@ public class MatchEndUI : MonoBehaviour
         if (!lockstepClient.IsSpectator)
         {
             // Local-only result sounds.
-            Sfx.Play(playerWon ? SoundId.Victory : SoundId.GameOver);
+            Sfx.Play(playerWon ? SoundId.Victory : SoundId.Defeat);
         }
 
         // Saved before the watcher early return below, so every client keeps a local replay.

@@ -322,7 +322,7 @@ public class MatchStatsScreen {
             return;
         }
         // Start some seconds before the fight, so the player can orient themselves.
-        MatchSession.RestartReplay(replay, Mathf.Max(0, bestFightTick - 480));
+        MatchSession.RestartReplay(replay, Mathf.Max(0, bestFightTick - 480), 1f, false);
     }
 
     // --- data ---
@@ -674,7 +674,7 @@ public class MatchStatsScreen {
         // at a quarter and three quarters of the height.
         strip.style.height = 36; // row A y=0.25, middle line y=0.5, row B y=0.75 of the content height
         strip.style.marginTop = 2;
-        var stripA = SmallLabel("A"), stripB = SmallLabel("B");
+        Label stripA = SmallLabel("A"), stripB = SmallLabel("B");
         stripA.pickingMode = stripB.pickingMode = PickingMode.Ignore;
         stripA.style.position = stripB.style.position = Position.Absolute;
         stripA.style.left = stripB.style.left = 2;
@@ -1081,7 +1081,7 @@ public class MatchStatsScreen {
         var strip = new VisualElement();
         strip.style.height = 36; // row A y=0.25, middle line y=0.5, row B y=0.75 of the content height
         strip.style.marginTop = 2;
-        var stripA = SmallLabel("A"), stripB = SmallLabel("B");
+        Label stripA = SmallLabel("A"), stripB = SmallLabel("B");
         stripA.pickingMode = stripB.pickingMode = PickingMode.Ignore;
         stripA.style.position = stripB.style.position = Position.Absolute;
         stripA.style.left = stripB.style.left = 2;

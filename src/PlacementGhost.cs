@@ -44,7 +44,7 @@ public class PlacementGhost
         // Uniform scale so the model's largest dimension becomes targetSize.
         float scale = targetSize / Mathf.Max(0.0001f, modelLongest);
         root.transform.localScale = Vector3.one * scale;
-        root.transform.rotation = Quaternion.Euler(0f, (team == TeamID.TeamA) ? 90f : -90f, 0f);
+        root.transform.rotation = Quaternion.Euler(0f, (team == TeamID.A) ? 90f : -90f, 0f);
         // Subtracting the scaled lowest point puts the model's bottom exactly StandHeight above
         // the ground, whatever its pivot.
         root.transform.position = new Vector3(position.x, StandHeight - modelMinY * scale, position.z);

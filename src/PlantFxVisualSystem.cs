@@ -10,7 +10,7 @@ using UnityEngine;
 /// poisoned, and gale streaks fanning out from every wind gust. All of it uses additive cubes and spikes at team-tinted or
 /// status colours, drawn from a pool of render entities.
 [UpdateInGroup(typeof(PresentationSystemGroup))]
-[UpdateAfter(typeof(UnitVisualSystem))]
+[UpdateAfter(typeof(UnitPartVisualSystem))]
 public partial struct PlantFxVisualSystem : ISystem
 {
     const int MatTeamA = 0, MatTeamB = 1, MatVine = 2, MatPoison = 3, MatWind = 4;
@@ -188,6 +188,54 @@ public partial struct PlantFxVisualSystem : ISystem
         float wriggle = math.sin(time * 14f + t * 12f + phase);
         float bob = math.cos(time * 10f + t * 9f + phase);
         return math.lerp(from, to, t) + sideways * (wriggle * 0.25f * weight) + new float3(0f, bob * 0.12f * weight, 0f);
+    }
+
+    // --- Pull vines ---
+    /// A writhing vine from each puller to every unit it is dragging in (a forced move of kind Pull with time left): a chain
+    /// of thin vine cubes laid between points along <see cref="VinePoint"/>, thinning toward the victim.
+    void DrawPullVines(ref SystemState state, PlantFxState fx, float time)
+    {
+        const int Segments = 10;
+        var transforms = SystemAPI.GetComponentLookup<LocalTransform>(true);
+        foreach (var (forced, transform, entity) in
+                 SystemAPI.Query<RefRO<ForcedMove>, RefRO<LocalTransform>>().WithEntityAccess())
+        {
+            var move = forced.ValueRO;
+            if (move.Kind != ForcedMoveKind.Pull || move.Remaining.Raw <= 0) continue;
+            // A puller that has died (or never had a body) leaves nothing to draw from.
+            if (move.Source == Entity.Null || !transforms.HasComponent(move.Source)) continue;
+
+            float3 from = transforms[move.Source].Position + new float3(0f, 0.5f, 0f);
+            float3 to = transform.ValueRO.Position + new float3(0f, 0.5f, 0f);
+            float3 line = to - from;
+            if (math.lengthsq(line) < 1e-4f) continue;
+            // Sideways is horizontal and square to the vine, falling back to +X when it runs straight up.
+            float3 sideways = math.normalizesafe(math.cross(math.up(), line), new float3(1f, 0f, 0f));
+            float phase = (entity.Index % 13) * 0.53f;
+
+            float3 previous = VinePoint(from, to, sideways, 0f, time, phase);
+            for (int i = 1; i <= Segments; i++)
+            {
+                float t = (float)i / Segments;
+                float3 point = VinePoint(from, to, sideways, t, time, phase);
+                float3 span = point - previous;
+                float length = math.length(span);
+                if (length > 1e-4f)
+                {
+                    // The cube is centred, so each piece sits halfway between its two points.
+                    float width = math.lerp(0.09f, 0.04f, t);
+                    fx.Parts.Add(new Part
+                    {
+                        Position = (previous + point) * 0.5f,
+                        Rotation = quaternion.LookRotationSafe(span, math.up()),
+                        Scale = new float3(width, width, length),
+                        Material = MatVine,
+                        Mesh = MeshCube,
+                    });
+                }
+                previous = point;
+            }
+        }
     }
 
     // --- Wind ---

@@ -271,7 +271,7 @@ public partial struct ProjectileSystem : ISystem
 
             CombatDamage.Apply(ref health, bonusPerHit, shot.HitCount,
                 StatusEffects.EffectiveArmor(target, defenseLookup[target].Armor, ref statusLookup),
-                shot.OwnerPlusOne, shot.ShieldDamageMult, unitPlusOne: shot.UnitTypePlusOne, bonusExtra: bonusExtra);
+                shot.OwnerPlusOne, shot.ShieldDamageMult, byUnitPlusOne: shot.UnitTypePlusOne, bonusPerHit: bonusExtra);
             // HitRecord draws the hop as a segment from the previous target to this one.
             HitRecord.Mark(ref health, HitKind.Bounce, currentFrom.ToFloat2(), candidates[bestIdx].Position.ToFloat2());
             if (health.Current <= fp.zero) health.IsDead = true;
@@ -404,7 +404,7 @@ public partial struct ProjectileSystem : ISystem
         fp bonusPerHit)
     {
         UnitHealth h = healthLookup[target];
-        CombatDamage.Apply(ref h, damagePerHit, hitCount, StatusEffects.EffectiveArmor(target, defenseLookup[target].Armor, ref statusLookup), ownerPlusOne, shieldMult, unitPlusOne: unitPlusOne, bonusExtra: bonusPerHit);
+        CombatDamage.Apply(ref h, damagePerHit, hitCount, StatusEffects.EffectiveArmor(target, defenseLookup[target].Armor, ref statusLookup), ownerPlusOne, shieldMult, byUnitPlusOne: unitPlusOne, bonusPerHit: bonusPerHit);
         HitRecord.Mark(ref h, hitKind, hitFrom, hitTo);
         // IsDead is only ever set here, never cleared. Health at exactly zero counts as dead.
         if (h.Current <= fp.zero) h.IsDead = true;

@@ -592,6 +592,268 @@ public partial struct ProjectileVisualSystem : ISystem
         triangles.Add(start + 3);
     }
 
+    /// <summary>
+    /// Flies each missile's hull and glow with its projectile: the wing offset it launched from
+    /// eases into the shot's line over <see cref="WingBlendSeconds"/>, the craft turns to face the
+    /// way it moves, and a fading ribbon is laid behind it.
+    /// </summary>
+    void UpdateMissiles(ref SystemState state, EntityManager em)
+    {
+        float dt = SystemAPI.Time.DeltaTime;
+        var moves = new List<MissileMove>();
+        var ribbons = new List<RibbonSpawn>();
+
+        foreach (var (visual, xform) in SystemAPI
+            .Query<RefRW<MissileVisual>, RefRO<LocalTransform>>())
+        {
+            visual.ValueRW.Age += dt;
+            var v = visual.ValueRO;
+            // Smoothstep from the wing pod to the centre line.
+            float blend = math.smoothstep(0f, 1f, math.saturate(v.Age / WingBlendSeconds));
+            float3 worldOffset = v.Offset * (1f - blend);
+            float3 world = xform.ValueRO.Position + worldOffset;
+
+            quaternion rotation = v.Rotation;
+            if (v.HaveLast)
+            {
+                float3 moved = world - v.LastWorld;
+                if (math.lengthsq(moved) > 1e-8f)
+                {
+                    rotation = quaternion.LookRotationSafe(moved, math.up());
+                }
+                if (math.length(moved) >= RibbonMinMove)
+                {
+                    ribbons.Add(new RibbonSpawn
+                    {
+                        From = v.LastWorld,
+                        To = world,
+                        Team = v.Team,
+                        Color = v.Color,
+                        TeamColor = v.TeamColor,
+                    });
+                    visual.ValueRW.LastWorld = world;
+                }
+            }
+            else
+            {
+                visual.ValueRW.LastWorld = world;
+                visual.ValueRW.HaveLast = true;
+            }
+            visual.ValueRW.Rotation = rotation;
+
+            // Children sit in the projectile's own space.
+            quaternion inverse = math.inverse(xform.ValueRO.Rotation);
+            float scale = xform.ValueRO.Scale != 0f ? xform.ValueRO.Scale : 1f;
+            moves.Add(new MissileMove
+            {
+                Hull = v.Hull,
+                Glow = v.Glow,
+                Local = math.rotate(inverse, worldOffset) / scale,
+                Rotation = math.mul(inverse, rotation),
+            });
+        }
+
+        for (int i = 0; i < moves.Count; i++)
+        {
+            var move = moves[i];
+            SetLocal(em, move.Hull, move.Local, move.Rotation);
+            SetLocal(em, move.Glow, move.Local, move.Rotation);
+        }
+
+        if (ribbons.Count == 0)
+        {
+            return;
+        }
+
+        var shader = SystemAPI.GetSingleton<FlyingBeaconConfig>().UnlitShader.Value;
+        var desc = new RenderMeshDescription(ShadowCastingMode.Off);
+        var mesh = RibbonMesh();
+        for (int i = 0; i < ribbons.Count; i++)
+        {
+            var ribbon = ribbons[i];
+            uint team = ribbon.TeamColor != 0 ? ribbon.TeamColor : TracerPalette.TeamColor((TeamID)ribbon.Team);
+            // Without a race colour the whole ribbon is in the team's colour.
+            uint race = ribbon.Color != 0 ? ribbon.Color : team;
+            SpawnFadingRibbon(em, desc, shader, mesh, ribbon.From, ribbon.To, race, team, RibbonWidth, RibbonLife);
+        }
+    }
+
+    /// <summary>
+    /// Spins each heavy shot's head and core, bends it along its shot path, lays a trail behind
+    /// globs and path shots, and splits a flak shell into its airburst part-way along its flight.
+    /// </summary>
+    void UpdateFx(ref SystemState state, EntityManager em)
+    {
+        float dt = SystemAPI.Time.DeltaTime;
+        var moves = new List<FxMove>();
+        var trails = new List<FxTrail>();
+        var splits = new List<FlakSplitRequest>();
+
+        foreach (var (fx, shot, xform) in SystemAPI
+            .Query<RefRW<ProjectileFx>, RefRO<InFlightProjectile>, RefRO<LocalTransform>>())
+        {
+            fx.ValueRW.Age += dt;
+            float3 root = xform.ValueRO.Position;
+            float3 aim = new float3(shot.ValueRO.AimPos.x.ToFloat(), shot.ValueRO.AimHeight, shot.ValueRO.AimPos.y.ToFloat());
+            if (!fx.ValueRO.HaveLast)
+            {
+                // The first frame fixes the line the shot path bends around.
+                float3 line = aim - root;
+                fx.ValueRW.Start = root;
+                fx.ValueRW.Total = math.length(line);
+                fx.ValueRW.Axis = math.normalizesafe(line, new float3(0f, 0f, 1f));
+                fx.ValueRW.Dir = fx.ValueRO.Axis;
+            }
+
+            var f = fx.ValueRO;
+            float flight = shot.ValueRO.TotalFlightTime.ToFloat();
+            float progress = flight > 0f ? math.saturate(shot.ValueRO.ElapsedTime.ToFloat() / flight) : 0f;
+
+            float3 offset = float3.zero;
+            if (f.ShotPath != 0)
+            {
+                float3 across = math.normalizesafe(math.cross(math.up(), f.Axis), new float3(1f, 0f, 0f));
+                offset = ShotPaths.Offset(f.ShotPath, ShotPaths.Ease(f.ShotPath, progress), f.Total,
+                    across, math.up(), f.Side, f.PathWidth, f.PathCycle);
+            }
+            float3 world = root + offset;
+
+            // The shot faces the way it moves.
+            if (f.HaveLast && math.lengthsq(world - f.LastWorld) > 1e-8f)
+            {
+                fx.ValueRW.Dir = math.normalize(world - f.LastWorld);
+            }
+
+            // A flak shell splits once, at its split point, into the tracer system's airburst; its
+            // own head and core vanish then.
+            bool hidden = f.Split;
+            if (f.Style == FlakStyle && !f.Split && progress >= FlakSplitFraction)
+            {
+                fx.ValueRW.Split = true;
+                hidden = true;
+                splits.Add(new FlakSplitRequest
+                {
+                    From = world,
+                    To = aim,
+                    Duration = math.max(0.05f, flight - shot.ValueRO.ElapsedTime.ToFloat()),
+                    Color = f.Color,
+                    TeamColor = f.TeamColor,
+                });
+            }
+
+            if (f.HaveLast && !hidden && math.length(world - f.LastWorld) >= RibbonMinMove)
+            {
+                if (f.Style == GlobStyle)
+                {
+                    trails.Add(new FxTrail
+                    {
+                        From = f.LastWorld, To = world, Color = f.TeamColor, Race = f.Color,
+                        Width = GlobTrailWidth, Life = GlobTrailLife,
+                    });
+                }
+                else if (f.ShotPath != 0)
+                {
+                    trails.Add(new FxTrail
+                    {
+                        From = f.LastWorld, To = world, Color = f.TeamColor, Race = f.Color,
+                        Width = RibbonWidth, Life = RibbonLife,
+                    });
+                }
+                fx.ValueRW.LastWorld = world;
+            }
+            else if (!f.HaveLast)
+            {
+                fx.ValueRW.LastWorld = world;
+                fx.ValueRW.HaveLast = true;
+            }
+
+            // Spin around the shot's own axis; orbs pulse a little as they fly.
+            quaternion spin = quaternion.AxisAngle(f.SpinAxis, f.Age * f.SpinSpeed);
+            float pulse = f.Style == OrbStyle ? 1f + 0.12f * math.sin(f.Age * 18f) : 1f;
+            float size = hidden ? 0f : f.Size * pulse;
+            quaternion inverse = math.inverse(xform.ValueRO.Rotation);
+            float rootScale = xform.ValueRO.Scale != 0f ? xform.ValueRO.Scale : 1f;
+            moves.Add(new FxMove
+            {
+                Child = f.Child,
+                Core = f.Core,
+                Rotation = math.mul(inverse, spin),
+                Scale = new float3(size, size, size),
+                CoreScale = new float3(size, size, size) * CoreFraction(f.Style),
+                Offset = math.rotate(inverse, offset) / rootScale,
+            });
+        }
+
+        for (int i = 0; i < moves.Count; i++)
+        {
+            var move = moves[i];
+            SetLocal(em, move.Child, move.Offset, move.Rotation);
+            SetScale(em, move.Child, move.Scale);
+            SetLocal(em, move.Core, move.Offset, move.Rotation);
+            SetScale(em, move.Core, move.CoreScale);
+        }
+
+        for (int i = 0; i < splits.Count; i++)
+        {
+            var request = em.CreateEntity();
+            em.AddComponentData(request, splits[i]);
+        }
+
+        if (trails.Count == 0)
+        {
+            return;
+        }
+
+        var shader = SystemAPI.GetSingleton<FlyingBeaconConfig>().UnlitShader.Value;
+        var desc = new RenderMeshDescription(ShadowCastingMode.Off);
+        var mesh = RibbonMesh();
+        for (int i = 0; i < trails.Count; i++)
+        {
+            var trail = trails[i];
+            uint race = trail.Race != 0 ? trail.Race : trail.Color;
+            SpawnFadingRibbon(em, desc, shader, mesh, trail.From, trail.To, race, trail.Color, trail.Width, trail.Life);
+        }
+    }
+
+    /// <summary>
+    /// The shared ribbon mesh, built on first use.
+    /// </summary>
+    static Mesh RibbonMesh()
+    {
+        if (glowRibbonMesh == null)
+        {
+            glowRibbonMesh = BuildRibbonMesh();
+        }
+        return glowRibbonMesh;
+    }
+
+    /// <summary>
+    /// Places a child in its projectile's space, if it still exists.
+    /// </summary>
+    static void SetLocal(EntityManager em, Entity child, float3 local, quaternion rotation)
+    {
+        if (child == Entity.Null || !em.Exists(child) || !em.HasComponent<LocalTransform>(child))
+        {
+            return;
+        }
+        var transform = em.GetComponentData<LocalTransform>(child);
+        transform.Position = local;
+        transform.Rotation = rotation;
+        em.SetComponentData(child, transform);
+    }
+
+    /// <summary>
+    /// Sets a child's mesh scale, if it still exists.
+    /// </summary>
+    static void SetScale(EntityManager em, Entity child, float3 scale)
+    {
+        if (child == Entity.Null || !em.Exists(child) || !em.HasComponent<PostTransformMatrix>(child))
+        {
+            return;
+        }
+        em.SetComponentData(child, new PostTransformMatrix { Value = float4x4.Scale(scale.x, scale.y, scale.z) });
+    }
+
     struct FxMove
     {
         public Entity Child;

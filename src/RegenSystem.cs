@@ -1,7 +1,5 @@
 using Unity.Burst;
 using Unity.Entities;
-using TS.Shared.Fixed;
-using TS.Shared.Simulation;
 
 [UpdateInGroup(typeof(FixedStepSimulationSystemGroup))]
 [BurstCompile]

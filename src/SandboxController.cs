@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using Kernel;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using UnityEngine.UIElements;

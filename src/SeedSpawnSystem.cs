@@ -81,7 +81,7 @@ public partial struct SeedSpawnSystem : ISystem
                 for (int z = 0; z < count && z < DirX.Length; z++)
                 {
                     fp2 position = pos + new fp2(fp.FromFloat(DirX[z]), fp.FromFloat(DirY[z])) * fp.FromFloat(Spread);
-                    UnitSpawnUtil.SpawnUnit(ref ecb, catalog[e.PayloadUnit].Prefab, e.PayloadUnit, true, stats, cd, team, position, ref counter, stats.Attack);
+                    UnitSpawnUtil.SpawnUnit(ref ecb, catalog[e.PayloadUnit].Prefab, e.PayloadUnit, true, stats, cd, team, position, ref counter, stats.Attack, stats.InnateAbility, stats.InnateOnHit);
                 }
             }
         }

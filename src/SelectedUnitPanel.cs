@@ -1020,7 +1020,7 @@ public class SelectedUnitPanel
                 // Heal rows come after the status effects, so i - n indexes healLines.
                 var (hn, hs) = healLines[i - n];
                 nm = hn; str = hs;
-                icon = hn == "Shield heal" ? CardStatusIcon.Kind.ShieldHealing : CardStatusIcon.Kind.HealthRegen;
+                icon = hn == "Shield heal" ? CardStatusIcon.Kind.ShieldRegen : CardStatusIcon.Kind.HealthRegen;
                 kind = "good"; timeText = "live";
             }
 

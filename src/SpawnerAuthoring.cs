@@ -19,7 +19,7 @@ public class SpawnerAuthoring : MonoBehaviour
             {
                 UnitPrefab = unitEntity,
                 TeamId     = authoring.teamId,
-                AbilityChoice  = AbilityChoice.None,
+                AbilityChoice  = AbilityChoices.None,
             });
         }
     }

@@ -154,7 +154,7 @@ public class SpectatorBar
                 {
                     var state = group.GetSingleton<MatchState>();
                     over = state.MatchOver;
-                    winner = state.Winner;
+                    winner = (byte)state.Winner;
                 }
                 group.Dispose();
             }

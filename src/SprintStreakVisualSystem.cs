@@ -95,6 +95,53 @@ public partial struct SprintStreakVisualSystem : ISystem
         finished.Dispose();
     }
 
+    /// <summary>Every <see cref="SpawnIntervalSeconds"/>, lays one streak behind each unit whose
+    /// engage sprint is active, lifted <see cref="HeightOffset"/> off the ground, facing the way the
+    /// unit faces (the mesh runs backwards from its pivot) and in its team's material.</summary>
+    private void SpawnSegments(ref SystemState state, EntityManager entityManager)
+    {
+        float time = (float)state.WorldUnmanaged.Time.ElapsedTime;
+        // A clock that went backwards (a new world or a restarted match) restarts the cadence.
+        if (time < lastSpawnTime)
+            lastSpawnTime = time - SpawnIntervalSeconds;
+        if (time - lastSpawnTime < SpawnIntervalSeconds)
+            return;
+        lastSpawnTime = time;
+
+        NativeList<StreakSpawn> spawns = new NativeList<StreakSpawn>(Allocator.Temp);
+        foreach (var (ability, abilityState, transform, team) in
+                 SystemAPI.Query<RefRO<UnitAbility>, RefRO<AbilityState>, RefRO<LocalTransform>, RefRO<UnitTeam>>())
+        {
+            if (ability.ValueRO.Type != AbilityType.EngageSprint || abilityState.ValueRO.ActiveRemaining.Raw <= 0)
+                continue;
+
+            spawns.Add(new StreakSpawn
+            {
+                Position = transform.ValueRO.Position + new float3(0f, HeightOffset, 0f),
+                Rotation = transform.ValueRO.Rotation,
+                TeamIndex = team.ValueRO.Id == TeamID.A ? 0 : 1,
+            });
+        }
+
+        if (spawns.Length > 0)
+        {
+            RenderMeshArray array = entityManager.GetComponentData<SprintStreakRenderData>(renderDataEntity).RenderMeshArray;
+            var desc = new RenderMeshDescription(UnityEngine.Rendering.ShadowCastingMode.Off, receiveShadows: false);
+            for (int i = 0; i < spawns.Length; i++)
+            {
+                StreakSpawn spawn = spawns[i];
+                Entity streak = entityManager.CreateEntity();
+                RenderMeshUtility.AddComponents(streak, entityManager, in desc, array,
+                    MaterialMeshInfo.FromRenderMeshArrayIndices(spawn.TeamIndex, 0));
+                entityManager.AddComponentData(streak, LocalTransform.FromPositionRotationScale(spawn.Position, spawn.Rotation, 1f));
+                entityManager.AddComponentData(streak, new LocalToWorld());
+                entityManager.AddComponentData(streak, new StreakLifetime { Remaining = LifetimeSeconds, Total = LifetimeSeconds });
+            }
+        }
+
+        spawns.Dispose();
+    }
+
     /// <summary>Two thin quads crossed in a plus (+) shape, extending along -Z from the origin.</summary>
     private RenderMeshArray BuildRenderMeshArray(Shader shader)
     {

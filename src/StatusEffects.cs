@@ -114,7 +114,7 @@ public static class StatusEffects
         // Magnitude 1 and debuff id 0 give one shared marker per control type, and Reset restarts
         // its window instead of lengthening it.
         Apply(buffer, marker, 0, fp.FromFloat(1f), fp.FromFloat(RecoveryWindow),
-              DurationStackRule.Reset, MagnitudeStackRule.Refresh);
+              DurationStackRule.Reset, MagnitudeStackRule.Overwrite);
     }
 
     static bool HasMarker(DynamicBuffer<ActiveStatusEffect> buffer, StatusEffectType marker)

@@ -32,7 +32,7 @@ public static class TracerPalette
     public static uint TeamColor(TeamID team)
     {
         // Both values carry the 0xFF000000 HasColor byte, as Parse and Mix results do.
-        return team != TeamID.TeamA ? 0xFF29D3FFu : 0xFFFF4A3Du;
+        return team != TeamID.A ? 0xFF29D3FFu : 0xFFFF4A3Du;
     }
 
     /// <summary>RRGGBB string (optional leading '#') to packed; null, empty or invalid means "no override".</summary>

@@ -1576,26 +1576,26 @@ public class TutorialController {
         if (zone == Zone.Spawn) {
             foreach (SpawnStrip s in q.ToComponentDataArray<SpawnStrip>(Allocator.Temp)) {
                 // Only team A's strip is read; the tutorial player is on team A.
-                if (s.Team == Team.A) {
+                if (s.Team == TeamID.A) {
                     origin = s.Origin.ToFloat2(); size = s.Size.ToFloat2(); found = true; break;
                 }
             }
         } else if (zone == Zone.Build) {
             foreach (PlacementZone z in q.ToComponentDataArray<PlacementZone>(Allocator.Temp)) {
                 // Team A, player slot 0: the tutorial player's own area, not a teammate's.
-                if (z.Team == Team.A && z.PlayerSlot == 0) {
+                if (z.Team == TeamID.A && z.PlayerSlot == 0) {
                     origin = z.Origin; size = z.Size; grid = z.GridSize; found = true; break;
                 }
             }
         } else if (zone == Zone.Economy) {
             foreach (EconomyZone z in q.ToComponentDataArray<EconomyZone>(Allocator.Temp)) {
-                if (z.Team == Team.A && z.PlayerSlot == 0) {
+                if (z.Team == TeamID.A && z.PlayerSlot == 0) {
                     origin = z.Origin; size = z.Size; grid = z.GridSize; found = true; break;
                 }
             }
         } else {
             foreach (TierZone z in q.ToComponentDataArray<TierZone>(Allocator.Temp)) {
-                if (z.Team == Team.A && z.PlayerSlot == 0) {
+                if (z.Team == TeamID.A && z.PlayerSlot == 0) {
                     origin = z.Origin; size = z.Size; grid = z.GridSize; found = true; break;
                 }
             }

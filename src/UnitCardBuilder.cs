@@ -196,14 +196,14 @@ public static class UnitCardBuilder
             stats.Rows.Add(new HoverCard.Row(CardStatusIcon.Kind.Health, WithRegen(h.Max.ToFloat(), h.HealthRegenRate.ToFloat(), h.HealthRegenDelay.ToFloat())));
             // The shield icon shows broken when the unit starts with zero shields yet has a shield
             // maximum.
-            stats.Rows.Add(new HoverCard.Row(def.health.startShields == 0f && h.ShieldMax.Raw > 0 ? CardStatusIcon.Kind.ShieldBroken : CardStatusIcon.Kind.Shields,
+            stats.Rows.Add(new HoverCard.Row(def.health.startShields == 0f && h.ShieldMax.Raw > 0 ? CardStatusIcon.Kind.ShieldEmpty : CardStatusIcon.Kind.Shield,
                 WithRegen(h.ShieldMax.ToFloat(), h.ShieldRegenRate.ToFloat(), h.ShieldRegenDelay.ToFloat(), shield: true)));
             stats.Rows.Add(ArmorAndSpeedRow(preview.Ov.Defense.Armor.ToFloat(), preview.Ov.Movement.Value));
         }
         else
         {
             stats.Rows.Add(new HoverCard.Row(CardStatusIcon.Kind.Health, WithRegen(def.health.max, def.health.healthRegenRate, def.health.healthRegenDelay)));
-            stats.Rows.Add(new HoverCard.Row(def.health.startShields == 0f && def.health.maxShields > 0f ? CardStatusIcon.Kind.ShieldBroken : CardStatusIcon.Kind.Shields,
+            stats.Rows.Add(new HoverCard.Row(def.health.startShields == 0f && def.health.maxShields > 0f ? CardStatusIcon.Kind.ShieldEmpty : CardStatusIcon.Kind.Shield,
                 WithRegen(def.health.maxShields, def.health.shieldRegenRate, def.health.shieldRegenDelay, shield: true)));
             stats.Rows.Add(ArmorAndSpeedRow(def.defense.armor, def.movement.speed));
         }
@@ -390,7 +390,7 @@ public static class UnitCardBuilder
     /// Matches the label words that Pre writes, with an optional leading colour marker. These are
     /// the lines BuildUpgrade already produced in token form.
     /// </summary>
-    private static readonly Regex NewFormatLine = new Regex("^(\\{#[0-9A-Fa-f]{6}\\})?((Self|Aura|Target|Attacker|Heal(ed)?|Ability|Death|Add|Alter)\b|vs )");
+    private static readonly Regex NewFormatLine = new Regex("^(\\{#[0-9A-Fa-f]{6}\\})?((Self|Aura|Target|Attacker|Heal(ed)?|Ability|Death|Add|Alter)\\b|vs )");
 
     private static readonly fp FpOne = fp.FromFloat(1f);
 

@@ -36,6 +36,17 @@ public class UnitCatalogAuthoring : MonoBehaviour
         /// </summary>
         static int bakeTier = 1;
 
+        /// <summary>
+        /// FNV-1a over the id's UTF-16 code units: the same number in every process, unlike
+        /// string.GetHashCode, so lockstep peers bake the same debuff ids.
+        /// </summary>
+        static int StableHash(string text)
+        {
+            uint hash = 2166136261;
+            foreach (char c in text) hash = unchecked((hash ^ c) * 16777619);
+            return unchecked((int)hash);
+        }
+
         static byte ResolveRace(UnitDefinition def, RaceDef[] races)
         {
             for (int i = 0; i < races.Length; i++)
@@ -293,7 +304,7 @@ public class UnitCatalogAuthoring : MonoBehaviour
 
                 int catalogIndex = entries.Length - 1;
                 // Debuff ids of the unit's own aura, innate ability, innate on-hit and heal.
-                int unitDebuffKey = Mathf.Abs(def.id.GetHashCode() % 100000);
+                int unitDebuffKey = Mathf.Abs(StableHash(def.id) % 100000);
                 // These four rows must match the ids assigned in ToAura, ToInnateAbility,
                 // ToInnateOnHit and ToHeal. Change an offset there and it has to change here too.
                 debuffIndexBySourceAndType.Add((-(unitDebuffKey + 1), (byte)catalogIndex));
@@ -672,7 +683,7 @@ public class UnitCatalogAuthoring : MonoBehaviour
             if (def == null || def.radius <= 0f) return default;
             var effect = ToEffectApplication(def.effects, $"unit {unitId} aura");
             // Must match the aura id -(key+1) registered in Bake.
-            effect.DebuffId = -(Mathf.Abs(unitId.GetHashCode() % 100000) + 1);
+            effect.DebuffId = -(Mathf.Abs(StableHash(unitId) % 100000) + 1);
             return new AuraZone
             {
                 Radius = fp.FromFloat(def.radius),
@@ -763,14 +774,14 @@ public class UnitCatalogAuthoring : MonoBehaviour
             if (def == null || string.IsNullOrEmpty(def.type)) return default;
             var ability = ToAbility(def, $"unit {unitId} ability");
             // Negative and id-hashed, so each unit's innate ability is its own source.
-            ability.Effect.DebuffId = -(200000 + Mathf.Abs(unitId.GetHashCode() % 100000) + 1);
+            ability.Effect.DebuffId = -(200000 + Mathf.Abs(StableHash(unitId) % 100000) + 1);
             return ability;
         }
 
         static StatusEffectApplication ToInnateOnHit(StatusEffectDef[] defs, string unitId)
         {
             var payload = ToEffectApplication(defs, $"unit {unitId} onHitEffects");
-            payload.DebuffId = -(300000 + Mathf.Abs(unitId.GetHashCode() % 100000) + 1);
+            payload.DebuffId = -(300000 + Mathf.Abs(StableHash(unitId) % 100000) + 1);
             return payload;
         }
 
@@ -778,7 +789,7 @@ public class UnitCatalogAuthoring : MonoBehaviour
         {
             if (def == null || def.targets <= 0) return default;
             var effect = ToEffectApplication(def.targetEffects, $"unit {unitId} heal.targetEffects");
-            effect.DebuffId = -(400000 + Mathf.Abs(unitId.GetHashCode() % 100000) + 1);
+            effect.DebuffId = -(400000 + Mathf.Abs(StableHash(unitId) % 100000) + 1);
             var mode = HealText.Resolve(def);
             // The target effect is built first but discarded when the heal mode covers neither
             // health nor shields.

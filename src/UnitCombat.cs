@@ -57,11 +57,11 @@ public class UnitCombat : MonoBehaviour
         foreach (Collider c in candidates)
         {
             float d = Vector3.Distance(transform.position, c.transform.position);
-            if (d < nearestDist)
+            // A collider without Health is not a target, so it cannot hide a real enemy behind it.
+            Health health = c.GetComponent<Health>();
+            if (health != null && d < nearestDist)
             {
-                // A collider without Health can become nearest and leave the result null, which
-                // makes Update search again next frame.
-                nearest = c.GetComponent<Health>();
+                nearest = health;
                 nearestDist = d;
             }
         }

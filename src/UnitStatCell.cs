@@ -49,10 +49,10 @@ public struct UnitStatCell : IBufferElementData
     {
         switch (cat)
         {
-            case (int)DamageCategory.Weapon: RawWeapon += raw; AppliedWeapon += applied; break;
-            case (int)DamageCategory.Burn: RawBurn += raw; AppliedBurn += applied; break;
-            case (int)DamageCategory.Poison: RawPoison += raw; AppliedPoison += applied; break;
-            case (int)DamageCategory.Derez: RawDerez += raw; AppliedDerez += applied; break;
+            case (int)DamageCat.Weapon: RawWeapon += raw; AppliedWeapon += applied; break;
+            case (int)DamageCat.Burn: RawBurn += raw; AppliedBurn += applied; break;
+            case (int)DamageCat.Poison: RawPoison += raw; AppliedPoison += applied; break;
+            case (int)DamageCat.Derez: RawDerez += raw; AppliedDerez += applied; break;
             // Any category not listed, including unknown values, is counted under Other.
             default: RawOther += raw; AppliedOther += applied; break;
         }

@@ -38,7 +38,7 @@ public partial struct UpgradeSystem : ISystem
             // Team1 slot 2 → row 2 and the other team's slot 0 → row 3. A slot outside the
             // expected range can land on the other team's rows or past the end, which is why the
             // bounds check follows.
-            int playerId = (byte)request.Team == (byte)TeamID.Team1 ? request.PlayerSlot : request.PlayerSlot + 3;
+            int playerId = (byte)request.Team == (byte)TeamID.A ? request.PlayerSlot : request.PlayerSlot + 3;
 
             if (playerId < 0 || playerId >= playerEconomies.Length)
             {

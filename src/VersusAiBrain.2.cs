@@ -296,7 +296,7 @@ public partial class VersusAiBrain
 
                 // Usually never counts as a reaction, so it always goes through the spacing check
                 // below.
-                bool reacting = fp.when != FlavorWhen.Usually && WhenHolds(fp.when, p, cloakWorks);
+                bool reacting = fp.when != FlavorWhen.Always && WhenHolds(fp.when, p, cloakWorks);
                 // Flavors bound to cloak or detection contexts are listed only while their context
                 // holds.
                 if ((fp.when == FlavorWhen.CloakedEnemy || fp.when == FlavorWhen.NoDetection) && !reacting)
@@ -310,7 +310,7 @@ public partial class VersusAiBrain
                 // A reaction takes its own weight in place of the usual or other bias; a
                 // non-reacting second flavor is scaled down again below.
                 float w = reacting ? t.flavorReactionBonus
-                        : fp.when == FlavorWhen.Usually ? t.flavorUsualBias : t.flavorOtherBias;
+                        : fp.when == FlavorWhen.Always ? t.flavorUsualBias : t.flavorOtherBias;
                 if (!reacting && OwnsAnyFlavor(fp.unit))
                     w *= t.flavorSecondScale;
                 float score = t.flavorScore
@@ -474,7 +474,7 @@ public partial class VersusAiBrain
                         + 0.5f * d.HealthFractionAdd.ToFloat() + 0.35f * d.ShieldFractionAdd.ToFloat()
                         + (d.DotTakenMult.ToFloat() > 0f && d.DotTakenMult.ToFloat() < 1f ? 0.3f * (1f - d.DotTakenMult.ToFloat()) : 0f)
                         + (d.HealingTakenMult.ToFloat() > 1f ? 0.3f * (d.HealingTakenMult.ToFloat() - 1f) : 0f)
-                        + (d.Thorns.Type1 != BoundedEffectType.None ? (d.ThornsMelee ? 0.15f : 0.25f) : 0f);
+                        + (d.Thorns.Type1 != StatusEffectType.None ? (d.ThornsMelee ? 0.15f : 0.25f) : 0f);
         float utilRe = (d.GrantsCloak ? 0.4f : 0f) + (d.GrantsDetection ? 0.4f : 0f)
                        + (d.GrantsSeed ? (0.15f * Mathf.Max(1, (int)d.SeedCount) + 0.01f * d.SeedDuration.ToFloat()
                                           + (d.SeedUnit > 0 ? 0.05f : 0f)) : 0f)
@@ -482,25 +482,25 @@ public partial class VersusAiBrain
                        + (d.OnHitAirOnly ? -0.05f : 0f)
                        + 0.1f * (d.OnDeathLaunchRange.ToFloat() > 0f ? 1f : 0f)
                        + 0.05f * d.OnDeathLaunchBehind.ToFloat()
-                       + (d.OnDeathChildOnHit.Type1 != BoundedEffectType.None ? 0.2f : 0f)
+                       + (d.OnDeathChildOnHit.Type1 != StatusEffectType.None ? 0.2f : 0f)
                        - 0.1f * Mathf.Max(0f, d.HealSelfCostMult.ToFloat() - 1f)
                        + (d.HealContinueWhenAttacked ? 0.1f : 0f)
                        + 0.15f * d.HealBounces
-                       + (d.HealTargetEffect.Type1 != BoundedEffectType.None ? 0.2f : 0f)
+                       + (d.HealTargetEffect.Type1 != StatusEffectType.None ? 0.2f : 0f)
                        + 0.03f * d.AbilityDurationAdd.ToFloat()
                        + 0.5f * d.AbilityRangePct.ToFloat()
                        + 0.02f * d.AbilityMagnitudeAdd.ToFloat()
                        + 0.5f * d.AbilityEffectPctAdd.ToFloat()
                        + (d.AuraRadiusMult.ToFloat() > 1f ? 0.3f * (d.AuraRadiusMult.ToFloat() - 1f) : 0f)
                        + 0.02f * d.AuraDuration.ToFloat()
-                       + (d.AuraAddEffect.Type1 != BoundedEffectType.None ? 0.3f : 0f)
+                       + (d.AuraAddEffect.Type1 != StatusEffectType.None ? 0.3f : 0f)
                        + (d.CopyFrom != 0 ? 0.1f + 0.02f * d.CopyRange.ToFloat() + 0.01f * d.CopySpeed.ToFloat()
                                             + (d.CopySingle ? -0.05f : 0f) + (d.CopyTo != 0 ? 0.05f : 0f) : 0f)
                        // Replacement weapons count when they carry a cooldown.
                        + (d.HasGroundReplace && d.GroundReplace.Cooldown.ToFloat() > 0f ? 0.1f : 0f)
                        + (d.HasAirReplace && d.AirReplace.Cooldown.ToFloat() > 0f ? 0.1f : 0f);
         float utility = 0.05f;
-        if (d.Ability.Type != BoundedEffectType.None || d.OnHit.Type1 != BoundedEffectType.None
+        if (d.Ability.Type != AbilityType.None || d.OnHit.Type1 != StatusEffectType.None
             || d.OnDeathCountAdd > 0 || d.OnDeathChildHealthMult.ToFloat() > 1f || d.GrantsPopping
             || d.GrantsMark.Damage.ToFloat() > 0f || d.GrantsSiege.DeployTime.ToFloat() > 0f
             || d.CopyFrom != 0 || d.HasGroundReplace || d.HasAirReplace
@@ -528,7 +528,7 @@ public partial class VersusAiBrain
             : disconnectedQuery.GetSingleton<DisconnectedPlayers>().Mask;
         // Seats 0..2 belong to Left and 3..5 to the other side. Only earlier slots are checked, so
         // slot 0 never yields.
-        int baseIdx = team == TeamID.Left ? 0 : 3;
+        int baseIdx = team == TeamID.A ? 0 : 3;
         for (int s = 0; s < slot; s++)
         {
             int i = baseIdx + s;
@@ -547,7 +547,7 @@ public partial class VersusAiBrain
         if (zoneControlQuery.IsEmptyIgnoreFilter) return 0;
         ZoneControl c = zoneControlQuery.GetSingleton<ZoneControl>();
         // The zone count for the other team assumes 10 zones in all.
-        return ZoneControl.ZonesPastHalf(team == TeamID.Left ? c.ZonesOwnedByA : 10 - c.ZonesOwnedByA);
+        return ZoneControl.ZonesPastHalf(team == TeamID.A ? c.ZonesOwnedByA : 10 - c.ZonesOwnedByA);
     }
 
     /// <summary>Null when this AI may save for the next tier; otherwise the reason it should
@@ -569,7 +569,7 @@ public partial class VersusAiBrain
             DynamicBuffer<PlayerEconomy> econ = em.GetBuffer<PlayerEconomy>(economyQuery.GetSingletonEntity(), true);
             byte eliminated = disconnectedQuery.IsEmptyIgnoreFilter ? (byte)0
                 : disconnectedQuery.GetSingleton<DisconnectedPlayers>().Mask;
-            int baseIdx = team == TeamID.Left ? 0 : 3;
+            int baseIdx = team == TeamID.A ? 0 : 3;
             // A seat past the buffer counts as zero coins, so any ally with coins counts as ahead.
             float myCur = seat < econ.Length ? econ[seat].Currency.ToFloat() : 0f;
             bool haveAlly = false;

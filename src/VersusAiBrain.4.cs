@@ -258,8 +258,8 @@ public partial class VersusAiBrain
                 damage[u] = weapon.CanAttack ? weapon.Damage.ToFloat() : 0f;
                 // Any non-bolt shape or any area radius counts as splash, which later multiplies
                 // damage per second by 1.4.
-                splash[u] = (ground.CanAttack && (ground.Shape != ProjectileShape.Bolt || ground.AoeRadius.Raw > 0))
-                    || (air.CanAttack && (air.Shape != ProjectileShape.Bolt || air.AoeRadius.Raw > 0));
+                splash[u] = (ground.CanAttack && (ground.Shape != HitShape.Single || ground.AoeRadius.Raw > 0))
+                    || (air.CanAttack && (air.Shape != HitShape.Single || air.AoeRadius.Raw > 0));
                 tags[u] = (ushort)ov.Tags.Value;
                 // A unit with 15 or fewer hit points counts as swarm even without the tag.
                 swarmish[u] = (ov.Tags.Value & UnitTag.Swarm) != 0 || hp[u] <= 15f; // "Swarm" or tiny

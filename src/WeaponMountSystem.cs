@@ -184,7 +184,7 @@ public partial struct WeaponMountSystem : ISystem
                     mount.CooldownRemaining -= dt;
                 }
 
-                if (mount.Kind == MountKind.FocusBeam)
+                if (mount.Kind == MountKind.RampBeam)
                 {
                     // Focus beam: FocusTime grows while locked; FocusIdle counts the seconds
                     // without a lock, and once it reaches IdleResetSeconds FocusTime resets.

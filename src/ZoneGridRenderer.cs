@@ -291,7 +291,7 @@ public class ZoneGridRenderer : MonoBehaviour
             return;
         }
 
-        Color myTeamColor = (localTeam == TeamID.TeamA) ? PlacementColorA : PlacementColorB;
+        Color myTeamColor = (localTeam == TeamID.A) ? PlacementColorA : PlacementColorB;
         // Only placement cells hide once occupied. Economy and tier cells stay up as pads and get
         // a model when bought.
         BuildUpgradeZoneOfType<PlacementZone>(em, unlitShader, myTeamColor, "Placement", localTeam, localSlot, true,
@@ -548,13 +548,13 @@ public class ZoneGridRenderer : MonoBehaviour
             // viewer's team colour.
             Color cellColor = allyZone ? AllyPadColor
                 : (showAllZones && namePrefix == "Placement")
-                    ? ((team == TeamID.TeamA) ? PlacementColorA : PlacementColorB)
+                    ? ((team == TeamID.A) ? PlacementColorA : PlacementColorB)
                     : color;
             BuildZoneFloor(origin, size, gridSize, namePrefix);
             BuildZoneGridLines(origin, size, gridSize, namePrefix,
                 allyZone ? new Color(0.32f, 0.34f, 0.38f, 1f) : GlowVariant(cellColor));
             BuildUpgradeCells(entities[i], origin, size, gridSize, shader, cellColor, namePrefix, team, playerSlot, hideOnOccupied,
-                allyZone ? ((team == TeamID.TeamA ? 0 : 3) + playerSlot) : -1, color);
+                allyZone ? ((team == TeamID.A ? 0 : 3) + playerSlot) : -1, color);
             // Only the viewer's own placement zones, or every placement zone when all are shown,
             // get the label.
             if (namePrefix == "Placement" && !allyZone) BuildFrontLabel(origin, size);

@@ -3,8 +3,6 @@ using Unity.Burst;
 using Unity.Collections;
 using Unity.Mathematics;
 
-namespace Elnemex.Sim
-{
     /// <summary>
     /// One step of combat, in FixedStepSimulationSystemGroup.
     ///
@@ -233,7 +231,7 @@ namespace Elnemex.Sim
                     CombatDamage.Apply(ref attackerHealth, thornsLookup[target].Damage, 1,
                         StatusEffects.EffectiveArmor(attacker, defenseLookup[attacker].Armor, ref statusLookup),
                         0, default, 4);
-                    HitRecord.Mark(ref attackerHealth, HitKind.Retaliation);
+                    HitRecord.Mark(ref attackerHealth, HitKind.Retaliation, targetPos.ToFloat2(), attackerPos.ToFloat2());
                     if (attackerHealth.Current <= fp.zero) attackerHealth.IsDead = true;
                     healthLookup[attacker] = attackerHealth;
                 }
@@ -503,4 +501,3 @@ namespace Elnemex.Sim
             return nearest;
         }
     }
-}

@@ -1,4 +1,3 @@
-using Opencraft.Core.Sim;
 using Unity.Burst;
 using Unity.Entities;
 using Unity.Transforms;
@@ -6,9 +5,6 @@ using Unity.Rendering;
 using Unity.Collections;
 using Unity.Mathematics;
 using UnityEngine;
-using Opencraft.Core;
-namespace Opencraft.Combat
-{
     /// <summary>
     /// Handles unit death: removes dead units, lets objectives fall in sandbox mode,
     /// pays bounties and queues death events for presentation.
@@ -206,4 +202,3 @@ namespace Opencraft.Combat
             tmp.Dispose();
         }
     }
-}

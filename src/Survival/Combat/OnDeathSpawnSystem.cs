@@ -1,5 +1,3 @@
-using FixedMath;
-using Survival.Data;
 using Unity.Burst;
 using Unity.Collections;
 using Unity.Entities;
@@ -7,10 +5,8 @@ using Unity.Entities.Internal;
 using Unity.Mathematics;
 using Unity.Transforms;
 using UnityEngine;
-using static Survival.Combat.CombatSystem;
+using static CombatSystem;
 
-namespace Survival.Combat
-{
     /// <summary>
     /// Spawns replacement units at the position of a dying parent: the death-spawn half of Bloons's
     /// pop-on-death. When an <see cref="OnDeathSpawn"/> unit dies this tick, its children are spawned around
@@ -282,4 +278,3 @@ namespace Survival.Combat
             return true;
         }
     }
-}

@@ -1,9 +1,7 @@
 using Unity.Collections;
 using Unity.Entities;
 
-namespace BitTanks.Gameplay.Versus
-{
-    public sealed partial class VersusAiBrain
+    public partial class VersusAiBrain
     {
         private void UpdateTierPlan(int rel, PlayerEconomy me, float bank, bool trouble)
         {
@@ -699,4 +697,3 @@ namespace BitTanks.Gameplay.Versus
             sit.myMain = myMainNow; sit.enemyMain = theirMainNow;
         }
     }
-}

@@ -1,0 +1,63 @@
+using System.Text;
+using Unity.Collections;
+
+/// <summary>
+/// Strings on the wire as UTF-8 with a length prefix: a byte for short strings (names, ids),
+/// a ushort for long ones (chat lines, tickets). A string past its limit is cut at a character.
+/// </summary>
+public static class StringWire
+{
+    /// <summary>Writes a short string: one length byte, then at most 255 bytes of UTF-8.</summary>
+    public static void WriteString(ref DataStreamWriter writer, string value)
+    {
+        byte[] bytes = Encode(value, byte.MaxValue);
+        writer.WriteByte((byte)bytes.Length);
+        WriteBytes(ref writer, bytes);
+    }
+
+    /// <summary>Reads a string written by <see cref="WriteString"/>.</summary>
+    public static string ReadString(ref DataStreamReader reader)
+    {
+        return ReadBytes(ref reader, reader.ReadByte());
+    }
+
+    /// <summary>Writes a long string: a ushort length, then at most 65535 bytes of UTF-8.</summary>
+    public static void WriteLongString(ref DataStreamWriter writer, string value)
+    {
+        byte[] bytes = Encode(value, ushort.MaxValue);
+        writer.WriteUShort((ushort)bytes.Length);
+        WriteBytes(ref writer, bytes);
+    }
+
+    /// <summary>Reads a string written by <see cref="WriteLongString"/>.</summary>
+    public static string ReadLongString(ref DataStreamReader reader)
+    {
+        return ReadBytes(ref reader, reader.ReadUShort());
+    }
+
+    private static byte[] Encode(string value, int limit)
+    {
+        string text = value ?? string.Empty;
+        byte[] bytes = Encoding.UTF8.GetBytes(text);
+        while (bytes.Length > limit)
+        {
+            text = text.Substring(0, text.Length - 1);
+            bytes = Encoding.UTF8.GetBytes(text);
+        }
+        return bytes;
+    }
+
+    private static void WriteBytes(ref DataStreamWriter writer, byte[] bytes)
+    {
+        foreach (byte b in bytes)
+            writer.WriteByte(b);
+    }
+
+    private static string ReadBytes(ref DataStreamReader reader, int length)
+    {
+        var bytes = new byte[length];
+        for (int i = 0; i < length; i++)
+            bytes[i] = reader.ReadByte();
+        return reader.HasFailedReads ? string.Empty : Encoding.UTF8.GetString(bytes);
+    }
+}

@@ -1,0 +1,6 @@
+// Stands in for Unity (Unity.Entities.Serialization): the game imports this namespace but calls nothing in it.
+namespace Unity.Entities.Serialization
+{
+    /// <summary>Keeps the namespace present in the stand-in so the game's using directive resolves.</summary>
+    internal static class NamespaceMarker { }
+}
