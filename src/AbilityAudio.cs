@@ -11,6 +11,34 @@ using UnityEngine;
 [UpdateAfter(typeof(ExtraAbilitySystem))]
 public partial struct AbilityStatsSystem : ISystem
 {
+    /// <summary>
+    /// Counts ability casts for the match statistics. A cast rolls the ability's cooldown up, so
+    /// a cast is seen when CooldownRemaining rose since the last step (AbilityState.PrevCooldown;
+    /// PrevInit is false until the first look, so spawning never counts). Each cast adds one to
+    /// AbilityCasts in the cell of the caster's team and unit type.
+    /// </summary>
+    public void OnUpdate(ref SystemState state)
+    {
+        bool hasStats = SystemAPI.TryGetSingletonBuffer(out DynamicBuffer<UnitStatCell> cells);
+        foreach (var (abilityState, team, type) in
+                 SystemAPI.Query<RefRW<AbilityState>, RefRO<UnitTeam>, RefRO<UnitTypeId>>())
+        {
+            AbilityState s = abilityState.ValueRO;
+            if (s.PrevInit && s.CooldownRemaining > s.PrevCooldown && hasStats)
+            {
+                int index = (team.ValueRO.Id == TeamID.A ? 0 : 256) + type.ValueRO.Value;
+                if (index < cells.Length)
+                {
+                    UnitStatCell cell = cells[index];
+                    cell.AbilityCasts++;
+                    cells[index] = cell;
+                }
+            }
+            s.PrevCooldown = s.CooldownRemaining;
+            s.PrevInit = true;
+            abilityState.ValueRW = s;
+        }
+    }
 }
 
 /// <summary>

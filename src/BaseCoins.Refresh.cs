@@ -6,6 +6,9 @@ using UnityEngine;
 /// each coin shows, rebuilt from the simulation twice a second.</summary>
 public partial class BaseCoins
 {
+    /// <summary>The race id each seat's coin was last given (the icon is looked up only on a change).</summary>
+    private readonly string[] shownRaceId = new string[6];
+
     /// <summary>
     /// Finds the two main bases, makes a coin for every seat that has chosen a race and drops the
     /// coins of seats that are gone. The front shows the race (an enemy's hidden pick only once
@@ -36,12 +39,18 @@ public partial class BaseCoins
             {
                 coin = MakeCoin(seat, team);
                 coins.Add(seat, coin);
+                shownRaceId[seat] = null;
             }
             // A hidden pick stays secret from the other team until that seat has fielded units.
             bool showRace = !hiddenPick[seat] || played[seat] || team == localTeam || client.IsSpectator || client.IsReplay;
-            Texture race = showRace ? RaceCatalog.Icon(raceIds[seat]) : null;
+            string raceId = showRace ? raceIds[seat] : "";
+            if (raceId != shownRaceId[seat])
+            {
+                shownRaceId[seat] = raceId;
+                coin.Race = RaceCatalog.Icon(raceId);
+                SetDecal(coin.FrontDecal, coin.Race);
+            }
             Texture rank = RankStyle.Badge(client.BadgeOfPlayer(seat));
-            if (race != coin.Race) { coin.Race = race; SetDecal(coin.FrontDecal, race); }
             if (rank != coin.Rank) { coin.Rank = rank; SetDecal(coin.BackDecal, rank); }
         }
 

@@ -1,7 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using Unity.Entities;
 using UnityEngine;
+using UnityEngine.UIElements;
 
 // Autonomous spectator mode (for streaming the game untouched, no commentary):
 // -broadcast (or env CYBERSTRIKE_BROADCAST=1) switches it on. Tunables:
@@ -28,6 +30,9 @@ public static class BroadcastMode
     public static readonly float MaxMatchMinutes;
 
     public static int MatchNumber;
+
+    /// <summary>True while a finished match's results are on screen (the chyron steps aside).</summary>
+    public static bool ShowingResults;
 
     static BroadcastMode()
     {
@@ -111,5 +116,90 @@ public class BroadcastCurtain : MonoBehaviour
         if (BroadcastMode.Curtain != null) UnityEngine.Object.Destroy(BroadcastMode.Curtain);
         // Cleared so that OnGUI stops drawing at once, even though Destroy runs later.
         BroadcastMode.Curtain = null;
+    }
+}
+
+/// <summary>
+/// Runs the broadcast under -broadcast: each time the main menu loads it starts the next spectated
+/// AI match (a random shape at StartSpeed), shows the results for ResultsSeconds once it is over
+/// (or ends it at MaxMatchMinutes), then reloads the scene behind the curtain for the next one.
+/// </summary>
+public class BroadcastDirector : MonoBehaviour
+{
+    LockstepClient client;
+    VisualElement hudRoot;
+    bool begun;
+    // Unscaled time at which the next match is due; negative while this one runs.
+    float nextAt = -1f;
+
+    /// <summary>Called from the main menu's HUD reload; does nothing unless broadcast mode is on.</summary>
+    public static void Join(VisualElement hudRoot, LockstepClient client)
+    {
+        if (!BroadcastMode.Active || client == null) return;
+        BroadcastDirector director = client.GetComponent<BroadcastDirector>();
+        if (director == null) director = client.gameObject.AddComponent<BroadcastDirector>();
+        director.hudRoot = hudRoot;
+        director.client = client;
+    }
+
+    void Update()
+    {
+        if (client == null || MatchSession.Resetting) return;
+        if (!begun) { begun = true; Begin(); return; }
+        // The curtain lifts once the new match has ticked (or after CurtainMaxSeconds at most).
+        if (BroadcastMode.Curtain != null && (client.SpectatorSeconds > 0
+            || Time.unscaledTime - BroadcastMode.CurtainSince > BroadcastMode.CurtainMaxSeconds))
+        {
+            BroadcastCurtain.Drop();
+            BroadcastMode.CurtainSince = 0f;
+        }
+        if (nextAt < 0f)
+        {
+            if (Over())
+            {
+                BroadcastMode.ShowingResults = true;
+                nextAt = Time.unscaledTime + BroadcastMode.ResultsSeconds;
+                Debug.Log($"[BroadcastMode] match {BroadcastMode.MatchNumber} over after {client.SpectatorSeconds} s; results for {BroadcastMode.ResultsSeconds} s");
+            }
+            else if (client.SpectatorSeconds >= BroadcastMode.MaxMatchMinutes * 60f)
+            {
+                nextAt = Time.unscaledTime;
+                Debug.Log($"[BroadcastMode] match {BroadcastMode.MatchNumber} reached the {BroadcastMode.MaxMatchMinutes} minute limit");
+            }
+            return;
+        }
+        if (Time.unscaledTime < nextAt) return;
+        // A black curtain covers the menu while the scene reloads; the next load starts the next match.
+        var black = new Texture2D(1, 1);
+        black.SetPixel(0, 0, Color.black);
+        black.Apply();
+        BroadcastMode.Curtain = black;
+        BroadcastMode.CurtainSince = Mathf.Max(0.001f, Time.unscaledTime);
+        BroadcastCurtain.Ensure();
+        MatchSession.ReturnToMenu();
+        enabled = false;
+    }
+
+    /// <summary>Starts the next match: a random shape, every seat a computer, the menu hidden.</summary>
+    void Begin()
+    {
+        BroadcastMode.MatchNumber++;
+        BroadcastMode.ShowingResults = false;
+        BroadcastMode.RandomMatch(out int perTeam, out int[] races, out string[] styles);
+        VisualElement menu = hudRoot?.Q<VisualElement>("MainMenuRoot");
+        if (menu != null) menu.style.display = DisplayStyle.None;
+        Debug.Log($"[BroadcastMode] match {BroadcastMode.MatchNumber}: {perTeam}v{perTeam} at {BroadcastMode.StartSpeed}x");
+        client.StartSpectator(perTeam, races, styles, BroadcastMode.StartSpeed);
+    }
+
+    /// <summary>Whether the simulation's MatchState says the match is over.</summary>
+    static bool Over()
+    {
+        World world = World.DefaultGameObjectInjectionWorld;
+        if (world == null || !world.IsCreated) return false;
+        EntityQuery query = world.EntityManager.CreateEntityQuery(typeof(MatchState));
+        bool over = query.CalculateEntityCount() == 1 && query.GetSingleton<MatchState>().MatchOver;
+        query.Dispose();
+        return over;
     }
 }

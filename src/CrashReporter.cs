@@ -102,7 +102,7 @@ public static class CrashReporter
 
     /// <summary>
     /// Installed before the first scene loads: reads the report a crash left behind and hooks the
-    /// error log and the unhandled-exception event (once per process).
+    /// error log and the unhandled-exception event.
     /// </summary>
     [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.BeforeSceneLoad)]
     private static void Install()
@@ -115,14 +115,17 @@ public static class CrashReporter
             {
                 Debug.Log("[CrashReporter] the last session crashed; its report is waiting to be sent");
             }
-            if (hooked)
-            {
-                return;
-            }
-            hooked = true;
+            recentErrors.Clear();
         }
+        // The engine drops its log handlers when it shuts down, so each start hooks the log again
+        // (removed first, so it is never hooked twice); the process-wide event is hooked once.
+        Application.logMessageReceived -= OnLog;
         Application.logMessageReceived += OnLog;
-        AppDomain.CurrentDomain.UnhandledException += OnUnhandledException;
+        if (!hooked)
+        {
+            hooked = true;
+            AppDomain.CurrentDomain.UnhandledException += OnUnhandledException;
+        }
     }
 
     /// <summary>Keeps the latest error, exception and assert lines, with the first line of their stack.</summary>

@@ -132,9 +132,7 @@ public partial struct MarkerPlacementSystem : ISystem
                 continue;
             }
 
-            // Find the matching spawn strip for world position. Fault fixed: this lookup ran after
-            // the charge and the cell mark, so a team without a strip lost the money and the cell
-            // and got no marker; it now runs before either.
+            // Find the matching spawn strip for world position, before the charge and the cell mark.
             bool foundStrip = false;
             fp2 stripOrigin = default;
             fp2 stripSize = default;

@@ -120,8 +120,9 @@ public class MusicPlaylist
             // In and out ramps are quarter sine curves over fadeLen. Taking the minimum lets the
             // shorter ramp govern, so a clip shorter than two fade lengths never reaches full
             // volume.
-            float inCos = Mathf.Sin((Mathf.Clamp01(played / fadeLen)) * Mathf.PI * 0.5f);
-            float outCos = Mathf.Sin((Mathf.Clamp01(remaining / fadeLen)) * Mathf.PI * 0.5f);
+            // A clip of length 0 has no ramps (0 / 0 would make the volume NaN).
+            float inCos = fadeLen > 0f ? Mathf.Sin((Mathf.Clamp01(played / fadeLen)) * Mathf.PI * 0.5f) : 1f;
+            float outCos = fadeLen > 0f ? Mathf.Sin((Mathf.Clamp01(remaining / fadeLen)) * Mathf.PI * 0.5f) : 1f;
             // The gate, the playlist level and the user's music gain multiply, so any one at zero
             // silences the music.
             s.volume = Mathf.Min(inCos, outCos) * fade * level * SoundSettings.MusicGain;
@@ -257,19 +258,16 @@ public class MusicPlaylist
     }
 
     // "track1__Amin", "5__132_Cmaj" → Camelot number, or 0 when the part after the last
-    // "__" has no readable note. A cheap name parse, no audio analysis. A trailing "min"
-    // marks minor; a second letter 's' is sharp and 'b' is flat. Major C and minor Am
-    // both map to 8, as on the wheel.
+    // "_" has no readable note. A cheap name parse, no audio analysis. A trailing "min"
+    // marks minor and "maj" major; a second letter 's' is sharp and 'b' is flat. Major C
+    // and minor Am both map to 8, as on the wheel.
     private static int CamelotOf(string name)
     {
-        // The last "__" is used, so earlier double underscores in the name do not count; for
-        // "5__132_Cmaj" the tag is "132_Cmaj".
-        int tag = name.LastIndexOf("__", StringComparison.OrdinalIgnoreCase);
-        if (tag < 0 || tag + 2 >= name.Length)
-            return 0;
-        string note = name.Substring(tag + 2);
+        // The key is the last part: "5__132_Cmaj" gives "Cmaj", "track1__Amin" gives "Amin".
+        int tag = name.LastIndexOf('_');
+        string note = name.Substring(tag + 1);
         bool minor = note.EndsWith("min", StringComparison.OrdinalIgnoreCase);
-        if (minor)
+        if (minor || note.EndsWith("maj", StringComparison.OrdinalIgnoreCase))
             note = note.Substring(0, note.Length - 3);
         if (note.Length == 0)
             return 0;

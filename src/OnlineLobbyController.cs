@@ -473,6 +473,26 @@ public class OnlineLobbyController : MonoBehaviour
         {
             SplashScreen.ShowOnce(root);
         }
+        // The rest of the main menu: the game column in GameMenu's order and the version label,
+        // then Solo Modes (tutorial, Versus AI, Spectator, Sandbox) and Replays in the play
+        // column, the last run's crash report, a replay restarted before this reload and, under -broadcast,
+        // the next broadcast match.
+        Encyclopedia.AddMainMenuButton(root);
+        SettingsPanel.AddMainMenuButton(root);
+        ReportForm.AddMainMenuButton(root);
+        GameMenu.AddQuitToMainMenu(root);
+        GameMenu.AddVersionLabelToMainMenu(root);
+        ReplayMenu replayMenu = ReplayHost.MakeMenu(root, lockstepClient);
+        new SoloModesMenu(root, new TutorialMenu(root, StartTutorialChapter), () => lockstepClient.StartSandbox(),
+            () => replayMenu.OpenPanel(), (perTeam, races) => lockstepClient.StartVersusAi(perTeam, races),
+            (perTeam, races, styles, speed) => lockstepClient.StartSpectator(perTeam, races, styles, speed));
+        var replaysButton = new Button(() => replayMenu.OpenPanel()) { text = "Replays", name = "ReplaysButton" };
+        replaysButton.AddToClassList("main-menu-button");
+        replaysButton.AddToClassList("menu-stack-button");
+        (root.Q<VisualElement>("MenuColPlay") ?? mainMenuPanelElement).Add(replaysButton);
+        CrashPrompt.Show(root);
+        ReplayHost.ResumePending(root, lockstepClient);
+        BroadcastDirector.Join(root, lockstepClient);
         if (MatchSession.ReopenBrowseOnLoad && !string.IsNullOrEmpty(MatchSession.OnlineDirectoryAddress))
         {
             // The flag is cleared before opening, so the browser is reopened once per return and
@@ -480,6 +500,21 @@ public class OnlineLobbyController : MonoBehaviour
             MatchSession.ReopenBrowseOnLoad = false;
             OpenPlayOnline(MatchSession.OnlineDirectoryAddress);
         }
+    }
+
+    /// <summary>
+    /// The tutorial's start, from the row picked in <see cref="TutorialMenu"/>: the chapter's first
+    /// step, its board (it plays the player's seat until the take-over and the opponent's seat),
+    /// the take-over in movement-phase ticks and whether the board picks the race. The match HUD
+    /// makes the <see cref="TutorialController"/> once the client is in the tutorial.
+    /// </summary>
+    void StartTutorialChapter(int index)
+    {
+        TutorialPlan.Option option = TutorialPlan.Options[index];
+        TutorialPlan.ChosenFirstStep = option.FirstStep;
+        GhostScript board = GhostScript.Load(option.GhostId);
+        mainMenuRootElement.style.display = DisplayStyle.None;
+        lockstepClient.StartTutorial(board, board, option.TakeoverSeconds * MatchPhase.TicksPerSecond, option.RacePicked);
     }
 
     void OnBrowseGamesClicked()

@@ -2,6 +2,7 @@ using Unity.Burst;
 using Unity.Collections;
 using Unity.Entities;
 using Unity.Mathematics;
+using Unity.Transforms;
 
 [UpdateInGroup(typeof(FixedStepSimulationSystemGroup))]
 [BurstCompile]
@@ -101,6 +102,251 @@ public partial struct ProjectileSystem : ISystem
         // One entity holds the ArcDetonationEvent buffer that ApplyBounceBlast appends to.
         Entity arcEventsEntity = state.EntityManager.CreateEntity();
         state.EntityManager.AddBuffer<ArcDetonationEvent>(arcEventsEntity);
+    }
+
+    /// <summary>
+    /// Moves every shot one step along its path (homing on a live target for Straight shots,
+    /// otherwise from LaunchPos to AimPos over TotalFlightTime), then resolves the shots that
+    /// arrived in ShotOrderKey order: direct hits, splashes, bounces, payload and left-behind
+    /// units, the shot counted as landed or wasted, and the shot destroyed.
+    /// </summary>
+    public void OnUpdate(ref SystemState state)
+    {
+        if (SystemAPI.TryGetSingleton(out MatchState match) && match.MatchOver) return;
+
+        fp dt = SimulationConstants.FixedDeltaTime;
+        var posLookup = SystemAPI.GetComponentLookup<SimPosition>(true);
+        var healthLookup = SystemAPI.GetComponentLookup<UnitHealth>(false);
+        var seqLookup = SystemAPI.GetComponentLookup<SpawnSequence>(true);
+
+        // Move every shot; the ones that arrive this step are resolved below.
+        var arrived = new NativeList<ShotOrderKey>(Allocator.Temp);
+        foreach (var (shotRef, simPos, transform, entity) in
+                 SystemAPI.Query<RefRW<InFlightProjectile>, RefRW<SimPosition>, RefRW<LocalTransform>>().WithEntityAccess())
+        {
+            InFlightProjectile shot = shotRef.ValueRO;
+            fp2 pos = simPos.ValueRO.Value;
+            shot.ElapsedTime += dt;
+            bool done;
+            float height;
+
+            if (shot.Path == FlightPath.Straight && shot.Speed.Raw > 0)
+            {
+                // A straight shot homes on its target's current position while the target lives,
+                // then flies on to the last place it saw it. Missiles start slow and reach full
+                // speed after RampUpSeconds.
+                if (shot.Target != Entity.Null && posLookup.HasComponent(shot.Target)
+                    && healthLookup.HasComponent(shot.Target) && !healthLookup[shot.Target].IsDead)
+                    shot.AimPos = posLookup[shot.Target].Value;
+                fp2 goal = shot.AimPos;
+                fp speed = shot.Speed;
+                if (shot.Visual == MissileStyle && shot.ElapsedTime < fp.FromFloat(RampUpSeconds))
+                {
+                    fp start = fp.FromFloat(StartSpeedFraction);
+                    speed = speed * (start + (fp.FromFloat(1f) - start) * (shot.ElapsedTime / fp.FromFloat(RampUpSeconds)));
+                }
+                fp step = speed * dt;
+                fp2 toGoal = goal - pos;
+                fp dist = fp2.Length(toGoal);
+                done = dist <= step + fp.FromFloat(ImpactRadius);
+                pos = done ? goal : pos + toGoal * (step / dist);
+                fp travelled = fp2.Length(pos - shot.LaunchPos);
+                fp total = travelled + (done ? fp.zero : dist - step);
+                float p = total.Raw > 0 ? math.saturate(travelled.ToFloat() / total.ToFloat()) : 1f;
+                height = math.lerp(shot.LaunchHeight, shot.AimHeight, p);
+            }
+            else
+            {
+                // Fixed path from LaunchPos to AimPos; a shot in flight at least MinFlightSeconds
+                // unless it was launched with no flight time at all (it lands at once).
+                fp total = shot.TotalFlightTime;
+                if (total.Raw > 0 && total < fp.FromFloat(MinFlightSeconds)) total = fp.FromFloat(MinFlightSeconds);
+                done = total.Raw <= 0 || shot.ElapsedTime >= total;
+                fp t = done ? fp.FromFloat(1f) : shot.ElapsedTime / total;
+                pos = shot.Path == FlightPath.Drop && shot.LaunchPos == shot.AimPos
+                    ? shot.AimPos
+                    : shot.LaunchPos + (shot.AimPos - shot.LaunchPos) * t;
+                float p = t.ToFloat();
+                height = math.lerp(shot.LaunchHeight, shot.AimHeight, p);
+                if (shot.Path == FlightPath.Arc)
+                {
+                    // A parabola that peaks mid-flight; short throws arc lower.
+                    float span = fp2.Length(shot.AimPos - shot.LaunchPos).ToFloat();
+                    float peak = math.min(ArcMaxHeight, 1f + span * 0.25f);
+                    height += 4f * peak * p * (1f - p);
+                }
+            }
+
+            shotRef.ValueRW = shot;
+            simPos.ValueRW.Value = pos;
+            LocalTransform local = transform.ValueRO;
+            float2 xz = pos.ToFloat2();
+            float3 next = new float3(xz.x, height, xz.y);
+            float3 moved = next - local.Position;
+            if (math.lengthsq(moved) > 1e-8f)
+                local.Rotation = quaternion.LookRotationSafe(moved, math.up());
+            local.Position = next;
+            transform.ValueRW = local;
+
+            if (done) arrived.Add(ShotOrderKey.Make(shot, pos, seqLookup, entity));
+        }
+
+        if (arrived.Length == 0)
+        {
+            arrived.Dispose();
+            return;
+        }
+        arrived.Sort();
+
+        // Every living, targetable unit, sorted so area scans break ties the same everywhere.
+        var statusLookup = SystemAPI.GetBufferLookup<ActiveStatusEffect>(false);
+        var candidates = new NativeList<AoeCandidate>(Allocator.Temp);
+        foreach (var (pos, team, health, flight, entity) in
+                 SystemAPI.Query<RefRO<SimPosition>, RefRO<UnitTeam>, RefRO<UnitHealth>, RefRO<UnitFlight>>()
+                 .WithAll<UnitDefense>().WithNone<Untargetable>().WithEntityAccess())
+        {
+            if (health.ValueRO.IsDead) continue;
+            bool grounded = flight.ValueRO.IsFlying && StatusEffects.IsGrounded(entity, ref statusLookup);
+            candidates.Add(new AoeCandidate
+            {
+                Entity = entity,
+                SpawnSequence = seqLookup.HasComponent(entity) ? seqLookup[entity].Value : 0,
+                Position = pos.ValueRO.Value,
+                Team = team.ValueRO.Id,
+                IsFlying = flight.ValueRO.IsFlying,
+                IsBoth = flight.ValueRO.HitByBoth || grounded,
+            });
+        }
+        candidates.Sort();
+
+        var shotLookup = SystemAPI.GetComponentLookup<InFlightProjectile>(true);
+        var defenseLookup = SystemAPI.GetComponentLookup<UnitDefense>(true);
+        var tagsLookup = SystemAPI.GetComponentLookup<UnitTags>(true);
+        var flightLookup = SystemAPI.GetComponentLookup<UnitFlight>(true);
+        var detonations = SystemAPI.GetSingletonBuffer<ArcDetonationEvent>();
+        bool haveFired = SystemAPI.TryGetSingletonBuffer(out DynamicBuffer<AttackFiredEvent> fired);
+        bool haveStats = SystemAPI.TryGetSingletonBuffer(out DynamicBuffer<PlayerMatchStat> playerStats);
+        bool haveCatalog = SystemAPI.TryGetSingletonBuffer(out DynamicBuffer<UnitCatalogEntry> catalog)
+                           & SystemAPI.TryGetSingletonBuffer(out DynamicBuffer<UnitStatOverride> overrides);
+        var ecb = SystemAPI.GetSingleton<EndFixedStepSimulationEntityCommandBufferSystem.Singleton>()
+            .CreateCommandBuffer(state.WorldUnmanaged);
+
+        for (int s = 0; s < arrived.Length; s++)
+        {
+            Entity shotEntity = arrived[s].Entity;
+            InFlightProjectile shot = shotLookup[shotEntity];
+            fp2 impact = new fp2(new fp(arrived[s].X), new fp(arrived[s].Y));
+            float2 impactXZ = impact.ToFloat2();
+
+            if (shot.HasPayload)
+            {
+                // A payload lands as its unit, with the sequence reserved at launch.
+                if (haveCatalog && shot.PayloadUnit < catalog.Length && shot.PayloadUnit < overrides.Length
+                    && overrides[shot.PayloadUnit].HasOverride)
+                {
+                    UnitStatOverride ov = UnitSpawnUtil.WithHealthMult(overrides[shot.PayloadUnit], shot.PayloadHealthMult);
+                    SpawnCounter reserved = new SpawnCounter { Next = shot.PayloadSequence };
+                    UnitSpawnUtil.SpawnUnit(ref ecb, catalog[shot.PayloadUnit].Prefab, shot.PayloadUnit, true, ov,
+                        ov.Flight.IsFlying ? SimulationConstants.FlyingHeight : 0f, shot.AttackerTeam, impact,
+                        ref reserved, ov.Attack, default(UnitAbility), shot.PayloadOnHit, default(fp), shot.OwnerPlusOne, true);
+                }
+            }
+            else if (shot.DamagePerHit.Raw > 0 && shot.HitCount > 0)
+            {
+                bool landed = false;
+                Entity firstHit = Entity.Null;
+                fp2 firstPos = impact;
+                bool targetAlive = shot.Target != Entity.Null && healthLookup.HasComponent(shot.Target)
+                                   && posLookup.HasComponent(shot.Target) && !healthLookup[shot.Target].IsDead
+                                   && defenseLookup.HasComponent(shot.Target);
+                switch (shot.Shape)
+                {
+                    case HitShape.Circle:
+                        landed = ApplySplash(impact, shot.AoeRadius, shot.AttackerTeam, shot.TargetsAir, shot.DamagePerHit,
+                            shot.HitCount, shot.Falloff, false, shot.Bonuses, ref candidates, ref healthLookup,
+                            ref defenseLookup, ref tagsLookup, shot.OnHit, ref statusLookup, shot.OwnerPlusOne,
+                            shot.ShieldDamageMult, shot.PopsMarks, shot.UnitTypePlusOne, out _, out _);
+                        detonations.Add(new ArcDetonationEvent
+                        {
+                            WorldPos = new float3(impactXZ.x, shot.AimHeight, impactXZ.y),
+                            Radius = shot.AoeRadius.ToFloat(),
+                        });
+                        break;
+
+                    default:
+                    {
+                        // Single (and the first strike of a bounce): the target takes it when it is
+                        // still where the shot lands; otherwise the nearest enemy at the landing
+                        // point does, or nobody.
+                        if (targetAlive && fp2.DistanceSq(posLookup[shot.Target].Value, impact).Raw
+                            <= (fp.FromFloat(SingleTargetTolerance) * fp.FromFloat(SingleTargetTolerance)).Raw)
+                        {
+                            firstHit = shot.Target;
+                            firstPos = posLookup[shot.Target].Value;
+                            fp withBonus = shot.Bonuses.Against(firstHit, shot.DamagePerHit, ref tagsLookup);
+                            landed = DamageCandidate(firstHit, withBonus, shot.HitCount, ref healthLookup, ref defenseLookup,
+                                shot.OnHit, ref statusLookup, HitKind.Projectile, shot.LaunchPos.ToFloat2(), firstPos.ToFloat2(),
+                                shot.OwnerPlusOne, shot.ShieldDamageMult, shot.UnitTypePlusOne, withBonus - shot.DamagePerHit);
+                            if (shot.PopsMarks) MarkAndPop.Pop(firstHit, ref statusLookup, ref healthLookup);
+                        }
+                        else
+                        {
+                            landed = ApplySplash(impact, fp.FromFloat(SingleTargetTolerance), shot.AttackerTeam, shot.TargetsAir,
+                                shot.DamagePerHit, shot.HitCount, DamageFalloff.None, true, shot.Bonuses, ref candidates,
+                                ref healthLookup, ref defenseLookup, ref tagsLookup, shot.OnHit, ref statusLookup,
+                                shot.OwnerPlusOne, shot.ShieldDamageMult, shot.PopsMarks, shot.UnitTypePlusOne,
+                                out firstHit, out firstPos);
+                        }
+
+                        if (landed && shot.Shape == HitShape.Bounce && shot.BounceCount > 0)
+                        {
+                            if (shot.SkipBlastRadius.Raw > 0)
+                                ApplyBounceBlast(firstPos, shot, shot.AimHeight, ref candidates, ref healthLookup,
+                                    ref defenseLookup, ref tagsLookup, ref statusLookup, ref detonations);
+                            else
+                                ApplyBounce(firstHit, firstPos, shot, ref candidates, ref healthLookup,
+                                    ref defenseLookup, ref tagsLookup, ref statusLookup);
+                        }
+                        break;
+                    }
+                }
+
+                CountShot(haveStats, ref playerStats, shot.OwnerPlusOne, !landed);
+                if (haveFired)
+                {
+                    fired.Add(new AttackFiredEvent
+                    {
+                        WorldPos = new float3(impactXZ.x, shot.AimHeight, impactXZ.y),
+                        IsHit = true,
+                        Style = shot.Visual,
+                        Shape = (byte)shot.Shape,
+                        Team = (byte)shot.AttackerTeam,
+                        UnitTypePlusOne = shot.UnitTypePlusOne,
+                        Air = shot.TargetsAir,
+                    });
+                }
+            }
+
+            // A shot that leaves a unit behind drops it where it lands.
+            if (shot.LeaveUnitPlusOne != 0 && haveCatalog)
+            {
+                byte unit = (byte)(shot.LeaveUnitPlusOne - 1);
+                if (unit < catalog.Length && unit < overrides.Length && overrides[unit].HasOverride)
+                {
+                    UnitStatOverride ov = overrides[unit];
+                    SpawnCounter reserved = new SpawnCounter { Next = shot.LeaveSequence };
+                    UnitSpawnUtil.SpawnUnit(ref ecb, catalog[unit].Prefab, unit, true, ov,
+                        ov.Flight.IsFlying ? SimulationConstants.FlyingHeight : 0f, shot.AttackerTeam, impact,
+                        ref reserved, ov.Attack, default(UnitAbility), default(StatusEffectApplication), default(fp),
+                        shot.OwnerPlusOne, true);
+                }
+            }
+
+            ecb.DestroyEntity(shotEntity);
+        }
+
+        candidates.Dispose();
+        arrived.Dispose();
     }
 
     /// <summary>

@@ -71,13 +71,14 @@ public class SoloModesMenu
     static int[] SettleRaces(int[] picks, int perTeam, int raceCount)
     {
         var races = new int[picks.Length];
+        var playable = Playable(raceCount);
         // Different seats hold RaceRandom (-1) until their turn. Since -1 never equals a race id,
         // a later Different seat never blocks an earlier one.
         for (int i = 0; i < picks.Length; i++) races[i] = picks[i] >= 0 ? picks[i] : RaceRandom;
         // Random seats are settled before any Different seat, so a Different seat also avoids
         // races that Random teammates rolled.
         for (int i = 0; i < picks.Length; i++)
-            if (picks[i] == RaceRandom) races[i] = UnityEngine.Random.Range(0, raceCount);
+            if (picks[i] == RaceRandom) races[i] = playable[UnityEngine.Random.Range(0, playable.Count)];
         for (int s = 0; s < picks.Length; s++)
         {
             // Settled in seat order, so a Different seat settled earlier counts as taken for later
@@ -85,7 +86,7 @@ public class SoloModesMenu
             // its free races are {0, 2}.
             if (picks[s] != RaceDifferent) continue;
             var free = new List<int>();
-            for (int r = 0; r < raceCount; r++)
+            foreach (int r in playable)
             {
                 bool taken = false;
                 for (int b = 0; b < picks.Length; b++)
@@ -94,9 +95,18 @@ public class SoloModesMenu
             }
             // If every race is taken on that team, the seat falls back to any race, so a duplicate
             // is possible.
-            races[s] = free.Count > 0 ? free[UnityEngine.Random.Range(0, free.Count)] : UnityEngine.Random.Range(0, raceCount);
+            races[s] = free.Count > 0 ? free[UnityEngine.Random.Range(0, free.Count)] : playable[UnityEngine.Random.Range(0, playable.Count)];
         }
         return races;
+    }
+
+    // The races a roll may give: the implemented ones, as the relay's random race takes them.
+    static List<int> Playable(int raceCount)
+    {
+        var playable = new List<int>();
+        for (int r = 0; r < raceCount; r++)
+            if (RaceCatalog.All[r].implemented) playable.Add(r);
+        return playable;
     }
 
     public SoloModesMenu(VisualElement hudRoot, TutorialMenu tutorial, Action onTestMode,

@@ -35,8 +35,7 @@ public partial struct TeamLayoutSystem : ISystem
 
         // Set only after every team zone has been laid out in the same update.
         hasRun = true;
-        // Fault fixed: LayoutReady is read by SkylineRing, RtsCameraController and ZoneGridRenderer
-        // but nothing set it, so they waited forever for the board.
+        // The board is laid: SkylineRing, RtsCameraController and ZoneGridRenderer wait for this.
         SystemAPI.GetSingletonRW<MatchConfig>().ValueRW.LayoutReady = true;
     }
 
@@ -268,8 +267,7 @@ public partial struct TeamLayoutSystem : ISystem
     {
         bool lx = size.x <= size.y;
         float lengthAxis = lx ? size.x : size.y;
-        // Fault fixed: an unused slot's zone is sized (0,0), and 0/0 came out as a (1,1) grid with
-        // a one-cell buffer; a zone without area gets no cells.
+        // An unused slot's zone is sized (0,0): a zone without area gets no cells.
         if (lengthAxis <= 0f) return int2.zero;
         // Cells are as wide as the short side, so size (2,6) gives 6/2 = 3 cells, grid (1,3). The
         // count is rounded and never below one.

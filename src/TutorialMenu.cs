@@ -53,7 +53,7 @@ public class TutorialMenu
 
         var blurb = new Label(
             "A real match against a recorded opponent. The match stops at each step " +
-            "and tells you what to do next. The walkthrough has 40" +
+            "and tells you what to do next. The walkthrough has " + TutorialPlan.StepCount +
             " steps: start at the beginning, or jump to the part you want.");
         blurb.style.whiteSpace = WhiteSpace.Normal;
         blurb.style.marginBottom = 10;

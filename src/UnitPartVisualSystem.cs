@@ -32,6 +32,13 @@ public partial class UnitPartVisualSystem : SystemBase
 
     public static readonly Dictionary<Entity, float3> BeamTips = new();
 
+    // Per owner: its cooldown last frame, and whether it attacked this frame (worked out once a
+    // frame however many parts it has).
+    private readonly Dictionary<Entity, float> ownerCooldowns = new();
+    private readonly Dictionary<Entity, bool> ownerAttacked = new();
+    private readonly HashSet<Entity> tipOwners = new();
+    private readonly List<Entity> tipKeys = new();
+
     private EntityQuery unitQuery;
     private EntityQuery markerQuery;
 
@@ -49,6 +56,9 @@ public partial class UnitPartVisualSystem : SystemBase
     {
         seen.Clear();
         bodies.Clear();
+        ownerCooldowns.Clear();
+        ownerAttacked.Clear();
+        BeamTips.Clear();
     }
 
     protected override void OnUpdate()
@@ -337,6 +347,193 @@ public partial class UnitPartVisualSystem : SystemBase
         s.AimPitch += math.clamp(pitch - s.AimPitch, -maxStep, maxStep);
     }
 
+    // Part motion tuning: deploy parts unfold in 0.8 s; recoil kicks a barrel 0.12 back; a swing
+    // takes 0.35 s; sway tips 0.08 rad; jitter shakes 0.012.
+    private const float DeployRate = 1.25f;
+    private const float RecoilDistance = 0.12f;
+    private const float SwingSeconds = 0.35f;
+    private const float SwingRadians = 1.1f;
+    private const float SwayRadians = 0.08f;
+    private const float JitterDistance = 0.012f;
+
+    /// <summary>
+    /// Places every unit part proxy on its owner each frame: the proxy takes the owner's transform,
+    /// and its PostTransformMatrix carries the owner's body pose, the pose of its chain (deploy
+    /// unfolding and turret aim, via <see cref="ChainPose"/>), its own motion and its rest place in
+    /// the model. Proxies of dead or missing owners are destroyed. The muzzle tip of a healer's aim
+    /// part is published in <see cref="BeamTips"/>.
+    /// </summary>
+    private void UpdateProxies()
+    {
+        float dt = UnityEngine.Time.deltaTime;
+        float t = (float)(UnityEngine.Time.timeAsDouble % 100000d);
+        var transforms = SystemAPI.GetComponentLookup<LocalTransform>(true);
+        var healths = SystemAPI.GetComponentLookup<UnitHealth>(true);
+        var combats = SystemAPI.GetComponentLookup<CombatState>(true);
+        var beams = SystemAPI.GetBufferLookup<HealBeamTarget>(true);
+        var stale = new NativeList<Entity>(Allocator.Temp);
+        ownerAttacked.Clear();
+        tipOwners.Clear();
+
+        foreach (var (proxy, partState, xform, post, entity) in SystemAPI
+            .Query<RefRO<UnitPartProxy>, RefRW<UnitPartProxyState>, RefRW<LocalTransform>, RefRW<PostTransformMatrix>>()
+            .WithEntityAccess())
+        {
+            Entity owner = proxy.ValueRO.Owner;
+            int setIndex = proxy.ValueRO.SetIndex;
+            int partIndex = proxy.ValueRO.PartIndex;
+            // A proxy outlives nothing: a destroyed or dead owner, or a part the set no longer
+            // has, sends it away.
+            if (!EntityManager.Exists(owner) || !transforms.HasComponent(owner)
+                || (healths.HasComponent(owner) && healths[owner].IsDead)
+                || setIndex < 0 || setIndex >= sets.Count
+                || partIndex < 0 || partIndex >= sets[setIndex].Parts.Length)
+            {
+                stale.Add(entity);
+                ownerCooldowns.Remove(owner);
+                continue;
+            }
+
+            var set = sets[setIndex];
+            var part = set.Parts[partIndex];
+            LocalTransform ownerT = transforms[owner];
+            var s = partState.ValueRO;
+            if (s.Started == 0)
+            {
+                s.LastOwnerPosition = ownerT.Position;
+                s.Rate = s.Rate > 0f ? s.Rate : 1f;
+                s.Speed = part.RestSpeed;
+                s.SwingTime = 99f;
+                s.Deploy = -1f;
+                s.Started = 1;
+            }
+
+            float3 moved = ownerT.Position - s.LastOwnerPosition;
+            s.LastOwnerPosition = ownerT.Position;
+            float groundSpeed = dt > 0f ? math.length(new float2(moved.x, moved.z)) / dt : 0f;
+            s.SwingTime = OwnerAttacked(owner, combats) ? 0f : s.SwingTime + dt;
+
+            if (ChainHasDeploy(set.Parts, part))
+            {
+                // Deployed while the owner stands (or holds in range), packed while it moves. The
+                // first frame snaps to the state the owner is already in.
+                bool inRange = combats.HasComponent(owner) && combats[owner].InAttackRange;
+                float deployTarget = groundSpeed < 0.1f || inRange ? 1f : 0f;
+                s.Deploy = s.Deploy < 0f
+                    ? deployTarget
+                    : s.Deploy + math.clamp(deployTarget - s.Deploy, -DeployRate * dt, DeployRate * dt);
+            }
+
+            int aimIndex = AimSource(set.Parts, part);
+            if (aimIndex >= 0)
+            {
+                SlewAim(ref s, set.Parts[aimIndex], owner, ownerT, dt, combats, beams, transforms);
+            }
+
+            float4x4 chain = ChainPose(set.Parts, part, math.max(s.Deploy, 0f), s.AimYaw, s.AimPitch);
+            float4x4 motion = OwnMotion(part, ref s, dt, groundSpeed, t);
+            // Rest place with the part's own motion taken in its own (unscaled) frame.
+            float4x4 rest = math.mul(float4x4.Translate(part.Pivot),
+                math.mul(new float4x4(part.BaseRotation, float3.zero), math.mul(motion, float4x4.Scale(part.BaseScale))));
+            float4x4 bodyPose = bodies.TryGetValue(owner, out var body) ? body.Pose : float4x4.identity;
+            float4x4 pose = math.mul(bodyPose, math.mul(chain, rest));
+
+            partState.ValueRW = s;
+            xform.ValueRW = LocalTransform.FromPositionRotationScale(ownerT.Position, ownerT.Rotation, ownerT.Scale);
+            post.ValueRW = new PostTransformMatrix { Value = pose };
+
+            // A healer's beam leaves from the front of its aim part.
+            if (partIndex == aimIndex && beams.HasBuffer(owner) && !tipOwners.Contains(owner))
+            {
+                float3 tipLocal = new float3(0f, 0f, 0.5f);
+                var mesh = set.Array.GetMesh(MaterialMeshInfo.FromRenderMeshArrayIndices(
+                    part.MaterialIndices.Length != 0 ? part.MaterialIndices[0] : 0, part.MeshIndex, 0));
+                if (mesh != null && mesh.bounds.size != Vector3.zero)
+                {
+                    tipLocal = (float3)mesh.bounds.center + new float3(0f, 0f, mesh.bounds.extents.z);
+                }
+                float4x4 ownerMatrix = float4x4.TRS(ownerT.Position, ownerT.Rotation, new float3(ownerT.Scale));
+                BeamTips[owner] = math.transform(math.mul(ownerMatrix, pose), tipLocal);
+                tipOwners.Add(owner);
+            }
+        }
+
+        for (int i = 0; i < stale.Length; i++)
+        {
+            EntityManager.DestroyEntity(stale[i]);
+        }
+        stale.Dispose();
+
+        // Tips nobody drew this frame (owner gone or no longer healing) are dropped.
+        tipKeys.Clear();
+        foreach (var key in BeamTips.Keys)
+        {
+            if (!tipOwners.Contains(key)) tipKeys.Add(key);
+        }
+        for (int i = 0; i < tipKeys.Count; i++)
+        {
+            BeamTips.Remove(tipKeys[i]);
+        }
+    }
+
+    /// <summary>
+    /// True when the owner's attack cooldown jumped up since last frame (it just attacked).
+    /// Worked out once per owner per frame.
+    /// </summary>
+    private bool OwnerAttacked(Entity owner, ComponentLookup<CombatState> combats)
+    {
+        if (ownerAttacked.TryGetValue(owner, out bool attacked)) return attacked;
+        float cooldown = combats.HasComponent(owner) ? combats[owner].CooldownRemaining.ToFloat() : 0f;
+        attacked = ownerCooldowns.TryGetValue(owner, out float last) && cooldown > last + 0.05f;
+        ownerCooldowns[owner] = cooldown;
+        ownerAttacked[owner] = attacked;
+        return attacked;
+    }
+
+    /// <summary>
+    /// The part's own motion in its frame: spinning (faster while the owner moves), recoil and
+    /// swing on each attack, a slow sway, or a fine jitter. Aim and deploy parts move through
+    /// their chain pose instead.
+    /// </summary>
+    private static float4x4 OwnMotion(UnitPartLibrary.Part part, ref UnitPartProxyState s, float dt, float groundSpeed, float time)
+    {
+        float moving = math.saturate(groundSpeed / 3f);
+        switch (part.Kind)
+        {
+            case PartMotionKind.Spin:
+            {
+                float targetSpeed = part.RestSpeed * (1f + 1.5f * moving);
+                s.Speed = math.lerp(s.Speed, targetSpeed, 1f - math.exp(-dt * 3f));
+                s.Angle = math.fmod(s.Angle + s.Speed * s.Rate * dt, math.PI * 2f);
+                return new float4x4(quaternion.AxisAngle(new float3(0f, 1f, 0f), s.Angle), float3.zero);
+            }
+            case PartMotionKind.Recoil:
+            {
+                // A sharp kick back that eases home.
+                float kick = s.SwingTime < 1f ? RecoilDistance * math.exp(-s.SwingTime * 14f) : 0f;
+                return float4x4.Translate(new float3(0f, 0f, -kick));
+            }
+            case PartMotionKind.Swing:
+            {
+                float swing = s.SwingTime < SwingSeconds ? math.sin(math.PI * s.SwingTime / SwingSeconds) : 0f;
+                return new float4x4(quaternion.AxisAngle(new float3(1f, 0f, 0f), -SwingRadians * swing), float3.zero);
+            }
+            case PartMotionKind.Sway:
+            {
+                float rate = part.RestSpeed > 0f ? part.RestSpeed : 1f;
+                s.Angle = math.fmod(s.Angle + rate * s.Rate * (1f + moving) * dt, math.PI * 2f);
+                return new float4x4(quaternion.AxisAngle(new float3(0f, 0f, 1f), SwayRadians * math.sin(s.Angle)), float3.zero);
+            }
+            case PartMotionKind.Jitter:
+            {
+                float phase = time * 31f * s.Rate + s.Angle;
+                return float4x4.Translate(new float3(math.sin(phase * 1.7f), math.sin(phase * 2.3f), math.sin(phase * 1.3f)) * JitterDistance);
+            }
+            default:
+                return float4x4.identity;
+        }
+    }
+
     private void UpdateBodies()
     {
         if (bodies.Count == 0) return;
@@ -391,15 +588,20 @@ public partial class UnitPartVisualSystem : SystemBase
             // then added on top.
             float4x4 pose = math.mul(float4x4.Translate(new float3(weave, set.PivotHeight + bob, 0f)), math.mul(new float4x4(tilt, float3.zero), float4x4.Translate(new float3(0f, -set.PivotHeight, 0f))));
 
-            if (set.TipBackRadians > 0f)
+            if (set.TipBackRadians > 0f || set.Squish > 0f)
             {
+                // Attacks are detected and AttackAge advanced once a frame, before the tip-back and
+                // squish blocks that both read it. A cooldown that jumps up by more than 0.05 since
+                // last frame counts as a fresh attack and restarts AttackAge; a cooldown that only
+                // ticks down never restarts it.
                 float cooldown = combats.HasComponent(unit) ? combats[unit].CooldownRemaining.ToFloat() : 0f;
-                // A cooldown that jumps up by more than 0.05 since last frame counts as a fresh
-                // attack and restarts AttackAge. A cooldown that only ticks down never restarts
-                // it.
                 if (cooldown > body.LastCooldown + 0.05f) body.AttackAge = 0f;
                 body.AttackAge += dt;
                 body.LastCooldown = cooldown;
+            }
+
+            if (set.TipBackRadians > 0f)
+            {
                 float tipTarget = body.AttackAge < set.TipHold ? 1f : 0f;
                 // The tip moves in fast (rate 16) and settles back slowly (rate 3.5).
                 body.Tip = math.lerp(body.Tip, tipTarget, 1f - math.exp(-dt * (tipTarget > 0.5f ? 16f : 3.5f)));
@@ -409,13 +611,6 @@ public partial class UnitPartVisualSystem : SystemBase
 
             if (set.Squish > 0f)
             {
-                // This repeats the attack detection from the tip-back block. A set with both
-                // TipBackRadians and Squish advances AttackAge twice per frame, and the second
-                // pass never sees the cooldown jump because LastCooldown is already updated.
-                float cooldown = combats.HasComponent(unit) ? combats[unit].CooldownRemaining.ToFloat() : 0f;
-                if (cooldown > body.LastCooldown + 0.05f) body.AttackAge = 0f;
-                body.AttackAge += dt;
-                body.LastCooldown = cooldown;
                 float moving = math.saturate((body.MoveSmoothed - 0.2f) / 1f);
                 float wave = set.Walk ? 2f * math.abs(math.sin(body.Step)) - 1f : math.sin(t * 4.4f * body.Rate + body.Phase);
                 float stride = moving * wave * set.Squish;

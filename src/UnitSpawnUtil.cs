@@ -78,8 +78,8 @@ public static class UnitSpawnUtil
             ? LocalTransform.FromPosition(worldPos.x, spawnHeight, worldPos.y)
             : LocalTransform.FromPositionRotationScale(
                 new float3(worldPos.x, spawnHeight, worldPos.y), quaternion.identity, scale));
-        ecb.SetComponent(unit, new UnitTeam { Id = team });
-        ecb.SetComponent(unit, new SimPosition { Value = position });
+        ecb.AddComponent(unit, new UnitTeam { Id = team });
+        ecb.AddComponent(unit, new SimPosition { Value = position });
         ecb.AddComponent(unit, new UnitTeamGlowColor { Value = TeamGlowColors.Get(team) });
         // The sequence value is read before the increment, so each spawn gets the counter's
         // current value and the next spawn gets one more.

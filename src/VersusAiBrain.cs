@@ -39,7 +39,7 @@ public partial class VersusAiBrain
         lookBought.Clear();
         lastScores = null;
         looked = false;
-        lastProfile = default(Profile);
+        lastProfile = EmptyProfile();
         ThinkOnce(rel, output);
         if (RecordLooks && looked)
             Looks.Add(MakeLook(rel));

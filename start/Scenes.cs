@@ -4,6 +4,7 @@ using System;
 using System.Collections.Generic;
 using System.Reflection;
 using UnityEngine;
+using UnityEngine.UIElements;
 
 /// <summary>Registers and composes the scenes Game, Server and Prototype.</summary>
 public static class Scenes
@@ -16,14 +17,131 @@ public static class Scenes
         EngineHost.RegisterScene("Prototype", ComposePrototype);
     }
 
-    /// <summary>The Game scene: menus and matches.</summary>
+    /// <summary>
+    /// The Game scene: menus and matches. The camera rig, the HUD panel, the network objects and
+    /// the match's MonoBehaviours; then the board, baked into the default world: the unit catalog,
+    /// the flow field across the map, each team's main base and mini-base, team zone, spawn strip
+    /// and three player rows of build, tier and economy zones, the economy and the marker prefab.
+    /// The map is centred on the origin (MatchConfig.MapCenter): team A to the west, B to the east.
+    /// </summary>
     public static void ComposeGame()
     {
+        Shader unlit = Shader.Find("Universal Render Pipeline/Unlit");
+
+        var cameraObject = new GameObject("Main Camera");
+        cameraObject.transform.position = new Vector3(0f, 38f, -30f);
+        cameraObject.transform.rotation = Quaternion.Euler(52f, 0f, 0f);
+        cameraObject.AddComponent<Camera>();
+        cameraObject.AddComponent<AudioListener>();
+        cameraObject.AddComponent<RtsCameraController>();
+
+        var minimapCamera = new GameObject("MinimapCamera").AddComponent<Camera>();
+        var minimap = new GameObject("Minimap").AddComponent<MinimapController>();
+        Set(minimap, "minimapCamera", minimapCamera);
+        Set(minimap, "minimapRenderTexture", new RenderTexture(256, 256, 16, RenderTextureFormat.ARGB32));
+
+        new GameObject("HUD").AddComponent<PanelRenderer>();
+
+        var network = new GameObject("Network");
+        var server = network.AddComponent<LockstepServer>();
+        var client = network.AddComponent<LockstepClient>();
+        var bootstrap = network.AddComponent<NetworkRoleBootstrap>();
+        Set(bootstrap, "lockstepServer", server);
+        Set(bootstrap, "lockstepClient", client);
+        Set(new GameObject("OnlineLobby").AddComponent<OnlineLobbyController>(), "lockstepClient", client);
+
+        new GameObject("MatchEndUI").AddComponent<MatchEndUI>();
+        new GameObject("PlayerCommandInput").AddComponent<PlayerCommandInput>();
+        Set(new GameObject("ZoneGrid").AddComponent<ZoneGridRenderer>(), "unlitShader", unlit);
+        new GameObject("SkylineRing").AddComponent<SkylineRing>();
+
+        var board = new List<GameObject>();
+        var catalog = new GameObject("UnitCatalog").AddComponent<UnitCatalogAuthoring>();
+        catalog.units = new UnitCatalogAuthoring.UnitEntry[0];
+        board.Add(catalog.gameObject);
+        Set(Add<FlyingBeaconConfigAuthoring>(board, "FlyingBeaconConfig", Vector3.zero), "unlitShader", unlit);
+        Add<PlayerEconomyAuthoring>(board, "Economy", Vector3.zero);
+
+        var markers = Add<MarkerPrefabAuthoring>(board, "MarkerPrefab", Vector3.zero);
+        markers.markerPrefab = Asset("Marker");
+        markers.unitPrefab = Asset("MarkerUnit");
+
+        var mainA = GameBase(board, TeamID.A, true, new Vector3(-14f, 0f, 0f), null);
+        var mainB = GameBase(board, TeamID.B, true, new Vector3(14f, 0f, 0f), null);
+        var miniA = GameBase(board, TeamID.A, false, new Vector3(-8f, 0f, 0f), mainA);
+        var miniB = GameBase(board, TeamID.B, false, new Vector3(8f, 0f, 0f), mainB);
+
+        var flow = Add<FlowFieldAuthoring>(board, "FlowField", Vector3.zero);
+        flow.originWorldPos = new Vector2(-26f, -8f);
+        flow.gridWidth = 52;
+        flow.gridHeight = 16;
+        flow.baseATransform = mainA.transform;
+        flow.baseBTransform = mainB.transform;
+
+        GameTeam(board, TeamID.A, -30f, miniB);
+        GameTeam(board, TeamID.B, 30f, miniA);
+
+        Unity.Entities.SceneBaking.Bake(Unity.Entities.World.DefaultGameObjectInjectionWorld, board);
+    }
+
+    /// <summary>A main base or a mini-base; the mini-base's next objective is its team's main base.</summary>
+    private static BaseAuthoring GameBase(List<GameObject> board, TeamID team, bool main, Vector3 position, BaseAuthoring next)
+    {
+        var b = Add<BaseAuthoring>(board, (main ? "MainBase" : "MiniBase") + team, position);
+        b.team = team;
+        b.isMainBase = main;
+        b.nextObjective = next;
+        if (!main)
+        {
+            b.maxHealth = 1000f;
+        }
+        return b;
+    }
+
+    /// <summary>A team's zone block (its first objective is the enemy mini-base), spawn strip and three player rows.</summary>
+    private static void GameTeam(List<GameObject> board, TeamID team, float x, BaseAuthoring firstObjective)
+    {
+        var zone = Add<TeamZoneAuthoring>(board, "TeamZone" + team, new Vector3(x, 0f, 0f));
+        zone.team = team;
+        zone.firstObjective = firstObjective;
+        Add<SpawnStripAuthoring>(board, "SpawnStrip" + team, new Vector3(x, 0f, 0f)).team = team;
+        for (int slot = 0; slot < 3; slot++)
+        {
+            var placement = Add<PlacementZoneAuthoring>(board, "Placement" + team + slot, Vector3.zero);
+            placement.team = team;
+            placement.playerSlot = slot;
+            var tier = Add<TierZoneAuthoring>(board, "Tier" + team + slot, Vector3.zero);
+            tier.team = team;
+            tier.playerSlot = slot;
+            var economy = Add<EconomyZoneAuthoring>(board, "Economy" + team + slot, Vector3.zero);
+            economy.team = team;
+            economy.playerSlot = slot;
+        }
     }
 
     /// <summary>The Server scene: the dedicated directory server.</summary>
     public static void ComposeServer()
     {
+        var go = new GameObject("DedicatedServer");
+        var directory = go.AddComponent<MatchDirectoryServer>();
+        Set(go.AddComponent<DedicatedServerBootstrap>(), "matchDirectoryServer", directory);
+    }
+
+    /// <summary>A board object carrying one authoring component.</summary>
+    private static T Add<T>(List<GameObject> board, string name, Vector3 position) where T : Component
+    {
+        var go = new GameObject(name);
+        go.transform.position = position;
+        board.Add(go);
+        return go.AddComponent<T>();
+    }
+
+    /// <summary>A blank prefab asset (its art is not part of the game's code).</summary>
+    private static GameObject Asset(string name)
+    {
+        var go = new GameObject(name);
+        EngineHost.MakeAsset(go);
+        return go;
     }
 
     /// <summary>

@@ -3,6 +3,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using UnityEngine;
+using UnityEngine.UIElements;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -67,5 +68,50 @@ public sealed class Harness : IDisposable
         catch (IOException)
         {
         }
+    }
+}
+
+/// <summary>Walks the HUD's element tree as a player reads the screen.</summary>
+public static class Hud
+{
+    /// <summary>The root the PanelRenderer loaded Hud.uxml into.</summary>
+    public static UnityEngine.UIElements.VisualElement Root
+        => UnityEngine.Object.FindAnyObjectByType<UnityEngine.UIElements.PanelRenderer>().rootVisualElement;
+
+    /// <summary>The first visible button whose text (or a label inside it) reads exactly the text.</summary>
+    public static UnityEngine.UIElements.Button Button(string text, UnityEngine.UIElements.VisualElement under = null)
+    {
+        foreach (var b in (under ?? Root).Query<UnityEngine.UIElements.Button>().ToList())
+        {
+            if (Shown(b) && (b.text == text || b.Query<UnityEngine.UIElements.Label>().ToList().Exists(l => l.text == text)))
+            {
+                return b;
+            }
+        }
+        return null;
+    }
+
+    /// <summary>Whether the element and its parents are displayed.</summary>
+    public static bool Shown(UnityEngine.UIElements.VisualElement e)
+    {
+        for (; e != null; e = e.parent)
+        {
+            if (e.resolvedStyle.display == UnityEngine.UIElements.DisplayStyle.None)
+            {
+                return false;
+            }
+        }
+        return true;
+    }
+
+    /// <summary>Clicks the element as the mouse would, then lets a frame pass.</summary>
+    public static void Click(UnityEngine.UIElements.VisualElement e)
+    {
+        using (var click = UnityEngine.UIElements.ClickEvent.GetPooled())
+        {
+            click.target = e;
+            e.SendEvent(click);
+        }
+        EngineHost.Step();
     }
 }

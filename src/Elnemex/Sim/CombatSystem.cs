@@ -2,6 +2,7 @@ using Unity.Entities;
 using Unity.Burst;
 using Unity.Collections;
 using Unity.Mathematics;
+using Unity.Transforms;
 
     /// <summary>
     /// One step of combat, in FixedStepSimulationSystemGroup.
@@ -27,6 +28,531 @@ using Unity.Mathematics;
             state.EntityManager.AddBuffer<AttackFiredEvent>(entity);
             state.EntityManager.AddBuffer<ConeLineEffectEvent>(entity);
             state.EntityManager.AddBuffer<LaserTracerEvent>(entity);
+        }
+
+        /// <summary>
+        /// One combat step. Clears last step's event buffers, snapshots every living targetable
+        /// unit into a spatial grid, then lets each armed unit (in SimOrderKey order) keep or pick
+        /// a target, set CombatState.InAttackRange, count down its cooldown and, when ready, fire:
+        /// instant weapons resolve here (single hit, bounce chain, circle, cone, line), flying
+        /// weapons launch an InFlightProjectile that ProjectileSystem lands.
+        /// </summary>
+        public void OnUpdate(ref SystemState state)
+        {
+            DynamicBuffer<AttackFiredEvent> firedEvents = SystemAPI.GetSingletonBuffer<AttackFiredEvent>();
+            DynamicBuffer<ConeLineEffectEvent> coneEvents = SystemAPI.GetSingletonBuffer<ConeLineEffectEvent>();
+            DynamicBuffer<LaserTracerEvent> laserEvents = SystemAPI.GetSingletonBuffer<LaserTracerEvent>();
+            // Cleared each step: the visuals read what the last step wrote, and in batch mode
+            // (no visuals) the buffers would otherwise grow for the whole match.
+            firedEvents.Clear();
+            coneEvents.Clear();
+            laserEvents.Clear();
+
+            if (SystemAPI.TryGetSingleton(out MatchState match) && match.MatchOver) return;
+
+            fp dt = SimulationConstants.FixedDeltaTime;
+            fp one = fp.FromFloat(1f);
+            fp cellSize = fp.FromFloat(GridCellWorldSize);
+
+            var statusLookup = SystemAPI.GetBufferLookup<ActiveStatusEffect>(false);
+            var objectiveLookup = SystemAPI.GetComponentLookup<Objective>(true);
+            var colliderLookup = SystemAPI.GetComponentLookup<UnitCollider>(true);
+
+            // Snapshot of every living, targetable unit (bases included), in query order.
+            var candidates = new NativeList<UnitSnapshot>(Allocator.Temp);
+            var indexOf = new NativeHashMap<Entity, int>(64, Allocator.Temp);
+            Entity mainBaseA = Entity.Null, mainBaseB = Entity.Null;
+            foreach (var (pos, team, health, seq, flight, defense, entity) in
+                     SystemAPI.Query<RefRO<SimPosition>, RefRO<UnitTeam>, RefRO<UnitHealth>,
+                         RefRO<SpawnSequence>, RefRO<UnitFlight>, RefRO<UnitDefense>>()
+                     .WithNone<Untargetable>().WithEntityAccess())
+            {
+                if (health.ValueRO.IsDead) continue;
+                // A grounded flyer can be hit by ground weapons too, as if it were both.
+                bool grounded = flight.ValueRO.IsFlying && StatusEffects.IsGrounded(entity, ref statusLookup);
+                indexOf[entity] = candidates.Length;
+                candidates.Add(new UnitSnapshot
+                {
+                    Entity = entity,
+                    Position = pos.ValueRO.Value,
+                    Team = team.ValueRO.Id,
+                    SpawnSequence = seq.ValueRO.Value,
+                    IsFlying = flight.ValueRO.IsFlying,
+                    IsBoth = flight.ValueRO.HitByBoth || grounded,
+                    IsCloaked = defense.ValueRO.IsCloaked,
+                    DetectedMask = defense.ValueRO.DetectedByMask,
+                });
+                if (objectiveLookup.HasComponent(entity) && objectiveLookup[entity].IsMainBase)
+                {
+                    if (team.ValueRO.Id == TeamID.A) mainBaseA = entity; else mainBaseB = entity;
+                }
+            }
+            var grid = new NativeParallelMultiHashMap<int, int>(math.max(candidates.Length, 1), Allocator.Temp);
+            for (int i = 0; i < candidates.Length; i++)
+                grid.Add(HashCell(WorldToCell(candidates[i].Position, cellSize)), i);
+
+            // Attackers act in SimOrderKey order, so kills and marks resolve the same everywhere.
+            var order = new NativeList<SimOrderKey>(Allocator.Temp);
+            foreach (var (attack, seq, pos, entity) in
+                     SystemAPI.Query<RefRO<UnitAttackStats>, RefRO<SpawnSequence>, RefRO<SimPosition>>()
+                     .WithAll<CombatState>().WithEntityAccess())
+            {
+                order.Add(SimOrderKey.Make(seq.ValueRO.Value, pos.ValueRO.Value, entity));
+            }
+            order.Sort();
+
+            ObjectiveProgress progress = SystemAPI.TryGetSingleton(out ObjectiveProgress p) ? p : default;
+            var combatLookup = SystemAPI.GetComponentLookup<CombatState>(false);
+            var attackLookup = SystemAPI.GetComponentLookup<UnitAttackStats>(true);
+            var posLookup = SystemAPI.GetComponentLookup<SimPosition>(true);
+            var velocityLookup = SystemAPI.GetComponentLookup<SimVelocity>(true);
+            var teamLookup = SystemAPI.GetComponentLookup<UnitTeam>(true);
+            var healthLookup = SystemAPI.GetComponentLookup<UnitHealth>(false);
+            var defenseLookup = SystemAPI.GetComponentLookup<UnitDefense>(true);
+            var tagsLookup = SystemAPI.GetComponentLookup<UnitTags>(true);
+            var onHitLookup = SystemAPI.GetComponentLookup<OnHitEffectSource>(true);
+            var thornsLookup = SystemAPI.GetComponentLookup<ThornsSource>(true);
+            var forcedLookup = SystemAPI.GetComponentLookup<ForcedMove>(false);
+            var siegeLookup = SystemAPI.GetComponentLookup<SiegeState>(true);
+            var abilityLookup = SystemAPI.GetComponentLookup<UnitAbility>(true);
+            var abilityStateLookup = SystemAPI.GetComponentLookup<AbilityState>(false);
+            var flightLookup = SystemAPI.GetComponentLookup<UnitFlight>(true);
+            var popperLookup = SystemAPI.GetComponentLookup<MarkPopper>(true);
+            var typeLookup = SystemAPI.GetComponentLookup<UnitTypeId>(true);
+            var ownerLookup = SystemAPI.GetComponentLookup<UnitOwner>(true);
+            var marks = new MarkLookups
+            {
+                Source = SystemAPI.GetComponentLookup<MarkSource>(false),
+                Popper = popperLookup,
+                Owner = ownerLookup,
+                UnitType = typeLookup,
+            };
+
+            bool haveCounter = SystemAPI.TryGetSingletonEntity<SpawnCounter>(out Entity counterEntity);
+            SpawnCounter counter = haveCounter ? SystemAPI.GetComponent<SpawnCounter>(counterEntity) : default;
+            bool haveCatalog = SystemAPI.TryGetSingletonBuffer(out DynamicBuffer<UnitCatalogEntry> catalog)
+                               & SystemAPI.TryGetSingletonBuffer(out DynamicBuffer<UnitStatOverride> overrides);
+            var ecb = SystemAPI.GetSingleton<EndFixedStepSimulationEntityCommandBufferSystem.Singleton>()
+                .CreateCommandBuffer(state.WorldUnmanaged);
+
+            for (int k = 0; k < order.Length; k++)
+            {
+                Entity self = order[k].Entity;
+                if (!healthLookup.HasComponent(self) || !teamLookup.HasComponent(self)) continue;
+                if (healthLookup[self].IsDead) continue;
+
+                CombatState cs = combatLookup[self];
+                UnitAttackStats stats = attackLookup[self];
+                TeamID team = teamLookup[self].Id;
+                fp2 myPos = posLookup[self].Value;
+                fp myRadius = colliderLookup.HasComponent(self) ? fp.FromFloat(colliderLookup[self].Radius) : fp.zero;
+                bool selfFlying = flightLookup.HasComponent(self) && flightLookup[self].IsFlying;
+
+                // Status changes to the weapon: percentages summed, then applied once.
+                fp rangeMult = one, speedMult = one, damageMult = one;
+                bool disarmed = false;
+                if (statusLookup.HasBuffer(self))
+                {
+                    DynamicBuffer<ActiveStatusEffect> effects = statusLookup[self];
+                    rangeMult = one + StatusEffects.Sum(effects, StatusEffectType.RangePct);
+                    speedMult = one + StatusEffects.Sum(effects, StatusEffectType.AttackSpeedPct);
+                    damageMult = one + StatusEffects.Sum(effects, StatusEffectType.DamageDealtPct);
+                    disarmed = StatusEffects.IsDisarmed(effects);
+                }
+                fp tenth = fp.FromFloat(0.1f);
+                if (rangeMult < tenth) rangeMult = tenth;
+                if (speedMult < tenth) speedMult = tenth;
+                if (damageMult < fp.zero) damageMult = fp.zero;
+
+                // A siege unit only fires once deployed; while mobile it counts as in range at
+                // DeployRangeFraction of its reach, so it stops there and SiegeSystem deploys it.
+                bool siege = siegeLookup.HasComponent(self);
+                bool deployed = !siege || siegeLookup[self].Phase == SiegePhase.Deployed;
+
+                if (cs.CooldownRemaining.Raw > 0) cs.CooldownRemaining -= dt;
+
+                Entity allowedObjective = team == TeamID.A ? progress.CurrentForTeamA : progress.CurrentForTeamB;
+                if (!progress.Initialized || allowedObjective == Entity.Null)
+                    allowedObjective = team == TeamID.A ? mainBaseB : mainBaseA;
+
+                UnitAttackStats search = stats;
+                search.Ground.Range = stats.Ground.Range * rangeMult;
+                search.Air.Range = stats.Air.Range * rangeMult;
+
+                // Target choice: "first in range" preferences, then the held target while it stays
+                // valid (an objective is re-searched so units win over buildings), then the search.
+                Entity target = Entity.Null;
+                if (stats.AirFirstInRange && stats.Air.CanAttack)
+                    target = FindNearestInReach(myPos, team, search.Air.Range + myRadius, true,
+                        ref candidates, ref grid, cellSize, ref objectiveLookup);
+                if (target == Entity.Null && stats.GroundFirstInRange && stats.Ground.CanAttack)
+                    target = FindNearestInReach(myPos, team, search.Ground.Range + myRadius, false,
+                        ref candidates, ref grid, cellSize, ref objectiveLookup);
+                if (target == Entity.Null && cs.Target != Entity.Null
+                    && IsStillValid(cs.Target, myPos, myRadius, team, search, allowedObjective,
+                        ref candidates, ref indexOf, ref healthLookup, ref objectiveLookup, ref colliderLookup))
+                    target = cs.Target;
+                if (target == Entity.Null)
+                    target = FindNearestEnemy(myPos, team, search, ref candidates, ref grid, cellSize,
+                        ref objectiveLookup, allowedObjective);
+
+                cs.Target = target;
+                cs.BaseLocked = target != Entity.Null && objectiveLookup.HasComponent(target);
+                if (target == Entity.Null || !indexOf.TryGetValue(target, out int targetIdx))
+                {
+                    cs.Target = Entity.Null;
+                    cs.InAttackRange = false;
+                    cs.RampTarget = Entity.Null;
+                    cs.FocusTime = fp.zero;
+                    if (cs.CooldownRemaining.Raw < 0) cs.CooldownRemaining = fp.zero;
+                    combatLookup[self] = cs;
+                    continue;
+                }
+
+                UnitSnapshot t = candidates[targetIdx];
+                bool useAir = t.IsFlying;
+                AttackProfile profile = useAir ? stats.Air : stats.Ground;
+                if (t.IsBoth && !profile.CanAttack)
+                {
+                    useAir = !useAir;
+                    profile = useAir ? stats.Air : stats.Ground;
+                }
+                fp range = profile.Range * rangeMult;
+                fp reach = deployed ? range : range * SiegeRules.DeployRangeFraction;
+                fp targetRadius = colliderLookup.HasComponent(target) ? fp.FromFloat(colliderLookup[target].Radius) : fp.zero;
+                fp gap = fp2.Length(t.Position - myPos) - myRadius - targetRadius;
+                cs.InAttackRange = profile.CanAttack && gap <= reach;
+
+                // Focus ramp: time spent on the same target while in reach.
+                if (cs.RampTarget != target)
+                {
+                    cs.RampTarget = target;
+                    cs.FocusTime = fp.zero;
+                }
+                else if (cs.InAttackRange)
+                {
+                    cs.FocusTime += dt;
+                }
+
+                bool fire = cs.InAttackRange && deployed && !disarmed && cs.CooldownRemaining.Raw <= 0
+                            && !healthLookup[target].IsDead;
+                if (!fire)
+                {
+                    if (cs.CooldownRemaining.Raw < 0) cs.CooldownRemaining = fp.zero;
+                    combatLookup[self] = cs;
+                    continue;
+                }
+
+                // The shot's damage: status percentage, focus ramp, and a pounce's impact charge.
+                fp damage = profile.Damage * damageMult;
+                if (profile.FocusRampPerSecond.Raw > 0)
+                {
+                    fp ramp = cs.FocusTime * profile.FocusRampPerSecond;
+                    if (profile.FocusRampMax.Raw > 0 && ramp > profile.FocusRampMax) ramp = profile.FocusRampMax;
+                    damage = damage * (one + ramp);
+                }
+                if (abilityStateLookup.HasComponent(self) && abilityLookup.HasComponent(self))
+                {
+                    AbilityState abilityState = abilityStateLookup[self];
+                    if (abilityState.ImpactAttacksLeft > 0 && abilityState.ImpactTimeLeft.Raw > 0)
+                    {
+                        fp impact = abilityLookup[self].ImpactMult;
+                        if (impact.Raw > 0) damage = damage * impact;
+                        abilityState.ImpactAttacksLeft--;
+                        abilityStateLookup[self] = abilityState;
+                    }
+                }
+                profile.Damage = damage;
+                profile.Range = range;
+
+                // The cooldown keeps its overshoot, so the average rate is exactly the weapon's.
+                cs.CooldownRemaining += profile.Cooldown / speedMult;
+                if (cs.CooldownRemaining.Raw < 0) cs.CooldownRemaining = fp.zero;
+
+                byte typePlusOne = typeLookup.HasComponent(self) ? (byte)(typeLookup[self].Value + 1) : (byte)0;
+                float shooterHeight = selfFlying ? SimulationConstants.FlyingHeight : 0f;
+                float3 muzzle = MuzzlePoint(myPos.ToFloat2(), shooterHeight, myPos, t.Position, profile);
+                float2 targetXZ = t.Position.ToFloat2();
+                float targetHeight = t.IsFlying && !StatusEffects.IsGrounded(target, ref statusLookup)
+                    ? SimulationConstants.FlyingHeight : 0.5f;
+                bool flies = profile.Path != FlightPath.Instant && profile.ProjectileSpeed.Raw > 0;
+
+                firedEvents.Add(new AttackFiredEvent
+                {
+                    WorldPos = muzzle,
+                    IsHit = false,
+                    Style = profile.TracerStyle,
+                    Shape = (byte)profile.Shape,
+                    Team = (byte)team,
+                    UnitTypePlusOne = typePlusOne,
+                    Shot = flies,
+                    Air = useAir,
+                    Weapon = profile.Name,
+                });
+
+                // Every LeaveEvery-th shot of a weapon that leaves a unit behind drops one where it
+                // lands. SweepIndex counts the shots of weapons that do not sweep.
+                bool leave = false;
+                if (profile.LeaveUnitPlusOne != 0 && profile.SweepSteps == 0)
+                {
+                    int every = profile.LeaveEvery > 0 ? profile.LeaveEvery : 1;
+                    cs.SweepIndex++;
+                    if (cs.SweepIndex >= every)
+                    {
+                        cs.SweepIndex = 0;
+                        leave = true;
+                    }
+                }
+                byte ownerPlusOne = ownerLookup.HasComponent(self) ? (byte)(ownerLookup[self].Slot + 1) : profile.OwnerPlusOne;
+
+                if (flies)
+                {
+                    // Shots that do not home aim where the target will be, up to MaxLeadSeconds.
+                    fp2 aim = t.Position;
+                    fp speed = profile.ProjectileSpeed;
+                    if (profile.Path != FlightPath.Straight && velocityLookup.HasComponent(target))
+                    {
+                        fp lead = fp2.Length(t.Position - myPos) / speed;
+                        fp maxLead = fp.FromFloat(MaxLeadSeconds);
+                        if (lead > maxLead) lead = maxLead;
+                        aim = t.Position + velocityLookup[target].Value * lead;
+                    }
+                    StatusEffectApplication onHit = default;
+                    if (onHitLookup.HasComponent(self) && (!onHitLookup[self].AirOnly | useAir))
+                        onHit = onHitLookup[self].Effect;
+                    Entity shot = ecb.CreateEntity();
+                    ecb.AddComponent(shot, new InFlightProjectile
+                    {
+                        Target = target,
+                        Speed = speed,
+                        DamagePerHit = damage,
+                        HitCount = profile.HitCount,
+                        Path = profile.Path,
+                        AttackerTeam = team,
+                        Shape = profile.Shape,
+                        AoeRadius = profile.AoeRadius,
+                        Falloff = profile.Falloff,
+                        Bonuses = profile.Bonuses,
+                        TargetsAir = useAir,
+                        LaunchHeight = muzzle.y,
+                        AimHeight = targetHeight,
+                        MuzzleOffset = muzzle - new float3(myPos.ToFloat2().x, 0f, myPos.ToFloat2().y),
+                        ElapsedTime = fp.zero,
+                        LaunchPos = myPos,
+                        AimPos = aim,
+                        TotalFlightTime = fp2.Length(aim - myPos) / speed,
+                        LeaveUnitPlusOne = leave ? profile.LeaveUnitPlusOne : (byte)0,
+                        LeaveSequence = leave && haveCounter ? counter.Next++ : 0,
+                        OnHit = onHit,
+                        BounceCount = profile.BounceCount,
+                        BounceRange = profile.BounceRange,
+                        BounceDamagePct = profile.BounceDamagePct,
+                        SkipBlastRadius = profile.SkipBlastRadius,
+                        OwnerPlusOne = ownerPlusOne,
+                        PopsMarks = popperLookup.HasComponent(self),
+                        ShieldDamageMult = profile.ShieldDamageMult,
+                        Visual = profile.TracerStyle,
+                        UnitTypePlusOne = typePlusOne,
+                        Color = profile.TracerColor,
+                        WingOffset = profile.WingOffset,
+                        WingHeight = profile.WingHeight,
+                        PathWidth = profile.PathWidth,
+                        PathCycle = profile.PathCycle,
+                        ShotPath = profile.ShotPath,
+                        Attacker = self,
+                    });
+                    ecb.AddComponent(shot, new SimPosition { Value = myPos });
+                    ecb.AddComponent(shot, LocalTransform.FromPosition(muzzle));
+                    ecb.AddComponent(shot, new LocalToWorld());
+                }
+                else
+                {
+                    switch (profile.Shape)
+                    {
+                        case HitShape.Circle:
+                            ApplyInstantShape(myPos, t.Position, profile, team, useAir, self, ref candidates,
+                                ref healthLookup, ref defenseLookup, ref tagsLookup, ref onHitLookup, ref statusLookup,
+                                ref thornsLookup, ref marks, ref forcedLookup);
+                            firedEvents.Add(new AttackFiredEvent
+                            {
+                                WorldPos = new float3(targetXZ.x, targetHeight, targetXZ.y),
+                                IsHit = true,
+                                Style = profile.TracerStyle,
+                                Shape = (byte)profile.Shape,
+                                Team = (byte)team,
+                                UnitTypePlusOne = typePlusOne,
+                                Air = useAir,
+                                Weapon = profile.Name,
+                            });
+                            break;
+
+                        case HitShape.Cone:
+                        case HitShape.Line:
+                        {
+                            // A sweeping weapon turns its aim by the next of its baked turns each shot.
+                            fp2 turn = default, nextTurn = default;
+                            if (profile.SweepSteps > 0 && profile.SweepTurns.Length > 0)
+                            {
+                                int count = profile.SweepTurns.Length;
+                                int at = cs.SweepIndex % count;
+                                if (at < 0) at = 0;
+                                turn = profile.SweepTurns[at];
+                                nextTurn = profile.SweepTurns[(at + 1) % count];
+                                cs.SweepIndex = (at + 1) % count;
+                            }
+                            ApplyInstantShape(myPos, t.Position, profile, team, useAir, self, ref candidates,
+                                ref healthLookup, ref defenseLookup, ref tagsLookup, ref onHitLookup, ref statusLookup,
+                                ref thornsLookup, ref marks, ref forcedLookup, turn);
+                            fp2 aimDir = fp2.Normalize(t.Position - myPos);
+                            if (aimDir == fp2.zero) aimDir = new fp2(one, fp.zero);
+                            float2 dirNow = RotateBy(aimDir, turn).ToFloat2();
+                            float2 dirNext = RotateBy(aimDir, profile.SweepSteps > 0 ? nextTurn : turn).ToFloat2();
+                            bool cone = profile.Shape == HitShape.Cone;
+                            coneEvents.Add(new ConeLineEffectEvent
+                            {
+                                Origin = new float3(myPos.ToFloat2().x, shooterHeight, myPos.ToFloat2().y),
+                                Direction = new float3(dirNow.x, 0f, dirNow.y),
+                                NextDirection = new float3(dirNext.x, 0f, dirNext.y),
+                                Interval = (profile.Cooldown / speedMult).ToFloat(),
+                                Range = (profile.Range + profile.LineExtra).ToFloat(),
+                                AngleOrWidth = cone ? profile.ShapeAngle.ToFloat() : profile.ShapeWidth.ToFloat(),
+                                IsCone = cone,
+                                Style = profile.TracerStyle,
+                                Drop = 0f,
+                                Team = team,
+                                Color = profile.TracerColor,
+                                Tint = ConeTint(self, ref onHitLookup),
+                            });
+                            break;
+                        }
+
+                        default: // Single and Bounce: one direct hit, then the bounce chain
+                        {
+                            UnitHealth th = healthLookup[target];
+                            fp effective = profile.Bonuses.Against(target, damage, ref tagsLookup);
+                            fp preHp = CombatDamage.Pool(th);
+                            CombatDamage.Apply(ref th, effective, profile.HitCount,
+                                StatusEffects.EffectiveArmor(target, defenseLookup[target].Armor, ref statusLookup),
+                                ownerPlusOne, profile.ShieldDamageMult, 0, default, -1, profile.UnitPlusOne, effective - damage);
+                            HitRecord.Mark(ref th, gap <= fp.FromFloat(HitRecord.MeleeRange) ? HitKind.Melee : HitKind.Direct,
+                                myPos.ToFloat2(), targetXZ);
+                            if (th.Current <= fp.zero) th.IsDead = true;
+                            healthLookup[target] = th;
+
+                            if (profile.LifestealPct.Raw > 0)
+                            {
+                                fp dealt = preHp - CombatDamage.Pool(th);
+                                UnitHealth mine = healthLookup[self];
+                                if (dealt > fp.zero && !mine.IsDead)
+                                {
+                                    mine.Current += dealt * profile.LifestealPct;
+                                    if (mine.Current > mine.Max) mine.Current = mine.Max;
+                                    healthLookup[self] = mine;
+                                }
+                            }
+
+                            TryApplyOnHitEffect(self, target, ref onHitLookup, ref statusLookup, ref thornsLookup,
+                                ref marks, ref healthLookup, ref defenseLookup, myPos, t.Position,
+                                thornsCanPrick: true, targetIsFlying: t.IsFlying);
+                            Knock(target, myPos, t.Position, self, profile.Knockback, ref forcedLookup);
+
+                            if (profile.TracerStyle != 0 || profile.Shape == HitShape.Bounce)
+                            {
+                                laserEvents.Add(new LaserTracerEvent
+                                {
+                                    From = muzzle,
+                                    To = new float3(targetXZ.x, targetHeight, targetXZ.y),
+                                    Team = team,
+                                    Style = profile.TracerStyle,
+                                    ShotPath = profile.ShotPath,
+                                    PathWidth = profile.PathWidth,
+                                    PathCycle = profile.PathCycle,
+                                    Rhythm = profile.Rhythm,
+                                    Color = profile.TracerColor,
+                                });
+                            }
+                            if (profile.Shape == HitShape.Bounce && profile.BounceCount > 0)
+                            {
+                                ApplyBounceChain(self, target, t.Position, team, useAir, profile, ref candidates,
+                                    ref healthLookup, ref defenseLookup, ref tagsLookup, ref onHitLookup, ref statusLookup,
+                                    ref thornsLookup, ref marks, ref forcedLookup, laserEvents);
+                            }
+                            firedEvents.Add(new AttackFiredEvent
+                            {
+                                WorldPos = new float3(targetXZ.x, targetHeight, targetXZ.y),
+                                IsHit = true,
+                                Style = profile.TracerStyle,
+                                Shape = (byte)profile.Shape,
+                                Team = (byte)team,
+                                UnitTypePlusOne = typePlusOne,
+                                Air = useAir,
+                                Weapon = profile.Name,
+                            });
+                            break;
+                        }
+                    }
+
+                    if (leave && haveCatalog && haveCounter)
+                        SpawnLeftUnit(ref ecb, catalog, overrides, (byte)(profile.LeaveUnitPlusOne - 1), team,
+                            t.Position, ownerPlusOne, ref counter);
+                }
+
+                // A weapon that retargets after each hit drops its target, so the next step searches.
+                if (profile.RetargetAfterHit) cs.Target = Entity.Null;
+                combatLookup[self] = cs;
+
+                // A suicide weapon spends its wielder.
+                if (profile.SuicideOnAttack)
+                {
+                    UnitHealth mine = healthLookup[self];
+                    mine.Current = fp.zero;
+                    mine.IsDead = true;
+                    mine.LastHitKind = (byte)HitKind.Death;
+                    healthLookup[self] = mine;
+                }
+            }
+
+            if (haveCounter) SystemAPI.SetComponent(counterEntity, counter);
+            order.Dispose();
+            grid.Dispose();
+            indexOf.Dispose();
+            candidates.Dispose();
+        }
+
+        /// <summary>True while a held target is still worth keeping: alive and targetable this step,
+        /// not an objective (those are re-searched every step so units win over buildings unless
+        /// it is the allowed one and nothing else is near), and within reach of a weapon that can
+        /// hit it.</summary>
+        static bool IsStillValid(Entity target, fp2 myPos, fp myRadius, TeamID team, UnitAttackStats stats,
+                                 Entity allowedObjective, ref NativeList<UnitSnapshot> candidates,
+                                 ref NativeHashMap<Entity, int> indexOf, ref ComponentLookup<UnitHealth> healthLookup,
+                                 ref ComponentLookup<Objective> objectiveLookup, ref ComponentLookup<UnitCollider> colliderLookup)
+        {
+            if (!indexOf.TryGetValue(target, out int idx)) return false;
+            if (healthLookup[target].IsDead) return false;
+            UnitSnapshot c = candidates[idx];
+            if (c.Team == team) return false;
+            if (objectiveLookup.HasComponent(target)) return false;
+            if (c.IsCloaked && (c.DetectedMask & (1 << (byte)team)) == 0) return false;
+            AttackProfile profile = c.IsFlying ? stats.Air : stats.Ground;
+            if (c.IsBoth && !profile.CanAttack) profile = c.IsFlying ? stats.Ground : stats.Air;
+            if (!profile.CanAttack) return false;
+            fp reach = stats.AggroRange > profile.Range ? stats.AggroRange : profile.Range;
+            fp targetRadius = colliderLookup.HasComponent(target) ? fp.FromFloat(colliderLookup[target].Radius) : fp.zero;
+            return fp2.Length(c.Position - myPos) - myRadius - targetRadius <= reach;
+        }
+
+        /// <summary>Spawns the unit a weapon leaves behind (catalog index unitType) at position.</summary>
+        static void SpawnLeftUnit(ref EntityCommandBuffer ecb, DynamicBuffer<UnitCatalogEntry> catalog,
+                                  DynamicBuffer<UnitStatOverride> overrides, byte unitType, TeamID team, fp2 position,
+                                  byte ownerPlusOne, ref SpawnCounter counter)
+        {
+            if (unitType >= catalog.Length || unitType >= overrides.Length) return;
+            UnitStatOverride ov = overrides[unitType];
+            if (!ov.HasOverride) return;
+            UnitSpawnUtil.SpawnUnit(ref ecb, catalog[unitType].Prefab, unitType, true, ov,
+                ov.Flight.IsFlying ? SimulationConstants.FlyingHeight : 0f, team, position, ref counter,
+                ov.Attack, default(UnitAbility), default(StatusEffectApplication), default(fp), ownerPlusOne, true);
         }
 
         /// <summary>One round of an aimed area attack. A circle is centred on targetPos. For a

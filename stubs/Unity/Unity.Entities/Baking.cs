@@ -82,7 +82,7 @@ namespace Unity.Entities
         {
             if (!Primary.ContainsKey(go) && !SceneObjects.Contains(go))
             {
-                return SceneBaking.BakePrefab(this, go);
+                return SceneBaking.BakePrefab(this, go, flags);
             }
             Usage[go] = Usage.TryGetValue(go, out TransformUsageFlags old) ? old | flags : flags;
             return Primary[go];
@@ -121,7 +121,7 @@ namespace Unity.Entities
         }
 
         /// <summary>Bakes a GameObject outside the scene as a prefab (once per world) and returns its root entity.</summary>
-        internal static Entity BakePrefab(BakingContext scene, GameObject prefab)
+        internal static Entity BakePrefab(BakingContext scene, GameObject prefab, TransformUsageFlags flags)
         {
             if (scene.Prefabs.TryGetValue(prefab, out Entity existing) && scene.Manager.Exists(existing))
             {
@@ -137,6 +137,7 @@ namespace Unity.Entities
             }
             Entity root = context.Primary[prefab];
             scene.Prefabs[prefab] = root;
+            context.Usage[prefab] = flags;
             BakeObjects(context, objects, true);
             DynamicBuffer<LinkedEntityGroup> group = context.Manager.AddBuffer<LinkedEntityGroup>(root);
             foreach (GameObject go in objects)

@@ -8,6 +8,10 @@ namespace Unity.Entities
     public struct BlobArray<T> where T : struct
     {
         internal T[] items;
+
+        public ref T this[int index] => ref items[index];
+
+        public int Length => items == null ? 0 : items.Length;
     }
 
     /// <summary>The writable view of a BlobArray while its blob is being built.</summary>
@@ -27,6 +31,10 @@ namespace Unity.Entities
     public struct BlobAssetReference<T> where T : struct
     {
         internal BlobBuilder.Root<T> root;
+
+        public bool IsCreated => root != null;
+
+        public ref T Value => ref root.Value;
     }
 
     /// <summary>Builds a blob: a root struct plus the arrays allocated inside it.</summary>

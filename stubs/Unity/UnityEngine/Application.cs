@@ -100,6 +100,17 @@ namespace UnityEngine
         /// <summary>Raised when focus changes (never, here: there is no window).</summary>
         public static event Action<bool> focusChanged;
 
+        /// <summary>The handler of logMessageReceived.</summary>
+        public delegate void LogCallback(string condition, string stackTrace, LogType type);
+
+        /// <summary>Raised for every line logged through Debug.</summary>
+        public static event LogCallback logMessageReceived;
+
+        internal static void RaiseLogMessage(string text, string stackTrace, LogType type)
+        {
+            logMessageReceived?.Invoke(text, stackTrace, type);
+        }
+
         /// <summary>Asks the loop to end at the end of this frame with exit code 0.</summary>
         public static void Quit()
         {
@@ -147,6 +158,7 @@ namespace UnityEngine
         internal static void Reset()
         {
             wantsToQuit = null;
+            logMessageReceived = null;
             focusChanged = null;
             targetFrameRateValue = -1;
             runInBackground = false;

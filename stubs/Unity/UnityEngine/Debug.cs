@@ -51,6 +51,20 @@ namespace UnityEngine
                 }
             }
             EngineHost.RaiseLog(text, type);
+            LogType logType = type == EngineHost.LogKind.Message ? LogType.Log
+                : type == EngineHost.LogKind.Warning ? LogType.Warning
+                : type == EngineHost.LogKind.Error ? LogType.Error : LogType.Exception;
+            Application.RaiseLogMessage(text, (message as Exception)?.StackTrace ?? string.Empty, logType);
         }
+    }
+
+    /// <summary>The kind of a logged line.</summary>
+    public enum LogType
+    {
+        Error = 0,
+        Assert = 1,
+        Warning = 2,
+        Log = 3,
+        Exception = 4
     }
 }

@@ -9,12 +9,36 @@ namespace UnityEngine
 
         /// <summary>Height in pixels.</summary>
         public static int height { get; internal set; } = 1080;
+
+        /// <summary>The desktop's size.</summary>
+        public static Resolution currentResolution => new Resolution { width = 1920, height = 1080 };
+
+        /// <summary>The window mode; kept as set.</summary>
+        public static FullScreenMode fullScreenMode { get; set; } = FullScreenMode.FullScreenWindow;
+
+        /// <summary>Resizes the (absent) window: the size becomes Screen.width/height.</summary>
+        public static void SetResolution(int width, int height, FullScreenMode mode)
+        {
+            Screen.width = width;
+            Screen.height = height;
+            fullScreenMode = mode;
+        }
+    }
+
+    /// <summary>A display size.</summary>
+    public struct Resolution
+    {
+        public int width;
+        public int height;
     }
 
     /// <summary>Window modes (the game compares stored settings with FullScreenWindow, Unity's borderless mode).</summary>
     public enum FullScreenMode
     {
-        FullScreenWindow = 1
+        ExclusiveFullScreen = 0,
+        FullScreenWindow = 1,
+        MaximizedWindow = 2,
+        Windowed = 3
     }
 
     /// <summary>How the mouse cursor is held.</summary>
