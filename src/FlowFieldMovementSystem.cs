@@ -15,8 +15,7 @@ using Unity.Transforms;
 ///     released (it is released once it engages or takes damage), scaled by MoveSpeedPct effects.
 ///     Rooted units stand still; units in a forced move (Airborne, or ForcedMove time left) are
 ///     moved by ForcedMoveSystem instead.
-///   - A unit stops while CombatState says it is in attack range, and never walks closer to the
-///     objective than its ground attack range plus both bodies' radii.
+///   - A unit stops while CombatState says it is in attack range.
 ///   - Writes SimPosition, SimVelocity and LocalTransform (x/z from the sim, height kept, facing
 ///     the way it walks).
 ///
@@ -43,7 +42,6 @@ public partial struct FlowFieldMovementSystem : ISystem
         }
         var positionLookup = SystemAPI.GetComponentLookup<SimPosition>(true);
         var objectiveLookup = SystemAPI.GetComponentLookup<Objective>(true);
-        var colliderLookup = SystemAPI.GetComponentLookup<UnitCollider>(true);
         if (goalA == Entity.Null || !positionLookup.HasComponent(goalA)) goalA = FindMainBase(ref state, TeamID.B);
         if (goalB == Entity.Null || !positionLookup.HasComponent(goalB)) goalB = FindMainBase(ref state, TeamID.A);
 
@@ -52,7 +50,6 @@ public partial struct FlowFieldMovementSystem : ISystem
         var combatLookup = SystemAPI.GetComponentLookup<CombatState>(true);
         var formationLookup = SystemAPI.GetComponentLookup<FormationSpeed>();
         var flightLookup = SystemAPI.GetComponentLookup<UnitFlight>(true);
-        var attackLookup = SystemAPI.GetComponentLookup<UnitAttackStats>(true);
         var forcedLookup = SystemAPI.GetComponentLookup<ForcedMove>(true);
         var velocityLookup = SystemAPI.GetComponentLookup<SimVelocity>();
         var effectLookup = SystemAPI.GetBufferLookup<ActiveStatusEffect>(true);
@@ -102,18 +99,6 @@ public partial struct FlowFieldMovementSystem : ISystem
                 fp2 direction = fp2.zero;
                 bool haveGoal = goal != Entity.Null && positionLookup.HasComponent(goal);
                 fp2 goalPos = haveGoal ? positionLookup[goal].Value : fp2.zero;
-                if (haveGoal)
-                {
-                    // Stop short of the objective at attack reach.
-                    fp reach = colliderLookup.HasComponent(goal) ? fp.FromFloat(colliderLookup[goal].Radius) : fp.zero;
-                    if (colliderLookup.HasComponent(entity)) reach += fp.FromFloat(colliderLookup[entity].Radius);
-                    if (attackLookup.HasComponent(entity) && attackLookup[entity].Ground.CanAttack) reach += attackLookup[entity].Ground.Range;
-                    fp distance = fp2.Length(goalPos - pos);
-                    fp room = distance - reach;
-                    if (room.Raw <= 0) step = fp.zero;
-                    else if (room < step) step = room;
-                }
-
                 if (step.Raw > 0)
                 {
                     fp homeIn = haveGoal && objectiveLookup.HasComponent(goal)

@@ -1188,6 +1188,8 @@ public class LockstepClient : MonoBehaviour
 
     void SetWindowTitleSafe(string title)
     {
+        // SetWindowText is Windows-only; other platforms keep their window title.
+        if (Application.platform != RuntimePlatform.WindowsPlayer && Application.platform != RuntimePlatform.WindowsEditor) return;
         SetWindowText(Process.GetCurrentProcess().MainWindowHandle, title);
     }
 
@@ -1364,11 +1366,21 @@ public class LockstepClient : MonoBehaviour
         int races = Mathf.Max(1, RaceCatalog.All.Length);
         // Any team value other than 0 is treated as team 1. A race outside the catalog is rolled.
         var c = new ComputerSeat { Team = team == 0 ? 0 : 1,
-            Race = race >= 0 && race < races ? race : UnityEngine.Random.Range(0, races) };
+            Race = race >= 0 && race < races ? race : RollComputerRace() };
         // Its own connection, because the server seats one player per connection.
         c.Conn = driver.Connect(serverEndpoint);
         computers.Add(c);
         return true;
+    }
+
+    /// <summary>A random implemented race, as the relay's random race gives (a computer fields no units
+    /// of the others); race 0 when none is implemented.</summary>
+    static int RollComputerRace()
+    {
+        var playable = new List<int>();
+        for (int r = 0; r < RaceCatalog.All.Length; r++)
+            if (RaceCatalog.All[r].implemented) playable.Add(r);
+        return playable.Count > 0 ? playable[UnityEngine.Random.Range(0, playable.Count)] : 0;
     }
 
     /// <summary>Seated computers' race, updated on its own connection so it shows on its card.</summary>
@@ -1379,7 +1391,7 @@ public class LockstepClient : MonoBehaviour
         {
             if (c.PlayerId != playerId) continue;
             int races = Mathf.Max(1, RaceCatalog.All.Length);
-            c.Race = race >= 0 && race < races ? race : UnityEngine.Random.Range(0, races);
+            c.Race = race >= 0 && race < races ? race : RollComputerRace();
             if (c.Seated) SendComputerRacePreview(c);
             return true;
         }
@@ -2258,6 +2270,7 @@ public class LockstepClient : MonoBehaviour
         displayLabel = spectator ? "Spectator" : "Versus AI";
         PlayerId = 0; LocalTeam = TeamID.A; RosterComplete = true;
         aiPerTeam = Mathf.Clamp(perTeam, 1, 3);
+        recordedPlayersPerTeam = (byte)aiPerTeam;
 
         aiMask = 0;
         int seed = Environment.TickCount;
@@ -2327,6 +2340,20 @@ public class LockstepClient : MonoBehaviour
         for (int i = 0; i < steps; i++) StepVersusAiTick();
     }
 
+    /// <summary>The orders each seat gave on the local tick being stepped, for the replay.</summary>
+    readonly List<InputCommand>[] localBundle =
+    {
+        new List<InputCommand>(), new List<InputCommand>(), new List<InputCommand>(),
+        new List<InputCommand>(), new List<InputCommand>(), new List<InputCommand>(),
+    };
+
+    /// <summary>Applies one order of a local match and keeps it for this tick's replay record.</summary>
+    void PlayLocal(InputCommand cmd, int seat)
+    {
+        ProcessCommand(cmd, seat);
+        localBundle[seat].Add(cmd);
+    }
+
     void StepVersusAiTick()
     {
         ApplyDisconnectMask(aiMask);
@@ -2336,12 +2363,12 @@ public class LockstepClient : MonoBehaviour
             // Every seat's race is selected on the first tick.
             for (int i = 0; i < 6; i++)
                 if (aiSeatRace[i] >= 0)
-                    ProcessCommand(new InputCommand { Team = i < 3 ? TeamID.A : TeamID.B,
+                    PlayLocal(new InputCommand { Team = i < 3 ? TeamID.A : TeamID.B,
                         Type = CommandType.SelectRace, ParamA = aiSeatRace[i] }, i);
         }
 
         // The queue is cleared either way, so a spectator's orders do not build up.
-        if (!IsSpectator) foreach (var c in pendingLocalCommands) ProcessCommand(c, 0);   // a spectator's are discarded
+        if (!IsSpectator) foreach (var c in pendingLocalCommands) PlayLocal(c, 0);   // a spectator's are discarded
         pendingLocalCommands.Clear();
 
         if (aiBase >= 0)
@@ -2355,7 +2382,7 @@ public class LockstepClient : MonoBehaviour
                 // A seat's reasoning, logged when the thinking flag is on.
                 if (aiScratch.Count > 0 && PlayerPrefs.GetInt("cs_ai_thinking", 0) == 1)
                     UnityEngine.Debug.Log($"[VersusAI seat {seat}] {aiBrains[seat].Thought}");
-                foreach (var c in aiScratch) ProcessCommand(c, seat);
+                foreach (var c in aiScratch) PlayLocal(c, seat);
                 if (aiBrains[seat].Says.Count > 0)
                 {
                     foreach (var line in aiBrains[seat].Says)
@@ -2365,6 +2392,10 @@ public class LockstepClient : MonoBehaviour
             }
         }
 
+        // Recorded as a confirmed tick is, so a local match keeps a replay too.
+        var bundle = new InputCommand[6][];
+        for (int s = 0; s < 6; s++) { bundle[s] = localBundle[s].ToArray(); localBundle[s].Clear(); }
+        recordedTicks.Add(new ReplayTick { DisconnectMask = aiMask, Bundle = bundle });
         fixedStepGroup.Update();
 
         // The first tick with every race chosen becomes the base. The brains count their thinking

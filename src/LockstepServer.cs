@@ -1425,7 +1425,7 @@ public class LockstepServer : MonoBehaviour
             if (!assigned[i] || disconnected[i]) continue;
             if (channel == (byte)ChatChannel.Team && (i < 3 != from < 3)) continue; // walls hold here too
             if (driver.BeginSend(reliablePipeline, connections[i], out var writer) != 0) continue;
-            writer.WriteByte((byte)MessageType.Chat);
+            writer.WriteByte((byte)MessageType.ChatBroadcast);
             writer.WriteByte((byte)from);
             writer.WriteByte(channel);
             StringWire.WriteLongString(ref writer, message);
@@ -1460,7 +1460,7 @@ public class LockstepServer : MonoBehaviour
         {
             if (!assigned[i] || disconnected[i] || i < 3 != from < 3) continue;
             if (driver.BeginSend(reliablePipeline, connections[i], out var writer) != 0) continue;
-            writer.WriteByte((byte)MessageType.Ping);
+            writer.WriteByte((byte)MessageType.PingBroadcast);
             writer.WriteByte((byte)from);
             writer.WriteByte(kind);
             writer.WriteFloat(x);
@@ -1472,7 +1472,7 @@ public class LockstepServer : MonoBehaviour
     void SendRacePreview(NetworkConnection conn, int aboutPlayer)
     {
         driver.BeginSend(reliablePipeline, conn, out var writer);
-        writer.WriteByte((byte)MessageType.RacePreview);
+        writer.WriteByte((byte)MessageType.RacePreviewBroadcast);
         writer.WriteByte((byte)aboutPlayer);
         // A hidden pick is sent as nothing; only whether it is locked is shown.
         writer.WriteByte(previewHidden[aboutPlayer] ? (byte)255 : previewHovered[aboutPlayer]);

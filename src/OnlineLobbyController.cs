@@ -513,8 +513,11 @@ public class OnlineLobbyController : MonoBehaviour
         TutorialPlan.Option option = TutorialPlan.Options[index];
         TutorialPlan.ChosenFirstStep = option.FirstStep;
         GhostScript board = GhostScript.Load(option.GhostId);
+        // The demonstrator plays the player's seat as the Earthlings, the race every lesson uses.
+        GhostScript demo = GhostScript.Load(option.GhostId);
+        if (demo != null) demo.Data.race = "earthlings";
         mainMenuRootElement.style.display = DisplayStyle.None;
-        lockstepClient.StartTutorial(board, board, option.TakeoverSeconds * MatchPhase.TicksPerSecond, option.RacePicked);
+        lockstepClient.StartTutorial(demo, board, option.TakeoverSeconds * MatchPhase.TicksPerSecond, option.RacePicked);
     }
 
     void OnBrowseGamesClicked()
@@ -1335,9 +1338,11 @@ public class OnlineLobbyController : MonoBehaviour
             ? "Official server" : address;
     }
 
-    static string QuickMatchAddress()
+    // The quick-match server: the official one on the account server's list.
+    string QuickMatchAddress()
     {
-        return "lobby.example";
+        ServerBrowser.Row official = servers.Rows.Find(r => r.Info.official);
+        return official != null ? official.Info.host : "lobby.example";
     }
 
     // A full server is reported to the browser; any other refusal is read out as it was said.

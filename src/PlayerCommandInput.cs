@@ -171,7 +171,6 @@ public class PlayerCommandInput : MonoBehaviour
     SelectedUnitPanel unitPanel;
     GameMenu gameMenu;
     SpectatorBar spectatorBar;
-    ReplayBar replayBar;
     SandboxController sandbox;
     BroadcastOverlay broadcast;
     TutorialController tutorial;
@@ -1189,9 +1188,10 @@ public class PlayerCommandInput : MonoBehaviour
         gameMenu.SetReplay(client.IsReplay);
         bool watching = client.IsSpectator || client.IsWatchingOnline;
         spectatorBar = watching && !client.IsReplay ? new SpectatorBar(root, client) : null;
-        replayBar = client.IsReplay ? new ReplayBar(root, client) : null;
         sandbox = client.IsSandbox ? new SandboxController(root, client) : null;
         tutorial = client.IsTutorial ? new TutorialController(root, client) : null;
+        // A lesson left unfinished keeps its limits until a match without the tutorial lifts them.
+        if (tutorial == null) TutorialGate.ClearLimits();
         broadcast = BroadcastMode.Active && watching ? new BroadcastOverlay(root, client) : null;
         commandCard?.BringToFront();
         Debug.Log($"[PlayerCommandInput] match HUD made (seat {Seat}{(client.IsReplay ? ", replay" : "")}{(watching ? ", watching" : "")}{(client.IsSandbox ? ", sandbox" : "")})");
@@ -1226,7 +1226,7 @@ public class PlayerCommandInput : MonoBehaviour
         chat.Update(!GameMenu.IsOpen && !Encyclopedia.IsOpen && client.PlayerId != 255, minimapPanel);
         pingMarkers.Update(cam, minimap);
         spectatorBar?.Tick();
-        replayBar?.Tick();
+        if (sandbox == null && client.IsSandbox) sandbox = new SandboxController(hudRoot, client);   // a replay taken over
         sandbox?.Tick();
         tutorial?.Tick();
         broadcast?.Tick(true);

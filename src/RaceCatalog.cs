@@ -26,6 +26,8 @@ public static class RaceCatalog {
             cached = parsed != null && parsed.races != null && parsed.races.Length > 0
                 ? parsed.races
                 : new[] { new RaceDef { id = "earthlings", displayName = "Earthlings", implemented = true } };
+            if (parsed != null && cached == parsed.races)
+                Debug.Log($"[RaceCatalog] read {cached.Length} races from Resources/Races/races.json");
             // Only a warning: all races are still returned, so the UI must cap selection at eight
             // itself.
             if (cached.Length > 8)

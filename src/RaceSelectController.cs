@@ -615,7 +615,11 @@ public partial class RaceSelectController : MonoBehaviour
 
         if (autoPick)
         {
-            // Dev shortcut: pick a race immediately and keep the select panel closed.
+            // Dev shortcut: pick a race immediately and keep the select panel closed; with its
+            // Start button out of reach, the lock is told to the lobby and the leader starts as
+            // soon as the lobby can.
+            SendPreviewIfChanged();
+            OnStartClicked();
             rootElement.style.display = DisplayStyle.None;
             return;
         }

@@ -907,15 +907,25 @@ public class SelfPlayRunner : MonoBehaviour
                 aiScratch.Clear();
                 seatBrain[s].Think(since, aiScratch);
                 foreach (InputCommand cmd in aiScratch) { Issue(cmd, s); }
+                LogSays(seatBrain[s], s);
             }
             return;
         }
         aiScratch.Clear();
         brainA.Think(since, aiScratch);
         foreach (InputCommand cmd in aiScratch) { Issue(cmd, PlayerA); }
+        LogSays(brainA, PlayerA);
         aiScratch.Clear();
         brainB.Think(since, aiScratch);
         foreach (InputCommand cmd in aiScratch) { Issue(cmd, PlayerB); }
+        LogSays(brainB, PlayerB);
+    }
+
+    /// <summary>There is no chat here: a brain's lines go to the log, and the list is cleared as a chat sender would.</summary>
+    static void LogSays(VersusAiBrain brain, int seat)
+    {
+        foreach (string line in brain.Says) { Debug.Log("[SelfPlay] seat " + seat + " says: " + line); }
+        brain.Says.Clear();
     }
 
     /// <summary>Apply one command, and tally what it places so the result can say what was bought.</summary>

@@ -42,13 +42,15 @@ public static class Scenes
 
         new GameObject("HUD").AddComponent<PanelRenderer>();
 
+        // The online lobby wakes before the network objects: a -directory= launch calls it from NetworkRoleBootstrap.Awake.
+        var onlineLobby = new GameObject("OnlineLobby").AddComponent<OnlineLobbyController>();
         var network = new GameObject("Network");
         var server = network.AddComponent<LockstepServer>();
         var client = network.AddComponent<LockstepClient>();
         var bootstrap = network.AddComponent<NetworkRoleBootstrap>();
         Set(bootstrap, "lockstepServer", server);
         Set(bootstrap, "lockstepClient", client);
-        Set(new GameObject("OnlineLobby").AddComponent<OnlineLobbyController>(), "lockstepClient", client);
+        Set(onlineLobby, "lockstepClient", client);
 
         new GameObject("MatchEndUI").AddComponent<MatchEndUI>();
         new GameObject("PlayerCommandInput").AddComponent<PlayerCommandInput>();

@@ -367,7 +367,9 @@ namespace AccountServer
                 party.GamePort = 0;
                 party.GameName = string.Empty;
             }
-            party.GameStamp++;
+            // The announcement's server time (followers skip ones over two minutes old), still a
+            // new value on a second announcement within the same second.
+            party.GameStamp = Math.Max(Now, party.GameStamp + 1);
             return Reply.Ok();
         }
 

@@ -31,7 +31,7 @@ using Unity.Transforms;
         }
 
         /// <summary>
-        /// One combat step. Clears last step's event buffers, snapshots every living targetable
+        /// One combat step. Clears last step's shot events, snapshots every living targetable
         /// unit into a spatial grid, then lets each armed unit (in SimOrderKey order) keep or pick
         /// a target, set CombatState.InAttackRange, count down its cooldown and, when ready, fire:
         /// instant weapons resolve here (single hit, bounce chain, circle, cone, line), flying
@@ -42,11 +42,10 @@ using Unity.Transforms;
             DynamicBuffer<AttackFiredEvent> firedEvents = SystemAPI.GetSingletonBuffer<AttackFiredEvent>();
             DynamicBuffer<ConeLineEffectEvent> coneEvents = SystemAPI.GetSingletonBuffer<ConeLineEffectEvent>();
             DynamicBuffer<LaserTracerEvent> laserEvents = SystemAPI.GetSingletonBuffer<LaserTracerEvent>();
-            // Cleared each step: the visuals read what the last step wrote, and in batch mode
-            // (no visuals) the buffers would otherwise grow for the whole match.
+            // The shot events are cleared each step: in batch mode (no listener) they would
+            // otherwise grow for the whole match. The tracer and cone events are left to their
+            // visual systems, which drain them once a frame, so every step of the frame is drawn.
             firedEvents.Clear();
-            coneEvents.Clear();
-            laserEvents.Clear();
 
             if (SystemAPI.TryGetSingleton(out MatchState match) && match.MatchOver) return;
 

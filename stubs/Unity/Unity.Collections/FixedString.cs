@@ -1,10 +1,11 @@
 // Stands in for Unity (Unity.Collections: FixedString32Bytes, FixedString64Bytes, FixedString128Bytes).
 using System;
+using System.Runtime.InteropServices;
 using System.Text;
 
 namespace Unity.Collections
 {
-    /// <summary>Shared UTF-8 copying for the fixed strings.</summary>
+    /// <summary>Shared UTF-8 copying, reading and hashing for the fixed strings.</summary>
     internal static unsafe class FixedStringUtf8
     {
         static readonly UTF8Encoding Strict = new UTF8Encoding(false, false);
@@ -29,13 +30,32 @@ namespace Unity.Collections
             return true;
         }
 
-        public static string Read(byte* bytes, int length) => length == 0 ? string.Empty : Encoding.UTF8.GetString(bytes, length);
+        /// <summary>
+        /// Copies source into the bytes of the fixed string typeName and returns its length in bytes; throws
+        /// ArgumentException when its UTF-8 form is longer than maxBytes.
+        /// </summary>
+        public static ushort Copy(string source, ref byte bytes, int maxBytes, string typeName)
+        {
+            fixed (byte* p = &bytes)
+            {
+                if (!TryWrite(source, p, maxBytes, out int written))
+                {
+                    throw new ArgumentException($"{typeName}: Truncation while copying \"{source}\" (more than {maxBytes} UTF-8 bytes)");
+                }
+                return (ushort)written;
+            }
+        }
+
+        /// <summary>The first length bytes from bytes on.</summary>
+        public static ReadOnlySpan<byte> Used(ref byte bytes, int length) => MemoryMarshal.CreateReadOnlySpan(ref bytes, length);
+
+        public static string Read(ReadOnlySpan<byte> bytes) => bytes.Length == 0 ? string.Empty : Encoding.UTF8.GetString(bytes);
 
         /// <summary>A hash of the bytes, the same in every process.</summary>
-        public static int Hash(byte* bytes, int length)
+        public static int Hash(ReadOnlySpan<byte> bytes)
         {
             uint h = 2166136261u;
-            for (int i = 0; i < length; i++)
+            for (int i = 0; i < bytes.Length; i++)
             {
                 h = (h ^ bytes[i]) * 16777619u;
             }
@@ -60,14 +80,7 @@ namespace Unity.Collections
         public FixedString32Bytes(string source)
         {
             this = default;
-            fixed (byte* p = bytes)
-            {
-                if (!FixedStringUtf8.TryWrite(source, p, UTF8MaxLengthInBytes, out int written))
-                {
-                    throw new ArgumentException($"FixedString32Bytes: Truncation while copying \"{source}\" (more than 29 UTF-8 bytes)");
-                }
-                utf8LengthInBytes = (ushort)written;
-            }
+            utf8LengthInBytes = FixedStringUtf8.Copy(source, ref bytes[0], UTF8MaxLengthInBytes, nameof(FixedString32Bytes));
         }
 
         public static implicit operator FixedString32Bytes(string s) => new FixedString32Bytes(s);
@@ -79,46 +92,16 @@ namespace Unity.Collections
 
         public bool IsEmpty => utf8LengthInBytes == 0;
 
-        public override string ToString()
-        {
-            fixed (byte* p = bytes)
-            {
-                return FixedStringUtf8.Read(p, utf8LengthInBytes);
-            }
-        }
+        public override string ToString() => FixedStringUtf8.Read(FixedStringUtf8.Used(ref bytes[0], utf8LengthInBytes));
 
-        public bool Equals(FixedString32Bytes other)
-        {
-            if (utf8LengthInBytes != other.utf8LengthInBytes)
-            {
-                return false;
-            }
-            fixed (byte* a = bytes)
-            {
-                byte* b = other.bytes;
-                return new ReadOnlySpan<byte>(a, utf8LengthInBytes).SequenceEqual(new ReadOnlySpan<byte>(b, utf8LengthInBytes));
-            }
-        }
+        public bool Equals(FixedString32Bytes other) => FixedStringUtf8.Used(ref bytes[0], utf8LengthInBytes).SequenceEqual(FixedStringUtf8.Used(ref other.bytes[0], other.utf8LengthInBytes));
 
         /// <summary>Orders by the UTF-8 bytes.</summary>
-        public int CompareTo(FixedString32Bytes other)
-        {
-            fixed (byte* a = bytes)
-            {
-                byte* b = other.bytes;
-                return new ReadOnlySpan<byte>(a, utf8LengthInBytes).SequenceCompareTo(new ReadOnlySpan<byte>(b, other.utf8LengthInBytes));
-            }
-        }
+        public int CompareTo(FixedString32Bytes other) => FixedStringUtf8.Used(ref bytes[0], utf8LengthInBytes).SequenceCompareTo(FixedStringUtf8.Used(ref other.bytes[0], other.utf8LengthInBytes));
 
         public override bool Equals(object obj) => obj is FixedString32Bytes other && Equals(other);
 
-        public override int GetHashCode()
-        {
-            fixed (byte* p = bytes)
-            {
-                return FixedStringUtf8.Hash(p, utf8LengthInBytes);
-            }
-        }
+        public override int GetHashCode() => FixedStringUtf8.Hash(FixedStringUtf8.Used(ref bytes[0], utf8LengthInBytes));
 
         public static bool operator ==(FixedString32Bytes a, FixedString32Bytes b) => a.Equals(b);
         public static bool operator !=(FixedString32Bytes a, FixedString32Bytes b) => !a.Equals(b);
@@ -141,14 +124,7 @@ namespace Unity.Collections
         public FixedString64Bytes(string source)
         {
             this = default;
-            fixed (byte* p = bytes)
-            {
-                if (!FixedStringUtf8.TryWrite(source, p, UTF8MaxLengthInBytes, out int written))
-                {
-                    throw new ArgumentException($"FixedString64Bytes: Truncation while copying \"{source}\" (more than 61 UTF-8 bytes)");
-                }
-                utf8LengthInBytes = (ushort)written;
-            }
+            utf8LengthInBytes = FixedStringUtf8.Copy(source, ref bytes[0], UTF8MaxLengthInBytes, nameof(FixedString64Bytes));
         }
 
         public static implicit operator FixedString64Bytes(string s) => new FixedString64Bytes(s);
@@ -160,46 +136,16 @@ namespace Unity.Collections
 
         public bool IsEmpty => utf8LengthInBytes == 0;
 
-        public override string ToString()
-        {
-            fixed (byte* p = bytes)
-            {
-                return FixedStringUtf8.Read(p, utf8LengthInBytes);
-            }
-        }
+        public override string ToString() => FixedStringUtf8.Read(FixedStringUtf8.Used(ref bytes[0], utf8LengthInBytes));
 
-        public bool Equals(FixedString64Bytes other)
-        {
-            if (utf8LengthInBytes != other.utf8LengthInBytes)
-            {
-                return false;
-            }
-            fixed (byte* a = bytes)
-            {
-                byte* b = other.bytes;
-                return new ReadOnlySpan<byte>(a, utf8LengthInBytes).SequenceEqual(new ReadOnlySpan<byte>(b, utf8LengthInBytes));
-            }
-        }
+        public bool Equals(FixedString64Bytes other) => FixedStringUtf8.Used(ref bytes[0], utf8LengthInBytes).SequenceEqual(FixedStringUtf8.Used(ref other.bytes[0], other.utf8LengthInBytes));
 
         /// <summary>Orders by the UTF-8 bytes.</summary>
-        public int CompareTo(FixedString64Bytes other)
-        {
-            fixed (byte* a = bytes)
-            {
-                byte* b = other.bytes;
-                return new ReadOnlySpan<byte>(a, utf8LengthInBytes).SequenceCompareTo(new ReadOnlySpan<byte>(b, other.utf8LengthInBytes));
-            }
-        }
+        public int CompareTo(FixedString64Bytes other) => FixedStringUtf8.Used(ref bytes[0], utf8LengthInBytes).SequenceCompareTo(FixedStringUtf8.Used(ref other.bytes[0], other.utf8LengthInBytes));
 
         public override bool Equals(object obj) => obj is FixedString64Bytes other && Equals(other);
 
-        public override int GetHashCode()
-        {
-            fixed (byte* p = bytes)
-            {
-                return FixedStringUtf8.Hash(p, utf8LengthInBytes);
-            }
-        }
+        public override int GetHashCode() => FixedStringUtf8.Hash(FixedStringUtf8.Used(ref bytes[0], utf8LengthInBytes));
 
         public static bool operator ==(FixedString64Bytes a, FixedString64Bytes b) => a.Equals(b);
         public static bool operator !=(FixedString64Bytes a, FixedString64Bytes b) => !a.Equals(b);
@@ -222,14 +168,7 @@ namespace Unity.Collections
         public FixedString128Bytes(string source)
         {
             this = default;
-            fixed (byte* p = bytes)
-            {
-                if (!FixedStringUtf8.TryWrite(source, p, UTF8MaxLengthInBytes, out int written))
-                {
-                    throw new ArgumentException($"FixedString128Bytes: Truncation while copying \"{source}\" (more than 125 UTF-8 bytes)");
-                }
-                utf8LengthInBytes = (ushort)written;
-            }
+            utf8LengthInBytes = FixedStringUtf8.Copy(source, ref bytes[0], UTF8MaxLengthInBytes, nameof(FixedString128Bytes));
         }
 
         public static implicit operator FixedString128Bytes(string s) => new FixedString128Bytes(s);
@@ -241,46 +180,16 @@ namespace Unity.Collections
 
         public bool IsEmpty => utf8LengthInBytes == 0;
 
-        public override string ToString()
-        {
-            fixed (byte* p = bytes)
-            {
-                return FixedStringUtf8.Read(p, utf8LengthInBytes);
-            }
-        }
+        public override string ToString() => FixedStringUtf8.Read(FixedStringUtf8.Used(ref bytes[0], utf8LengthInBytes));
 
-        public bool Equals(FixedString128Bytes other)
-        {
-            if (utf8LengthInBytes != other.utf8LengthInBytes)
-            {
-                return false;
-            }
-            fixed (byte* a = bytes)
-            {
-                byte* b = other.bytes;
-                return new ReadOnlySpan<byte>(a, utf8LengthInBytes).SequenceEqual(new ReadOnlySpan<byte>(b, utf8LengthInBytes));
-            }
-        }
+        public bool Equals(FixedString128Bytes other) => FixedStringUtf8.Used(ref bytes[0], utf8LengthInBytes).SequenceEqual(FixedStringUtf8.Used(ref other.bytes[0], other.utf8LengthInBytes));
 
         /// <summary>Orders by the UTF-8 bytes.</summary>
-        public int CompareTo(FixedString128Bytes other)
-        {
-            fixed (byte* a = bytes)
-            {
-                byte* b = other.bytes;
-                return new ReadOnlySpan<byte>(a, utf8LengthInBytes).SequenceCompareTo(new ReadOnlySpan<byte>(b, other.utf8LengthInBytes));
-            }
-        }
+        public int CompareTo(FixedString128Bytes other) => FixedStringUtf8.Used(ref bytes[0], utf8LengthInBytes).SequenceCompareTo(FixedStringUtf8.Used(ref other.bytes[0], other.utf8LengthInBytes));
 
         public override bool Equals(object obj) => obj is FixedString128Bytes other && Equals(other);
 
-        public override int GetHashCode()
-        {
-            fixed (byte* p = bytes)
-            {
-                return FixedStringUtf8.Hash(p, utf8LengthInBytes);
-            }
-        }
+        public override int GetHashCode() => FixedStringUtf8.Hash(FixedStringUtf8.Used(ref bytes[0], utf8LengthInBytes));
 
         public static bool operator ==(FixedString128Bytes a, FixedString128Bytes b) => a.Equals(b);
         public static bool operator !=(FixedString128Bytes a, FixedString128Bytes b) => !a.Equals(b);

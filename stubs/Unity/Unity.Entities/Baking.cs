@@ -3,7 +3,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Reflection;
 using Unity.Mathematics;
 using Unity.Transforms;
 using UnityEngine;
@@ -266,24 +265,9 @@ namespace Unity.Entities
         /// <summary>Authoring type -> baker types (by full name), from the stand-in and the assemblies that reference it.</summary>
         private static Dictionary<Type, List<Type>> FindBakers()
         {
-            Assembly self = typeof(World).Assembly;
-            string selfName = self.GetName().Name;
-            var assemblies = new List<Assembly> { self };
-            assemblies.AddRange(AppDomain.CurrentDomain.GetAssemblies()
-                .Where(a => a != self && !a.IsDynamic && a.GetReferencedAssemblies().Any(r => r.Name == selfName))
-                .OrderBy(a => a.GetName().Name, StringComparer.Ordinal));
             var result = new Dictionary<Type, List<Type>>();
-            foreach (Assembly assembly in assemblies)
+            foreach (Type[] types in DefaultWorldInitialization.TypesByAssembly())
             {
-                Type[] types;
-                try
-                {
-                    types = assembly.GetTypes();
-                }
-                catch (ReflectionTypeLoadException e)
-                {
-                    types = e.Types.Where(t => t != null).ToArray();
-                }
                 foreach (Type type in types.OrderBy(t => t.FullName, StringComparer.Ordinal))
                 {
                     if (type.IsAbstract || type.ContainsGenericParameters || !typeof(IBaker).IsAssignableFrom(type))

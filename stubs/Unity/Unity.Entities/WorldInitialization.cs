@@ -67,13 +67,26 @@ namespace Unity.Entities
         /// <summary>System types of the stand-in first, then of the other assemblies in name order; each by full name.</summary>
         private static List<Type> FindSystemTypes()
         {
+            var result = new List<Type>();
+            foreach (Type[] types in TypesByAssembly())
+            {
+                result.AddRange(types.Where(IsAutoCreated).OrderBy(t => t.FullName, StringComparer.Ordinal));
+            }
+            return result;
+        }
+
+        /// <summary>
+        /// The loadable types of the stand-in first, then of each assembly that references it in name order
+        /// (one array per assembly).
+        /// </summary>
+        internal static IEnumerable<Type[]> TypesByAssembly()
+        {
             Assembly self = typeof(World).Assembly;
             string selfName = self.GetName().Name;
             var assemblies = new List<Assembly> { self };
             assemblies.AddRange(AppDomain.CurrentDomain.GetAssemblies()
                 .Where(a => a != self && !a.IsDynamic && a.GetReferencedAssemblies().Any(r => r.Name == selfName))
                 .OrderBy(a => a.GetName().Name, StringComparer.Ordinal));
-            var result = new List<Type>();
             foreach (Assembly assembly in assemblies)
             {
                 Type[] types;
@@ -85,9 +98,8 @@ namespace Unity.Entities
                 {
                     types = e.Types.Where(t => t != null).ToArray();
                 }
-                result.AddRange(types.Where(IsAutoCreated).OrderBy(t => t.FullName, StringComparer.Ordinal));
+                yield return types;
             }
-            return result;
         }
 
         private static bool IsAutoCreated(Type type)

@@ -27,24 +27,8 @@ namespace Unity.Mathematics
         /// <summary>Component access by index 0..1.</summary>
         public float this[int index]
         {
-            get
-            {
-                switch (index)
-                {
-                    case 0: return x;
-                    case 1: return y;
-                    default: throw new ArgumentOutOfRangeException(nameof(index));
-                }
-            }
-            set
-            {
-                switch (index)
-                {
-                    case 0: x = value; break;
-                    case 1: y = value; break;
-                    default: throw new ArgumentOutOfRangeException(nameof(index));
-                }
-            }
+            get => Components.At(ref x, 2, index);
+            set => Components.At(ref x, 2, index) = value;
         }
 
         public float2 xy { get => new float2(x, y); set { x = value.x; y = value.y; } }

@@ -57,28 +57,8 @@ namespace Unity.Mathematics
         /// <summary>Component access by index 0..3.</summary>
         public float this[int index]
         {
-            get
-            {
-                switch (index)
-                {
-                    case 0: return x;
-                    case 1: return y;
-                    case 2: return z;
-                    case 3: return w;
-                    default: throw new ArgumentOutOfRangeException(nameof(index));
-                }
-            }
-            set
-            {
-                switch (index)
-                {
-                    case 0: x = value; break;
-                    case 1: y = value; break;
-                    case 2: z = value; break;
-                    case 3: w = value; break;
-                    default: throw new ArgumentOutOfRangeException(nameof(index));
-                }
-            }
+            get => Components.At(ref x, 4, index);
+            set => Components.At(ref x, 4, index) = value;
         }
 
         public float2 xy { get => new float2(x, y); set { x = value.x; y = value.y; } }

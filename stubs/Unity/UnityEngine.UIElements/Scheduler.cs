@@ -1,7 +1,6 @@
 // Stands in for Unity (UnityEngine.UIElements: the element scheduler, run once per panel update).
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 
 namespace UnityEngine.UIElements
 {
@@ -36,15 +35,14 @@ namespace UnityEngine.UIElements
 
     internal sealed class Scheduler : IVisualElementScheduler
     {
-        private static readonly Stopwatch clock = Stopwatch.StartNew();
         private static readonly List<Item> items = new List<Item>();
 
         private readonly VisualElement owner;
 
         public Scheduler(VisualElement owner) { this.owner = owner; }
 
-        /// <summary>Milliseconds since the stand-in started.</summary>
-        public static long Now => clock.ElapsedMilliseconds;
+        /// <summary>Milliseconds of the panel clock: Time.realtimeSinceStartup (the virtual clock when frames have a fixed length).</summary>
+        public static long Now => (long)(Time.realtimeSinceStartupAsDouble * 1000d);
 
         public IVisualElementScheduledItem Execute(Action<TimerState> timerUpdateEvent) => Add(new Item(owner, timerUpdateEvent));
 

@@ -265,6 +265,9 @@ namespace UnityEngine
             Application.Reset();
             Cursor.lockState = CursorLockMode.None;
             QualitySettings.vSyncCount = 0;
+            Screen.SetResolution(1920, 1080, FullScreenMode.FullScreenWindow);
+            AudioListener.volume = 1f;
+            AudioListener.pause = false;
         }
 
         /// <summary>Adds a callback run once a frame (FixedUpdate: once per fixed step) at the phase.</summary>

@@ -9,7 +9,8 @@ namespace UnityEngine
 {
     /// <summary>
     /// Key/value settings kept in "playerprefs.json" under Application.persistentDataPath. Loaded on first
-    /// use and again whenever persistentDataPath changes; every change is written at once (Save writes too).
+    /// use and again whenever persistentDataPath changes; every change is written at once (Save writes too),
+    /// onto the file as it stands then, so players on one machine keep each other's keys (as in the registry).
     /// A key holds one kind of value: asking for another kind gives the default.
     /// </summary>
     public static class PlayerPrefs
@@ -70,6 +71,7 @@ namespace UnityEngine
         {
             lock (gate)
             {
+                entries = null;
                 if (Load().Remove(key)) Write();
             }
         }
@@ -88,6 +90,7 @@ namespace UnityEngine
         {
             lock (gate)
             {
+                entries = null;
                 Load();
                 Write();
             }
@@ -98,6 +101,7 @@ namespace UnityEngine
             if (key == null) throw new ArgumentNullException(nameof(key));
             lock (gate)
             {
+                entries = null;
                 Load()[key] = entry;
                 Write();
             }
