@@ -1377,9 +1377,7 @@ public class LockstepClient : MonoBehaviour
     /// of the others); race 0 when none is implemented.</summary>
     static int RollComputerRace()
     {
-        var playable = new List<int>();
-        for (int r = 0; r < RaceCatalog.All.Length; r++)
-            if (RaceCatalog.All[r].implemented) playable.Add(r);
+        List<int> playable = RaceCatalog.Playable();
         return playable.Count > 0 ? playable[UnityEngine.Random.Range(0, playable.Count)] : 0;
     }
 

@@ -45,6 +45,15 @@ public static class RaceCatalog {
         return parsed.races;
     }
 
+    /// The ids of the races that can be played (implemented), in catalogue order: what a random
+    /// pick draws from.
+    public static List<int> Playable() {
+        var playable = new List<int>();
+        for (int r = 0; r < All.Length; r++)
+            if (All[r].implemented) playable.Add(r);
+        return playable;
+    }
+
     static readonly Dictionary<string, Texture2D> iconCache = new Dictionary<string, Texture2D>();
 
     /// The race's emblem: Resources/Races/Icons/<id>.png (baked by

@@ -71,7 +71,7 @@ public class SoloModesMenu
     static int[] SettleRaces(int[] picks, int perTeam, int raceCount)
     {
         var races = new int[picks.Length];
-        var playable = Playable(raceCount);
+        var playable = RaceCatalog.Playable();
         // Different seats hold RaceRandom (-1) until their turn. Since -1 never equals a race id,
         // a later Different seat never blocks an earlier one.
         for (int i = 0; i < picks.Length; i++) races[i] = picks[i] >= 0 ? picks[i] : RaceRandom;
@@ -98,15 +98,6 @@ public class SoloModesMenu
             races[s] = free.Count > 0 ? free[UnityEngine.Random.Range(0, free.Count)] : playable[UnityEngine.Random.Range(0, playable.Count)];
         }
         return races;
-    }
-
-    // The races a roll may give: the implemented ones, as the relay's random race takes them.
-    static List<int> Playable(int raceCount)
-    {
-        var playable = new List<int>();
-        for (int r = 0; r < raceCount; r++)
-            if (RaceCatalog.All[r].implemented) playable.Add(r);
-        return playable;
     }
 
     public SoloModesMenu(VisualElement hudRoot, TutorialMenu tutorial, Action onTestMode,

@@ -77,6 +77,103 @@ public class TutorialTests
         Assert.Equal(3, HudTests.Markers().Count);
         // The board's recorded opponent played its seat while the wave ran.
         Assert.Contains(HudTests.Em.CreateEntityQuery(typeof(SpawnerData)).ToComponentDataArray<SpawnerData>(Allocator.Temp).ToArray(), m => m.TeamId == TeamID.B);
+
+        // The lit unit, clicked where the lesson lights it.
+        HudTests.ClickAt(SettledLitCentre(run, 0));
+        ExpectStep(run, 13);
+        for (int step = 14; step <= 31; step++)
+        {
+            ClickCardButton("Next");
+            ExpectStep(run, step);
+        }
+
+        // A Bit Generator on the lit square of the economy zone.
+        HudTests.ClickAt(SettledLitCentre(run, 0));
+        ExpectStep(run, 32);
+        Assert.Equal(1, HudTests.Economy().IncomeUpgradesPurchased);
+        ClickCardButton("Next");
+        ExpectStep(run, 33);
+
+        // The next tier on the lit square of the tier zone, once time has brought the bits.
+        Vector2 tierSquare = SettledLitCentre(run, 0);
+        for (int wait = 0; wait < 6 && StepText() == "Step 33 of 43"; wait++)
+        {
+            ClickCardButton("Let time pass (10 s)");
+            run.StepUntil(() => false, 600);
+            HudTests.ClickAt(tierSquare);
+            run.StepUntil(() => false, 5);
+        }
+        ExpectStep(run, 34);
+        Assert.Equal(2, HudTests.Economy().HighestTierUnlocked);
+
+        // An upgrade: the lit unit on the grid, then a lit upgrade button.
+        HudTests.ClickAt(SettledLitCentre(run, 0));
+        Assert.True(run.StepUntil(() => TutorialGate.MenuState == 2, 10));
+        HudTests.ClickAt(SettledLitCentre(run, 0));
+        ExpectStep(run, 35);
+        HudTests.ClickAt(SettledLitCentre(run, 0));
+        HudTests.ClickAt(SettledLitCentre(run, 0));
+        ExpectStep(run, 36);
+
+        // A ping from the inner ring, then a chat line.
+        var field = new Vector2(Screen.width * 0.5f, Screen.height * 0.5f);
+        Mouse.current.SetPosition(field);
+        EngineHost.Step();
+        Mouse.current.Press(1);
+        run.StepUntil(() => false, 15);
+        Mouse.current.SetPosition(new Vector2(field.x, field.y + 104f));
+        EngineHost.Step();
+        Mouse.current.Release(1);
+        EngineHost.Step();
+        HudTests.Tap(Key.Enter);
+        Keyboard.current.TypeText("on my way");
+        EngineHost.Step();
+        HudTests.Tap(Key.Enter);
+        ExpectStep(run, 37);
+        ClickCardButton("Next");
+        ExpectStep(run, 38);
+
+        // One unit dragged to a free square, then all three (a double-click) dragged as a group.
+        SettledLitCentre(run, 0);
+        HudTests.ClickAt(HudTests.CellOnScreen(0, 0));
+        HudTests.DragMouse(HudTests.CellOnScreen(0, 0), HudTests.CellOnScreen(5, 2));
+        ExpectStep(run, 39);
+        SettledLitCentre(run, 0);
+        HudTests.ClickAt(HudTests.CellOnScreen(1, 0));
+        HudTests.ClickAt(HudTests.CellOnScreen(1, 0));
+        HudTests.DragMouse(HudTests.CellOnScreen(1, 0), HudTests.CellOnScreen(1, 5));
+        ExpectStep(run, 40);
+        Assert.True(run.StepUntil(() => HudTests.Markers().Keys.OrderBy(c => c.x).SequenceEqual(new[] { new int2(1, 5), new int2(2, 5), new int2(5, 7) }), 30));
+        ClickCardButton("Next");
+        ExpectStep(run, 41);
+        ClickCardButton("Next");
+        ExpectStep(run, 42);
+
+        // One more unit: Back out of the upgrades, Tier 1, a unit, a square.
+        if (TutorialGate.MenuState == 2)
+        {
+            HudTests.ClickAt(HudTests.OnScreen(Hud.Root.Q("BackButton")));
+        }
+        HudTests.ClickAt(HudTests.OnScreen(HudTests.CardButton("Tier\u00A01")));
+        HudTests.ClickAt(HudTests.OnScreen(HudTests.CardButton("Riot Trooper")));
+        SettledLitCentre(run, 1);
+        HudTests.ClickAt(HudTests.CellOnScreen(8, 8));
+        ExpectStep(run, 43);
+        Assert.True(run.StepUntil(() => HudTests.Markers().ContainsKey(new int2(8, 8)), 30));
+    }
+
+    /// <summary>The centre of the lesson's lit spot on screen (origin bottom left), once the camera has settled.</summary>
+    private static Vector2 SettledLitCentre(Harness run, int index)
+    {
+        Rect last = default;
+        Assert.True(run.StepUntil(() =>
+        {
+            Rect now = TutorialGate.LitRects != null && TutorialGate.LitRects.Count > index ? TutorialGate.LitRects[index] : default;
+            bool settled = now.width > 0f && now == last;
+            last = now;
+            return settled;
+        }, 400), "the lit spot never settles at " + StepText());
+        return new Vector2(last.center.x, Screen.height - last.center.y);
     }
 
     [Fact]

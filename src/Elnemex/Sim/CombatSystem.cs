@@ -284,7 +284,7 @@ using Unity.Transforms;
                     Shape = (byte)profile.Shape,
                     Team = (byte)team,
                     UnitTypePlusOne = typePlusOne,
-                    Shot = flies,
+                    Shot = true,
                     Air = useAir,
                     Weapon = profile.Name,
                 });
@@ -372,17 +372,6 @@ using Unity.Transforms;
                             ApplyInstantShape(myPos, t.Position, profile, team, useAir, self, ref candidates,
                                 ref healthLookup, ref defenseLookup, ref tagsLookup, ref onHitLookup, ref statusLookup,
                                 ref thornsLookup, ref marks, ref forcedLookup);
-                            firedEvents.Add(new AttackFiredEvent
-                            {
-                                WorldPos = new float3(targetXZ.x, targetHeight, targetXZ.y),
-                                IsHit = true,
-                                Style = profile.TracerStyle,
-                                Shape = (byte)profile.Shape,
-                                Team = (byte)team,
-                                UnitTypePlusOne = typePlusOne,
-                                Air = useAir,
-                                Weapon = profile.Name,
-                            });
                             break;
 
                         case HitShape.Cone:
@@ -476,19 +465,24 @@ using Unity.Transforms;
                                     ref healthLookup, ref defenseLookup, ref tagsLookup, ref onHitLookup, ref statusLookup,
                                     ref thornsLookup, ref marks, ref forcedLookup, laserEvents);
                             }
-                            firedEvents.Add(new AttackFiredEvent
-                            {
-                                WorldPos = new float3(targetXZ.x, targetHeight, targetXZ.y),
-                                IsHit = true,
-                                Style = profile.TracerStyle,
-                                Shape = (byte)profile.Shape,
-                                Team = (byte)team,
-                                UnitTypePlusOne = typePlusOne,
-                                Air = useAir,
-                                Weapon = profile.Name,
-                            });
                             break;
                         }
+                    }
+
+                    // A hit at the target; a cone or a line has only its muzzle event.
+                    if (profile.Shape != HitShape.Cone && profile.Shape != HitShape.Line)
+                    {
+                        firedEvents.Add(new AttackFiredEvent
+                        {
+                            WorldPos = new float3(targetXZ.x, targetHeight, targetXZ.y),
+                            IsHit = true,
+                            Style = profile.TracerStyle,
+                            Shape = (byte)profile.Shape,
+                            Team = (byte)team,
+                            UnitTypePlusOne = typePlusOne,
+                            Air = useAir,
+                            Weapon = profile.Name,
+                        });
                     }
 
                     if (leave && haveCatalog && haveCounter)
