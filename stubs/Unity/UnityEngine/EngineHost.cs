@@ -130,8 +130,10 @@ namespace UnityEngine
                 Shutdown();
                 return 1;
             }
+            ConsoleInput.StartIfAsked();
             while (!HasQuit)
             {
+                ConsoleInput.Pump();
                 Step();
             }
             int code = ExitCode;
