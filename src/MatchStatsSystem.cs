@@ -85,8 +85,8 @@ public partial struct MatchStatsSystem : ISystem
     /// Every step: advances the tick count, counts newly fielded units, harvests the units that
     /// died (losses, kills, their damage tallies, mini-base events) and follows each seat's bank
     /// (bits earned and spent, Bit Miner and tier events, the bank when a wave fires). Every
-    /// TicksPerCheck: damage dealt so far, bank balance, the biggest clash, the zone lead, alive and
-    /// status time and healing. Every TicksPerSample: an army and an income sample. On the step
+    /// TicksPerCheck: damage dealt so far, bank balance, the biggest clash, the zone lead, alive time
+    /// and healing (StatusEffectSystem counts status time). Every TicksPerSample: an army and an income sample. On the step
     /// the match is over (WinConSystem runs first) the survivors are harvested too and the figures
     /// freeze.
     /// </summary>
@@ -509,7 +509,7 @@ public partial struct MatchStatsSystem : ISystem
     /// The once-a-second figures over the last <paramref name="span"/> ticks: damage dealt so far
     /// (banked plus what the living units took), each seat's bank balance (while the match runs),
     /// the biggest clash (units of both sides fighting at once), the zone lead and its changes,
-    /// alive and status time per unit type, and healing from mending effects.
+    /// alive time per unit type, and healing from mending effects.
     /// </summary>
     private void Check(ref SystemState state, ref MatchStatsData data, int tick, int span, bool sampleBanks,
         DynamicBuffer<PlayerMatchStat> players, DynamicBuffer<UnitStatCell> unitCells)
@@ -546,7 +546,7 @@ public partial struct MatchStatsSystem : ISystem
             }
         }
 
-        // Living units: the clash count, alive and status time, mending heals.
+        // Living units: the clash count, alive time, mending heals.
         var typeLookup = SystemAPI.GetComponentLookup<UnitTypeId>(true);
         var combatLookup = SystemAPI.GetComponentLookup<CombatState>(true);
         var statusLookup = SystemAPI.GetBufferLookup<ActiveStatusEffect>(true);
@@ -579,7 +579,6 @@ public partial struct MatchStatsSystem : ISystem
             if (index >= unitCells.Length) continue;
             UnitStatCell cell = unitCells[index];
             cell.AliveTicks += span;
-            if (hasStatus) AddStatusTicks(ref cell, statusLookup[entity], span);
             unitCells[index] = cell;
         }
         int clash = fightingA + fightingB;
@@ -629,42 +628,6 @@ public partial struct MatchStatsSystem : ISystem
             p.HealingDone += healed.Raw;
             players[slot] = p;
         }
-    }
-
-    /// <summary>
-    /// Time under control effects (slow, root, disarm, armor shred, weaken) and under buffs, each
-    /// counted once per unit however many effects of the kind it carries.
-    /// </summary>
-    private static void AddStatusTicks(ref UnitStatCell cell, DynamicBuffer<ActiveStatusEffect> effects, int span)
-    {
-        bool slow = false, root = false, disarm = false, shred = false, weaken = false, buff = false;
-        for (int i = 0; i < effects.Length; i++)
-        {
-            ActiveStatusEffect e = effects[i];
-            bool down = e.Magnitude < fp.zero;
-            bool up = e.Magnitude > fp.zero;
-            switch (e.Type)
-            {
-                case StatusEffectType.Rooted: root = true; break;
-                case StatusEffectType.Disarmed: disarm = true; break;
-                case StatusEffectType.MoveSpeedPct: slow |= down; buff |= up; break;
-                case StatusEffectType.ArmorAdd: shred |= down; buff |= up; break;
-                case StatusEffectType.DamageDealtPct: weaken |= down; buff |= up; break;
-                case StatusEffectType.AttackSpeedPct:
-                case StatusEffectType.RangePct:
-                case StatusEffectType.DotResistPct:
-                case StatusEffectType.HealthRegenAdd:
-                case StatusEffectType.Mending:
-                    buff |= up;
-                    break;
-            }
-        }
-        if (slow) cell.SlowTicks += span;
-        if (root) cell.RootTicks += span;
-        if (disarm) cell.DisarmTicks += span;
-        if (shred) cell.ShredTicks += span;
-        if (weaken) cell.WeakenTicks += span;
-        if (buff) cell.BuffTicks += span;
     }
 
     /// <summary>
