@@ -26,14 +26,12 @@ public partial class BaseCoins
         bool[] hiddenPick = ReadHiddenPicks(world);
         int localTeam = client.LocalTeam == TeamID.A ? 0 : 1;
 
-        var present = new HashSet<int>();
         teamSeats[0].Clear();
         teamSeats[1].Clear();
         for (int seat = 0; seat < 6; seat++)
         {
             if (unchosen[seat]) continue;
             int team = seat < 3 ? 0 : 1;
-            present.Add(seat);
             teamSeats[team].Add(seat);
             if (!coins.TryGetValue(seat, out Coin coin))
             {
@@ -56,7 +54,7 @@ public partial class BaseCoins
 
         // Seats that left the match lose their coin.
         var gone = new List<int>();
-        foreach (int seat in coins.Keys) if (!present.Contains(seat)) gone.Add(seat);
+        foreach (int seat in coins.Keys) if (unchosen[seat]) gone.Add(seat);
         foreach (int seat in gone)
         {
             Object.Destroy(coins[seat].Root);

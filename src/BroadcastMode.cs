@@ -70,10 +70,7 @@ public static class BroadcastMode
         // One roll covers all three bands: below 0.2 gives 1, 0.2 to 0.5 gives 2, the rest gives
         // 3.
         perTeam = TeamSize > 0 ? TeamSize : roll < 0.2f ? 1 : roll < 0.5f ? 2 : 3;
-        RaceDef[] all = RaceCatalog.All;
-        List<int> mixable = new List<int>();
-        for (int i = 0; i < all.Length; i++)
-            if (all[i].implemented) mixable.Add(i);
+        List<int> mixable = RaceCatalog.Playable();
         // With no implemented race, every seat falls back to index 0 so the seats are still
         // filled.
         if (mixable.Count == 0) mixable.Add(0);

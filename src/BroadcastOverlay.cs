@@ -381,8 +381,7 @@ public class BroadcastOverlay
     /// <summary>Once a frame: decides whether the chyron shows at all and refreshes it on the slow clock.</summary>
     public void Tick(bool hideHud)
     {
-        // When the player HUD is hidden, the chyron shows in its place; the results screen needs the HUD.
-        if (BroadcastMode.ShowingResults) hideHud = false;
+        // When the player HUD is hidden, the chyron shows in its place.
         hudRoot.style.visibility = hideHud ? Visibility.Hidden : Visibility.Visible;
         root.style.display = hideHud ? DisplayStyle.Flex : DisplayStyle.None;
 
@@ -390,7 +389,7 @@ public class BroadcastOverlay
         // The clock shows minutes and two-digit seconds: 125 seconds reads "2:05".
         clockValue.text = $"{t / 60}:{t % 60:00}";
 
-        footer.text = $"CyberStrike Live - Match {BroadcastMode.MatchNumber} - Streaming {client.SpectatorPerTeam}v{client.SpectatorPerTeam} Random Matches at {client.ReplaySpeed:0.##}x speed";
+        footer.text = $"CyberStrike Live - Streaming {client.SpectatorPerTeam}v{client.SpectatorPerTeam} Random Matches at {client.ReplaySpeed:0.##}x speed";
 
         string key = BroadcastMode.MatchNumber + ":" + client.SpectatorPerTeam;
         // The key changes when the match number or the team size changes. On that change the race

@@ -137,7 +137,12 @@ public static class CombatDamage
         }
 
         if (byPlusOne == 0) return;
-        fp dealt = poolBefore - Pool(health);
+        Credit(ref health, byPlusOne, poolBefore - Pool(health));
+    }
+
+    /// <summary>Adds damage the unit took to player <paramref name="byPlusOne"/>'s slot of its damage list, and marks them its last hitter.</summary>
+    public static void Credit(ref UnitHealth health, byte byPlusOne, fp dealt)
+    {
         if (dealt <= fp.zero) return;
         // The per-player damage list is sized to 6 zeroed slots on first use.
         if (health.DamageBy.Length < 6)

@@ -11,9 +11,6 @@ using Unity.Entities;
 [BurstCompile]
 public partial struct EconomySystem : ISystem
 {
-    /// <summary>Fixed steps per paid second.</summary>
-    private const int TicksPerSecond = 60;
-
     /// <summary>Largest bank a seat can hold, kept under fp's top (about 32767) so it never wraps.</summary>
     private const float CurrencyCap = 32000f;
 
@@ -33,7 +30,7 @@ public partial struct EconomySystem : ISystem
         if (!SystemAPI.HasSingleton<EconomyConfig>() || !SystemAPI.HasSingleton<PlayerEconomy>()) return;
 
         tickCounter++;
-        bool paySecond = tickCounter - accruedThroughTick >= TicksPerSecond;
+        bool paySecond = tickCounter - accruedThroughTick >= MatchPhase.TicksPerSecond;
 
         EconomyConfig config = SystemAPI.GetSingleton<EconomyConfig>();
         fp zoneA = fp.zero, zoneB = fp.zero;
@@ -62,7 +59,7 @@ public partial struct EconomySystem : ISystem
             economies[seat] = economy;
         }
 
-        if (paySecond) accruedThroughTick += TicksPerSecond;
+        if (paySecond) accruedThroughTick += MatchPhase.TicksPerSecond;
     }
 
     /// <summary>

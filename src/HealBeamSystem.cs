@@ -27,11 +27,16 @@ public partial struct HealBeamSystem : ISystem
         var seqLookup = SystemAPI.GetComponentLookup<SpawnSequence>(true);
 
         // Allies that can take a beam: living, targetable units that are not bases.
-        var allies = new NativeList<Entity>(Allocator.Temp);
-        foreach (var (health, entity) in SystemAPI.Query<RefRO<UnitHealth>>()
-                     .WithAll<UnitTeam, SimPosition>().WithNone<Untargetable, Objective>().WithEntityAccess())
+        var allies = new NativeList<UnitSnapshot>(Allocator.Temp);
+        foreach (var (health, team, pos, entity) in SystemAPI.Query<RefRO<UnitHealth>, RefRO<UnitTeam>, RefRO<SimPosition>>()
+                     .WithNone<Untargetable, Objective>().WithEntityAccess())
         {
-            if (!health.ValueRO.IsDead) allies.Add(entity);
+            if (health.ValueRO.IsDead) continue;
+            allies.Add(new UnitSnapshot
+            {
+                Entity = entity, Team = team.ValueRO.Id, Position = pos.ValueRO.Value,
+                SpawnSequence = seqLookup.HasComponent(entity) ? seqLookup[entity].Value : 0,
+            });
         }
 
         // Healers act in SimOrderKey order, so capped pools and costs resolve the same everywhere.
@@ -62,14 +67,15 @@ public partial struct HealBeamSystem : ISystem
                 int bestSeq = int.MaxValue;
                 for (int i = 0; i < allies.Length; i++)
                 {
-                    Entity a = allies[i];
-                    if (a == entity || SystemAPI.GetComponent<UnitTeam>(a).Id != team) continue;
+                    UnitSnapshot ally = allies[i];
+                    Entity a = ally.Entity;
+                    if (a == entity || ally.Team != team) continue;
                     UnitHealth h = healthLookup[a];
                     bool hurt = (b.HealsHealth && h.Current < h.Max) || (b.HealsShields && h.ShieldCurrent < h.ShieldMax);
                     if (!hurt || Listed(targets, a)) continue;
-                    fp d = fp2.DistanceSq(SystemAPI.GetComponent<SimPosition>(a).Value, myPos);
+                    fp d = fp2.DistanceSq(ally.Position, myPos);
                     if (d > radiusSq) continue;
-                    int seq = seqLookup.HasComponent(a) ? seqLookup[a].Value : 0;
+                    int seq = ally.SpawnSequence;
                     if (best == Entity.Null || d < bestD || (d == bestD && seq < bestSeq))
                     {
                         best = a;

@@ -60,7 +60,6 @@ public class PlayerCommandInput : MonoBehaviour
     /// <summary>A placed marker of this seat.</summary>
     struct MarkerInfo
     {
-        public Entity Entity;
         public int UnitType;
         public int AbilityChoice;
         public Vector3 Position;
@@ -705,7 +704,7 @@ public class PlayerCommandInput : MonoBehaviour
         if (minimap == null) minimap = FindAnyObjectByType<MinimapController>();
         World world = World.DefaultGameObjectInjectionWorld;
         bool running = client != null && hudRoot != null && world != null && world.IsCreated
-            && (client.IsSandbox || client.IsTutorial || SimCommands.MatchStarted());
+            && (client.IsSandbox || client.IsTutorial || SandboxSeats.RacesChosen());
         if (!running)
         {
             if (commandCard != null) commandCard.style.display = DisplayStyle.None;
@@ -795,10 +794,9 @@ public class PlayerCommandInput : MonoBehaviour
         markers.Clear();
         using (var data = markerQuery.ToComponentDataArray<SpawnerData>(Allocator.Temp))
         using (var places = markerQuery.ToComponentDataArray<LocalTransform>(Allocator.Temp))
-        using (var ents = markerQuery.ToEntityArray(Allocator.Temp))
             for (int i = 0; i < data.Length; i++)
                 if (data[i].TeamId == team && data[i].PlayerSlot == slot)
-                    markers[data[i].Cell] = new MarkerInfo { Entity = ents[i], UnitType = data[i].UnitType, AbilityChoice = data[i].AbilityChoice, Position = (Vector3)places[i].Position };
+                    markers[data[i].Cell] = new MarkerInfo { UnitType = data[i].UnitType, AbilityChoice = data[i].AbilityChoice, Position = (Vector3)places[i].Position };
         // A selection follows its markers; cells left empty drop out once recent moves have landed.
         if (Time.unscaledTime - lastMoveTime > MoveGraceSeconds) selectedMarkers.RemoveAll(c => !markers.ContainsKey(c));
         if (handType >= catalog.Count) handType = -1;
@@ -1229,7 +1227,8 @@ public class PlayerCommandInput : MonoBehaviour
         if (sandbox == null && client.IsSandbox) sandbox = new SandboxController(hudRoot, client);   // a replay taken over
         sandbox?.Tick();
         tutorial?.Tick();
-        broadcast?.Tick(true);
+        // The results screen needs the HUD.
+        broadcast?.Tick(!BroadcastMode.ShowingResults);
         Encyclopedia.Tick(hudRoot);
         bool fp = rig != null && rig.FirstPerson;
         if (fpBanner != null && (fp || fpShown))

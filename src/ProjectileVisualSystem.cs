@@ -627,7 +627,6 @@ public partial struct ProjectileVisualSystem : ISystem
                     {
                         From = v.LastWorld,
                         To = world,
-                        Team = v.Team,
                         Color = v.Color,
                         TeamColor = v.TeamColor,
                     });
@@ -671,7 +670,7 @@ public partial struct ProjectileVisualSystem : ISystem
         for (int i = 0; i < ribbons.Count; i++)
         {
             var ribbon = ribbons[i];
-            uint team = ribbon.TeamColor != 0 ? ribbon.TeamColor : TracerPalette.TeamColor((TeamID)ribbon.Team);
+            uint team = ribbon.TeamColor;
             // Without a race colour the whole ribbon is in the team's colour.
             uint race = ribbon.Color != 0 ? ribbon.Color : team;
             SpawnFadingRibbon(em, desc, shader, mesh, ribbon.From, ribbon.To, race, team, RibbonWidth, RibbonLife);
@@ -699,10 +698,8 @@ public partial struct ProjectileVisualSystem : ISystem
             {
                 // The first frame fixes the line the shot path bends around.
                 float3 line = aim - root;
-                fx.ValueRW.Start = root;
                 fx.ValueRW.Total = math.length(line);
                 fx.ValueRW.Axis = math.normalizesafe(line, new float3(0f, 0f, 1f));
-                fx.ValueRW.Dir = fx.ValueRO.Axis;
             }
 
             var f = fx.ValueRO;
@@ -717,12 +714,6 @@ public partial struct ProjectileVisualSystem : ISystem
                     across, math.up(), f.Side, f.PathWidth, f.PathCycle);
             }
             float3 world = root + offset;
-
-            // The shot faces the way it moves.
-            if (f.HaveLast && math.lengthsq(world - f.LastWorld) > 1e-8f)
-            {
-                fx.ValueRW.Dir = math.normalize(world - f.LastWorld);
-            }
 
             // A flak shell splits once, at its split point, into the tracer system's airburst; its
             // own head and core vanish then.
@@ -810,8 +801,7 @@ public partial struct ProjectileVisualSystem : ISystem
         for (int i = 0; i < trails.Count; i++)
         {
             var trail = trails[i];
-            uint race = trail.Race != 0 ? trail.Race : trail.Color;
-            SpawnFadingRibbon(em, desc, shader, mesh, trail.From, trail.To, race, trail.Color, trail.Width, trail.Life);
+            SpawnFadingRibbon(em, desc, shader, mesh, trail.From, trail.To, trail.Race, trail.Color, trail.Width, trail.Life);
         }
     }
 
@@ -886,7 +876,6 @@ public partial struct ProjectileVisualSystem : ISystem
     {
         public float3 From;
         public float3 To;
-        public byte Team;
         public uint Color;
         public uint TeamColor;
     }

@@ -18,7 +18,6 @@ public class ReplayHost : MonoBehaviour
     ReplayBar bar;
 
     /// <summary>The controls of the replay being watched.</summary>
-    public ReplayBar Bar => bar;
 
     /// <summary>
     /// Makes the main menu's Replays panel; picking a replay in it starts watching that replay

@@ -131,17 +131,7 @@ public static class SimCommands
     /// True once every connected seat has locked in its race (the match's start: placement opens,
     /// and the countdown to the first wave runs).
     /// </summary>
-    public static bool MatchStarted()
-    {
-        World world = World.DefaultGameObjectInjectionWorld;
-        if (world == null || !world.IsCreated) return false;
-        EntityManager em = world.EntityManager;
-        using (EntityQuery query = em.CreateEntityQuery(ComponentType.ReadOnly<MatchPhase>()))
-        {
-            if (query.CalculateEntityCount() != 1) return false;
-            return query.GetSingleton<MatchPhase>().RacesChosen;
-        }
-    }
+    public static bool MatchStarted() => SandboxSeats.RacesChosen();
 
     /// <summary>Appends a request to the one buffer of its type (made by its system's OnCreate).</summary>
     static void Queue<T>(EntityManager em, T request) where T : unmanaged, IBufferElementData
@@ -222,13 +212,7 @@ public static class SimCommands
     {
         using (EntityQuery query = em.CreateEntityQuery(ComponentType.ReadWrite<T>()))
         {
-            if (query.CalculateEntityCount() != 1)
-            {
-                entity = Entity.Null;
-                return false;
-            }
-            entity = query.GetSingletonEntity();
-            return true;
+            return query.TryGetSingletonEntity<T>(out entity);
         }
     }
 }

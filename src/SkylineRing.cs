@@ -34,7 +34,7 @@ public class SkylineRing : MonoBehaviour
     };
 
     // 5x7 bitmap font, rows top to bottom on the low 5 bits.
-    static readonly Dictionary<char, byte[]> Font = new Dictionary<char, byte[]>
+    internal static readonly Dictionary<char, byte[]> Font = new Dictionary<char, byte[]>
     {
         {'A', new byte[]{14,17,17,31,17,17,17}}, {'B', new byte[]{30,17,17,30,17,17,30}},
         {'C', new byte[]{14,17,16,16,16,17,14}}, {'D', new byte[]{30,17,17,17,17,17,30}},

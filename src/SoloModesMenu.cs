@@ -68,7 +68,7 @@ public class SoloModesMenu
     // within a team (a Different gets a race its teammates don't have, and
     // every Different earlier in the team counts as taken). Spectator
     // mode uses it too, with computers the only players.
-    static int[] SettleRaces(int[] picks, int perTeam, int raceCount)
+    static int[] SettleRaces(int[] picks, int perTeam)
     {
         var races = new int[picks.Length];
         var playable = RaceCatalog.Playable();
@@ -196,8 +196,7 @@ public class SoloModesMenu
         versusTitle.AddToClassList("main-menu-title");
         versusPanel.Add(versusTitle);
 
-        // races.Length is the race count SettleRaces draws from. Race ids are assumed to be 0 to
-        // Length-1 in catalogue order.
+        // Race ids are assumed to be 0 to Length-1 in catalogue order.
         var races = RaceCatalog.All;
         var allItems = new List<PickList.Item>();
         for (int i = 0; i < races.Length; i++)
@@ -290,7 +289,7 @@ public class SoloModesMenu
             // The player's race goes into seat 0, followed by seats 1 to 5.
             var all = new[] { versusPlayerRace, versusSeatRace[1], versusSeatRace[2], versusSeatRace[3], versusSeatRace[4], versusSeatRace[5] };
             // Races are settled at Start, so each match rolls Random and Different anew.
-            var resolved = SettleRaces(all, versusPerTeam, races.Length);
+            var resolved = SettleRaces(all, versusPerTeam);
             // The caller receives the team size and six concrete race ids, indexed by seat.
             onVersusAi?.Invoke(versusPerTeam, resolved);
         }) { text = "Start" };
@@ -413,7 +412,7 @@ public class SoloModesMenu
             menuRoot.style.display = DisplayStyle.None;
             // Copied so that SettleRaces writes into a new array, not into the stored picks.
             var all = new[] { spectSeatRace[0], spectSeatRace[1], spectSeatRace[2], spectSeatRace[3], spectSeatRace[4], spectSeatRace[5] };
-            var resolved = SettleRaces(all, spectPerTeam, races.Length);
+            var resolved = SettleRaces(all, spectPerTeam);
             var styles = new string[6];
             // Styles go to the caller as names, not indexes.
             for (int i = 0; i < 6; i++) styles[i] = SpectatorStyles[spectSeatStyle[i]];

@@ -176,17 +176,8 @@ public struct StatusEffectSystem : Unity.Entities.ISystem {
         if (unitPlusOne != 0) {
             h.Tally.AddDealt(unitPlusOne, cat, amount, amount, done);
         }
-        if (ownerPlusOne != 0 && done.Raw > 0) {
-            if (h.DamageBy.Length < 6) {
-                h.DamageBy.Length = 6;
-                for (int r = 0; r < 6; r++) {
-                    h.DamageBy[r] = fp.zero;
-                }
-            }
-            if (ownerPlusOne <= 6) {
-                h.DamageBy[ownerPlusOne - 1] = h.DamageBy[ownerPlusOne - 1] + done;
-            }
-            h.LastHitByPlusOne = ownerPlusOne;
+        if (ownerPlusOne != 0) {
+            CombatDamage.Credit(ref h, ownerPlusOne, done);
         }
         h.LastHitKind = (byte)(cat == DamageCat.Poison ? HitKind.Poison : HitKind.Burn);
         if (h.Current <= fp.zero) {

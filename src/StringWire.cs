@@ -12,7 +12,7 @@ public static class StringWire
     {
         byte[] bytes = Encode(value, byte.MaxValue);
         writer.WriteByte((byte)bytes.Length);
-        WriteBytes(ref writer, bytes);
+        writer.WriteBytes(bytes);
     }
 
     /// <summary>Reads a string written by <see cref="WriteString"/>.</summary>
@@ -26,7 +26,7 @@ public static class StringWire
     {
         byte[] bytes = Encode(value, ushort.MaxValue);
         writer.WriteUShort((ushort)bytes.Length);
-        WriteBytes(ref writer, bytes);
+        writer.WriteBytes(bytes);
     }
 
     /// <summary>Reads a string written by <see cref="WriteLongString"/>.</summary>
@@ -35,29 +35,20 @@ public static class StringWire
         return ReadBytes(ref reader, reader.ReadUShort());
     }
 
+    /// <summary>The UTF-8 bytes, cut to the limit at a character boundary.</summary>
     private static byte[] Encode(string value, int limit)
     {
-        string text = value ?? string.Empty;
-        byte[] bytes = Encoding.UTF8.GetBytes(text);
-        while (bytes.Length > limit)
-        {
-            text = text.Substring(0, text.Length - 1);
-            bytes = Encoding.UTF8.GetBytes(text);
-        }
-        return bytes;
-    }
-
-    private static void WriteBytes(ref DataStreamWriter writer, byte[] bytes)
-    {
-        foreach (byte b in bytes)
-            writer.WriteByte(b);
+        byte[] bytes = Encoding.UTF8.GetBytes(value ?? string.Empty);
+        if (bytes.Length <= limit) return bytes;
+        int count = limit;
+        while (count > 0 && (bytes[count] & 0xC0) == 0x80) count--;
+        return bytes[..count];
     }
 
     private static string ReadBytes(ref DataStreamReader reader, int length)
     {
         var bytes = new byte[length];
-        for (int i = 0; i < length; i++)
-            bytes[i] = reader.ReadByte();
+        reader.ReadBytes(bytes);
         return reader.HasFailedReads ? string.Empty : Encoding.UTF8.GetString(bytes);
     }
 }

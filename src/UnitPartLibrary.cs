@@ -148,23 +148,18 @@ public static class UnitPartLibrary
                 part.BaseRotation = inModel.rotation;
                 part.BaseScale = inModel.lossyScale;
                 ApplyMotion(part, filter.gameObject.name);
-                partOf[filter.transform] = parts.Count;
-                parts.Add(part);
-            }
-
-            // Each part is mounted on its nearest ancestor that is a part too.
-            for (int i = 0, p = 0; i < filters.Length; i++)
-            {
-                if (filters[i].sharedMesh == null) continue;
-                for (Transform up = filters[i].transform.parent; up != null; up = up.parent)
+                // Each part is mounted on its nearest ancestor that is a part too (parents come
+                // first in GetComponentsInChildren).
+                for (Transform up = filter.transform.parent; up != null; up = up.parent)
                 {
                     if (partOf.TryGetValue(up, out int parent))
                     {
-                        parts[p].ParentIndex = parent;
+                        part.ParentIndex = parent;
                         break;
                     }
                 }
-                p++;
+                partOf[filter.transform] = parts.Count;
+                parts.Add(part);
             }
         }
 

@@ -382,12 +382,9 @@ public partial class UnitPartVisualSystem : SystemBase
             Entity owner = proxy.ValueRO.Owner;
             int setIndex = proxy.ValueRO.SetIndex;
             int partIndex = proxy.ValueRO.PartIndex;
-            // A proxy outlives nothing: a destroyed or dead owner, or a part the set no longer
-            // has, sends it away.
+            // A proxy outlives nothing: a destroyed or dead owner sends it away.
             if (!EntityManager.Exists(owner) || !transforms.HasComponent(owner)
-                || (healths.HasComponent(owner) && healths[owner].IsDead)
-                || setIndex < 0 || setIndex >= sets.Count
-                || partIndex < 0 || partIndex >= sets[setIndex].Parts.Length)
+                || (healths.HasComponent(owner) && healths[owner].IsDead))
             {
                 stale.Add(entity);
                 ownerCooldowns.Remove(owner);
@@ -398,15 +395,6 @@ public partial class UnitPartVisualSystem : SystemBase
             var part = set.Parts[partIndex];
             LocalTransform ownerT = transforms[owner];
             var s = partState.ValueRO;
-            if (s.Started == 0)
-            {
-                s.LastOwnerPosition = ownerT.Position;
-                s.Rate = s.Rate > 0f ? s.Rate : 1f;
-                s.Speed = part.RestSpeed;
-                s.SwingTime = 99f;
-                s.Deploy = -1f;
-                s.Started = 1;
-            }
 
             float3 moved = ownerT.Position - s.LastOwnerPosition;
             s.LastOwnerPosition = ownerT.Position;

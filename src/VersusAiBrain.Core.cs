@@ -567,7 +567,7 @@ public partial class VersusAiBrain
     /// </summary>
     void WatchMainBase(int rel)
     {
-        if (!ready || (mainSampleRel >= 0 && rel - mainSampleRel < MainSampleTicks)) return;
+        if (!ready || wipeSent || (mainSampleRel >= 0 && rel - mainSampleRel < MainSampleTicks)) return;
         float now = -1f;
         using (NativeArray<Objective> info = baseQuery.ToComponentDataArray<Objective>(Allocator.Temp))
         using (NativeArray<UnitHealth> health = baseQuery.ToComponentDataArray<UnitHealth>(Allocator.Temp))

@@ -15,7 +15,7 @@ public class CatalogTests
         return em.GetBuffer<T>(em.CreateEntityQuery(typeof(UnitCatalogEntry)).GetSingletonEntity());
     }
 
-    private static int IndexOf(string displayName)
+    internal static int IndexOf(string displayName)
     {
         var entries = Catalog<UnitCatalogEntry>();
         for (int i = 0; i < entries.Length; i++)

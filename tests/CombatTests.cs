@@ -9,7 +9,7 @@ using Xunit;
 public class CombatTests
 {
     /// <summary>Opens Solo Modes, Sandbox and Replay, Empty match, presses Go at the fastest speed.</summary>
-    private static Harness Match(bool fast = true)
+    internal static Harness Match(bool fast = true)
     {
         var run = new Harness("Game");
         run.StepUntil(() => Hud.Button("Solo Modes") != null, 120);
@@ -26,8 +26,9 @@ public class CombatTests
 
     private static EntityManager Em => World.DefaultGameObjectInjectionWorld.EntityManager;
 
-    /// <summary>Spawns one unit of a catalog type as SpawningSystem does: the catalog's prefab and the type's stat override.</summary>
-    private static Entity Spawn(string unit, TeamID team, float x, float y)
+    /// <summary>Spawns one unit of a catalog type as SpawningSystem does: the catalog's prefab, the type's stat
+    /// override and, when an upgrade is named, that upgrade folded in as its chosen flavor.</summary>
+    internal static Entity Spawn(string unit, TeamID team, float x, float y, string upgrade = null)
     {
         var em = Em;
         var catalog = em.CreateEntityQuery(typeof(UnitCatalogEntry)).GetSingletonEntity();
@@ -43,11 +44,28 @@ public class CombatTests
         }
         Assert.True(type >= 0, "no unit " + unit);
         var ov = em.GetBuffer<UnitStatOverride>(em.CreateEntityQuery(typeof(UnitStatOverride)).GetSingletonEntity())[type];
+        var attack = ov.Attack;
+        var ability = ov.InnateAbility;
+        var onHit = ov.InnateOnHit;
+        if (upgrade != null)
+        {
+            var defs = em.GetBuffer<UnitUpgradeDef>(catalog);
+            int index = -1;
+            for (int i = 0; i < defs.Length; i++)
+            {
+                if (defs[i].UnitType == type && defs[i].Name.ToString() == upgrade)
+                {
+                    index = defs[i].Index;
+                }
+            }
+            Assert.True(index >= 0, "no upgrade " + upgrade);
+            SpawningSystem.FoldOwnedUpgrades(ref ov, ref attack, ref ability, ref onHit, (byte)type, 1u << index, 0, index, defs);
+        }
         var counterEntity = em.CreateEntityQuery(typeof(SpawnCounter)).GetSingletonEntity();
         var counter = em.GetComponentData<SpawnCounter>(counterEntity);
         var ecb = new EntityCommandBuffer(Allocator.Temp);
         UnitSpawnUtil.SpawnUnit(ref ecb, entries[type].Prefab, (byte)type, true, ov, ov.Flight.IsFlying ? 3f : 0f,
-            team, new fp2(fp.FromFloat(x), fp.FromFloat(y)), ref counter, ov.Attack, ov.InnateAbility, ov.InnateOnHit,
+            team, new fp2(fp.FromFloat(x), fp.FromFloat(y)), ref counter, attack, ability, onHit,
             default, (byte)(team == TeamID.A ? 1 : 4));
         ecb.Playback(em);
         ecb.Dispose();
@@ -183,20 +201,6 @@ public class CombatTests
     }
 
     [Fact]
-    public void ASiegeTankDeploysBeforeFiring()
-    {
-        using var run = Match();
-        var tank = Spawn("siege_tank", TeamID.A, -6f, 7.5f);
-        Spawn("behemoth", TeamID.B, 6f, 7.5f);
-
-        Assert.True(run.StepUntil(() => Get<SiegeState>(tank).Phase != SiegePhase.Mobile, 600), Tail(run));
-        Assert.Equal(SiegePhase.Deploying, Get<SiegeState>(tank).Phase);
-        Assert.Equal(0, Get<CombatState>(tank).CooldownRemaining.Raw);
-        Assert.True(run.StepUntil(() => Get<CombatState>(tank).CooldownRemaining.Raw > 0, 300), Tail(run));
-        Assert.Equal(SiegePhase.Deployed, Get<SiegeState>(tank).Phase);
-    }
-
-    [Fact]
     public void AMedicHealsAHurtAllyAtItsOwnCost()
     {
         using var run = Match();
@@ -228,12 +232,16 @@ public class CombatTests
     }
 
     [Fact]
-    public void ASiegeTankPacksBeforeItMovesOn()
+    public void ASiegeTankDeploysBeforeFiringAndPacksBeforeItMovesOn()
     {
         using var run = Match();
         var tank = Spawn("siege_tank", TeamID.A, -6f, 7.5f);
         var target = Spawn("riot_trooper", TeamID.B, 6f, 7.5f);
-        Assert.True(run.StepUntil(() => Get<SiegeState>(tank).Phase == SiegePhase.Deployed, 600), Tail(run));
+        Assert.True(run.StepUntil(() => Get<SiegeState>(tank).Phase != SiegePhase.Mobile, 600), Tail(run));
+        Assert.Equal(SiegePhase.Deploying, Get<SiegeState>(tank).Phase);
+        Assert.Equal(0, Get<CombatState>(tank).CooldownRemaining.Raw);
+        Assert.True(run.StepUntil(() => Get<CombatState>(tank).CooldownRemaining.Raw > 0, 300), Tail(run));
+        Assert.Equal(SiegePhase.Deployed, Get<SiegeState>(tank).Phase);
 
         Em.DestroyEntity(target);
         Assert.True(run.StepUntil(() => Get<SiegeState>(tank).Phase == SiegePhase.Packing, 10), Tail(run));

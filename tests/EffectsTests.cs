@@ -14,53 +14,6 @@ public class EffectsTests
 
     private static string Tail(Harness run) => string.Join("\n", run.Log.TakeLast(30));
 
-    /// <summary>Spawns one unit of a catalog type as SpawningSystem does: the catalog's prefab, the type's stat
-    /// override and, when an upgrade is named, that upgrade folded in as its chosen flavor.</summary>
-    private static Entity Spawn(string unit, TeamID team, float x, float y, string upgrade = null)
-    {
-        var em = Em;
-        var catalog = em.CreateEntityQuery(typeof(UnitCatalogEntry)).GetSingletonEntity();
-        var entries = em.GetBuffer<UnitCatalogEntry>(catalog);
-        int type = -1;
-        for (int i = 0; i < entries.Length; i++)
-        {
-            if (entries[i].IconKey.ToString().Equals(unit.Replace("_", ""), StringComparison.OrdinalIgnoreCase))
-            {
-                type = i;
-            }
-        }
-        Assert.True(type >= 0, "no unit " + unit);
-        var ov = em.GetBuffer<UnitStatOverride>(em.CreateEntityQuery(typeof(UnitStatOverride)).GetSingletonEntity())[type];
-        var attack = ov.Attack;
-        var ability = ov.InnateAbility;
-        var onHit = ov.InnateOnHit;
-        if (upgrade != null)
-        {
-            var defs = em.GetBuffer<UnitUpgradeDef>(catalog);
-            int index = -1;
-            for (int i = 0; i < defs.Length; i++)
-            {
-                if (defs[i].UnitType == type && defs[i].Name.ToString() == upgrade)
-                {
-                    index = defs[i].Index;
-                }
-            }
-            Assert.True(index >= 0, "no upgrade " + upgrade);
-            SpawningSystem.FoldOwnedUpgrades(ref ov, ref attack, ref ability, ref onHit, (byte)type, 1u << index, 0, index, defs);
-        }
-        var counterEntity = em.CreateEntityQuery(typeof(SpawnCounter)).GetSingletonEntity();
-        var counter = em.GetComponentData<SpawnCounter>(counterEntity);
-        var ecb = new EntityCommandBuffer(Allocator.Temp);
-        UnitSpawnUtil.SpawnUnit(ref ecb, entries[type].Prefab, (byte)type, true, ov, ov.Flight.IsFlying ? 3f : 0f,
-            team, new fp2(fp.FromFloat(x), fp.FromFloat(y)), ref counter, attack, ability, onHit,
-            default, (byte)(team == TeamID.A ? 1 : 4));
-        ecb.Playback(em);
-        ecb.Dispose();
-        em.SetComponentData(counterEntity, counter);
-        var units = em.CreateEntityQuery(typeof(SpawnSequence)).ToEntityArray(Allocator.Temp);
-        return units.ToArray().First(e => em.GetComponentData<SpawnSequence>(e).Value == counter.Next - 1);
-    }
-
     private static float3 Pos(Entity e) => Em.GetComponentData<LocalTransform>(e).Position;
 
     /// <summary>Ground distance from a point to the segment a-b.</summary>
@@ -91,14 +44,14 @@ public class EffectsTests
         // Team A: a shell, a rifle tracer, a flamer cone, a heal beam on a hurt ally and a charge, all
         // at one big target of team B; a raider of team B in reach of team A's main base draws its missiles.
         var em = Em;
-        var grenadier = Spawn("grenadier", TeamID.A, -5f, 6f);
-        var sniper = Spawn("sniper", TeamID.A, -6f, 4f);
-        var mclav = Spawn("mclav", TeamID.A, -2f, 5f);
-        var medic = Spawn("medic", TeamID.A, -7f, 7.5f);
-        var ally = Spawn("riot_trooper", TeamID.A, -6f, 7.5f);
-        var trooper = Spawn("riot_trooper", TeamID.A, -3f, 3f, "Charge");
-        var target = Spawn("behemoth", TeamID.B, 3f, 5f);
-        var raider = Spawn("riot_trooper", TeamID.B, -20f, -5f);
+        var grenadier = CombatTests.Spawn("grenadier", TeamID.A, -5f, 6f);
+        var sniper = CombatTests.Spawn("sniper", TeamID.A, -6f, 4f);
+        var mclav = CombatTests.Spawn("mclav", TeamID.A, -2f, 5f);
+        var medic = CombatTests.Spawn("medic", TeamID.A, -7f, 7.5f);
+        var ally = CombatTests.Spawn("riot_trooper", TeamID.A, -6f, 7.5f);
+        var trooper = CombatTests.Spawn("riot_trooper", TeamID.A, -3f, 3f, "Charge");
+        var target = CombatTests.Spawn("behemoth", TeamID.B, 3f, 5f);
+        var raider = CombatTests.Spawn("riot_trooper", TeamID.B, -20f, -5f);
         var hurt = em.GetComponentData<UnitHealth>(ally);
         hurt.Current = fp.FromFloat(20f);
         em.SetComponentData(ally, hurt);

@@ -109,10 +109,7 @@ public class EncyclopediaTests
     public void OpensFromTheInMatchMenu()
     {
         using var run = new Harness("Game");
-        run.StepUntil(() => Hud.Button("Solo Modes") != null, 120);
-        Hud.Click(Hud.Button("Solo Modes"));
-        Hud.Click(Hud.Button("Versus AI"));
-        Hud.Click(Hud.Button("Start"));
+        MatchEndTests.StartVersusAi(run);
         Assert.True(run.StepUntil(() => Hud.Button("Menu") != null, 600));
         Assert.False(Hud.Shown(Hud.Root.Q("MainMenuRoot")));
 

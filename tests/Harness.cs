@@ -71,7 +71,7 @@ public sealed class Harness : IDisposable
     /// <summary>Whether a logged line contains the text.</summary>
     public bool Logged(string text) => Log.Exists(l => l.Contains(text));
 
-    private void OnLog(string text, EngineHost.LogKind kind)
+    private void OnLog(string text, LogType kind)
     {
         lock (Log)
         {

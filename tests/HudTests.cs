@@ -16,10 +16,7 @@ public class HudTests
     internal static Harness StartVersusAi(float frameSeconds = 1f / 60f)
     {
         var run = new Harness("Game", frameSeconds);
-        run.StepUntil(() => Hud.Button("Solo Modes") != null, 120);
-        Hud.Click(Hud.Button("Solo Modes"));
-        Hud.Click(Hud.Button("Versus AI"));
-        Hud.Click(Hud.Button("Start"));
+        MatchEndTests.StartVersusAi(run);
         Assert.True(run.StepUntil(() => Hud.Shown(Hud.Root.Q("CommandCard")), 600), string.Join("\n", run.Log.TakeLast(20)));
         return run;
     }

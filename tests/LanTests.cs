@@ -17,16 +17,15 @@ using Xunit;
 /// </summary>
 public class LanTests
 {
-    /// <summary>The protocol number LockstepClient sends in its hello.</summary>
-    const int Protocol = 114;
-
     /// <summary>A joined player on the wire: hello, seat, race, one tick sent per tick confirmed.</summary>
-    sealed class WirePeer : IDisposable
+    internal sealed class WirePeer : IDisposable
     {
         readonly NetworkDriver driver;
         readonly NetworkPipeline pipeline;
         NetworkConnection connection;
         readonly Guid helloToken;
+        readonly string ticket;
+        readonly bool pickRace;
         int nextTick;
         int historyAcked = -1;
 
@@ -41,9 +40,11 @@ public class LanTests
         public readonly List<int> LockedPreviews = new List<int>();
         public readonly List<InputCommand> Queue = new List<InputCommand>();
 
-        public WirePeer(ushort port, Guid token = default)
+        public WirePeer(ushort port, Guid token = default, string ticket = "", bool pickRace = false)
         {
             helloToken = token;
+            this.ticket = ticket;
+            this.pickRace = pickRace;
             driver = NetworkDriver.Create(new NetworkSettings());
             pipeline = driver.CreatePipeline(typeof(ReliableSequencedPipelineStage));
             connection = driver.Connect(NetworkEndpoint.LoopbackIpv4.WithPort(port));
@@ -64,8 +65,8 @@ public class LanTests
                     {
                         w.WriteByte((byte)MessageType.Hello);
                         GuidWire.WriteGuid(ref w, helloToken);
-                        StringWire.WriteLongString(ref w, string.Empty);
-                        w.WriteInt(Protocol);
+                        StringWire.WriteLongString(ref w, ticket);
+                        w.WriteInt(GameVersion.Protocol);
                     });
                 }
                 else if (type == NetworkEvent.Type.Disconnect)
@@ -112,6 +113,7 @@ public class LanTests
                 ResumeTick = r.ReadInt();
                 nextTick = ResumeTick;
                 Highest = ResumeTick - 1;
+                if (pickRace) Queue.Add(new InputCommand { Team = Team, Type = CommandType.SelectRace, ParamA = 0 });
             }
             else if (type == MessageType.RacePreviewBroadcast)
             {
@@ -217,17 +219,6 @@ public class LanTests
     static SpawnerData[] Markers() => Em.CreateEntityQuery(typeof(SpawnerData))
         .ToComponentDataArray<SpawnerData>(Allocator.Temp).ToArray();
 
-    static byte UnitType(string displayName)
-    {
-        var q = Em.CreateEntityQuery(typeof(UnitCatalogEntry));
-        var catalog = q.GetSingletonBuffer<UnitCatalogEntry>(true);
-        for (int i = 0; i < catalog.Length; i++)
-        {
-            if (catalog[i].DisplayName.ToString() == displayName) return (byte)i;
-        }
-        throw new ArgumentException(displayName);
-    }
-
     /// <summary>The host picks the first race card and locks in on the race screen; the peer locks race 0.</summary>
     static void LockRaces(Harness run, WirePeer peer)
     {
@@ -253,7 +244,7 @@ public class LanTests
         Assert.True(Step(run, () => run.Logged("[RaceSelect] All connected players locked in"), 300, peer), Tail(run));
 
         var cell = new int2(1, 2);
-        byte unit = UnitType("Riot Trooper");
+        byte unit = (byte)CatalogTests.IndexOf("Riot Trooper");
         client.RequestPlacement(cell, unit);
         Assert.True(Step(run, () => Markers().Any(m => m.TeamId == TeamID.A && m.PlayerSlot == 0 && m.Cell.Equals(cell)), 100, peer), Tail(run));
         Assert.Contains(peer.Ticks.Values, b => b[0].Any(c => c.Type == CommandType.PlaceMarker && c.TargetMarkerId.Equals(cell) && c.UnitType == unit));

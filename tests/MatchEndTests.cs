@@ -138,17 +138,9 @@ public class MatchEndTests
         MatchSession.ReturnToMenu();
         Assert.True(run.StepUntil(() => !MatchSession.Resetting && Hud.Button("Replays") != null, 60));
         SimDiag.DesyncTestFrom = 300;
-        try
-        {
-            var perturbed = Replayed();
-            Assert.Equal(live.Take(1), perturbed.Take(1));
-            Assert.All(live.Skip(1).Zip(perturbed.Skip(1)), p => Assert.NotEqual(p.First.Item2, p.Second.Item2));
-        }
-        finally
-        {
-            SimDiag.DesyncTestFrom = -1;
-            SimDiag.SharedHashes.Clear();
-        }
+        var perturbed = Replayed();
+        Assert.Equal(live.Take(1), perturbed.Take(1));
+        Assert.All(live.Skip(1).Zip(perturbed.Skip(1)), p => Assert.NotEqual(p.First.Item2, p.Second.Item2));
     }
 
     private static float Number(string text) => float.Parse(text, NumberStyles.Any, CultureInfo.InvariantCulture);

@@ -26,10 +26,7 @@ public class MenuTests
     public void VersusAiStartsAMatchWhereTheComputerPlaces()
     {
         using var run = new Harness("Game");
-        run.StepUntil(() => Hud.Button("Solo Modes") != null, 120);
-        Hud.Click(Hud.Button("Solo Modes"));
-        Hud.Click(Hud.Button("Versus AI"));
-        Hud.Click(Hud.Button("Start"));
+        MatchEndTests.StartVersusAi(run);
 
         var em = World.DefaultGameObjectInjectionWorld.EntityManager;
         var markers = em.CreateEntityQuery(typeof(SpawnerData));

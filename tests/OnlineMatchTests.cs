@@ -15,82 +15,27 @@ using Xunit;
 /// running match, and the lobby sidebar's party and chat (J14, J15, J16, J18), against the account
 /// server stand-in (scene Game).
 /// </summary>
-public class OnlineMatchTests : IDisposable
+public class OnlineMatchTests : AccountServerTests
 {
     const int AccountPort = 47270;
     const int DirectoryPort = 47250;
     const ushort FirstMatchPort = 47251;
     const ushort LastMatchPort = 47255;
 
-    readonly string folder = Path.Combine(Path.GetTempPath(), "online-match-tests-" + Guid.NewGuid().ToString("N"));
-    readonly string secretFile;
     readonly string spool;
     readonly string savedSpool = MatchRecordSpool.Directory;
-    readonly AccountServer.Server accounts;
 
-    public OnlineMatchTests()
+    public OnlineMatchTests() : base(AccountPort, DirectoryPort)
     {
-        Directory.CreateDirectory(folder);
-        secretFile = Path.Combine(folder, "secret");
         spool = Path.Combine(folder, "spool");
-        File.WriteAllText(secretFile, new string('k', 40));
-        accounts = AccountServer.Server.Start(new AccountServer.Options
-        {
-            Port = AccountPort,
-            TicketSecretFile = secretFile,
-            DirectoryPort = DirectoryPort,
-            MatchesDir = spool,
-        });
-        AccountClient.BaseUrl = accounts.BaseUrl;
         MatchRecordSpool.Directory = spool;
         AccountTicket.LoadSecret(secretFile);
     }
 
-    public void Dispose()
+    public override void Dispose()
     {
-        AccountClient.BaseUrl = null;
         MatchRecordSpool.Directory = savedSpool;
-        NetworkAddress.SetDirectoryPort("127.0.0.1", 7777);
-        AccountTicket.RequireLogin = false;
-        typeof(AccountTicket).GetField("secret", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, null);
-        accounts.Stop();
-        Directory.Delete(folder, true);
-        // What a return to the menu leaves for the next scene load.
-        MatchSession.OnlineDirectoryAddress = null;
-        MatchSession.OnlineServerName = null;
-        MatchSession.ReopenBrowseOnLoad = false;
-        MatchSession.PendingNotice = null;
-        typeof(MatchSession).GetProperty("ReturnedToMenu").SetValue(null, false);
-    }
-
-    /// <summary>Another player, talking to the account server straight (as their own game would).</summary>
-    string Post(string path, string json, string token = null)
-    {
-        using var http = new HttpClient();
-        using var request = new HttpRequestMessage(HttpMethod.Post, accounts.BaseUrl + path)
-        {
-            Content = new StringContent(json, Encoding.UTF8, "application/json"),
-        };
-        if (token != null)
-        {
-            request.Headers.Add("Authorization", "Bearer " + token);
-        }
-        return http.Send(request).Content.ReadAsStringAsync().Result;
-    }
-
-    /// <summary>What the other player's poll returns.</summary>
-    string Poll(string token)
-    {
-        using var http = new HttpClient();
-        http.DefaultRequestHeaders.Add("Authorization", "Bearer " + token);
-        return http.GetStringAsync(accounts.BaseUrl + "/api/poll").Result;
-    }
-
-    /// <summary>Registers an account as another player's game does; returns its session token.</summary>
-    string Register(string name)
-    {
-        string reply = Post("/api/register", "{\"username\":\"" + name + "\",\"password\":\"secret-pass\",\"email\":\"" + name + "@mail.test\",\"legal_version\":1}");
-        return System.Text.Json.JsonDocument.Parse(reply).RootElement.GetProperty("token").GetString();
+        base.Dispose();
     }
 
     static string Tail(Harness run) => string.Join("\n", run.Log.TakeLast(20));
@@ -146,14 +91,6 @@ public class OnlineMatchTests : IDisposable
         Assert.True(run.StepUntil(() => client.RosterComplete, 200), Tail(run));
     }
 
-    static void PressKey(Key key)
-    {
-        Keyboard.current.Press(key);
-        EngineHost.Step();
-        Keyboard.current.Release(key);
-        EngineHost.Step();
-    }
-
     [Fact]
     public void TheLeaderStartsADirectoryMatchFromTheLobbyAndItsRecordLandsInTheSpoolWhenItCloses()
     {
@@ -165,7 +102,7 @@ public class OnlineMatchTests : IDisposable
         StartWithAComputer(run, client);
 
         // The in-match menu's leave, confirmed: nobody is left, and the relay closes after its grace.
-        PressKey(Key.Escape);
+        HudTests.Tap(Key.Escape);
         Hud.Click(Hud.Button("Leave match"));
         Hud.Click(Hud.Button("Yes, leave the match"));
         EngineHost.FixedFrameTime = 1f;
@@ -288,98 +225,14 @@ public class OnlineMatchTests : IDisposable
         Assert.Equal(255, UnityEngine.Object.FindAnyObjectByType<LockstepClient>().PlayerId);
     }
 
-    /// <summary>A player of another machine on the wire: hello, its race in its first tick, then one tick sent per tick the relay confirms.</summary>
-    sealed class WirePlayer : IDisposable
-    {
-        readonly NetworkDriver driver = NetworkDriver.Create(new NetworkSettings());
-        readonly NetworkPipeline pipeline;
-        readonly NetworkConnection connection;
-        bool roster;
-        int seat = -1;
-        int nextTick;
-        public int Highest = -1;
-
-        readonly string ticket;
-
-        public WirePlayer(ushort port, string ticket = "")
-        {
-            this.ticket = ticket;
-            pipeline = driver.CreatePipeline(typeof(ReliableSequencedPipelineStage));
-            connection = driver.Connect(NetworkEndpoint.LoopbackIpv4.WithPort(port));
-        }
-
-        public void Pump()
-        {
-            driver.ScheduleUpdate().Complete();
-            NetworkEvent.Type type;
-            while ((type = connection.PopEvent(driver, out DataStreamReader r)) != NetworkEvent.Type.Empty)
-            {
-                if (type == NetworkEvent.Type.Connect)
-                {
-                    Send((ref DataStreamWriter w) =>
-                    {
-                        w.WriteByte((byte)MessageType.Hello);
-                        GuidWire.WriteGuid(ref w, Guid.Empty);
-                        StringWire.WriteLongString(ref w, ticket);
-                        w.WriteInt(GameVersion.Protocol);
-                    });
-                }
-                else if (type == NetworkEvent.Type.Data)
-                {
-                    var message = (MessageType)r.ReadByte();
-                    roster |= message == MessageType.RosterComplete;
-                    if (message == MessageType.AssignPlayer)
-                    {
-                        seat = r.ReadByte();
-                    }
-                    if (message == MessageType.TickData)
-                    {
-                        Highest = Math.Max(Highest, r.ReadInt());
-                    }
-                }
-            }
-            while (roster && nextTick <= Highest + 10)
-            {
-                int tick = nextTick++;
-                var commands = tick > 0 ? new InputCommand[0]
-                    : new[] { new InputCommand { Team = seat < 3 ? TeamID.A : TeamID.B, Type = CommandType.SelectRace, ParamA = 0 } };
-                Send((ref DataStreamWriter w) =>
-                {
-                    w.WriteByte((byte)MessageType.TickData);
-                    w.WriteInt(tick);
-                    InputCommand.WriteArray(ref w, commands);
-                });
-            }
-        }
-
-        void Send(Wire.Writer write)
-        {
-            Assert.Equal(0, driver.BeginSend(pipeline, connection, out DataStreamWriter w));
-            write(ref w);
-            driver.EndSend(w);
-        }
-
-        public void Dispose() => driver.Dispose();
-    }
-
     [Fact]
     public void AThirdPlayerWatchesARunningMatchFromTheWatchListAndCatchesUp()
     {
         using var run = PlayOnlineAs(null, 0.1f);
         StartDirectory();
-        using var create = new Wire(DirectoryPort, (ref DataStreamWriter w) =>
-        {
-            w.WriteByte((byte)MessageType.CreateGame);
-            StringWire.WriteString(ref w, "Duel");
-            w.WriteInt(1);
-            w.WriteByte(0);
-            StringWire.WriteLongString(ref w, string.Empty);
-            w.WriteInt(GameVersion.Protocol);
-        });
-        Assert.True(run.StepUntil(create.Pump, 300), Tail(run));
-        ushort port = (ushort)BitConverter.ToInt32(create.Reply, 1);
-        using var a = new WirePlayer(port);
-        using var b = new WirePlayer(port);
+        ushort port = CreateOnTheWire(run, "Duel", 1);
+        using var a = new LanTests.WirePeer(port, pickRace: true);
+        using var b = new LanTests.WirePeer(port, pickRace: true);
         bool Play()
         {
             a.Pump();
@@ -480,8 +333,8 @@ public class OnlineMatchTests : IDisposable
         ushort port = CreateOnTheWire(run, "Duel", 1);
         // Alice's other machine plays the match with her ticket.
         string ticket = System.Text.Json.JsonDocument.Parse(Post("/api/ticket", "{\"host\":\"127.0.0.1\"}", alice)).RootElement.GetProperty("ticket").GetString();
-        using var a = new WirePlayer(port, ticket);
-        using var b = new WirePlayer(port);
+        using var a = new LanTests.WirePeer(port, ticket: ticket, pickRace: true);
+        using var b = new LanTests.WirePeer(port, pickRace: true);
         bool Play()
         {
             a.Pump();

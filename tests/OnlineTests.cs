@@ -8,60 +8,13 @@ using UnityEngine.UIElements;
 using Xunit;
 
 /// <summary>Play Online against the account server stand-in and the dedicated directory (scene Game).</summary>
-public class OnlineTests : IDisposable
+public class OnlineTests : AccountServerTests
 {
     const int AccountPort = 47200;
     const int DirectoryPort = 47180;
 
-    readonly string folder = Path.Combine(Path.GetTempPath(), "online-tests-" + Guid.NewGuid().ToString("N"));
-    readonly string secretFile;
-    readonly AccountServer.Server accounts;
-
-    public OnlineTests()
+    public OnlineTests() : base(AccountPort, DirectoryPort)
     {
-        Directory.CreateDirectory(folder);
-        secretFile = Path.Combine(folder, "secret");
-        File.WriteAllText(secretFile, new string('k', 40));
-        accounts = AccountServer.Server.Start(new AccountServer.Options
-        {
-            Port = AccountPort,
-            TicketSecretFile = secretFile,
-            DirectoryPort = DirectoryPort,
-            MatchesDir = Path.Combine(folder, "spool"),
-        });
-        AccountClient.BaseUrl = accounts.BaseUrl;
-    }
-
-    public void Dispose()
-    {
-        AccountClient.BaseUrl = null;
-        NetworkAddress.SetDirectoryPort("127.0.0.1", 7777);
-        AccountTicket.RequireLogin = false;
-        typeof(AccountTicket).GetField("secret", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, null);
-        accounts.Stop();
-        Directory.Delete(folder, true);
-    }
-
-    /// <summary>Another player, talking to the account server straight (as their own game would).</summary>
-    string Post(string path, string json, string token = null)
-    {
-        using var http = new HttpClient();
-        using var request = new HttpRequestMessage(HttpMethod.Post, accounts.BaseUrl + path)
-        {
-            Content = new StringContent(json, Encoding.UTF8, "application/json"),
-        };
-        if (token != null)
-        {
-            request.Headers.Add("Authorization", "Bearer " + token);
-        }
-        return http.Send(request).Content.ReadAsStringAsync().Result;
-    }
-
-    /// <summary>Registers an account as another player's game does; returns its session token.</summary>
-    string RegisterOther(string name)
-    {
-        string reply = Post("/api/register", "{\"username\":\"" + name + "\",\"password\":\"secret-pass\",\"email\":\"" + name + "@mail.test\",\"legal_version\":1}");
-        return System.Text.Json.JsonDocument.Parse(reply).RootElement.GetProperty("token").GetString();
     }
 
     static void Type(string field, string text) => Hud.Root.Q<TextField>(field).value = text;
@@ -111,13 +64,12 @@ public class OnlineTests : IDisposable
     [Fact]
     public void UpdatedTermsAreAcceptedFromThePlayOnlineScreenAndTheNextRunRestoresTheSession()
     {
-        RegisterOther("bob");
+        Register("bob");
         Post("/admin/legal", "{\"version\":2}");
         using var run = PlayOnline();
         LogIn(run, "bob", "secret-pass");
         Assert.True(run.StepUntil(() => Hud.Button("I accept both") != null, 600), string.Join("\n", run.Log.TakeLast(10)));
         Hud.Click(Hud.Button("I accept both"));
-        var account = UnityEngine.Object.FindAnyObjectByType<AccountClient>();
         Assert.True(run.StepUntil(() => run.Logged("[AccountClient] Accepted terms version 2"), 600));
         Assert.Contains("\"terms_needed\":0", Post("/api/login", "{\"username\":\"bob\",\"password\":\"secret-pass\"}"));
 
@@ -128,9 +80,9 @@ public class OnlineTests : IDisposable
     }
 
     [Fact]
-    public void ATicketFromTheAccountServerIsAcceptedByTheDedicatedServer()
+    public void ATicketFromTheAccountServerVerifiesWithTheDedicatedServersSecret()
     {
-        RegisterOther("carol");
+        Register("carol");
         using var run = new Harness("Game");
         var account = UnityEngine.Object.FindAnyObjectByType<AccountClient>();
         string error = "no answer";
@@ -197,8 +149,8 @@ public class OnlineTests : IDisposable
     [Fact]
     public void AFriendRequestFromAnotherPlayerIsAcceptedInTheSidebar()
     {
-        string bob = RegisterOther("bob");
-        RegisterOther("alice");
+        string bob = Register("bob");
+        Register("alice");
         using var run = PlayOnline();
         LogIn(run, "alice", "secret-pass");
         Assert.True(run.StepUntil(() => run.Logged("Login ok"), 600));
@@ -206,17 +158,14 @@ public class OnlineTests : IDisposable
 
         Assert.True(run.StepUntil(() => Hud.Button("Accept") != null, 1200), string.Join("\n", run.Log.TakeLast(15)));
         Hud.Click(Hud.Button("Accept"));
-        using var http = new HttpClient();
-        http.DefaultRequestHeaders.Add("Authorization", "Bearer " + bob);
-        string BobsPoll() => http.GetStringAsync(accounts.BaseUrl + "/api/poll").Result;
-        Assert.True(run.StepUntil(() => BobsPoll().Contains("\"name\":\"alice\""), 600), BobsPoll());
+        Assert.True(run.StepUntil(() => Poll(bob).Contains("\"name\":\"alice\""), 600), Poll(bob));
     }
 
     [Fact]
     public void TheLadderListsBothPlayersOfTheDirectorysMatchRecordsWithTheirRanks()
     {
-        RegisterOther("alice");
-        RegisterOther("bob");
+        Register("alice");
+        Register("bob");
         string spool = MatchRecordSpool.Directory;
         MatchRecordSpool.Directory = Path.Combine(folder, "spool");
         try
@@ -246,5 +195,67 @@ public class OnlineTests : IDisposable
         var ranks = rows.Query<Label>().ToList().Where(l => l.ClassListContains("ladder-rank")).Select(l => l.text).ToArray();
         Assert.Contains(">BAT<", ranks[0]);
         Assert.Contains(">ROM<", ranks[1]);
+    }
+}
+
+/// <summary>The account server stand-in on the test's ports with its files in a test folder, and another
+/// player's game talking to it straight.</summary>
+public abstract class AccountServerTests : IDisposable
+{
+    protected readonly string folder = Path.Combine(Path.GetTempPath(), "online-tests-" + Guid.NewGuid().ToString("N"));
+    protected readonly string secretFile;
+    protected readonly AccountServer.Server accounts;
+
+    protected AccountServerTests(int accountPort, int directoryPort)
+    {
+        Directory.CreateDirectory(folder);
+        secretFile = Path.Combine(folder, "secret");
+        File.WriteAllText(secretFile, new string('k', 40));
+        accounts = AccountServer.Server.Start(new AccountServer.Options
+        {
+            Port = accountPort,
+            TicketSecretFile = secretFile,
+            DirectoryPort = directoryPort,
+            MatchesDir = Path.Combine(folder, "spool"),
+        });
+        AccountClient.BaseUrl = accounts.BaseUrl;
+    }
+
+    public virtual void Dispose()
+    {
+        AccountClient.BaseUrl = null;
+        typeof(AccountTicket).GetField("secret", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, null);
+        accounts.Stop();
+        Directory.Delete(folder, true);
+    }
+
+    /// <summary>Another player, talking to the account server straight (as their own game would).</summary>
+    protected string Post(string path, string json, string token = null)
+    {
+        using var http = new HttpClient();
+        using var request = new HttpRequestMessage(HttpMethod.Post, accounts.BaseUrl + path)
+        {
+            Content = new StringContent(json, Encoding.UTF8, "application/json"),
+        };
+        if (token != null)
+        {
+            request.Headers.Add("Authorization", "Bearer " + token);
+        }
+        return http.Send(request).Content.ReadAsStringAsync().Result;
+    }
+
+    /// <summary>What the other player's poll returns.</summary>
+    protected string Poll(string token)
+    {
+        using var http = new HttpClient();
+        http.DefaultRequestHeaders.Add("Authorization", "Bearer " + token);
+        return http.GetStringAsync(accounts.BaseUrl + "/api/poll").Result;
+    }
+
+    /// <summary>Registers an account as another player's game does; returns its session token.</summary>
+    protected string Register(string name)
+    {
+        string reply = Post("/api/register", "{\"username\":\"" + name + "\",\"password\":\"secret-pass\",\"email\":\"" + name + "@mail.test\",\"legal_version\":1}");
+        return System.Text.Json.JsonDocument.Parse(reply).RootElement.GetProperty("token").GetString();
     }
 }

@@ -26,10 +26,6 @@ public class SettingsTests
         => panel.Query(className: "set-row").ToList()
             .First(r => Hud.Shown(r) && r.Q<Label>().text == KeyBindings.ActionName(action)).Q<Button>();
 
-    /// <summary>A restart of the program: the bindings are read again from the saved settings.</summary>
-    private static void ForgetLoadedBindings()
-        => typeof(KeyBindings).GetField("current", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
-
     [Fact]
     public void RebindingToAKeyInUseSwapsTheTwoAndSurvivesARestart()
     {
@@ -48,7 +44,6 @@ public class SettingsTests
                 Hud.Click(Hud.Button("Swap", panel));
                 Assert.Equal(new[] { "S", "W" }, new[] { KeyButton(panel, GameAction.CameraUp).text, KeyButton(panel, GameAction.CameraDown).text });
             }
-            ForgetLoadedBindings();
             using (var run = new Harness("Game", 1f / 60f, folder))
             {
                 var panel = OpenSettings(run, "Controls");
@@ -57,7 +52,6 @@ public class SettingsTests
         }
         finally
         {
-            ForgetLoadedBindings();
             Directory.Delete(folder, true);
         }
     }

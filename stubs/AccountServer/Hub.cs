@@ -55,7 +55,6 @@ namespace AccountServer
     /// <summary>A signed-in session.</summary>
     public sealed class Session
     {
-        public string Token;
         public int AccountId;
         public long LastUsed;
     }
@@ -221,7 +220,7 @@ namespace AccountServer
         Reply NewSession(Account account)
         {
             string token = Convert.ToHexString(RandomNumberGenerator.GetBytes(32)).ToLowerInvariant();
-            sessions[token] = new Session { Token = token, AccountId = account.Id, LastUsed = Now };
+            sessions[token] = new Session { AccountId = account.Id, LastUsed = Now };
             return SessionReply(account, token);
         }
 

@@ -427,17 +427,7 @@ using Unity.Transforms;
                             if (th.Current <= fp.zero) th.IsDead = true;
                             healthLookup[target] = th;
 
-                            if (profile.LifestealPct.Raw > 0)
-                            {
-                                fp dealt = preHp - CombatDamage.Pool(th);
-                                UnitHealth mine = healthLookup[self];
-                                if (dealt > fp.zero && !mine.IsDead)
-                                {
-                                    mine.Current += dealt * profile.LifestealPct;
-                                    if (mine.Current > mine.Max) mine.Current = mine.Max;
-                                    healthLookup[self] = mine;
-                                }
-                            }
+                            Lifesteal(self, preHp - CombatDamage.Pool(th), profile.LifestealPct, ref healthLookup);
 
                             TryApplyOnHitEffect(self, target, ref onHitLookup, ref statusLookup, ref thornsLookup,
                                 ref marks, ref healthLookup, ref defenseLookup, myPos, t.Position,
@@ -758,6 +748,18 @@ using Unity.Transforms;
             return markHit;
         }
 
+        /// <summary>Heals a living attacker by pct of what its hit took (the pool's real loss), never above its maximum.</summary>
+        static void Lifesteal(Entity attacker, fp dealt, fp pct, ref ComponentLookup<UnitHealth> healthLookup)
+        {
+            if (pct.Raw <= 0 || dealt <= fp.zero || !healthLookup.HasComponent(attacker)) return;
+            UnitHealth aHealth = healthLookup[attacker];
+            if (aHealth.IsDead) return;
+            aHealth.Current += dealt * pct;
+            // Healing is clamped to Max, so lifesteal never overheals.
+            if (aHealth.Current > aHealth.Max) aHealth.Current = aHealth.Max;
+            healthLookup[attacker] = aHealth;
+        }
+
         /// <summary>Lightning rebound after the primary strike: up to BounceCount more hops. Each
         /// hop goes to the nearest unvisited enemy within BounceRange of the previous hop. Damage
         /// decays by BounceDamagePct per hop, and no target is hit twice. Every hop emits a
@@ -838,21 +840,7 @@ using Unity.Transforms;
                         targetHealth.IsDead = true;
                     healthLookup[target.Entity] = targetHealth;
 
-                    if (profile.LifestealPct.Raw > 0)
-                    {
-                        fp dealt = preHp - CombatDamage.Pool(targetHealth);
-                        if (dealt > fp.zero && healthLookup.HasComponent(attacker))
-                        {
-                            UnitHealth aHealth = healthLookup[attacker];
-                            if (!aHealth.IsDead)
-                            {
-                                aHealth.Current += dealt * profile.LifestealPct;
-                                // Healing is clamped to Max, so lifesteal never overheals.
-                                if (aHealth.Current > aHealth.Max) aHealth.Current = aHealth.Max;
-                                healthLookup[attacker] = aHealth;
-                            }
-                        }
-                    }
+                    Lifesteal(attacker, preHp - CombatDamage.Pool(targetHealth), profile.LifestealPct, ref healthLookup);
 
                     // Zero positions with thornsCanPrick false mean a bounce hop can never trigger
                     // melee thorns or the melee-only thorns status.

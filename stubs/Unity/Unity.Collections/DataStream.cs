@@ -80,14 +80,6 @@ namespace Unity.Collections
             return true;
         }
 
-        public bool WriteShort(short value)
-        {
-            int at = Reserve(2);
-            if (at < 0) return false;
-            BinaryPrimitives.WriteInt16LittleEndian(buffer.AsSpan(at), value);
-            return true;
-        }
-
         public bool WriteUShort(ushort value)
         {
             int at = Reserve(2);
@@ -112,22 +104,6 @@ namespace Unity.Collections
             return true;
         }
 
-        public bool WriteLong(long value)
-        {
-            int at = Reserve(8);
-            if (at < 0) return false;
-            BinaryPrimitives.WriteInt64LittleEndian(buffer.AsSpan(at), value);
-            return true;
-        }
-
-        public bool WriteULong(ulong value)
-        {
-            int at = Reserve(8);
-            if (at < 0) return false;
-            BinaryPrimitives.WriteUInt64LittleEndian(buffer.AsSpan(at), value);
-            return true;
-        }
-
         public bool WriteFloat(float value)
         {
             return WriteInt(BitConverter.SingleToInt32Bits(value));
@@ -142,23 +118,17 @@ namespace Unity.Collections
             return true;
         }
 
-        /// <summary>A ushort byte count, then the UTF-8 bytes (at most <paramref name="maxBytes"/>, cut at a character boundary).</summary>
-        bool WriteUtf8(string text, int maxBytes)
+        /// <summary>A ushort byte count, then the UTF-8 bytes (the text of a fixed string, so never longer than that string holds).</summary>
+        bool WriteUtf8(string text)
         {
             byte[] bytes = System.Text.Encoding.UTF8.GetBytes(text ?? string.Empty);
-            int count = bytes.Length;
-            if (count > maxBytes)
-            {
-                count = maxBytes;
-                while (count > 0 && (bytes[count] & 0xC0) == 0x80) count--;
-            }
-            if (length + 2 + count > capacity || buffer == null)
+            if (length + 2 + bytes.Length > capacity || buffer == null)
             {
                 failed = true;
                 return false;
             }
-            WriteUShort((ushort)count);
-            return WriteBytes(bytes.AsSpan(0, count));
+            WriteUShort((ushort)bytes.Length);
+            return WriteBytes(bytes);
         }
     }
 
@@ -216,12 +186,6 @@ namespace Unity.Collections
             return at < 0 ? (byte)0 : data[at];
         }
 
-        public short ReadShort()
-        {
-            int at = Take(2);
-            return at < 0 ? (short)0 : BinaryPrimitives.ReadInt16LittleEndian(data.AsSpan(at));
-        }
-
         public ushort ReadUShort()
         {
             int at = Take(2);
@@ -238,18 +202,6 @@ namespace Unity.Collections
         {
             int at = Take(4);
             return at < 0 ? 0u : BinaryPrimitives.ReadUInt32LittleEndian(data.AsSpan(at));
-        }
-
-        public long ReadLong()
-        {
-            int at = Take(8);
-            return at < 0 ? 0L : BinaryPrimitives.ReadInt64LittleEndian(data.AsSpan(at));
-        }
-
-        public ulong ReadULong()
-        {
-            int at = Take(8);
-            return at < 0 ? 0UL : BinaryPrimitives.ReadUInt64LittleEndian(data.AsSpan(at));
         }
 
         public float ReadFloat()
@@ -296,21 +248,9 @@ namespace Unity.Collections
         }
 
         /// <summary>A ushort byte count, then the UTF-8 bytes.</summary>
-        public bool WriteFixedString32(FixedString32Bytes str)
-        {
-            return WriteUtf8(str.ToString(), FixedString32Bytes.UTF8MaxLengthInBytes);
-        }
-
-        /// <summary>A ushort byte count, then the UTF-8 bytes.</summary>
-        public bool WriteFixedString64(FixedString64Bytes str)
-        {
-            return WriteUtf8(str.ToString(), FixedString64Bytes.UTF8MaxLengthInBytes);
-        }
-
-        /// <summary>A ushort byte count, then the UTF-8 bytes.</summary>
         public bool WriteFixedString128(FixedString128Bytes str)
         {
-            return WriteUtf8(str.ToString(), FixedString128Bytes.UTF8MaxLengthInBytes);
+            return WriteUtf8(str.ToString());
         }
     }
 
@@ -327,20 +267,6 @@ namespace Unity.Collections
             var bytes = new byte[array.Length];
             ReadBytes(bytes);
             array.CopyFrom(bytes);
-        }
-
-        /// <summary>Reads a ushort byte count and the UTF-8 bytes; empty (and failed) when they do not fit.</summary>
-        public FixedString32Bytes ReadFixedString32()
-        {
-            string text = ReadUtf8(FixedString32Bytes.UTF8MaxLengthInBytes);
-            return text == null ? default : new FixedString32Bytes(text);
-        }
-
-        /// <summary>Reads a ushort byte count and the UTF-8 bytes; empty (and failed) when they do not fit.</summary>
-        public FixedString64Bytes ReadFixedString64()
-        {
-            string text = ReadUtf8(FixedString64Bytes.UTF8MaxLengthInBytes);
-            return text == null ? default : new FixedString64Bytes(text);
         }
 
         /// <summary>Reads a ushort byte count and the UTF-8 bytes; empty (and failed) when they do not fit.</summary>

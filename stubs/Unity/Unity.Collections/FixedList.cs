@@ -170,8 +170,6 @@ namespace Unity.Collections
 
         public void Add(in T value) => FixedListOps<T>.Add(ref length, ref buffer[0], 32, value);
 
-        public void AddNoResize(in T value) => Add(value);
-
         public void Clear() => length = 0;
 
         public void RemoveAt(int index) => FixedListOps<T>.RemoveAt(ref length, ref buffer[0], 32, index);
@@ -225,8 +223,6 @@ namespace Unity.Collections
 
         public void Add(in T value) => FixedListOps<T>.Add(ref length, ref buffer[0], 64, value);
 
-        public void AddNoResize(in T value) => Add(value);
-
         public void Clear() => length = 0;
 
         public void RemoveAt(int index) => FixedListOps<T>.RemoveAt(ref length, ref buffer[0], 64, index);
@@ -279,8 +275,6 @@ namespace Unity.Collections
         public ref T ElementAt(int index) => ref FixedListOps<T>.ElementAt(length, ref buffer[0], 128, index);
 
         public void Add(in T value) => FixedListOps<T>.Add(ref length, ref buffer[0], 128, value);
-
-        public void AddNoResize(in T value) => Add(value);
 
         public void Clear() => length = 0;
 

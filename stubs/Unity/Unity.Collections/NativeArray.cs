@@ -83,13 +83,6 @@ namespace Unity.Collections
             }
         }
 
-        /// <summary>A reference to the element, so callers in the stand-in can modify it in place.</summary>
-        internal ref T ElementRef(int index)
-        {
-            CheckIndex(index);
-            return ref storage[offset + index];
-        }
-
         /// <summary>The elements as a span over the shared storage.</summary>
         internal Span<T> AsSpan() => storage == null ? Span<T>.Empty : new Span<T>(storage, offset, length);
 

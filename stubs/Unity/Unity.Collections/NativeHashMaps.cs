@@ -89,10 +89,6 @@ namespace Unity.Collections
     {
         internal TKey key;
         internal int NextEntryIndex;
-        internal int EntryIndex;
-
-        /// <summary>The index of the entry last returned.</summary>
-        public int GetEntryIndex() => EntryIndex;
     }
 
     /// <summary>
@@ -151,7 +147,7 @@ namespace Unity.Collections
         /// <summary>The newest value under key, and an iterator for the rest.</summary>
         public bool TryGetFirstValue(TKey key, out TValue item, out NativeParallelMultiHashMapIterator<TKey> it)
         {
-            it = new NativeParallelMultiHashMapIterator<TKey> { key = key, EntryIndex = -1, NextEntryIndex = -1 };
+            it = new NativeParallelMultiHashMapIterator<TKey> { key = key, NextEntryIndex = -1 };
             if (!Live.Heads.TryGetValue(key, out int head))
             {
                 item = default;
@@ -168,12 +164,10 @@ namespace Unity.Collections
             if (index < 0)
             {
                 item = default;
-                it.EntryIndex = -1;
                 return false;
             }
             (TValue value, int next) = Live.Entries[index];
             item = value;
-            it.EntryIndex = index;
             it.NextEntryIndex = next;
             return true;
         }

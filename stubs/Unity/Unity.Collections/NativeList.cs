@@ -108,17 +108,6 @@ namespace Unity.Collections
             d.Items[d.Length++] = value;
         }
 
-        /// <summary>Adds without growing; throws when the capacity is full.</summary>
-        public void AddNoResize(T value)
-        {
-            Data d = Live;
-            if (d.Length >= d.Items.Length)
-            {
-                throw new InvalidOperationException($"AddNoResize: length {d.Length} would exceed capacity {d.Items.Length}.");
-            }
-            d.Items[d.Length++] = value;
-        }
-
         public void AddRange(NativeArray<T> array)
         {
             Data d = Live;

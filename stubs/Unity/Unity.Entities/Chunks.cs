@@ -28,7 +28,7 @@ namespace Unity.Entities
             return store.Has(entity.Index) ? new NativeArray<T>(store.Values, entity.Index, 1) : default;
         }
 
-        public NativeArray<Entity> GetNativeArray(EntityTypeHandle handle) => new NativeArray<Entity>(new[] { entity }, Allocator.Temp);
+        public NativeArray<Entity> GetNativeArray(EntityTypeHandle handle) => new NativeArray<Entity>(new[] { entity }, 0, 1);
 
         public BufferAccessor<T> GetBufferAccessor<T>(ref BufferTypeHandle<T> handle) where T : struct
         {

@@ -7,37 +7,19 @@ namespace Unity.Entities
     internal abstract class ComponentStore
     {
         public readonly Type Type;
-        public readonly bool IsBuffer;
-        public readonly bool IsEnableable;
 
         /// <summary>Entities that have the component.</summary>
         public bool[] Present = new bool[16];
 
-        /// <summary>Entities whose enableable component is switched off.</summary>
-        public bool[] Off = new bool[16];
-
         /// <summary>How many entities have the component.</summary>
         public int Count;
 
-        protected ComponentStore(Type type, bool isBuffer)
+        protected ComponentStore(Type type)
         {
             Type = type;
-            IsBuffer = isBuffer;
-            IsEnableable = typeof(IEnableableComponent).IsAssignableFrom(type);
         }
 
         public bool Has(int index) => index < Present.Length && Present[index];
-
-        /// <summary>Present and switched on.</summary>
-        public bool HasEnabled(int index) => index < Present.Length && Present[index] && !Off[index];
-
-        public void SetEnabled(int index, bool enabled)
-        {
-            if (Has(index))
-            {
-                Off[index] = !enabled;
-            }
-        }
 
         /// <summary>Adds the component with its default value; keeps the value if already present.</summary>
         public void Add(int index)
@@ -48,7 +30,6 @@ namespace Unity.Entities
                 return;
             }
             Present[index] = true;
-            Off[index] = false;
             Count++;
             ResetSlot(index);
         }
@@ -60,7 +41,6 @@ namespace Unity.Entities
                 return;
             }
             Present[index] = false;
-            Off[index] = false;
             Count--;
             ClearSlot(index);
         }
@@ -77,7 +57,6 @@ namespace Unity.Entities
                 size *= 2;
             }
             Array.Resize(ref Present, size);
-            Array.Resize(ref Off, size);
             Resize(size);
         }
 
@@ -88,7 +67,6 @@ namespace Unity.Entities
         /// <summary>Copies the component of entity <paramref name="from"/> onto entity <paramref name="to"/> (buffers deep-copied).</summary>
         public abstract void CopyTo(int from, int to);
 
-        public abstract object GetBoxed(int index);
         public abstract void SetBoxed(int index, object value);
 
         /// <summary>Rewrites the Entity fields of one stored value through <paramref name="map"/>.</summary>
@@ -108,7 +86,7 @@ namespace Unity.Entities
     {
         public T[] Values = new T[16];
 
-        public ComponentStore() : base(typeof(T), false) { }
+        public ComponentStore() : base(typeof(T)) { }
 
         protected override void Resize(int size) => Array.Resize(ref Values, size);
         protected override void ResetSlot(int index) => Values[index] = default;
@@ -123,10 +101,8 @@ namespace Unity.Entities
                 value = (T)cloneable.Clone();
             }
             Values[to] = value;
-            Off[to] = Off[from];
         }
 
-        public override object GetBoxed(int index) => Values[index];
         public override void SetBoxed(int index, object value) => Values[index] = (T)value;
 
         public override void Remap(int index, Func<Entity, Entity> map)
@@ -171,7 +147,7 @@ namespace Unity.Entities
     {
         public BufferData<T>[] Values = new BufferData<T>[16];
 
-        public BufferStore() : base(typeof(T), true) { }
+        public BufferStore() : base(typeof(T)) { }
 
         protected override void Resize(int size) => Array.Resize(ref Values, size);
         protected override void ResetSlot(int index) => Values[index] = new BufferData<T>();
@@ -181,10 +157,8 @@ namespace Unity.Entities
         {
             Add(to);
             Values[to] = Values[from].Clone();
-            Off[to] = Off[from];
         }
 
-        public override object GetBoxed(int index) => Values[index];
         public override void SetBoxed(int index, object value) => Values[index] = (BufferData<T>)value;
 
         public override void Remap(int index, Func<Entity, Entity> map)

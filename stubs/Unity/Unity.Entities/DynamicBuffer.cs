@@ -98,7 +98,7 @@ namespace Unity.Entities
         public void Resize(int length, NativeArrayOptions options) => ResizeUninitialized(length);
 
         /// <summary>The elements copied into a new NativeArray.</summary>
-        public NativeArray<T> ToNativeArray(Allocator allocator) => new NativeArray<T>(ToArray(), allocator);
+        public NativeArray<T> ToNativeArray(Allocator allocator) => new NativeArray<T>(ToArray(), 0, data.Length);
 
         /// <summary>The elements copied into a new array.</summary>
         internal T[] ToArray()

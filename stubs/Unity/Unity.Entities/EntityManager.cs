@@ -31,9 +31,6 @@ namespace Unity.Entities
         /// <summary>One past the highest entity index ever used.</summary>
         internal int IndexLimit => nextIndex;
 
-        /// <summary>Number of living entities.</summary>
-        internal int EntityCount { get; private set; }
-
         // ---- stores -------------------------------------------------------------------------------
 
         internal ComponentStore GetStore(Type type, bool create = true)
@@ -81,7 +78,6 @@ namespace Unity.Entities
             }
             alive[index] = true;
             versions[index]++;
-            EntityCount++;
             return new Entity { Index = index, Version = versions[index] };
         }
 
@@ -153,7 +149,6 @@ namespace Unity.Entities
                 store.Remove(index);
             }
             alive[index] = false;
-            EntityCount--;
             freeIndices.Push(index);
         }
 

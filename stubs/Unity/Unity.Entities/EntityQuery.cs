@@ -17,11 +17,10 @@ namespace Unity.Entities
         IncludeSystems = 16
     }
 
-    /// <summary>Which components a query requires (All), wants at least one of (Any) and excludes (None).</summary>
+    /// <summary>Which components a query requires (All) and excludes (None).</summary>
     public class EntityQueryDesc
     {
         public ComponentType[] All = Array.Empty<ComponentType>();
-        public ComponentType[] Any = Array.Empty<ComponentType>();
         public ComponentType[] None = Array.Empty<ComponentType>();
         public EntityQueryOptions Options = EntityQueryOptions.Default;
     }
@@ -30,7 +29,6 @@ namespace Unity.Entities
     internal sealed class QueryDesc
     {
         public readonly List<Type> All = new List<Type>();
-        public readonly List<Type> Any = new List<Type>();
         public readonly List<Type> None = new List<Type>();
         public EntityQueryOptions Options;
 
@@ -39,7 +37,7 @@ namespace Unity.Entities
             var desc = new QueryDesc();
             foreach (ComponentType type in types ?? Array.Empty<ComponentType>())
             {
-                desc.Add(type, false);
+                desc.Add(type);
             }
             return desc;
         }
@@ -52,11 +50,7 @@ namespace Unity.Entities
             {
                 foreach (ComponentType type in d.All ?? Array.Empty<ComponentType>())
                 {
-                    desc.Add(type, false);
-                }
-                foreach (ComponentType type in d.Any ?? Array.Empty<ComponentType>())
-                {
-                    desc.Add(type, true);
+                    desc.Add(type);
                 }
                 foreach (ComponentType type in d.None ?? Array.Empty<ComponentType>())
                 {
@@ -67,7 +61,7 @@ namespace Unity.Entities
             return desc;
         }
 
-        public void Add(ComponentType type, bool any)
+        public void Add(ComponentType type)
         {
             if (type.Type == null || type.Type == typeof(Entity))
             {
@@ -79,7 +73,7 @@ namespace Unity.Entities
             }
             else
             {
-                AddUnique(any ? Any : All, type.Type);
+                AddUnique(All, type.Type);
             }
         }
 
@@ -94,34 +88,17 @@ namespace Unity.Entities
         /// <summary>A text key: two queries with the same key match the same entities.</summary>
         public string Key()
         {
-            return string.Join(",", All) + "|" + string.Join(",", Any) + "|" + string.Join(",", None) + "|" + (int)Options;
+            // All|Any|None|Options, with the Any part (not supported here) always empty.
+            return string.Join(",", All) + "||" + string.Join(",", None) + "|" + (int)Options;
         }
 
         /// <summary>True when the living entity at <paramref name="index"/> matches.</summary>
         public bool Matches(EntityManager em, int index)
         {
-            bool ignoreEnabled = (Options & EntityQueryOptions.IgnoreComponentEnabledState) != 0;
             foreach (Type type in All)
             {
                 ComponentStore store = em.GetStore(type, false);
-                if (store == null || !(ignoreEnabled ? store.Has(index) : store.HasEnabled(index)))
-                {
-                    return false;
-                }
-            }
-            if (Any.Count > 0)
-            {
-                bool found = false;
-                foreach (Type type in Any)
-                {
-                    ComponentStore store = em.GetStore(type, false);
-                    if (store != null && (ignoreEnabled ? store.Has(index) : store.HasEnabled(index)))
-                    {
-                        found = true;
-                        break;
-                    }
-                }
-                if (!found)
+                if (store == null || !store.Has(index))
                 {
                     return false;
                 }
@@ -129,7 +106,7 @@ namespace Unity.Entities
             foreach (Type type in None)
             {
                 ComponentStore store = em.GetStore(type, false);
-                if (store != null && store.HasEnabled(index))
+                if (store != null && store.Has(index))
                 {
                     return false;
                 }
@@ -215,7 +192,11 @@ namespace Unity.Entities
 
         public int CalculateEntityCount() => Snapshot().Count;
 
-        public NativeArray<Entity> ToEntityArray(Allocator allocator) => new NativeArray<Entity>(Snapshot().ToArray(), allocator);
+        public NativeArray<Entity> ToEntityArray(Allocator allocator)
+        {
+            Entity[] entities = Snapshot().ToArray();
+            return new NativeArray<Entity>(entities, 0, entities.Length);
+        }
 
         /// <summary>The component values of the matching entities, in the same order as ToEntityArray.</summary>
         public NativeArray<T> ToComponentDataArray<T>(Allocator allocator) where T : struct
@@ -227,7 +208,7 @@ namespace Unity.Entities
             {
                 values[i] = store.Values[entities[i].Index];
             }
-            return new NativeArray<T>(values, allocator);
+            return new NativeArray<T>(values, 0, values.Length);
         }
 
         /// <summary>The single matching entity; throws when there is not exactly one.</summary>
@@ -290,7 +271,7 @@ namespace Unity.Entities
             {
                 chunks[i] = new ArchetypeChunk(manager, entities[i]);
             }
-            return new NativeArray<ArchetypeChunk>(chunks, allocator);
+            return new NativeArray<ArchetypeChunk>(chunks, 0, chunks.Length);
         }
 
         public void Dispose() { }

@@ -219,26 +219,14 @@ namespace Unity.Entities
     [UpdateInGroup(typeof(SimulationSystemGroup), OrderFirst = true)]
     public class FixedStepSimulationSystemGroup : ComponentSystemGroup
     {
-        private float timestep = 1f / 60f;
+        /// <summary>Length of one step in seconds.</summary>
+        private const float Timestep = 1f / 60f;
+
         private double manualElapsed;
 
         public FixedStepSimulationSystemGroup()
         {
-            RateManager = new RateUtils.FixedRateCatchUpManager(timestep);
-        }
-
-        /// <summary>Length of one step in seconds.</summary>
-        internal float Timestep
-        {
-            get => RateManager?.Timestep ?? timestep;
-            set
-            {
-                timestep = value;
-                if (RateManager != null)
-                {
-                    RateManager.Timestep = value;
-                }
-            }
+            RateManager = new RateUtils.FixedRateCatchUpManager(Timestep);
         }
 
         protected override void OnUpdate()
@@ -248,8 +236,8 @@ namespace Unity.Entities
                 base.OnUpdate();
                 return;
             }
-            manualElapsed += timestep;
-            World.PushTime(new TimeData(manualElapsed, timestep));
+            manualElapsed += Timestep;
+            World.PushTime(new TimeData(manualElapsed, Timestep));
             try
             {
                 UpdateOnce();

@@ -104,12 +104,6 @@ namespace Unity.Entities
         public SystemAPIQueryBuilder WithNone<T1, T2>() => Add(desc.None, typeof(T1), typeof(T2));
         public SystemAPIQueryBuilder WithNone<T1, T2, T3>() => Add(desc.None, typeof(T1), typeof(T2), typeof(T3));
 
-        public SystemAPIQueryBuilder WithOptions(EntityQueryOptions options)
-        {
-            desc.Options |= options;
-            return this;
-        }
-
         public EntityQuery Build() => state.Register(desc);
     }
 }

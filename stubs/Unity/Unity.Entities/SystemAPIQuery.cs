@@ -85,12 +85,6 @@ namespace Unity.Entities
             return (TSelf)this;
         }
 
-        public TSelf WithOptions(EntityQueryOptions options)
-        {
-            desc.Options |= options;
-            return (TSelf)this;
-        }
-
         /// <summary>The matching entities now, in the fixed order (the query is registered with the system).</summary>
         internal List<Entity> Snapshot()
         {

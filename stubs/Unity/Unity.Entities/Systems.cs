@@ -27,7 +27,8 @@ namespace Unity.Entities
         internal readonly Type systemType;
         internal ComponentSystemBase managed;
         internal object unmanaged;
-        internal readonly List<EntityQuery> queries = new List<EntityQuery>();
+        /// <summary>The system's queries, keyed by QueryDesc.Key().</summary>
+        internal readonly Dictionary<string, EntityQuery> queries = new Dictionary<string, EntityQuery>();
         internal readonly List<EntityQuery> required = new List<EntityQuery>();
         internal readonly bool requireMatchingQueries;
         internal bool created;
@@ -67,15 +68,11 @@ namespace Unity.Entities
         internal EntityQuery Register(QueryDesc desc)
         {
             string key = desc.Key();
-            foreach (EntityQuery existing in queries)
+            if (!queries.TryGetValue(key, out EntityQuery query))
             {
-                if (existing.desc.Key() == key)
-                {
-                    return existing;
-                }
+                query = new EntityQuery(EntityManager, desc);
+                queries[key] = query;
             }
-            var query = new EntityQuery(EntityManager, desc);
-            queries.Add(query);
             return query;
         }
 
@@ -95,7 +92,7 @@ namespace Unity.Entities
             }
             if (requireMatchingQueries && queries.Count > 0)
             {
-                foreach (EntityQuery query in queries)
+                foreach (EntityQuery query in queries.Values)
                 {
                     if (!query.IsEmptyIgnoreFilter)
                     {

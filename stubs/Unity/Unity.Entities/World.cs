@@ -99,14 +99,6 @@ namespace Unity.Entities
             return state;
         }
 
-        /// <summary>Creates (or finds) a system and runs its OnCreate.</summary>
-        internal SystemState GetOrCreateSystemState(Type type)
-        {
-            SystemState state = AddSystemInstance(type);
-            state.Create();
-            return state;
-        }
-
         public T GetExistingSystemManaged<T>() where T : ComponentSystemBase => FindSystem(typeof(T))?.managed as T;
 
         // ---- update and dispose -------------------------------------------------------------------

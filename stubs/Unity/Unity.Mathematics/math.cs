@@ -9,8 +9,6 @@ namespace Unity.Mathematics
     {
         public const float PI = 3.14159265f;
         public const float PI2 = 6.28318531f;
-        public const float EPSILON = 1.1920929e-7f;
-        public const float INFINITY = float.PositiveInfinity;
 
         // ---- min / max / clamp ----
         public static int min(int a, int b) => a < b ? a : b;
@@ -39,9 +37,7 @@ namespace Unity.Mathematics
         public static float2 abs(float2 x) => new float2(abs(x.x), abs(x.y));
         public static float3 abs(float3 x) => new float3(abs(x.x), abs(x.y), abs(x.z));
         public static int2 abs(int2 x) => new int2(abs(x.x), abs(x.y));
-        public static float sign(float x) => x > 0f ? 1f : x < 0f ? -1f : 0f;
         public static float floor(float x) => MathF.Floor(x);
-        public static float ceil(float x) => MathF.Ceiling(x);
         /// <summary>Rounds to the nearest integer, halves to even.</summary>
         public static float round(float x) => MathF.Round(x, MidpointRounding.ToEven);
         public static float frac(float x) => x - MathF.Floor(x);
@@ -51,15 +47,10 @@ namespace Unity.Mathematics
         public static float fmod(float x, float y) => x % y;
         public static float sqrt(float x) => MathF.Sqrt(x);
         public static float rsqrt(float x) => 1f / MathF.Sqrt(x);
-        public static float pow(float x, float y) => MathF.Pow(x, y);
         public static float exp(float x) => MathF.Exp(x);
-        public static float log(float x) => MathF.Log(x);
         public static float sin(float x) => MathF.Sin(x);
         public static float cos(float x) => MathF.Cos(x);
-        public static float tan(float x) => MathF.Tan(x);
-        public static float asin(float x) => MathF.Asin(x);
         public static float acos(float x) => MathF.Acos(x);
-        public static float atan(float x) => MathF.Atan(x);
         public static float atan2(float y, float x) => MathF.Atan2(y, x);
         public static float radians(float x) => x * 0.0174532925f;
         public static float degrees(float x) => x * 57.295779513f;
@@ -67,25 +58,11 @@ namespace Unity.Mathematics
         public static float2 lerp(float2 x, float2 y, float s) => x + s * (y - x);
         public static float3 lerp(float3 x, float3 y, float s) => x + s * (y - x);
         public static float4 lerp(float4 x, float4 y, float s) => x + s * (y - x);
-        public static float unlerp(float a, float b, float x) => (x - a) / (b - a);
-        public static float remap(float a, float b, float c, float d, float x) => lerp(c, d, unlerp(a, b, x));
         public static float smoothstep(float a, float b, float x)
         {
             float t = saturate((x - a) / (b - a));
             return t * t * (3f - 2f * t);
         }
-        public static float step(float y, float x) => x >= y ? 1f : 0f;
-        public static float select(float a, float b, bool c) => c ? b : a;
-        public static int select(int a, int b, bool c) => c ? b : a;
-        public static float3 select(float3 a, float3 b, bool c) => c ? b : a;
-
-        // ---- bool vectors ----
-        public static bool any(bool2 x) => x.x || x.y;
-        public static bool any(bool3 x) => x.x || x.y || x.z;
-        public static bool any(bool4 x) => x.x || x.y || x.z || x.w;
-        public static bool all(bool2 x) => x.x && x.y;
-        public static bool all(bool3 x) => x.x && x.y && x.z;
-        public static bool all(bool4 x) => x.x && x.y && x.z && x.w;
 
         // ---- vector geometry ----
         public static float dot(float2 a, float2 b) => a.x * b.x + a.y * b.y;
@@ -122,8 +99,6 @@ namespace Unity.Mathematics
         }
 
         public static float3 up() => new float3(0f, 1f, 0f);
-        public static float3 forward() => new float3(0f, 0f, 1f);
-        public static float3 right() => new float3(1f, 0f, 0f);
 
         // ---- quaternions ----
         public static quaternion mul(quaternion a, quaternion b)
@@ -146,7 +121,6 @@ namespace Unity.Mathematics
         }
 
         public static float3 rotate(quaternion q, float3 v) => mul(q, v);
-        public static quaternion conjugate(quaternion q) => new quaternion(-q.value.x, -q.value.y, -q.value.z, q.value.w);
 
         /// <summary>The inverse rotation (conjugate divided by the squared norm).</summary>
         public static quaternion inverse(quaternion q)
@@ -191,8 +165,6 @@ namespace Unity.Mathematics
             return new quaternion(q1.value * w1 + b * w2);
         }
 
-        public static float3 forward(quaternion q) => mul(q, new float3(0f, 0f, 1f));
-
         // ---- matrices ----
         public static float4 mul(float4x4 m, float4 v) => m.c0 * v.x + m.c1 * v.y + m.c2 * v.z + m.c3 * v.w;
 
@@ -235,7 +207,6 @@ namespace Unity.Mathematics
         public static int countbits(ulong x) => System.Numerics.BitOperations.PopCount(x);
         public static uint asuint(float x) => BitConverter.SingleToUInt32Bits(x);
         public static uint asuint(int x) => (uint)x;
-        public static float asfloat(uint x) => BitConverter.UInt32BitsToSingle(x);
 
         /// <summary>A 32-bit hash of the two components, the same in every process.</summary>
         public static uint hash(int2 v)

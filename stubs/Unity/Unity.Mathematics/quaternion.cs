@@ -70,15 +70,6 @@ namespace Unity.Mathematics
 
         public static quaternion RotateX(float angle) => AxisAngle(new float3(1f, 0f, 0f), angle);
         public static quaternion RotateY(float angle) => AxisAngle(new float3(0f, 1f, 0f), angle);
-        public static quaternion RotateZ(float angle) => AxisAngle(new float3(0f, 0f, 1f), angle);
-
-        /// <summary>Rotation about X, then Y, then Z (angles in radians).</summary>
-        public static quaternion EulerXYZ(float3 xyz) =>
-            math.mul(RotateZ(xyz.z), math.mul(RotateY(xyz.y), RotateX(xyz.x)));
-
-        /// <summary>Rotation about Z, then X, then Y (angles in radians), the order Unity's Euler uses.</summary>
-        public static quaternion EulerZXY(float3 xyz) =>
-            math.mul(RotateY(xyz.y), math.mul(RotateX(xyz.x), RotateZ(xyz.z)));
 
         /// <summary>A rotation that turns +Z to forward and +Y towards up; both must be unit length and not parallel.</summary>
         public static quaternion LookRotation(float3 forward, float3 up)

@@ -4,12 +4,6 @@ namespace Unity.Networking.Transport.Utilities
     /// <summary>Compares 16-bit sequence numbers that wrap around (used by the reliable pipeline).</summary>
     public static class SequenceHelpers
     {
-        /// <summary>True when <paramref name="lhs"/> comes after <paramref name="rhs"/>, allowing for wrap-around.</summary>
-        public static bool GreaterThan16(ushort lhs, ushort rhs)
-        {
-            return Distance16(lhs, rhs) > 0;
-        }
-
         /// <summary>True when <paramref name="lhs"/> comes before <paramref name="rhs"/>, allowing for wrap-around.</summary>
         public static bool LessThan16(ushort lhs, ushort rhs)
         {

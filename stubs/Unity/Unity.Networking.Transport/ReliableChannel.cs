@@ -54,9 +54,6 @@ namespace Unity.Networking.Transport
             maxResend = settings.MaximumResendTime;
         }
 
-        /// <summary>Fragments waiting or unacknowledged.</summary>
-        internal int Pending => waiting.Count + inFlight.Count;
-
         /// <summary>The resend timer: about twice the measured round trip, within the configured bounds.</summary>
         int ResendTimeMS => smoothedRtt < 0 ? maxResend
             : Math.Clamp((int)(smoothedRtt * 2) + 16, minResend, maxResend);

@@ -115,11 +115,9 @@ namespace UnityEngine.InputSystem
 
         public KeyControl this[Key key] => key > Key.None && (int)key <= keys.Length ? keys[(int)key - 1] : null;
 
-        public KeyControl spaceKey => this[Key.Space];
         public KeyControl enterKey => this[Key.Enter];
         public KeyControl tabKey => this[Key.Tab];
         public KeyControl escapeKey => this[Key.Escape];
-        public KeyControl backspaceKey => this[Key.Backspace];
         public KeyControl numpadEnterKey => this[Key.NumpadEnter];
         public KeyControl leftShiftKey => this[Key.LeftShift];
         public KeyControl rightShiftKey => this[Key.RightShift];
@@ -221,7 +219,6 @@ namespace UnityEngine.InputSystem
         public ButtonControl middleButton { get; } = new ButtonControl("middleButton", "Middle Button");
 
         private Vector2 pendingDelta;
-        private Vector2 pendingScroll;
 
         /// <summary>Moves the pointer (screen pixels, origin bottom left); the move adds to this frame's delta.</summary>
         public void SetPosition(Vector2 screenPosition)
@@ -230,13 +227,6 @@ namespace UnityEngine.InputSystem
             position.Set(screenPosition);
             pendingDelta += screenPosition - old;
             delta.Set(pendingDelta);
-        }
-
-        /// <summary>Scrolls the wheel (y positive = away from the player); reads back for one frame.</summary>
-        public void Scroll(Vector2 amount)
-        {
-            pendingScroll += amount;
-            scroll.Set(pendingScroll);
         }
 
         /// <summary>Stand-in hook: the UI turns button changes into pointer events at the pointer's position.</summary>
@@ -262,13 +252,13 @@ namespace UnityEngine.InputSystem
 
         private ButtonControl Button(int i) => i == 0 ? leftButton : i == 1 ? rightButton : i == 2 ? middleButton : null;
 
-        /// <summary>Delta and scroll are per frame: what happened before this frame started reads now, then clears.</summary>
+        /// <summary>Delta is per frame: what happened before this frame started reads now, then clears. Nothing
+        /// scrolls the wheel here, so scroll reads zero.</summary>
         internal void EndFrameDeltas()
         {
             delta.Set(pendingDelta);
-            scroll.Set(pendingScroll);
+            scroll.Set(Vector2.zero);
             pendingDelta = Vector2.zero;
-            pendingScroll = Vector2.zero;
         }
 
         internal void ResetState()
@@ -280,7 +270,6 @@ namespace UnityEngine.InputSystem
             delta.Set(Vector2.zero);
             scroll.Set(Vector2.zero);
             pendingDelta = Vector2.zero;
-            pendingScroll = Vector2.zero;
         }
     }
 }

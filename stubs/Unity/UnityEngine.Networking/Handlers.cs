@@ -20,9 +20,7 @@ namespace UnityEngine.Networking
             get
             {
                 byte[] bytes = GetData();
-                if (bytes == null) return null;
-                int skip = bytes.Length >= 3 && bytes[0] == 0xEF && bytes[1] == 0xBB && bytes[2] == 0xBF ? 3 : 0;
-                return System.Text.Encoding.UTF8.GetString(bytes, skip, bytes.Length - skip);
+                return bytes == null ? null : TextAsset.DecodeUtf8(bytes);
             }
         }
 

@@ -42,7 +42,6 @@ namespace UnityEngine.Networking
         long status;
         bool finished;
         bool aborted;
-        bool uploaded;
 
         public UnityWebRequest()
         {
@@ -120,9 +119,6 @@ namespace UnityEngine.Networking
             }
         }
 
-        /// <summary>0 until the body was sent, then 1.</summary>
-        public float uploadProgress => uploaded || finished ? 1f : 0f;
-
         public void SetRequestHeader(string name, string value)
         {
             if (operation != null) throw new InvalidOperationException("UnityWebRequest has already been sent; its request headers cannot be altered");
@@ -187,7 +183,6 @@ namespace UnityEngine.Networking
                     message.Content.Headers.TryAddWithoutValidation(header.Key, header.Value);
                 }
                 using HttpResponseMessage response = await client.SendAsync(message, HttpCompletionOption.ResponseHeadersRead, token);
-                uploaded = true;
                 lock (responseHeaders)
                 {
                     foreach (var header in response.Headers) responseHeaders[header.Key] = string.Join(", ", header.Value);
@@ -318,9 +313,6 @@ namespace UnityEngine.Networking
             foreach (UnityWebRequest request in active.ToArray()) request.Abort();
             active.Clear();
         }
-
-        /// <summary>True while any request is in flight.</summary>
-        internal static bool Busy => active.Count > 0;
 
         internal static void Pump()
         {

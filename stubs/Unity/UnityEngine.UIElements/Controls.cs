@@ -23,16 +23,6 @@ namespace UnityEngine.UIElements
             }
             return false;
         }
-
-        public static bool UnregisterValueChangedCallback<T>(this INotifyValueChanged<T> control, EventCallback<ChangeEvent<T>> callback)
-        {
-            if (control is CallbackEventHandler handler)
-            {
-                handler.UnregisterCallback(callback);
-                return true;
-            }
-            return false;
-        }
     }
 
     /// <summary>An element showing text.</summary>
@@ -53,8 +43,6 @@ namespace UnityEngine.UIElements
         }
 
         public bool enableRichText { get; set; } = true;
-        public bool parseEscapeSequences { get; set; }
-        public bool displayTooltipWhenElided { get; set; } = true;
 
         string INotifyValueChanged<string>.value
         {
@@ -148,12 +136,10 @@ namespace UnityEngine.UIElements
         public VisualElement target { get; set; }
 
         public event Action clicked;
-        public event Action<EventBase> clickedWithEventInfo;
 
         internal void Invoke(EventBase evt)
         {
             clicked?.Invoke();
-            clickedWithEventInfo?.Invoke(evt);
         }
     }
 
@@ -175,7 +161,6 @@ namespace UnityEngine.UIElements
         public Texture image { get; set; }
         public Rect uv { get; set; } = new Rect(0f, 0f, 1f, 1f);
         public ScaleMode scaleMode { get; set; } = ScaleMode.ScaleToFit;
-        public Color tintColor { get; set; } = Color.white;
 
         internal override Vector2 MeasureContent() => image != null ? new Vector2(image.width, image.height) : Vector2.zero;
     }
@@ -280,7 +265,6 @@ namespace UnityEngine.UIElements
         public bool isPasswordField { get; set; }
         public char maskChar { get; set; } = '*';
         public bool isReadOnly { get; set; }
-        public bool isDelayed { get; set; }
 
         /// <summary>The caret position in the text.</summary>
         public int cursorIndex { get; set; }
@@ -297,12 +281,6 @@ namespace UnityEngine.UIElements
             base.SetValueWithoutNotify(v);
             cursorIndex = Math.Min(cursorIndex, v.Length);
             selectIndex = Math.Min(selectIndex, v.Length);
-        }
-
-        public void SelectAll()
-        {
-            selectIndex = 0;
-            cursorIndex = value.Length;
         }
 
         /// <summary>Types one character at the caret (backspace deletes), as the focused field does with keyboard text.</summary>
@@ -457,21 +435,6 @@ namespace UnityEngine.UIElements
         {
             AddToClassList("unity-float-field");
         }
-
-        public bool isDelayed { get; set; }
-    }
-
-    /// <summary>A number entry field for integers.</summary>
-    public class IntegerField : BaseField<int>
-    {
-        public IntegerField() : this(null) { }
-
-        public IntegerField(string label) : base(label, new VisualElement())
-        {
-            AddToClassList("unity-integer-field");
-        }
-
-        public bool isDelayed { get; set; }
     }
 
     /// <summary>A drop-down: one of choices is the value; index follows it.</summary>
@@ -519,8 +482,5 @@ namespace UnityEngine.UIElements
                 else this.value = null;
             }
         }
-
-        public Func<string, string> formatSelectedValueCallback { get; set; }
-        public Func<string, string> formatListItemCallback { get; set; }
     }
 }

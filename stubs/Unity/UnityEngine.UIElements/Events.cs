@@ -35,7 +35,6 @@ namespace UnityEngine.UIElements
         public PropagationPhase propagationPhase { get; internal set; }
         public bool isPropagationStopped { get; private set; }
         public bool isImmediatePropagationStopped { get; private set; }
-        public bool isDefaultPrevented { get; private set; }
         public long timestamp { get; private set; }
         /// <summary>True when the event climbs back up through the parents after the target.</summary>
         public bool bubbles { get; protected set; } = true;
@@ -56,8 +55,6 @@ namespace UnityEngine.UIElements
             isImmediatePropagationStopped = true;
         }
 
-        public void PreventDefault() { isDefaultPrevented = true; }
-
         /// <summary>Clears the flags so a pooled event can be sent again.</summary>
         protected virtual void Init()
         {
@@ -66,7 +63,6 @@ namespace UnityEngine.UIElements
             propagationPhase = PropagationPhase.None;
             isPropagationStopped = false;
             isImmediatePropagationStopped = false;
-            isDefaultPrevented = false;
             timestamp = Environment.TickCount64;
         }
 
@@ -245,11 +241,8 @@ namespace UnityEngine.UIElements
     public abstract class PointerEventBase<T> : EventBase<T> where T : PointerEventBase<T>, new()
     {
         public int pointerId { get; set; }
-        public string pointerType { get; set; } = "mouse";
-        public bool isPrimary { get; set; } = true;
         /// <summary>The button that changed (0 left, 1 right, 2 middle), -1 for none.</summary>
         public int button { get; set; } = -1;
-        public int pressedButtons { get; set; }
         /// <summary>Position in panel space.</summary>
         public Vector3 position { get; set; }
         /// <summary>Position in the current target's space.</summary>

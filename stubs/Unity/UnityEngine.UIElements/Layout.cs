@@ -73,24 +73,11 @@ namespace UnityEngine.UIElements
             get
             {
                 Rect r = layout;
-                float l = LayoutEngine.Px(style.paddingLeft, r.width) + Width(style.borderLeftWidth);
-                float t = LayoutEngine.Px(style.paddingTop, r.height) + Width(style.borderTopWidth);
-                float rr = LayoutEngine.Px(style.paddingRight, r.width) + Width(style.borderRightWidth);
-                float b = LayoutEngine.Px(style.paddingBottom, r.height) + Width(style.borderBottomWidth);
+                float l = LayoutEngine.Px(style.paddingLeft, r.width) + LayoutEngine.F(style.borderLeftWidth, 0f);
+                float t = LayoutEngine.Px(style.paddingTop, r.height) + LayoutEngine.F(style.borderTopWidth, 0f);
+                float rr = LayoutEngine.Px(style.paddingRight, r.width) + LayoutEngine.F(style.borderRightWidth, 0f);
+                float b = LayoutEngine.Px(style.paddingBottom, r.height) + LayoutEngine.F(style.borderBottomWidth, 0f);
                 return new Rect(l, t, Math.Max(0f, r.width - l - rr), Math.Max(0f, r.height - t - b));
-            }
-        }
-
-        private static float Width(StyleFloat f) => f.keyword == StyleKeyword.Undefined ? f.value : 0f;
-
-        /// <summary>The layout rectangle with this element's transform, in the parent's space.</summary>
-        public Rect localBound
-        {
-            get
-            {
-                Vector2 a = LocalToParent(Vector2.zero);
-                Vector2 b = LocalToParent(new Vector2(layout.width, layout.height));
-                return RectFrom(a, b);
             }
         }
 
@@ -173,12 +160,6 @@ namespace UnityEngine.UIElements
             return RectFrom(a, b);
         }
 
-        public Vector2 ChangeCoordinatesTo(VisualElement dest, Vector2 point) => dest.WorldToLocal(LocalToWorld(point));
-
-        /// <summary>True when the local point is inside the element's rectangle.</summary>
-        public virtual bool ContainsPoint(Vector2 localPoint) =>
-            localPoint.x >= 0f && localPoint.y >= 0f && localPoint.x <= layout.width && localPoint.y <= layout.height;
-
         public virtual bool Overlaps(Rect rectangle) => new Rect(0f, 0f, layout.width, layout.height).Overlaps(rectangle);
 
         /// <summary>The size this element asks for when no width/height is set (text elements measure their text).</summary>
@@ -197,7 +178,7 @@ namespace UnityEngine.UIElements
 
         private static bool IsSet(StyleLength l) => l.keyword == StyleKeyword.Undefined && !l.value.IsAuto() && !l.value.IsNone();
 
-        private static float F(StyleFloat f, float fallback) => f.keyword == StyleKeyword.Undefined ? f.value : fallback;
+        public static float F(StyleFloat f, float fallback) => f.keyword == StyleKeyword.Undefined ? f.value : fallback;
 
         private static T E<T>(StyleEnum<T> e, T fallback) where T : struct, IConvertible =>
             e.keyword == StyleKeyword.Undefined ? e.value : fallback;
@@ -214,8 +195,8 @@ namespace UnityEngine.UIElements
         {
             VisualElement top = e;
             while (top.parent != null) top = top.parent;
-            float w = IsSet(top.style.width) ? Px(top.style.width, 0f) : 0f;
-            float h = IsSet(top.style.height) ? Px(top.style.height, 0f) : 0f;
+            float w = Px(top.style.width, 0f);
+            float h = Px(top.style.height, 0f);
             top.LayoutRect = new Rect(Px(top.style.left, 0f), Px(top.style.top, 0f), w, h);
             LayoutChildren(top);
         }
@@ -231,12 +212,9 @@ namespace UnityEngine.UIElements
         {
             Rect pr = p.LayoutRect;
             IStyle ps = p.style;
-            float padL = Px(ps.paddingLeft, pr.width) + F(ps.borderLeftWidth, 0f);
-            float padT = Px(ps.paddingTop, pr.height) + F(ps.borderTopWidth, 0f);
-            float padR = Px(ps.paddingRight, pr.width) + F(ps.borderRightWidth, 0f);
-            float padB = Px(ps.paddingBottom, pr.height) + F(ps.borderBottomWidth, 0f);
-            float cw = Math.Max(0f, pr.width - padL - padR);
-            float ch = Math.Max(0f, pr.height - padT - padB);
+            // p is laid out already, so contentRect reads the rectangle just set.
+            Rect c = p.contentRect;
+            float padL = c.x, padT = c.y, cw = c.width, ch = c.height;
             FlexDirection dir = E(ps.flexDirection, FlexDirection.Column);
             bool row = dir == FlexDirection.Row || dir == FlexDirection.RowReverse;
             Align alignItems = E(ps.alignItems, Align.Stretch);

@@ -246,12 +246,5 @@ namespace UnityEngine.UIElements
     {
         /// <summary>A screen position with its origin at the top left (as the callers pass it) in panel space.</summary>
         public static Vector2 ScreenToPanel(IPanel panel, Vector2 screenPosition) => screenPosition;
-
-        /// <summary>A world position seen by the camera, in panel space (screen y flipped: panel y = Screen.height - y).</summary>
-        public static Vector2 CameraTransformWorldToPanel(IPanel panel, Vector3 worldPosition, Camera camera)
-        {
-            Vector3 s = camera.WorldToScreenPoint(worldPosition);
-            return new Vector2(s.x, Screen.height - s.y);
-        }
     }
 }

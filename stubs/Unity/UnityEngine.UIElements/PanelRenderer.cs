@@ -2,8 +2,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Linq;
-using System.Reflection;
 
 namespace UnityEngine.UIElements
 {
@@ -53,9 +51,8 @@ namespace UnityEngine.UIElements
         public string ResolvePath()
         {
             if (Path.IsPathRooted(uxmlPath)) return uxmlPath;
-            Assembly game = AppDomain.CurrentDomain.GetAssemblies().FirstOrDefault(a => !a.IsDynamic && a.GetName().Name == "Game");
-            string dir = game != null && !string.IsNullOrEmpty(game.Location) ? Path.GetDirectoryName(game.Location) : null;
-            if (dir != null && File.Exists(Path.Combine(dir, uxmlPath))) return Path.Combine(dir, uxmlPath);
+            string inGameFolder = Path.Combine(Resources.GameFolder(), uxmlPath);
+            if (File.Exists(inGameFolder)) return inGameFolder;
             return Path.Combine(AppContext.BaseDirectory, uxmlPath);
         }
 

@@ -101,12 +101,6 @@ namespace UnityEngine.UIElements
             return all.Count > 0 ? all[all.Count - 1] : null;
         }
 
-        public T AtIndex(int index)
-        {
-            List<T> all = Matches();
-            return index >= 0 && index < all.Count ? all[index] : null;
-        }
-
         public void ForEach(Action<T> funcCall)
         {
             foreach (T t in Matches()) funcCall(t);

@@ -26,11 +26,9 @@ namespace UnityEngine.UIElements
         bool isActive { get; }
         void Resume();
         void Pause();
-        void ExecuteLater(long delayMs);
         IVisualElementScheduledItem StartingIn(long delayMs);
         IVisualElementScheduledItem Every(long intervalMs);
         IVisualElementScheduledItem Until(Func<bool> stopCondition);
-        IVisualElementScheduledItem ForDuration(long durationMs);
     }
 
     internal sealed class Scheduler : IVisualElementScheduler
@@ -67,9 +65,7 @@ namespace UnityEngine.UIElements
             private long startMs;
             private long delayMs;
             private long intervalMs = -1;
-            private long durationMs = -1;
             private long lastRunMs = -1;
-            private long firstRunMs = -1;
             private Func<bool> until;
 
             public Item(VisualElement element, Action<TimerState> callback)
@@ -95,14 +91,6 @@ namespace UnityEngine.UIElements
                 items.Remove(this);
             }
 
-            public void ExecuteLater(long delay)
-            {
-                startMs = Now;
-                delayMs = delay;
-                lastRunMs = -1;
-                Resume();
-            }
-
             public IVisualElementScheduledItem StartingIn(long delay)
             {
                 startMs = Now;
@@ -122,12 +110,6 @@ namespace UnityEngine.UIElements
                 return this;
             }
 
-            public IVisualElementScheduledItem ForDuration(long duration)
-            {
-                durationMs = duration;
-                return this;
-            }
-
             public void Tick(long now)
             {
                 if (!isActive || element.panel == null) return;
@@ -138,13 +120,7 @@ namespace UnityEngine.UIElements
                     Pause();
                     return;
                 }
-                if (firstRunMs >= 0 && durationMs >= 0 && now - firstRunMs > durationMs)
-                {
-                    Pause();
-                    return;
-                }
                 var state = new TimerState { start = lastRunMs >= 0 ? lastRunMs : startMs, now = now };
-                if (firstRunMs < 0) firstRunMs = now;
                 lastRunMs = now;
                 callback(state);
                 if (intervalMs < 0) Pause();

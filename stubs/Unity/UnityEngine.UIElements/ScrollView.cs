@@ -41,8 +41,6 @@ namespace UnityEngine.UIElements
 
         public ScrollViewMode mode { get; set; }
         public ScrollerVisibility horizontalScrollerVisibility { get; set; }
-        public ScrollerVisibility verticalScrollerVisibility { get; set; }
-        public float mouseWheelScrollSize { get; set; } = 18f;
 
         /// <summary>How far the content is scrolled (x right, y down), clamped to the overflow.</summary>
         public Vector2 scrollOffset

@@ -77,10 +77,6 @@ namespace UnityEngine.UIElements
     /// <summary>Plain storage for IStyle: every property keeps what was set; a property never set reads keyword Null.</summary>
     internal sealed class InlineStyle : IStyle
     {
-        private readonly VisualElement owner;
-
-        public InlineStyle(VisualElement owner) { this.owner = owner; }
-
         public StyleEnum<DisplayStyle> display { get; set; } = StyleKeyword.Null;
         public StyleEnum<Position> position { get; set; } = StyleKeyword.Null;
         public StyleLength left { get; set; } = StyleKeyword.Null;

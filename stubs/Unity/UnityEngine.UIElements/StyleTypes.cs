@@ -38,7 +38,6 @@ namespace UnityEngine.UIElements
         }
 
         public static Length Percent(float value) => new Length(value, LengthUnit.Percent);
-        public static Length Pixels(float value) => new Length(value, LengthUnit.Pixel);
         public static Length Auto() => new Length { mode = Mode.Auto };
         public static Length None() => new Length { mode = Mode.None };
 
@@ -74,20 +73,6 @@ namespace UnityEngine.UIElements
         public static Angle Degrees(float value) => new Angle(value, AngleUnit.Degree);
         public static Angle Radians(float value) => new Angle(value, AngleUnit.Radian);
         public static Angle Turns(float value) => new Angle(value, AngleUnit.Turn);
-
-        /// <summary>The angle in degrees.</summary>
-        public float ToDegrees()
-        {
-            switch (unit)
-            {
-                case AngleUnit.Gradian: return value * 360f / 400f;
-                case AngleUnit.Radian: return value * 180f / (float)Math.PI;
-                case AngleUnit.Turn: return value * 360f;
-                default: return value;
-            }
-        }
-
-        public float ToRadians() => ToDegrees() * (float)Math.PI / 180f;
 
         public static implicit operator Angle(float value) => new Angle(value);
         public static bool operator ==(Angle a, Angle b) => a.Equals(b);

@@ -12,8 +12,6 @@ namespace UnityEngine.UIElements
     {
         /// <summary>True when the element can take focus.</summary>
         public virtual bool focusable { get; set; }
-        public int tabIndex { get; set; }
-        public bool delegatesFocus { get; set; }
         public virtual bool canGrabFocus => focusable;
         public virtual FocusController focusController => null;
 
@@ -43,7 +41,7 @@ namespace UnityEngine.UIElements
 
         public VisualElement()
         {
-            style = new InlineStyle(this);
+            style = new InlineStyle();
             resolvedStyle = new ResolvedStyle(this);
             focusable = false;
         }
@@ -58,7 +56,6 @@ namespace UnityEngine.UIElements
         public object userData { get; set; }
         public string tooltip { get; set; } = string.Empty;
         public PickingMode pickingMode { get; set; } = PickingMode.Position;
-        public string viewDataKey { get; set; }
 
         /// <summary>The inline style values set on this element.</summary>
         public IStyle style { get; }
@@ -128,8 +125,6 @@ namespace UnityEngine.UIElements
 
         public int IndexOf(VisualElement element) => contentContainer == this ? children.IndexOf(element) : contentContainer.IndexOf(element);
 
-        public VisualElement ElementAt(int index) => this[index];
-
         public IEnumerable<VisualElement> Children() => contentContainer == this ? children.ToArray() : contentContainer.Children();
 
         /// <summary>Sorts the children with the comparison.</summary>
@@ -161,33 +156,6 @@ namespace UnityEngine.UIElements
             if (p == null) return;
             p.children.Remove(this);
             p.children.Add(this);
-        }
-
-        /// <summary>Moves this element first among its siblings (drawn below).</summary>
-        public void SendToBack()
-        {
-            VisualElement p = hierarchyParent;
-            if (p == null) return;
-            p.children.Remove(this);
-            p.children.Insert(0, this);
-        }
-
-        /// <summary>Puts this element just before sibling.</summary>
-        public void PlaceBehind(VisualElement sibling)
-        {
-            if (sibling?.hierarchyParent == null) return;
-            RemoveFromHierarchy();
-            VisualElement p = sibling.hierarchyParent;
-            p.hierarchy.Insert(p.children.IndexOf(sibling), this);
-        }
-
-        /// <summary>Puts this element just after sibling.</summary>
-        public void PlaceInFront(VisualElement sibling)
-        {
-            if (sibling?.hierarchyParent == null) return;
-            RemoveFromHierarchy();
-            VisualElement p = sibling.hierarchyParent;
-            p.hierarchy.Insert(p.children.IndexOf(sibling) + 1, this);
         }
 
         public T GetFirstAncestorOfType<T>() where T : VisualElement
@@ -246,8 +214,6 @@ namespace UnityEngine.UIElements
             }
 
             public int IndexOf(VisualElement element) => owner.children.IndexOf(element);
-
-            public VisualElement ElementAt(int index) => owner.children[index];
 
             public IEnumerable<VisualElement> Children() => owner.children.ToArray();
 
@@ -324,13 +290,9 @@ namespace UnityEngine.UIElements
             else RemoveFromClassList(className);
         }
 
-        public void ToggleInClassList(string className) => EnableInClassList(className, !ClassListContains(className));
-
         public IEnumerable<string> GetClasses() => classes.ToArray();
 
-        public void ClearClassList() => classes.Clear();
-
-        // ---- enabled, visible ----
+        // ---- enabled ----
 
         /// <summary>The class Unity gives disabled elements.</summary>
         public static readonly string disabledUssClassName = "unity-disabled";
@@ -356,20 +318,11 @@ namespace UnityEngine.UIElements
             EnableInClassList(disabledUssClassName, !value);
         }
 
-        /// <summary>Shown or hidden through style.visibility.</summary>
-        public bool visible
-        {
-            get => resolvedStyle.visibility == Visibility.Visible;
-            set => style.visibility = value ? Visibility.Visible : Visibility.Hidden;
-        }
-
         // ---- pointer capture ----
 
         public void CapturePointer(int pointerId) => PointerCaptureHelper.Capture(pointerId, this);
 
         public void ReleasePointer(int pointerId) => PointerCaptureHelper.Release(pointerId, this);
-
-        public bool HasPointerCapture(int pointerId) => PointerCaptureHelper.Captured(pointerId) == this;
 
         // ---- repaint ----
 

@@ -11,6 +11,9 @@ namespace UnityEngine
         private static int targetFrameRateValue = -1;
         private static bool? batchModeFromArgs;
 
+        /// <summary>The persistentDataPath folder last made sure of (made again only when the path changes).</summary>
+        private static string createdDataDir;
+
         /// <summary>True when "-batchmode" is on the command line (or EngineHost.BatchModeOverride says so).</summary>
         public static bool isBatchMode
         {
@@ -66,7 +69,11 @@ namespace UnityEngine
                     string home = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
                     dir = Path.Combine(home, ".config", "unity3d", EngineHost.CompanyName, EngineHost.ProductName);
                 }
-                Directory.CreateDirectory(dir);
+                if (dir != createdDataDir)
+                {
+                    Directory.CreateDirectory(dir);
+                    createdDataDir = dir;
+                }
                 return dir;
             }
         }

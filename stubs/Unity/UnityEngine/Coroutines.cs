@@ -127,7 +127,6 @@ namespace UnityEngine
         private readonly Stack<IEnumerator> stack = new Stack<IEnumerator>();
         private object waitingOn;
         private int yieldedFrame;
-        private double waitUntilGameTime;
 
         internal Coroutine(MonoBehaviour owner, IEnumerator routine)
         {
@@ -173,8 +172,6 @@ namespace UnityEngine
         {
             switch (waitingOn)
             {
-                case null:
-                    return false;
                 case CustomYieldInstruction custom:
                     return custom.keepWaiting;
                 case AsyncOperation op:
@@ -182,7 +179,7 @@ namespace UnityEngine
                 case Coroutine other:
                     return !other.Finished;
                 default:
-                    return waitUntilGameTime > Time.timeAsDouble;
+                    return false;
             }
         }
 
@@ -190,7 +187,6 @@ namespace UnityEngine
         internal void Advance()
         {
             waitingOn = null;
-            waitUntilGameTime = 0d;
             while (!Finished && stack.Count > 0)
             {
                 IEnumerator top = stack.Peek();

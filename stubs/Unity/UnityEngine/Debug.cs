@@ -11,38 +11,38 @@ namespace UnityEngine
         /// <summary>Logs a message.</summary>
         public static void Log(object message)
         {
-            Write(EngineHost.LogKind.Message, message);
+            Write(LogType.Log, message);
         }
 
         /// <summary>Logs a warning.</summary>
         public static void LogWarning(object message)
         {
-            Write(EngineHost.LogKind.Warning, message);
+            Write(LogType.Warning, message);
         }
 
         /// <summary>Logs an error.</summary>
         public static void LogError(object message)
         {
-            Write(EngineHost.LogKind.Error, message);
+            Write(LogType.Error, message);
         }
 
         /// <summary>Logs an exception with its stack trace (the loop uses it for exceptions thrown by messages).</summary>
         internal static void LogException(Exception exception)
         {
-            Write(EngineHost.LogKind.Exception, exception);
+            Write(LogType.Exception, exception);
         }
 
-        private static void Write(EngineHost.LogKind type, object message)
+        private static void Write(LogType type, object message)
         {
             string text = message == null ? "Null" : message.ToString();
             lock (Gate)
             {
                 switch (type)
                 {
-                    case EngineHost.LogKind.Message:
+                    case LogType.Log:
                         Console.Out.WriteLine(text);
                         break;
-                    case EngineHost.LogKind.Warning:
+                    case LogType.Warning:
                         Console.Error.WriteLine("Warning: " + text);
                         break;
                     default:
@@ -51,10 +51,7 @@ namespace UnityEngine
                 }
             }
             EngineHost.RaiseLog(text, type);
-            LogType logType = type == EngineHost.LogKind.Message ? LogType.Log
-                : type == EngineHost.LogKind.Warning ? LogType.Warning
-                : type == EngineHost.LogKind.Error ? LogType.Error : LogType.Exception;
-            Application.RaiseLogMessage(text, (message as Exception)?.StackTrace ?? string.Empty, logType);
+            Application.RaiseLogMessage(text, (message as Exception)?.StackTrace ?? string.Empty, type);
         }
     }
 

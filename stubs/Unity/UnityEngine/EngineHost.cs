@@ -17,9 +17,6 @@ namespace UnityEngine
         /// <summary>Player-loop phases that engine packages (Entities) hook into.</summary>
         public enum Phase { Initialization, FixedUpdate, Update, PreLateUpdate, PostLateUpdate }
 
-        /// <summary>The kind of a console message (for LogReceived).</summary>
-        public enum LogKind { Message, Warning, Error, Exception }
-
         /// <summary>Handle of the scene that holds DontDestroyOnLoad objects.</summary>
         internal const int DontDestroyOnLoadScene = 1;
 
@@ -86,7 +83,7 @@ namespace UnityEngine
         public static string ProductName { get; set; } = "CyberStrike";
 
         /// <summary>Raised for every Debug.Log* line (any thread).</summary>
-        public static event Action<string, LogKind> LogReceived;
+        public static event Action<string, LogType> LogReceived;
 
         /// <summary>True once Application.Quit went through (wantsToQuit did not cancel it).</summary>
         public static bool HasQuit { get; private set; }
@@ -113,12 +110,6 @@ namespace UnityEngine
                 }
             }
             registeredScenes.Add(new SceneEntry { Name = name, Compose = compose });
-        }
-
-        /// <summary>Forgets every registered scene.</summary>
-        public static void ClearScenes()
-        {
-            registeredScenes.Clear();
         }
 
         /// <summary>Boots, loads the first scene and steps frames until Application.Quit; returns its exit code.</summary>
@@ -220,7 +211,6 @@ namespace UnityEngine
             {
                 c.Tick();
             }
-            coroutines.RemoveAll(c => c.Finished);
             RunInvokes();
             RunCallbacks(Phase.Update);
             CallOnStarted(b => b.Messages.LateUpdate);
@@ -311,7 +301,7 @@ namespace UnityEngine
             }
         }
 
-        internal static void RaiseLog(string text, LogKind kind)
+        internal static void RaiseLog(string text, LogType kind)
         {
             LogReceived?.Invoke(text, kind);
         }
@@ -616,12 +606,7 @@ namespace UnityEngine
 
         private static void DestroyComponent(Component c)
         {
-            if (c is Behaviour b && b.enableCalled)
-            {
-                b.enableCalled = false;
-                Guard(c.EngineDisable);
-            }
-            (c as MonoBehaviour)?.StopCoroutinesInternal();
+            DisableForDestroy(c);
             if (c.awoken)
             {
                 Guard(c.EngineDestroy);
@@ -630,21 +615,26 @@ namespace UnityEngine
             c.owner?.Detach(c);
         }
 
+        /// <summary>OnDisable (when OnEnable ran) and the end of the component's coroutines, before it is destroyed.</summary>
+        private static void DisableForDestroy(Component c)
+        {
+            if (c is Behaviour b && b.enableCalled)
+            {
+                b.enableCalled = false;
+                Guard(c.EngineDisable);
+            }
+            (c as MonoBehaviour)?.StopCoroutinesInternal();
+        }
+
         private static void DestroyGameObject(GameObject root)
         {
-            var tree = new List<GameObject>();
-            Collect(root, tree);
+            GameObject[] tree = Array.ConvertAll(root.GetComponentsInChildren<Transform>(true), t => t.gameObject);
             foreach (GameObject go in tree)
             {
                 go.destroyQueued = true;
                 foreach (Component c in go.Components.ToArray())
                 {
-                    if (c is Behaviour b && b.enableCalled)
-                    {
-                        b.enableCalled = false;
-                        Guard(c.EngineDisable);
-                    }
-                    (c as MonoBehaviour)?.StopCoroutinesInternal();
+                    DisableForDestroy(c);
                 }
             }
             foreach (GameObject go in tree)
@@ -665,19 +655,7 @@ namespace UnityEngine
             }
         }
 
-        private static void Collect(GameObject go, List<GameObject> into)
-        {
-            into.Add(go);
-            foreach (Transform child in go.transform.ChildrenSnapshot())
-            {
-                Collect(child.gameObject, into);
-            }
-        }
-
         // ---- Scenes -----------------------------------------------------------------------------
-
-        /// <summary>Number of registered scenes.</summary>
-        internal static int SceneCount => registeredScenes.Count;
 
         internal static int BuildIndexOf(string name)
         {

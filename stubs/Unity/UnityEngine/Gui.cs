@@ -9,22 +9,18 @@ namespace UnityEngine
         ScaleToFit = 2,
     }
 
-    /// <summary>Immediate-mode GUI calls, made from OnGUI; the stand-in draws nothing but counts.</summary>
+    /// <summary>Immediate-mode GUI calls, made from OnGUI; the stand-in draws nothing.</summary>
     public static class GUI
     {
         /// <summary>Sort order of the current OnGUI script (lower draws on top).</summary>
         public static int depth { get; set; }
 
-        /// <summary>DrawTexture calls so far (a test can read it).</summary>
-        public static int DrawTextureCalls { get; private set; }
-
-        /// <summary>Draws a texture stretched over a rectangle (counted only).</summary>
+        /// <summary>Draws a texture stretched over a rectangle (nothing is drawn).</summary>
         public static void DrawTexture(Rect position, Texture image) => DrawTexture(position, image, ScaleMode.StretchToFill, true);
 
-        /// <summary>Draws a texture in a rectangle (counted only).</summary>
+        /// <summary>Draws a texture in a rectangle (nothing is drawn).</summary>
         public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode, bool alphaBlend)
         {
-            DrawTextureCalls++;
         }
     }
 

@@ -111,8 +111,7 @@ namespace UnityEngine
             {
                 foreach (FieldInfo f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                 {
-                    if (f.IsInitOnly || f.IsLiteral || f.IsDefined(typeof(NonSerializedAttribute), false)) continue;
-                    if (!f.IsPublic && !f.IsDefined(typeof(SerializeField), true)) continue;
+                    if (f.IsInitOnly || f.IsLiteral || !ObjectCloner.IsSerialized(f)) continue;
                     if (!IsFieldType(f.FieldType)) continue;
                     if (!seen.Add(f.Name)) continue;
                     list.Add(f);

@@ -97,23 +97,6 @@ namespace UnityEngine
             }
         }
 
-        /// <summary>Full inverse (zero matrix when singular).</summary>
-        public Matrix4x4 inverse
-        {
-            get
-            {
-                float[] a = new float[16];
-                for (int i = 0; i < 16; i++) a[i] = this[i];
-                float[] inv = new float[16];
-                float det = Unity.Mathematics.Inverse4x4.Adjugate(a, inv);
-                var result = new Matrix4x4();
-                if (det == 0f) return result;
-                float invDet = 1f / det;
-                for (int i = 0; i < 16; i++) result[i] = inv[i] * invDet;
-                return result;
-            }
-        }
-
         /// <summary>Transforms a point with the affine part only (no projection).</summary>
         public Vector3 MultiplyPoint3x4(Vector3 p)
         {

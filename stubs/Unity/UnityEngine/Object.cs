@@ -387,12 +387,7 @@ namespace UnityEngine
         /// seconds have passed, after a later frame's Update; dropped if the behaviour is destroyed first.</summary>
         public void Invoke(string methodName, float time)
         {
-            MethodInfo method = null;
-            const BindingFlags Flags = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly;
-            for (Type t = GetType(); t != null && method == null; t = t.BaseType)
-            {
-                method = t.GetMethod(methodName, Flags, null, Type.EmptyTypes, null);
-            }
+            MethodInfo method = MessageTable.Find(GetType(), methodName);
             if (method == null)
             {
                 Debug.LogError("Trying to Invoke method: " + GetType().Name + "." + methodName + " couldn't be called.");
@@ -488,7 +483,7 @@ namespace UnityEngine
         }
 
         /// <summary>The most derived parameterless instance method of that name below MonoBehaviour.</summary>
-        private static MethodInfo Find(Type type, string name)
+        internal static MethodInfo Find(Type type, string name)
         {
             const BindingFlags Flags = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly;
             for (Type t = type; t != null && t != typeof(MonoBehaviour); t = t.BaseType)
@@ -661,9 +656,7 @@ namespace UnityEngine
         /// <summary>Attaches a made component and wakes it if the object is active.</summary>
         internal void Attach(Component component)
         {
-            component.owner = this;
-            components.Add(component);
-            EngineHost.Register(component);
+            AttachWithoutWaking(component);
             if (!EngineHost.DeferLifeCycle)
             {
                 component.SyncLifeCycle();
@@ -865,7 +858,8 @@ namespace UnityEngine
             return t.Assembly == typeof(Object).Assembly && t.Namespace != null && t.Namespace.StartsWith("Unity", StringComparison.Ordinal);
         }
 
-        private static bool IsSerialized(FieldInfo f)
+        /// <summary>Unity's serialization rule for a field: not static or [NonSerialized]; public or [SerializeField].</summary>
+        internal static bool IsSerialized(FieldInfo f)
         {
             if (f.IsStatic || f.IsNotSerialized)
             {

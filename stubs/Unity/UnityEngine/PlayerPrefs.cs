@@ -76,15 +76,6 @@ namespace UnityEngine
             }
         }
 
-        public static void DeleteAll()
-        {
-            lock (gate)
-            {
-                Load().Clear();
-                Write();
-            }
-        }
-
         /// <summary>Writes the settings file.</summary>
         public static void Save()
         {

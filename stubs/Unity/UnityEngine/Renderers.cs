@@ -1,6 +1,5 @@
 // Stands in for Unity (renderer components: Renderer, MeshRenderer, MeshFilter, SkinnedMeshRenderer).
 using System;
-using System.Collections.Generic;
 using UnityEngine.Rendering;
 
 namespace UnityEngine
@@ -9,7 +8,6 @@ namespace UnityEngine
     public class Renderer : Component
     {
         private Material[] materialSlots = new Material[0];
-        private Dictionary<int, MaterialPropertyBlock> blocks = new Dictionary<int, MaterialPropertyBlock>();
 
         /// <summary>Whether the renderer is on (a renderer is not a Behaviour, it has its own flag).</summary>
         public bool enabled { get; set; } = true;
@@ -56,38 +54,22 @@ namespace UnityEngine
             }
         }
 
-        /// <summary>Sets the property overrides of the whole renderer (null clears them).</summary>
-        public void SetPropertyBlock(MaterialPropertyBlock properties) => SetBlock(-1, properties);
+        /// <summary>Sets the property overrides of the whole renderer (null clears them); nothing draws here, so they are not kept.</summary>
+        public void SetPropertyBlock(MaterialPropertyBlock properties)
+        {
+        }
 
-        /// <summary>Sets the property overrides of one material slot (null clears them).</summary>
+        /// <summary>Sets the property overrides of one material slot (null clears them); only the slot is checked here.</summary>
         public void SetPropertyBlock(MaterialPropertyBlock properties, int materialIndex)
         {
             if (materialIndex < 0 || materialIndex >= materialSlots.Length)
             {
                 throw new ArgumentOutOfRangeException(nameof(materialIndex));
             }
-            SetBlock(materialIndex, properties);
         }
 
         /// <summary>Local bounds of what this renderer draws.</summary>
         protected virtual Bounds LocalBounds() => new Bounds(Vector3.zero, Vector3.zero);
-
-        private void SetBlock(int slot, MaterialPropertyBlock properties)
-        {
-            // Copy on write: a clone made by Instantiate shares the old dictionary.
-            blocks = new Dictionary<int, MaterialPropertyBlock>(blocks);
-            if (properties == null || properties.isEmpty)
-            {
-                blocks.Remove(slot);
-                return;
-            }
-            var copy = new MaterialPropertyBlock();
-            foreach (KeyValuePair<string, object> pair in properties.Store.Values)
-            {
-                copy.Store.Values[pair.Key] = pair.Value;
-            }
-            blocks[slot] = copy;
-        }
     }
 
     /// <summary>Holds the mesh a MeshRenderer on the same object draws.</summary>

@@ -63,13 +63,9 @@ namespace UnityEngine
     public class Mesh : Object
     {
         private Vector3[] vertexArray = new Vector3[0];
-        private Vector3[] normalArray = new Vector3[0];
         private Vector2[] uvArray = new Vector2[0];
         private readonly List<int[]> subMeshes = new List<int[]> { new int[0] };
         private Bounds meshBounds;
-
-        /// <summary>Whether MarkDynamic was called (a hint only).</summary>
-        public bool isDynamic { get; private set; }
 
         /// <summary>Index size; UInt16 limits a mesh to 65535 vertices in Unity.</summary>
         public IndexFormat indexFormat { get; set; } = IndexFormat.UInt16;
@@ -108,9 +104,6 @@ namespace UnityEngine
                 RecalculateBounds();
             }
         }
-
-        /// <summary>Number of vertices.</summary>
-        public int vertexCount => vertexArray.Length;
 
         /// <summary>Number of sub-meshes; growing adds empty ones, shrinking drops the last.</summary>
         public int subMeshCount
@@ -193,14 +186,15 @@ namespace UnityEngine
             }
         }
 
-        /// <summary>Hints that the mesh changes often; recorded only.</summary>
-        public void MarkDynamic() => isDynamic = true;
+        /// <summary>Hints that the mesh changes often; does nothing here.</summary>
+        public void MarkDynamic()
+        {
+        }
 
         /// <summary>Drops all vertex data and indices (sub-mesh count becomes 1).</summary>
         public void Clear()
         {
             vertexArray = new Vector3[0];
-            normalArray = new Vector3[0];
             uvArray = new Vector2[0];
             subMeshes.Clear();
             subMeshes.Add(new int[0]);
@@ -225,28 +219,9 @@ namespace UnityEngine
             meshBounds = new Bounds((min + max) * 0.5f, max - min);
         }
 
-        /// <summary>Area-weighted vertex normals from the triangles of every sub-mesh.</summary>
+        /// <summary>Vertex normals in Unity; nothing is drawn here, so none are kept.</summary>
         public void RecalculateNormals()
         {
-            var sums = new Vector3[vertexArray.Length];
-            foreach (int[] list in subMeshes)
-            {
-                for (int i = 0; i + 2 < list.Length; i += 3)
-                {
-                    int a = list[i];
-                    int b = list[i + 1];
-                    int c = list[i + 2];
-                    Vector3 face = Vector3.Cross(vertexArray[b] - vertexArray[a], vertexArray[c] - vertexArray[a]);
-                    sums[a] += face;
-                    sums[b] += face;
-                    sums[c] += face;
-                }
-            }
-            for (int i = 0; i < sums.Length; i++)
-            {
-                sums[i] = sums[i].sqrMagnitude > 0f ? sums[i].normalized : Vector3.zero;
-            }
-            normalArray = sums;
         }
 
         private void CheckIndices(int[] indices)
@@ -322,8 +297,6 @@ namespace UnityEngine
     {
         private readonly PropertyStore bag = new PropertyStore();
         private readonly HashSet<string> keywords = new HashSet<string>();
-        private readonly Dictionary<string, string> tags = new Dictionary<string, string>();
-        private readonly Dictionary<string, bool> passes = new Dictionary<string, bool>();
         private int queue = -1;
 
         /// <summary>A blank material on a "Standard" shader (what Resources gives for a material file).</summary>
@@ -352,14 +325,6 @@ namespace UnityEngine
                 bag.Values[pair.Key] = pair.Value;
             }
             keywords.UnionWith(source.keywords);
-            foreach (KeyValuePair<string, string> pair in source.tags)
-            {
-                tags[pair.Key] = pair.Value;
-            }
-            foreach (KeyValuePair<string, bool> pair in source.passes)
-            {
-                passes[pair.Key] = pair.Value;
-            }
             queue = source.queue;
             enableInstancing = source.enableInstancing;
             globalIlluminationFlags = source.globalIlluminationFlags;
@@ -426,20 +391,21 @@ namespace UnityEngine
         public void DisableKeyword(string keyword) => keywords.Remove(keyword);
         public bool IsKeywordEnabled(string keyword) => keywords.Contains(keyword);
 
-        /// <summary>Sets a shader tag override, e.g. RenderType.</summary>
-        public void SetOverrideTag(string tag, string val) => tags[tag] = val;
+        /// <summary>Sets a shader tag override, e.g. RenderType (nothing renders here, so it is not kept).</summary>
+        public void SetOverrideTag(string tag, string val)
+        {
+        }
 
-        /// <summary>Enables or disables a shader pass by its light mode name.</summary>
-        public void SetShaderPassEnabled(string passName, bool enabled) => passes[passName] = enabled;
+        /// <summary>Enables or disables a shader pass by its light mode name (not kept here).</summary>
+        public void SetShaderPassEnabled(string passName, bool enabled)
+        {
+        }
     }
 
     /// <summary>Per-draw property overrides.</summary>
     public sealed class MaterialPropertyBlock
     {
         internal readonly PropertyStore Store = new PropertyStore();
-
-        /// <summary>Whether nothing is set.</summary>
-        public bool isEmpty => Store.Values.Count == 0;
 
         public void SetColor(string propertyName, Color value) => Store.Values[propertyName] = value;
         public void SetColor(int nameID, Color value) => SetColor(PropertyStore.Key(nameID), value);
@@ -500,21 +466,11 @@ namespace UnityEngine
         /// <summary>The pixel format.</summary>
         public TextureFormat format { get; }
 
-        /// <summary>How many times Apply was called (uploads do nothing here).</summary>
-        public int applyCount { get; private set; }
-
         /// <summary>Sets one pixel; x,y outside the texture wrap or clamp by wrapMode.</summary>
         public void SetPixel(int x, int y, Color color)
         {
             CheckReadable();
             pixels[Index(x, y)] = color;
-        }
-
-        /// <summary>Reads one pixel; coordinates wrap or clamp by wrapMode.</summary>
-        public Color GetPixel(int x, int y)
-        {
-            CheckReadable();
-            return pixels[Index(x, y)];
         }
 
         /// <summary>Replaces all pixels (row by row, bottom first).</summary>
@@ -549,11 +505,10 @@ namespace UnityEngine
             return true;
         }
 
-        /// <summary>Uploads to the GPU in Unity; counts only here. After makeNoLongerReadable the pixels can no longer be read or written, as in Unity.</summary>
+        /// <summary>Uploads to the GPU in Unity; does nothing here. After makeNoLongerReadable the pixels can no longer be read or written, as in Unity.</summary>
         public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false)
         {
             CheckReadable();
-            applyCount++;
             if (makeNoLongerReadable)
             {
                 isReadable = false;
@@ -629,22 +584,17 @@ namespace UnityEngine
         public void Release() => created = false;
     }
 
-    /// <summary>Immediate drawing; the stand-in draws nothing but counts calls.</summary>
+    /// <summary>Immediate drawing; the stand-in draws nothing.</summary>
     public static class Graphics
     {
-        /// <summary>DrawMesh calls so far (a test can read it).</summary>
-        public static int DrawMeshCalls { get; private set; }
-
-        /// <summary>Queues a mesh draw in Unity; counts only here.</summary>
+        /// <summary>Queues a mesh draw in Unity; does nothing here.</summary>
         public static void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material, int layer)
         {
-            DrawMeshCalls++;
         }
 
-        /// <summary>Queues a mesh draw in Unity; counts only here.</summary>
+        /// <summary>Queues a mesh draw in Unity; does nothing here.</summary>
         public static void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material, int layer, Camera camera, int submeshIndex, MaterialPropertyBlock properties)
         {
-            DrawMeshCalls++;
         }
     }
 }

@@ -10,7 +10,6 @@ namespace UnityEngine
         internal static double frameUnscaledTime;
         internal static double fixedTimeValue;
         internal static bool inFixedStep;
-        internal static double realSeconds;
 
         /// <summary>Seconds of game time the current frame covers (fixedDeltaTime inside FixedUpdate).</summary>
         public static float deltaTime => inFixedStep ? fixedDeltaTime : frameDelta;
@@ -32,9 +31,6 @@ namespace UnityEngine
 
         /// <summary>Length of one fixed step in real seconds.</summary>
         internal static float fixedUnscaledDeltaTime => timeScale > 0f ? fixedDeltaTime / timeScale : fixedDeltaTime;
-
-        /// <summary>The fixed clock: game seconds at the last fixed step.</summary>
-        internal static float fixedTime => (float)fixedTimeValue;
 
         /// <summary>Largest deltaTime a single frame may report (default 1/3 s).</summary>
         public static float maximumDeltaTime { get; set; } = 1f / 3f;
@@ -60,7 +56,6 @@ namespace UnityEngine
             frameUnscaledTime = 0d;
             fixedTimeValue = 0d;
             inFixedStep = false;
-            realSeconds = 0d;
             fixedDeltaTime = 0.02f;
             maximumDeltaTime = 1f / 3f;
             timeScale = 1f;

@@ -175,7 +175,7 @@ namespace UnityEngine
         public Quaternion rotation
         {
             get { return parentValue != null ? parentValue.rotation * localRotationValue : localRotationValue; }
-            set { localRotationValue = parentValue != null ? Conjugate(parentValue.rotation) * value : value; }
+            set { localRotationValue = parentValue != null ? Quaternion.Inverse(parentValue.rotation) * value : value; }
         }
 
         /// <summary>World rotation as Euler angles in degrees.</summary>
@@ -191,7 +191,7 @@ namespace UnityEngine
                     return localScaleValue;
                 }
                 Vector3 p = parentValue.lossyScale;
-                return new Vector3(p.x * localScaleValue.x, p.y * localScaleValue.y, p.z * localScaleValue.z);
+                return Vector3.Scale(p, localScaleValue);
             }
         }
 
@@ -221,7 +221,7 @@ namespace UnityEngine
             {
                 Vector3 s = localScaleValue;
                 Matrix4x4 unscale = Matrix4x4.TRS(Vector3.zero, Quaternion.identity, new Vector3(SafeDivide(1f, s.x), SafeDivide(1f, s.y), SafeDivide(1f, s.z)));
-                Matrix4x4 unrotate = Matrix4x4.TRS(Vector3.zero, Conjugate(localRotationValue), new Vector3(1f, 1f, 1f));
+                Matrix4x4 unrotate = Matrix4x4.TRS(Vector3.zero, Quaternion.Inverse(localRotationValue), new Vector3(1f, 1f, 1f));
                 Matrix4x4 untranslate = Matrix4x4.TRS(-localPositionValue, Quaternion.identity, new Vector3(1f, 1f, 1f));
                 Matrix4x4 local = unscale * unrotate * untranslate;
                 return parentValue != null ? local * parentValue.worldToLocalMatrix : local;
@@ -231,7 +231,7 @@ namespace UnityEngine
         /// <summary>A local point in world space.</summary>
         public Vector3 TransformPoint(Vector3 p)
         {
-            Vector3 scaled = new Vector3(p.x * localScaleValue.x, p.y * localScaleValue.y, p.z * localScaleValue.z);
+            Vector3 scaled = Vector3.Scale(p, localScaleValue);
             Vector3 inParent = localRotationValue * scaled + localPositionValue;
             return parentValue != null ? parentValue.TransformPoint(inParent) : inParent;
         }
@@ -240,7 +240,7 @@ namespace UnityEngine
         internal Vector3 InverseTransformPoint(Vector3 p)
         {
             Vector3 inParent = parentValue != null ? parentValue.InverseTransformPoint(p) : p;
-            Vector3 unrotated = Conjugate(localRotationValue) * (inParent - localPositionValue);
+            Vector3 unrotated = Quaternion.Inverse(localRotationValue) * (inParent - localPositionValue);
             return new Vector3(SafeDivide(unrotated.x, localScaleValue.x), SafeDivide(unrotated.y, localScaleValue.y), SafeDivide(unrotated.z, localScaleValue.z));
         }
 
@@ -260,12 +260,6 @@ namespace UnityEngine
             Quaternion q = Quaternion.AngleAxis(angle, axis);
             position = point + q * (position - point);
             rotation = q * rotation;
-        }
-
-        /// <summary>The inverse of a unit rotation.</summary>
-        private static Quaternion Conjugate(Quaternion q)
-        {
-            return new Quaternion(-q.x, -q.y, -q.z, q.w);
         }
 
         private static float SafeDivide(float a, float b)
