@@ -5,18 +5,8 @@ using UnityEngine;
 /// <summary>The updater's check address, its offer rules and its file handling.</summary>
 public partial class AutoUpdater
 {
-    /// <summary>
-    /// Where latest.json is read: the -updateurl= flag, else latest.json beside the downloads.
-    /// </summary>
-    static string CheckUrl
-    {
-        get
-        {
-            foreach (string arg in Environment.GetCommandLineArgs())
-                if (arg.StartsWith("-updateurl=", StringComparison.Ordinal)) return arg.Substring("-updateurl=".Length);
-            return "https://" + GameVersion.DownloadUrl + "/latest.json";
-        }
-    }
+    /// <summary>Where latest.json is read: beside the downloads.</summary>
+    static string CheckUrl => "https://" + GameVersion.DownloadUrl + "/latest.json";
 
     /// <summary>True when latest.json offers a build of this game other than the installed one, with a file and its hash.</summary>
     bool SameGameVersion(LatestInfo info)

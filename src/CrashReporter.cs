@@ -167,7 +167,7 @@ public static class CrashReporter
     private static string BuildReport(string cause)
     {
         var sb = new StringBuilder();
-        sb.AppendLine("CyberStrike crash report");
+        sb.AppendLine(Application.productName + " crash report");
         sb.AppendLine("Time: " + DateTime.UtcNow.ToString("yyyy-MM-dd HH:mm:ss") + " UTC");
         sb.AppendLine("Version: " + SafeVersionName() + " (protocol " + GameVersion.Protocol + ")");
         sb.AppendLine("Platform: " + Application.platform);

@@ -17,7 +17,7 @@ public static class GameVersion
     public const string DownloadUrl = "downloads.example/CyberStrike";
 
     /// <summary>The install folder's name: the player is InstallFolder.exe beside InstallFolder_Data.</summary>
-    public const string InstallFolder = "CyberStrike";
+    public static string InstallFolder => Application.productName;
 
     static string[] names;
 

@@ -294,7 +294,7 @@ public partial class VersusAiBrain
                     continue;   // bought this look, not in our local owned mask yet
                 if (!Reachable(fp.cost, bank)) { UpgWhy(fu, 2, whyBank); continue; }
 
-                // Usually never counts as a reaction, so it always goes through the spacing check
+                // An Always flavor never counts as a reaction, so it always goes through the spacing check
                 // below.
                 bool reacting = fp.when != FlavorWhen.Always && WhenHolds(fp.when, p, cloakWorks);
                 // Flavors bound to cloak or detection contexts are listed only while their context

@@ -256,7 +256,7 @@ public partial class VersusAiBrain
                 // back to its air profile.
                 AttackProfile weapon = ground.CanAttack ? ground : air;
                 damage[u] = weapon.CanAttack ? weapon.Damage.ToFloat() : 0f;
-                // Any non-bolt shape or any area radius counts as splash, which later multiplies
+                // Any shape but Single or any area radius counts as splash, which later multiplies
                 // damage per second by 1.4.
                 splash[u] = (ground.CanAttack && (ground.Shape != HitShape.Single || ground.AoeRadius.Raw > 0))
                     || (air.CanAttack && (air.Shape != HitShape.Single || air.AoeRadius.Raw > 0));

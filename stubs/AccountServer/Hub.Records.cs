@@ -223,7 +223,7 @@ namespace AccountServer
             string path = FindReplayFile(id, ".zip");
             if (path == null) return Reply.Error(404, "this server has no game build packed with that replay");
             var reply = new Reply { Body = File.ReadAllBytes(path), ContentType = "application/zip" };
-            reply.Headers["Content-Disposition"] = "attachment; filename=\"CyberStrike-Replay-" + id + ".zip\"";
+            reply.Headers["Content-Disposition"] = "attachment; filename=\"Replay-" + id + ".zip\"";
             return reply;
         }
 

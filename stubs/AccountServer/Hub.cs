@@ -201,7 +201,7 @@ namespace AccountServer
             var account = new Account
             {
                 Id = nextAccountId++, Name = name, Email = email, Salt = salt,
-                PasswordHash = Hash(password, salt), LegalVersion = r.Int("legal_version"),
+                PasswordHash = Hash(password, salt), LegalVersion = r.Int("legal_version") == legalVersion ? legalVersion : 0,
             };
             accounts[account.Id] = account;
             Console.WriteLine("[AccountServer] Registered " + name + " (#" + account.Id + ")");
@@ -239,7 +239,7 @@ namespace AccountServer
         Reply AcceptTerms(Account me, Request r)
         {
             int version = r.Int("version");
-            if (version < legalVersion) return Reply.Error(400, "Those are not the current terms; read the new version first.");
+            if (version != legalVersion) return Reply.Error(400, "Those are not the current terms; read the new version first.");
             me.LegalVersion = version;
             return Reply.Ok();
         }

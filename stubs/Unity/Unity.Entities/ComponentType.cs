@@ -32,12 +32,6 @@ namespace Unity.Entities
         public static ComponentType ReadOnly(Type type) => new ComponentType(type, AccessMode.ReadOnly);
         public static ComponentType Exclude(Type type) => new ComponentType(type, AccessMode.Exclude);
 
-        /// <summary>True when the type is a dynamic buffer element.</summary>
-        public bool IsBuffer => Type != null && typeof(IBufferElementData).IsAssignableFrom(Type);
-
-        /// <summary>The component's CLR type.</summary>
-        public Type GetManagedType() => Type;
-
         public static implicit operator ComponentType(Type type) => new ComponentType(type, AccessMode.ReadWrite);
 
         public bool Equals(ComponentType other) => Type == other.Type && AccessModeType == other.AccessModeType;

@@ -18,10 +18,5 @@ namespace Unity.Jobs
         public static JobHandle CombineDependencies(JobHandle job0, JobHandle job1) => default;
 
         public static JobHandle CombineDependencies(JobHandle job0, JobHandle job1, JobHandle job2) => default;
-
-        /// <summary>Starts queued jobs; none are ever queued.</summary>
-        public static void ScheduleBatchedJobs()
-        {
-        }
     }
 }

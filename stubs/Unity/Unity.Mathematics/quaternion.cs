@@ -68,7 +68,6 @@ namespace Unity.Mathematics
             return new quaternion(new float4(axis * s, c));
         }
 
-        public static quaternion RotateX(float angle) => AxisAngle(new float3(1f, 0f, 0f), angle);
         public static quaternion RotateY(float angle) => AxisAngle(new float3(0f, 1f, 0f), angle);
 
         /// <summary>A rotation that turns +Z to forward and +Y towards up; both must be unit length and not parallel.</summary>

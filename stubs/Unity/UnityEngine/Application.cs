@@ -91,6 +91,9 @@ namespace UnityEngine
             }
         }
 
+        /// <summary>The product name: EngineHost.ProductName.</summary>
+        public static string productName => EngineHost.ProductName;
+
         /// <summary>Frames per second the loop is paced to; 0 or less runs unpaced.</summary>
         public static int targetFrameRate
         {

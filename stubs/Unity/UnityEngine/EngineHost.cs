@@ -80,7 +80,7 @@ namespace UnityEngine
         public static string CompanyName { get; set; } = "DefaultCompany";
 
         /// <summary>Product part of the default persistentDataPath and dataPath.</summary>
-        public static string ProductName { get; set; } = "CyberStrike";
+        public static string ProductName { get; set; } = "Game";
 
         /// <summary>Raised for every Debug.Log* line (any thread).</summary>
         public static event Action<string, LogType> LogReceived;
