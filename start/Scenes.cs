@@ -86,7 +86,7 @@ public static class Scenes
         Unity.Entities.SceneBaking.Bake(Unity.Entities.World.DefaultGameObjectInjectionWorld, board);
     }
 
-    /// <summary>A main base or a mini-base; the mini-base's next objective is its team's main base.</summary>
+    /// <summary>A main base or a mini-base, with shields; the mini-base's next objective is its team's main base.</summary>
     private static BaseAuthoring GameBase(List<GameObject> board, TeamID team, bool main, Vector3 position, BaseAuthoring next)
     {
         var b = Add<BaseAuthoring>(board, (main ? "MainBase" : "MiniBase") + team, position);
@@ -97,6 +97,9 @@ public static class Scenes
         {
             b.maxHealth = 1000f;
         }
+        // Shields a quarter of the health, refilled in 25 seconds once the base is left alone for its delay.
+        b.maxShields = b.maxHealth / 4f;
+        b.shieldRegenRate = b.maxHealth / 100f;
         return b;
     }
 

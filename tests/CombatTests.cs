@@ -216,6 +216,25 @@ public class CombatTests
     }
 
     [Fact]
+    public void AHitBaseLosesItsShieldsFirstAndRegainsThemNotItsHealthAfterTheDelay()
+    {
+        using var run = Match();
+        var bases = Em.CreateEntityQuery(typeof(BaseTag), typeof(Objective)).ToEntityArray(Allocator.Temp).ToArray();
+        var mini = bases.First(e => Get<UnitTeam>(e).Id == TeamID.B && !Get<Objective>(e).IsMainBase);
+        var health = Health(mini);
+
+        // The scene's mini-base (health 1000, armor 1) has 250 shields: a hit of 300 empties them and 49 reaches health.
+        CombatDamage.Apply(ref health, fp.FromFloat(300f), 1, Get<UnitDefense>(mini).Armor);
+        Em.SetComponentData(mini, health);
+        Assert.Equal(0f, health.ShieldCurrent.ToFloat(), 2);
+        Assert.Equal(951f, health.Current.ToFloat(), 2);
+
+        Assert.True(run.StepUntil(() => Health(mini).ShieldCurrent > fp.zero, 600), Tail(run));
+        Assert.True(Health(mini).TimeSinceShieldDamage >= Health(mini).ShieldRegenDelay);
+        Assert.Equal(951f, Health(mini).Current.ToFloat(), 2);
+    }
+
+    [Fact]
     public void AnArcZapperChainsWithDecayingDamage()
     {
         using var run = Match(false);
