@@ -514,8 +514,7 @@ public class OnlineLobbyController : MonoBehaviour
         TutorialPlan.ChosenFirstStep = option.FirstStep;
         GhostScript board = GhostScript.Load(option.GhostId);
         // The demonstrator plays the player's seat as the Earthlings, the race every lesson uses.
-        GhostScript demo = GhostScript.Load(option.GhostId);
-        if (demo != null) demo.Data.race = "earthlings";
+        GhostScript demo = GhostScript.Load("earthlings_demo");
         mainMenuRootElement.style.display = DisplayStyle.None;
         lockstepClient.StartTutorial(demo, board, option.TakeoverSeconds * MatchPhase.TicksPerSecond, option.RacePicked);
     }

@@ -201,6 +201,17 @@ public class TutorialTests
     }
 
     [Fact]
+    public void LaterChapterIsTakenOverWithTheDemonstratorsOwnUnits()
+    {
+        using var run = StartChapter(4);
+        Assert.Equal("Step 12 of 43", StepText());
+        Assert.DoesNotContain(run.Log, line => line.Contains("REJECTED") && line.Contains("team=A"));
+        Assert.NotEmpty(HudTests.Markers());
+        // The lesson lights one of the player's own units on the field.
+        SettledLitCentre(run, 0);
+    }
+
+    [Fact]
     public void QuittingALessonLiftsItsLimitsForTheNextMatch()
     {
         using var run = StartChapter(3);
