@@ -2390,10 +2390,11 @@ public class LockstepClient : MonoBehaviour
             }
         }
 
-        // Recorded as a confirmed tick is, so a local match keeps a replay too.
+        // Recorded as a confirmed tick is, so a local match keeps a replay too, up to its end.
         var bundle = new InputCommand[6][];
         for (int s = 0; s < 6; s++) { bundle[s] = localBundle[s].ToArray(); localBundle[s].Clear(); }
-        recordedTicks.Add(new ReplayTick { DisconnectMask = aiMask, Bundle = bundle });
+        if (!SimCommands.IsMatchOver(World.DefaultGameObjectInjectionWorld.EntityManager))
+            recordedTicks.Add(new ReplayTick { DisconnectMask = aiMask, Bundle = bundle });
         fixedStepGroup.Update();
 
         // The first tick with every race chosen becomes the base. The brains count their thinking

@@ -194,7 +194,8 @@ public static class SimCommands
         Debug.Log($"[SimCommands] Team {loser} forfeits; Team {state.Winner} wins");
     }
 
-    static bool IsMatchOver(EntityManager em)
+    /// <summary>True once the match has a result.</summary>
+    internal static bool IsMatchOver(EntityManager em)
     {
         return TryGetSingletonEntity<MatchState>(em, out Entity holder)
             && em.GetComponentData<MatchState>(holder).MatchOver;

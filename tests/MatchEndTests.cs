@@ -30,19 +30,8 @@ public class MatchEndTests
         LockstepClient client = StartVersusAi(run);
         // The first waves meet (about 40 s of match), then Team A's main base falls.
         Assert.True(run.StepUntil(() => client.CurrentTick >= 2400, 400));
+        DestroyMainBase(TeamID.A);
         var em = World.DefaultGameObjectInjectionWorld.EntityManager;
-        var bases = em.CreateEntityQuery(typeof(Objective), typeof(UnitHealth), typeof(UnitTeam));
-        foreach (Entity e in bases.ToEntityArray(Allocator.Temp))
-        {
-            if (em.GetComponentData<Objective>(e).IsMainBase && em.GetComponentData<UnitTeam>(e).Id == TeamID.A)
-            {
-                UnitHealth h = em.GetComponentData<UnitHealth>(e);
-                h.Current = fp.zero;
-                h.ShieldCurrent = fp.zero;
-                h.IsDead = true;
-                em.SetComponentData(e, h);
-            }
-        }
         Assert.True(run.StepUntil(() => State().MatchOver && Hud.Root.Query<Label>().ToList().Any(l => l.text == "DEFEAT" && Hud.Shown(l)), 20));
         Assert.Equal(TeamID.B, State().Winner);
         Assert.False(State().Forfeit);
@@ -141,6 +130,24 @@ public class MatchEndTests
         var perturbed = Replayed();
         Assert.Equal(live.Take(1), perturbed.Take(1));
         Assert.All(live.Skip(1).Zip(perturbed.Skip(1)), p => Assert.NotEqual(p.First.Item2, p.Second.Item2));
+    }
+
+    /// <summary>The team's main base falls: its health goes to zero and it is marked dead.</summary>
+    internal static void DestroyMainBase(TeamID team)
+    {
+        var em = World.DefaultGameObjectInjectionWorld.EntityManager;
+        var bases = em.CreateEntityQuery(typeof(Objective), typeof(UnitHealth), typeof(UnitTeam));
+        foreach (Entity e in bases.ToEntityArray(Allocator.Temp))
+        {
+            if (em.GetComponentData<Objective>(e).IsMainBase && em.GetComponentData<UnitTeam>(e).Id == team)
+            {
+                UnitHealth h = em.GetComponentData<UnitHealth>(e);
+                h.Current = fp.zero;
+                h.ShieldCurrent = fp.zero;
+                h.IsDead = true;
+                em.SetComponentData(e, h);
+            }
+        }
     }
 
     private static float Number(string text) => float.Parse(text, NumberStyles.Any, CultureInfo.InvariantCulture);

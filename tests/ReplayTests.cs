@@ -7,11 +7,19 @@ using Xunit;
 /// <summary>Replays (scene Game): the file, the Replays panel, watching, seeking, take-over, restarting.</summary>
 public class ReplayTests
 {
-    /// <summary>Plays a Versus AI match for some ticks and leaves it for the menu, which keeps its replay.</summary>
-    private static string RecordVersusAi(Harness run, int ticks)
+    /// <summary>
+    /// Plays a Versus AI match for some ticks and leaves it for the menu, which keeps its replay.
+    /// With a loser, that team's main base falls there and the match steps on a second before leaving.
+    /// </summary>
+    private static string RecordVersusAi(Harness run, int ticks, TeamID? loser = null)
     {
         LockstepClient client = MatchEndTests.StartVersusAi(run);
         Assert.True(run.StepUntil(() => client.CurrentTick >= ticks, 400));
+        if (loser.HasValue)
+        {
+            MatchEndTests.DestroyMainBase(loser.Value);
+            Assert.True(run.StepUntil(() => client.CurrentTick >= ticks + 60, 20));
+        }
         MatchSession.ReturnToMenu();
         Assert.True(run.StepUntil(() => !MatchSession.Resetting && Hud.Button("Replays") != null, 60));
         return Directory.GetFiles(ReplayFile.ClientFolder, "*" + ReplayFile.Extension).Single();
@@ -66,6 +74,15 @@ public class ReplayTests
         Assert.True(run.StepUntil(() => MatchEndTests.State().MatchOver, 60));
         Assert.Equal(back.Header.WinnerTeam, (int)MatchEndTests.State().Winner);
         Assert.True(client.ReplayFinished);
+    }
+
+    [Fact]
+    public void ALocalMatchLeftAfterItsEndKeepsItsWinner()
+    {
+        using var run = new Harness("Game", 0.25f);
+        string path = RecordVersusAi(run, 60, TeamID.A);
+        Assert.True(ReplayFile.TryRead(path, out ReplayData kept, out string why), why);
+        Assert.Equal((int)TeamID.B, kept.Header.WinnerTeam);
     }
 
     [Fact]
