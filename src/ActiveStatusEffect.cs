@@ -15,7 +15,8 @@ public struct ActiveStatusEffect : IBufferElementData
     public fp Magnitude;
     public fp TimeRemaining;
     /// <summary>
-    /// Same byte form as PendingPlacement.UnitType.
+    /// A Seeded effect's payload unit, same byte form as PendingPlacement.UnitType; on other
+    /// effects the unit type that applied it, + 1 (0 is none).
     /// </summary>
     public byte PayloadUnit;
     public fp PayloadHealthMult;

@@ -9,7 +9,7 @@ using Unity.Entities;
 /// names, at their multipliers, shields first under PriorityShields. The healer pays
 /// SelfCostFraction of what it healed from its health (or its shields with PayFromShields) and
 /// stops when paying would take it below MinSelfFraction of its maximum. Healed allies get the
-/// beam's TargetEffect.
+/// beam's TargetEffect. What a healer gave is credited to its seat and unit type's stats.
 /// </summary>
 [UpdateInGroup(typeof(FixedStepSimulationSystemGroup))]
 [UpdateAfter(typeof(RegenSystem))]
@@ -25,6 +25,10 @@ public partial struct HealBeamSystem : ISystem
         var defenseLookup = SystemAPI.GetComponentLookup<UnitDefense>(true);
         var statusLookup = SystemAPI.GetBufferLookup<ActiveStatusEffect>(false);
         var seqLookup = SystemAPI.GetComponentLookup<SpawnSequence>(true);
+        var ownerLookup = SystemAPI.GetComponentLookup<UnitOwner>(true);
+        var typeLookup = SystemAPI.GetComponentLookup<UnitTypeId>(true);
+        bool haveStats = SystemAPI.TryGetSingletonBuffer(out DynamicBuffer<PlayerMatchStat> players)
+                         & SystemAPI.TryGetSingletonBuffer(out DynamicBuffer<UnitStatCell> cells);
 
         // Allies that can take a beam: living, targetable units that are not bases.
         var allies = new NativeList<UnitSnapshot>(Allocator.Temp);
@@ -87,6 +91,7 @@ public partial struct HealBeamSystem : ISystem
                 targets.Add(new HealBeamTarget { Target = best });
             }
 
+            fp given = fp.zero;
             for (int t = 0; t < targets.Length; t++)
             {
                 Entity a = targets[t].Target;
@@ -111,7 +116,15 @@ public partial struct HealBeamSystem : ISystem
                 else self.Current -= cost;
                 healthLookup[entity] = self;
                 healthLookup[a] = h;
+                given += healed;
                 if (statusLookup.HasBuffer(a)) StatusEffects.ApplyApplication(statusLookup[a], b.TargetEffect);
+            }
+
+            // What the beam gave counts for the healer's seat and unit type, as mending counts for its seat.
+            if (haveStats && given > fp.zero)
+            {
+                MatchStatsSystem.CreditHealing(players, ownerLookup.HasComponent(entity) ? ownerLookup[entity].Slot : -1, given,
+                    cells, team, typeLookup.HasComponent(entity) ? typeLookup[entity].Value : -1);
             }
         }
         healers.Dispose();

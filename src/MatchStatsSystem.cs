@@ -624,9 +624,29 @@ public partial struct MatchStatsSystem : ISystem
             fp healed = e.Magnitude * spanSeconds;
             if (healed > missing) healed = missing;
             missing -= healed;
+            CreditHealing(players, slot, healed);
+        }
+    }
+
+    /// <summary>
+    /// Healing credited to seat slot's HealingDone and, for a unit type of 0 or more, to that
+    /// type's cell on its side (HealDone); a seat or cell out of range is skipped.
+    /// </summary>
+    public static void CreditHealing(DynamicBuffer<PlayerMatchStat> players, int slot, fp healed,
+        DynamicBuffer<UnitStatCell> cells = default, TeamID side = default, int type = -1)
+    {
+        if (slot >= 0 && slot < players.Length)
+        {
             PlayerMatchStat p = players[slot];
             p.HealingDone += healed.Raw;
             players[slot] = p;
+        }
+        int index = (side == TeamID.A ? 0 : TypesPerSide) + type;
+        if (type >= 0 && index < cells.Length)
+        {
+            UnitStatCell c = cells[index];
+            c.HealDone += healed.Raw;
+            cells[index] = c;
         }
     }
 

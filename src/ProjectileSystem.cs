@@ -524,7 +524,7 @@ public partial struct ProjectileSystem : ISystem
             healthLookup[target] = health;
 
             if (statusLookup.HasBuffer(target))
-                StatusEffects.ApplyApplication(statusLookup[target], shot.OnHit);
+                StatusEffects.ApplyApplication(statusLookup[target], shot.OnHit, shot.OwnerPlusOne, shot.UnitTypePlusOne);
             if (shot.PopsMarks) MarkAndPop.Pop(target, ref statusLookup, ref healthLookup);
 
             hitSet.Add(target);
@@ -656,7 +656,7 @@ public partial struct ProjectileSystem : ISystem
         if (h.Current <= fp.zero) h.IsDead = true;
         healthLookup[target] = h;
         if (statusLookup.HasBuffer(target))
-            StatusEffects.ApplyApplication(statusLookup[target], onHit);
+            StatusEffects.ApplyApplication(statusLookup[target], onHit, ownerPlusOne, unitPlusOne);
         return true;
     }
 }

@@ -133,7 +133,8 @@ public static class StatusEffects
     }
 
     /// <summary>
-    /// Apply one effect's semantics (cap and per-type stacking) directly to a buffer.
+    /// Apply one effect's semantics (cap and per-type stacking) directly to a buffer; ownerPlusOne
+    /// names the seat that applied it (PlayerSlot + 1, 0 none).
     /// </summary>
     public static void Apply(
         DynamicBuffer<ActiveStatusEffect> buffer,
@@ -145,7 +146,8 @@ public static class StatusEffects
         MagnitudeStackRule magnitudeRule,
         byte payloadUnit = 0,
         fp payloadHealthMult = default,
-        fp maxMagnitude = default)
+        fp maxMagnitude = default,
+        byte ownerPlusOne = 0)
     {
         // Bleed always resets duration and adds magnitude, whatever rules the caller passes in.
         if (type == StatusEffectType.Bleed)
@@ -230,6 +232,7 @@ public static class StatusEffects
                     existing.TimeRemaining = duration;
                     existing.PayloadUnit = payloadUnit;
                     existing.PayloadHealthMult = payloadHealthMult;
+                    existing.OwnerPlusOne = ownerPlusOne;
                     buffer[i] = existing;
                     return;
                 }
@@ -253,6 +256,7 @@ public static class StatusEffects
                     : duration;
                 existing.PayloadUnit = payloadUnit;
                 existing.PayloadHealthMult = payloadHealthMult;
+                existing.OwnerPlusOne = ownerPlusOne;
                 buffer[i] = existing;
                 return;
             }
@@ -271,7 +275,8 @@ public static class StatusEffects
             Magnitude = magnitude,
             TimeRemaining = duration,
             PayloadUnit = payloadUnit,
-            PayloadHealthMult = payloadHealthMult
+            PayloadHealthMult = payloadHealthMult,
+            OwnerPlusOne = ownerPlusOne
         });
     }
 
@@ -505,11 +510,14 @@ public static class StatusEffects
     }
 
     /// <summary>
-    /// Apply both type slots of an application to the buffer.
+    /// Apply both type slots of an application to the buffer, as applied by seat ownerPlusOne and
+    /// unit type unitPlusOne (both one-based, 0 none); a Seeded slot keeps the seed's payload unit.
     /// </summary>
     public static void ApplyApplication(
         DynamicBuffer<ActiveStatusEffect> buffer,
-        StatusEffectApplication effect)
+        StatusEffectApplication effect,
+        byte ownerPlusOne = 0,
+        byte unitPlusOne = 0)
     {
         if (effect.Type1 != StatusEffectType.None)
         {
@@ -521,9 +529,10 @@ public static class StatusEffects
                 effect.Duration,
                 effect.DurationStacking,
                 effect.MagnitudeStacking,
-                effect.PayloadUnit,
+                effect.Type1 == StatusEffectType.Seeded ? effect.PayloadUnit : unitPlusOne,
                 effect.PayloadHealthMult,
-                effect.MaxMagnitude);
+                effect.MaxMagnitude,
+                ownerPlusOne);
         }
 
         if (effect.Type2 != StatusEffectType.None)
@@ -536,9 +545,10 @@ public static class StatusEffects
                 effect.Duration,
                 effect.DurationStacking,
                 effect.MagnitudeStacking,
-                effect.PayloadUnit,
+                effect.Type2 == StatusEffectType.Seeded ? effect.PayloadUnit : unitPlusOne,
                 effect.PayloadHealthMult,
-                effect.MaxMagnitude2);
+                effect.MaxMagnitude2,
+                ownerPlusOne);
         }
     }
 

@@ -216,6 +216,30 @@ public class CombatTests
     }
 
     [Fact]
+    public void HealingAndPoisonCountForTheUnitAndSeatThatDidThem()
+    {
+        using var run = Match();
+        var medic = Spawn("medic", TeamID.A, -5f, 7.5f);
+        var spitter = Spawn("spitter", TeamID.A, -4f, 7.5f);
+        var victim = Spawn("behemoth", TeamID.B, 4f, 7.5f);
+        var hurt = Get<UnitHealth>(spitter);
+        hurt.Current = fp.FromFloat(20f);
+        Em.SetComponentData(spitter, hurt);
+        int medicType = Get<UnitTypeId>(medic).Value, spitterType = Get<UnitTypeId>(spitter).Value;
+
+        Assert.True(run.StepUntil(() => Has(victim, StatusEffectType.Poison), 600), Tail(run));
+        Em.DestroyEntity(spitter);
+        Em.DestroyEntity(medic);
+        fp byA = Health(victim).DamageBy[0];
+        run.StepUntil(() => false, 30);
+        Assert.True(Health(victim).DamageBy[0] > byA);
+        Assert.Contains(Health(victim).Tally.Dealt, row => row.Cat == DamageCat.Poison && row.UnitPlusOne == spitterType + 1);
+        var stats = Em.CreateEntityQuery(typeof(MatchStatsData)).GetSingletonEntity();
+        Assert.True(Em.GetBuffer<PlayerMatchStat>(stats)[0].HealingDone > 0);
+        Assert.True(Em.GetBuffer<UnitStatCell>(stats)[medicType].HealDone > 0);
+    }
+
+    [Fact]
     public void AnArcZapperChainsWithDecayingDamage()
     {
         using var run = Match(false);

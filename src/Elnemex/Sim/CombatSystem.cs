@@ -431,7 +431,7 @@ using Unity.Transforms;
 
                             TryApplyOnHitEffect(self, target, ref onHitLookup, ref statusLookup, ref thornsLookup,
                                 ref marks, ref healthLookup, ref defenseLookup, myPos, t.Position,
-                                thornsCanPrick: true, targetIsFlying: t.IsFlying);
+                                thornsCanPrick: true, targetIsFlying: t.IsFlying, ownerPlusOne, profile.UnitPlusOne);
                             Knock(target, myPos, t.Position, self, profile.Knockback, ref forcedLookup);
 
                             if (profile.TracerStyle != 0 || profile.Shape == HitShape.Bounce)
@@ -644,7 +644,7 @@ using Unity.Transforms;
 
                 if (TryApplyOnHitEffect(attacker, c.Entity, ref onHitLookup, ref statusLookup, ref thornsLookup,
                         ref marks, ref healthLookup, ref defenseLookup, attackerPos, c.Position,
-                        thornsCanPrick: true, targetIsFlying: c.IsFlying, holdMarkCooldown: profile.MarksAll)) anyMark = true;
+                        thornsCanPrick: true, targetIsFlying: c.IsFlying, profile.OwnerPlusOne, profile.UnitPlusOne, profile.MarksAll)) anyMark = true;
                 Knock(c.Entity, attackerPos, c.Position, attacker, profile.Knockback, ref forcedLookup);
             }
 
@@ -696,14 +696,15 @@ using Unity.Transforms;
             return 0;
         }
 
-        /// <summary>Applies the attacker's on-hit status effect and the target's thorns. Returns
+        /// <summary>Applies the attacker's on-hit status effect (as its seat ownerPlusOne and unit type
+        /// unitPlusOne, one-based) and the target's thorns. Returns
         /// whether the hit counted toward the attacker's mark. thornsCanPrick: only hits from
         /// within 2.5 units can be pricked by melee thorns.</summary>
         static bool TryApplyOnHitEffect(Entity attacker, Entity target,
                                         ref ComponentLookup<OnHitEffectSource> onHitLookup, ref BufferLookup<ActiveStatusEffect> statusLookup,
                                         ref ComponentLookup<ThornsSource> thornsLookup, ref MarkLookups marks, ref ComponentLookup<UnitHealth> healthLookup, ref ComponentLookup<UnitDefense> defenseLookup,
                                         fp2 attackerPos, fp2 targetPos, bool thornsCanPrick, bool targetIsFlying,
-                                        bool holdMarkCooldown = false)
+                                        byte ownerPlusOne, byte unitPlusOne, bool holdMarkCooldown = false)
         {
             // The hit charging the attacker's Mark & Pop meter fires on every hit, status-bearing or not.
             bool markHit = MarkAndPop.OnHit(attacker, target, ref marks, ref statusLookup, ref healthLookup, ref defenseLookup, holdMarkCooldown);
@@ -716,7 +717,7 @@ using Unity.Transforms;
                 // Non-short-circuit OR: the effect applies when it is not air-only or the target
                 // flies.
                 if (!src.AirOnly | targetIsFlying)
-                    StatusEffects.ApplyApplication(statusLookup[target], src.Effect);
+                    StatusEffects.ApplyApplication(statusLookup[target], src.Effect, ownerPlusOne, unitPlusOne);
             }
 
             // Thorns status: lands on any hit, or only on melee hits when the unit is flagged so.
@@ -845,7 +846,7 @@ using Unity.Transforms;
                     // Zero positions with thornsCanPrick false mean a bounce hop can never trigger
                     // melee thorns or the melee-only thorns status.
                     TryApplyOnHitEffect(attacker, target.Entity, ref onHitLookup, ref statusLookup, ref thornsLookup, ref marks, ref healthLookup, ref defenseLookup, fp2.zero, fp2.zero,
-                        thornsCanPrick: false, targetIsFlying: targetsAir);
+                        thornsCanPrick: false, targetIsFlying: targetsAir, profile.OwnerPlusOne, profile.UnitPlusOne);
                     Knock(target.Entity, prevPos, target.Position, attacker, profile.Knockback, ref forcedLookup);
                 }
 
