@@ -17,8 +17,6 @@ public class ReplayHost : MonoBehaviour
     LockstepClient client;
     ReplayBar bar;
 
-    /// <summary>The controls of the replay being watched.</summary>
-
     /// <summary>
     /// Makes the main menu's Replays panel; picking a replay in it starts watching that replay
     /// from its first tick. Open it with <see cref="ReplayMenu.OpenPanel"/> (the Solo Modes
