@@ -97,11 +97,13 @@ public partial struct ArcDetonationVisualSystem : ISystem
             return;
 
         var renderMeshArray = em.GetComponentData<ArcDetonationRenderData>(renderDataEntity).RenderMeshArray;
-        foreach (var evt in events)
+        var pending = events.ToNativeArray(Allocator.Temp);
+        foreach (var evt in pending)
             SpawnSphere(em, evt.WorldPos, evt.Radius, renderMeshArray);
+        pending.Dispose();
 
         // Clearing the buffer stops the same detonation from spawning again on the next update.
-        events.Clear();
+        SystemAPI.GetSingletonBuffer<ArcDetonationEvent>().Clear();
     }
 
     private void SpawnSphere(EntityManager em, float3 worldPos, float radius, RenderMeshArray renderMeshArray)
