@@ -120,6 +120,7 @@ public class ChatBox
     {
         if (client != null) client.ChatReceived -= OnChat;
         client = null;
+        if (IsTyping || listenedKeyboard != null) Close();
         IsTyping = false;
     }
 
