@@ -72,6 +72,7 @@ public partial class CloakVisualSystem : SystemBase
     {
         public TeamID Team;
         public bool AddedWobble;
+        public float4x4 OriginalMatrix;
         public readonly List<(Entity Entity, RenderMeshArray Array, MaterialMeshInfo Info)> Parts = new();
         public readonly List<Entity> Tinted = new();
     }
@@ -264,6 +265,10 @@ public partial class CloakVisualSystem : SystemBase
             EntityManager.AddComponentData(unit, new PostTransformMatrix { Value = float4x4.identity });
             applied.AddedWobble = true;
         }
+        else
+        {
+            applied.OriginalMatrix = EntityManager.GetComponentData<PostTransformMatrix>(unit).Value;
+        }
     }
 
     /// <summary>Puts back the materials, tint and transform that <see cref="Apply"/> changed.</summary>
@@ -299,6 +304,10 @@ public partial class CloakVisualSystem : SystemBase
             // Writing the unchanged transform back appears meant to make the transform systems
             // recompute the world matrix without the wobble.
             EntityManager.SetComponentData(unit, EntityManager.GetComponentData<LocalTransform>(unit));
+        }
+        else if (EntityManager.Exists(unit) && EntityManager.HasComponent<PostTransformMatrix>(unit))
+        {
+            EntityManager.SetComponentData(unit, new PostTransformMatrix { Value = a.OriginalMatrix });
         }
     }
 
@@ -356,7 +365,7 @@ public partial class CloakVisualSystem : SystemBase
         for (int i = 0; i < count; i++)
         {
             extended[i] = references[i];
-            extended[i + count] = GetCloakMaterial(references[i].Value);
+            extended[i + count] = references[i].Value != null ? GetCloakMaterial(references[i].Value) : references[i];
         }
 
         var indices = original.MaterialMeshIndices;
