@@ -227,7 +227,7 @@ public partial struct ConeLineVisualSystem : ISystem
             float3 spawnPos = evt.Origin + new float3(0f, HeightOffset, 0f);
             quaternion aim = quaternion.LookRotationSafe(evt.Direction, math.up());
 
-            em.AddComponentData(e, LocalTransform.FromPositionRotationScale(spawnPos, aim, 1f));
+            em.AddComponentData(e, LocalTransform.FromPositionRotationScale(spawnPos, aim, 0f));
             em.AddComponentData(e, new LocalToWorld());
             em.AddComponentData(e, new ConeLineLifetime
             {
@@ -308,7 +308,7 @@ public partial struct ConeLineVisualSystem : ISystem
         em.AddComponentData(e, LocalTransform.FromPositionRotationScale(
             evt.Origin + new float3(0f, 0.07f, 0f),
             quaternion.LookRotationSafe(evt.Direction, math.up()),
-            1f));
+            0f));
         em.AddComponentData(e, new LocalToWorld());
         em.AddComponentData(e, new ConeLineLifetime
         {
