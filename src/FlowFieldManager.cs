@@ -73,6 +73,9 @@ public class FlowFieldManager : MonoBehaviour
         {
             // Unreached cells stay at int.MaxValue, so they are never chosen, and a cell with no
             // cheaper neighbour returns zero.
+            // A diagonal step is skipped when either side cell it passes is blocked.
+            if (neighbor.x != x && neighbor.y != z &&
+                (costField[neighbor.x, z] == 255 || costField[x, neighbor.y] == 255)) continue;
             int cost = integration[neighbor.x, neighbor.y];
             if (cost < bestCost) { bestCost = cost; bestCell = neighbor; }
         }
