@@ -33,7 +33,7 @@ public static class GameVersion
         {
             var list = Resources.Load<TextAsset>("Versions/leaders");
             // A missing resource gives an empty list, so every protocol then shows as "version N".
-            names = list != null ? list.text.Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries) : new string[0];
+            names = list != null ? list.text.Split(new[] { '\n' }, StringSplitOptions.None) : new string[0];
             for (int i = 0; i < names.Length; i++)
                 names[i] = names[i].Trim();
         }
