@@ -70,10 +70,15 @@ public class LockstepServer : MonoBehaviour
         public int Acked = -1;
         public string Name = string.Empty;
     }
+    // The last tick a watcher may have: held back by the delay while the match can still go on,
+    // all of them once it is over, as no later tick will come to push the delay along.
+    int SpectatorReleasedTick => Phase == RelayPhase.Ended
+        ? highestBroadcastTick
+        : highestBroadcastTick - SpectatorDelayTicks;
     bool SpectatorsStillWatching()
     {
         foreach (var s in spectators)
-            if (s.Cursor <= highestBroadcastTick) return true;
+            if (s.Cursor <= SpectatorReleasedTick) return true;
         return false;
     }
 
@@ -942,7 +947,7 @@ public class LockstepServer : MonoBehaviour
     void PumpSpectators()
     {
         if (spectators.Count == 0) return;
-        int releasedUpTo = highestBroadcastTick - SpectatorDelayTicks;
+        int releasedUpTo = SpectatorReleasedTick;
         for (int i = spectators.Count - 1; i >= 0; i--)
         {
             var s = spectators[i];
