@@ -164,8 +164,8 @@ public static class MarkerMiniModel
             }
             model.Parts.Add(part);
 
-            // Bounds are taken from the raw mesh, without the part's local transform applied.
-            var b = mesh.bounds;
+            // Bounds are taken from the mesh with the part's local transform applied.
+            var b = TransformBounds(mesh.bounds, part);
             if (combined == null) combined = b;
             else { var c = combined.Value; c.Encapsulate(b); combined = c; }
             minY = Mathf.Min(minY, b.min.y);
@@ -205,6 +205,15 @@ public static class MarkerMiniModel
         model.MinY = minY; // lowest mesh point (local), for seating on the ground plane
         model.Valid = true;
         return model;
+    }
+
+    static Bounds TransformBounds(Bounds b, Part p)
+    {
+        float3 center = p.Position + math.mul(p.Rotation, (float3)b.center * p.Scale);
+        float3x3 r = new float3x3(p.Rotation);
+        float3x3 absR = new float3x3(math.abs(r.c0), math.abs(r.c1), math.abs(r.c2));
+        float3 extents = math.mul(absR, (float3)b.extents) * math.abs(p.Scale);
+        return new Bounds(center, extents * 2f);
     }
 
     public class Model
