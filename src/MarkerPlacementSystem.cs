@@ -208,7 +208,7 @@ public partial struct MarkerPlacementSystem : ISystem
                 // SetSharedComponent moves that entity to another chunk.
                 if (em.HasBuffer<LinkedEntityGroup>(marker))
                 {
-                    var group = em.GetBuffer<LinkedEntityGroup>(marker, isReadOnly: false);
+                    var group = em.GetBuffer<LinkedEntityGroup>(marker, isReadOnly: false).ToNativeArray(Allocator.Temp);
                     for (int i = 0; i < group.Length; ++i)
                     {
                         var child = group[i].Value;
@@ -226,10 +226,13 @@ public partial struct MarkerPlacementSystem : ISystem
                 }
             }
 
+            catalog = SystemAPI.GetSingletonBuffer<UnitCatalogEntry>();
             MarkerMiniModel.Apply(em, marker, catalog[placement.UnitType].Prefab,
                 placement.Team, markerLayer,
                 em.GetComponentData<MarkerMiniModelCache>(miniModelCacheEntity),
                 catalog[placement.UnitType].IconKey.ToString());
+            catalog = SystemAPI.GetSingletonBuffer<UnitCatalogEntry>();
+            economies = SystemAPI.GetSingletonBuffer<PlayerEconomy>();
 
             // Visual position on the board plane; SpawnerData.Position is the
             // strip-projected spawn position.
