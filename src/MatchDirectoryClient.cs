@@ -204,8 +204,9 @@ public class MatchDirectoryClient : MonoBehaviour
                 HandleMessage(stream);
             else if (cmd == NetworkEvent.Type.Disconnect && pendingRequest != PendingRequest.None)
             {
-                onError?.Invoke("Could not reach the game server.");
+                var fail = onError;
                 pendingRequest = PendingRequest.None;
+                fail?.Invoke("Could not reach the game server.");
             }
         }
     }
@@ -254,8 +255,8 @@ public class MatchDirectoryClient : MonoBehaviour
         if (messageType == MessageType.VersionMismatch)
         {
             pendingRequest = PendingRequest.None;
-            onError?.Invoke(GameVersion.UpdateMessage);
             Disconnect();
+            onError?.Invoke(GameVersion.UpdateMessage);
             return;
         }
         if (messageType == MessageType.GameList)
@@ -278,12 +279,12 @@ public class MatchDirectoryClient : MonoBehaviour
                 var partyOnly = stream.ReadByte() != 0;
                 games.Add(new GameInfo(gameId, name, ppt, players, port, maxTeamFree, partyOnly));
             }
-            // pendingRequest is cleared before the callback runs, so the callback can start
-            // another request. That new request replaces the driver, and the Disconnect below then
-            // acts on the new one.
+            // pendingRequest is cleared and the connection closed before the callback runs, so the
+            // callback can start another request. That new request replaces the driver and is left
+            // open.
             pendingRequest = PendingRequest.None;
-            onGameList?.Invoke(games);
             Disconnect();
+            onGameList?.Invoke(games);
         }
         else if (messageType == MessageType.WatchList)
         {
@@ -311,13 +312,14 @@ public class MatchDirectoryClient : MonoBehaviour
                     ranked: (flags & 1) != 0, spectatorsFull: (flags & 2) != 0, secondsPlayed, spectators, delaySeconds, accounts));
             }
             pendingRequest = PendingRequest.None;
-            onWatchList?.Invoke(games);
             Disconnect();
+            onWatchList?.Invoke(games);
         }
         else if (messageType == MessageType.GameCreated)
         {
             var port = stream.ReadInt();
             pendingRequest = PendingRequest.None;
+            Disconnect();
             // A port of -1 is the refusal for a quick-match or party-only request. Any other value
             // of zero or below means no room, so -1 must be tested before the general "<= 0"
             // branch, or that message would be hidden behind FullMessage.
@@ -328,7 +330,6 @@ public class MatchDirectoryClient : MonoBehaviour
                 onError?.Invoke(FullMessage);
             else
                 onGameCreated?.Invoke(port);
-            Disconnect();
         }
     }
 
