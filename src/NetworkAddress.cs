@@ -71,6 +71,9 @@ public static class NetworkAddress
         }
         // A name that did not resolve reaches Parse as is, and TryResolve then reports it as
         // invalid.
-        return NetworkEndpoint.Parse(numeric, port, NetworkFamily.Invalid);
+        return NetworkEndpoint.Parse(numeric, port,
+            IPAddress.TryParse(numeric, out IPAddress parsed)
+                && parsed.AddressFamily == AddressFamily.InterNetworkV6
+                ? NetworkFamily.Ipv6 : NetworkFamily.Ipv4);
     }
 }
