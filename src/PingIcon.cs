@@ -328,8 +328,8 @@ public class PingIcon : VisualElement
     static void DrawPin(Painter2D p, System.Func<float, float, Vector2> at, float s)
     {
         // Map-pin teardrop: a round head swelling into a point at the target.
-        Circle(p, at(0.5f, 0.78f), s * 0.20f, false);
-        // y grows downward in the panel, so the head circle at 0.78 sits below the point at 0.22.
+        Circle(p, at(0.5f, 0.36f), s * 0.20f, false);
+        // y grows downward in the panel, so the head circle at 0.36 sits above the point at 0.66.
         Poly(p, true, false, at(0.5f, 0.66f), at(0.32f, 0.38f), at(0.38f, 0.22f), at(0.62f, 0.22f), at(0.68f, 0.38f));
         Circle(p, at(0.5f, 0.36f), s * 0.05f, true);
     }
