@@ -20,7 +20,12 @@ public static class RaceCatalog {
             }
             // JsonUtility needs a wrapper object; a bare top-level array would not parse into
             // RaceListDef.
-            var parsed = JsonUtility.FromJson<RaceListDef>(txt.text);
+            RaceListDef parsed = null;
+            try {
+                parsed = JsonUtility.FromJson<RaceListDef>(txt.text);
+            } catch (System.ArgumentException e) {
+                Debug.LogError("[RaceCatalog] Resources/Races/races.json could not be parsed: " + e.Message);
+            }
             // An empty or unparsable file gets the same single-race fallback as a missing file, so
             // callers always see at least one race.
             cached = parsed != null && parsed.races != null && parsed.races.Length > 0
@@ -39,7 +44,12 @@ public static class RaceCatalog {
 
     /// Testable parser for a races.json payload (same fallback rules as `All`).
     public static RaceDef[] Parse(string json) {
-        var parsed = JsonUtility.FromJson<RaceListDef>(json);
+        RaceListDef parsed = null;
+        try {
+            parsed = JsonUtility.FromJson<RaceListDef>(json);
+        } catch (System.ArgumentException e) {
+            Debug.LogError("[RaceCatalog] races.json could not be parsed: " + e.Message);
+        }
         if (parsed == null || parsed.races == null || parsed.races.Length == 0)
             return new[] { new RaceDef { id = "earthlings", displayName = "Earthlings", implemented = true } };
         return parsed.races;
