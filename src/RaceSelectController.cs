@@ -146,6 +146,7 @@ public partial class RaceSelectController : MonoBehaviour
         // The seat panel belonged to the old visual tree. Clearing it makes UpdateComputerPanel
         // build a new one under the new start button.
         computerPanel = null;
+        computerSignature = "";
         statusLabel = root.Q<Label>("RaceStatusLabel");
         serverLabel = root.Q<Label>("RaceServerLabel");
         playerListLabel = root.Q<Label>("RacePlayerList");
