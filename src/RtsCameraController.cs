@@ -190,6 +190,7 @@ public class RtsCameraController : MonoBehaviour
     {
         if (!initialized) return;
         if (firstPerson) ExitFirstPerson(false);
+        if (gliding) { gliding = false; GlideInterrupted = true; }
         focusPoint = worldPos;
     }
 
@@ -524,7 +525,7 @@ public class RtsCameraController : MonoBehaviour
         }
     }
 
-    /// <summary>True once a glide has been cut short by manual panning;
+    /// <summary>True once a glide has been cut short by manual panning or a jump;
     /// cleared when the next glide starts.</summary>
     public bool GlideInterrupted { get; private set; }
     public bool Initialized => initialized;
