@@ -255,7 +255,7 @@ public static class SandboxSeats
         float refunded = UpgradeValue(seat);
         if (!markerQuery.IsEmptyIgnoreFilter && !catalogQuery.IsEmptyIgnoreFilter)
         {
-            var catalog = em.GetBuffer<UnitCatalogEntry>(catalogQuery.GetSingletonEntity(), true);
+            using var catalog = em.GetBuffer<UnitCatalogEntry>(catalogQuery.GetSingletonEntity(), true).ToNativeArray(Allocator.Temp);
             using var entities = markerQuery.ToEntityArray(Allocator.Temp);
             using var markers = markerQuery.ToComponentDataArray<SpawnerData>(Allocator.Temp);
             for (int i = 0; i < entities.Length; i++)
@@ -313,7 +313,7 @@ public static class SandboxSeats
         // buffers are touched.
         var want = new System.Collections.Generic.HashSet<int2>(cells);
         if (want.Count == 0) return 0;
-        var cat = em.GetBuffer<UnitCatalogEntry>(catalogQuery.GetSingletonEntity(), true);
+        using var cat = em.GetBuffer<UnitCatalogEntry>(catalogQuery.GetSingletonEntity(), true).ToNativeArray(Allocator.Temp);
         float refunded = 0f;
         int deleted = 0;
         using var entities = markerQuery.ToEntityArray(Allocator.Temp);
