@@ -153,6 +153,7 @@ public class SelectedUnitPanel
 
         cols.Add(left);
         cols.Add(attacksColumn);
+        cols.Add(right);
         attacksColumn.style.borderRightWidth = 0;
         card.Add(header);
         card.Add(roleLabel);
@@ -476,6 +477,8 @@ public class SelectedUnitPanel
             {
                 r.Damage.text = $"{N(m.Damage.ToFloat())}  <color=#8fa3b8>splash r{N(m.Radius.ToFloat())} [F]</color>";
                 r.Speed.text = $"{N(period)}s";
+                r.Hits.text = "";
+                r.Dps.text = "";
                 r.Range.text = $"{N(m.Range.ToFloat())}  <color=#8fa3b8>{(m.HitsAir ? "ground + air" : "ground")}</color>";
                 // A lobbed shell lands Fuse seconds after firing, so units can move out of the blast.
                 r.Bonus.text = $"Lobbed: lands {N(m.Fuse.ToFloat())} s after it fires, so units can step out from under it";

@@ -273,5 +273,6 @@ public class HudTests
         var catalog = Em.CreateEntityQuery(typeof(UnitCatalogEntry)).GetSingletonBuffer<UnitCatalogEntry>(true);
         string name = catalog[Em.GetComponentData<UnitTypeId>(unit).Value].DisplayName.ToString();
         Assert.Equal(name, card.Q<Label>(className: "unit-card-name").text);
+        Assert.Contains(card.Query<Label>().ToList(), label => label.text == "Right now" && Hud.Shown(label));
     }
 }
