@@ -260,7 +260,7 @@ public class SkylineRing : MonoBehaviour
                                       new Vector3(bw + 1.6f, 1f, bd + 1.6f), false);
                     // Sometimes a corner post of neon rising the side.
                     if (rng.NextDouble() < 0.6)
-                        nBuild[(nc + 1) % (Neon.Length - 1)].AddBox(at + rot * new Vector3(bw * 0.5f, h * 0.5f, bd * 0.5f), rot,
+                        nBuild[(nc + 1) % (Neon.Length - 1)].AddBox(at + rot * new Vector3(bw * 0.5f, 0, bd * 0.5f), rot,
                                       new Vector3(1.1f, h * 0.92f, 1.1f), false);
                 }
                 if (rng.NextDouble() < 0.4)
