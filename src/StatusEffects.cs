@@ -268,6 +268,18 @@ public static class StatusEffects
             return;
         }
 
+        if (maxMagnitude.Raw > 0)
+        {
+            if (magnitude > maxMagnitude)
+            {
+                magnitude = maxMagnitude;
+            }
+            else if (magnitude < fp.zero - maxMagnitude)
+            {
+                magnitude = fp.zero - maxMagnitude;
+            }
+        }
+
         buffer.Add(new ActiveStatusEffect
         {
             Type = type,
