@@ -60,9 +60,9 @@ public partial struct UnitCollisionSystem : ISystem
 
             for (int j = i + 1; j < keys.Length; j++)
             {
-                // Skipping any pair whose later key has an equal or lower sequence means units
-                // sharing a SpawnSequence are never separated from each other.
-                if (keys[j].Seq <= keys[i].Seq) continue;
+                // Pairs whose later key has a lower sequence are skipped; units sharing a
+                // SpawnSequence are still separated from each other.
+                if (keys[j].Seq < keys[i].Seq) continue;
                 var other = keys[j].Entity;
 
                 if (healthLookup[other].IsDead) continue;
