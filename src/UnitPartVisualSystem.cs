@@ -87,6 +87,8 @@ public partial class UnitPartVisualSystem : SystemBase
         // Results are cached per type id, including -1 for types with no parts, so a missing model
         // is looked up only once.
         if (setByType.TryGetValue(typeId, out var existing)) return existing;
+        // Proxy creation makes structural changes, so the catalog buffer is fetched again here.
+        catalog = SystemAPI.GetSingletonBuffer<UnitCatalogEntry>(true);
         int index = -1;
         if (typeId >= 0 && typeId < catalog.Length)
         {
