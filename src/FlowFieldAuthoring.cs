@@ -105,7 +105,7 @@ public class FlowFieldAuthoring : MonoBehaviour
             var flowField = new float2[a.gridWidth, a.gridHeight];
             for (int x = 0; x < a.gridWidth; x++)
                 for (int z = 0; z < a.gridHeight; z++)
-                    flowField[x, z] = SteepestDescent(a, integration, x, z);
+                    flowField[x, z] = SteepestDescent(a, costField, integration, x, z);
 
             return flowField;
         }
@@ -164,13 +164,16 @@ public class FlowFieldAuthoring : MonoBehaviour
         /// Diagonals are considered here even though integration used only four neighbours, so a
         /// diagonal step can be chosen, e.g. (1,1) normalises to about (0.707, 0.707).
         /// </summary>
-        float2 SteepestDescent(FlowFieldAuthoring a, int[,] integration, int x, int z)
+        float2 SteepestDescent(FlowFieldAuthoring a, byte[,] costField, int[,] integration, int x, int z)
         {
             var best = new Vector2Int(x, z);
             int bestCost = integration[x, z];
 
             foreach (var neighbor in GetNeighbors(a, new Vector2Int(x, z), includeDiagonals: true))
             {
+                // A diagonal step is skipped when either side cell it passes is blocked.
+                if (neighbor.x != x && neighbor.y != z &&
+                    (costField[neighbor.x, z] == 255 || costField[x, neighbor.y] == 255)) continue;
                 int cost = integration[neighbor.x, neighbor.y];
                 // Strict less-than keeps the first neighbour in dx/dz order on ties, which makes
                 // the field deterministic.
