@@ -62,8 +62,8 @@ namespace Unity.Networking.Transport
         }
 
         /// <summary>
-        /// Parses a numeric address. A family of Invalid accepts either family; text that is not a
-        /// numeric address of the asked family gives an invalid endpoint.
+        /// Parses a numeric address. Text that is not a numeric address of the asked family, or a
+        /// family of Invalid, gives an invalid endpoint.
         /// </summary>
         public static NetworkEndpoint Parse(string address, ushort port, NetworkFamily family = NetworkFamily.Ipv4)
         {
@@ -78,7 +78,7 @@ namespace Unity.Networking.Transport
             if (string.IsNullOrEmpty(address) || !IPAddress.TryParse(address, out IPAddress parsed))
                 return false;
             bool v6 = parsed.AddressFamily == AddressFamily.InterNetworkV6;
-            if ((family == NetworkFamily.Ipv4 && v6) || (family == NetworkFamily.Ipv6 && !v6))
+            if (family == NetworkFamily.Invalid || (family == NetworkFamily.Ipv4 && v6) || (family == NetworkFamily.Ipv6 && !v6))
                 return false;
             endpoint = new NetworkEndpoint(parsed, port);
             return true;
