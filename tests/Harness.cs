@@ -123,6 +123,8 @@ public sealed class Harness : IDisposable
         MatchSession.PendingReplaySpeed = 1f;
         EngineHost.FixedFrameTime = 0f;
         EngineHost.BatchModeOverride = null;
+        // The player loop only logs what a system throws, such as a buffer read after a structural change.
+        Assert.False(Logged("has been deallocated"), Log.Find(l => l.Contains("has been deallocated")));
         if (!ownFolder)
         {
             return;

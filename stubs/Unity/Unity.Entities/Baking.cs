@@ -53,7 +53,8 @@ namespace Unity.Entities
 
         public void AddComponent<T>(Entity entity) => context.Manager.AddComponent<T>(entity);
 
-        public DynamicBuffer<T> AddBuffer<T>(Entity entity) where T : struct => context.Manager.AddBuffer<T>(entity);
+        /// <summary>Unity's bakers record into a command buffer, so this handle outlives later baker calls.</summary>
+        public DynamicBuffer<T> AddBuffer<T>(Entity entity) where T : struct => new DynamicBuffer<T>(context.Manager.AddBuffer<T>(entity).raw);
 
         /// <summary>Registers a blob with the bake (nothing to own or deduplicate here).</summary>
         public void AddBlobAsset<T>(ref BlobAssetReference<T> blobAssetReference, out Hash128 objectHash) where T : struct

@@ -33,7 +33,7 @@ namespace Unity.Entities
         public BufferAccessor<T> GetBufferAccessor<T>(ref BufferTypeHandle<T> handle) where T : struct
         {
             BufferStore<T> store = manager.BufferStoreOf<T>();
-            return new BufferAccessor<T>(store.Has(entity.Index) ? store.Values[entity.Index] : null);
+            return new BufferAccessor<T>(store.Has(entity.Index) ? store.Values[entity.Index] : null, manager);
         }
 
         public bool Has<T>(ref ComponentTypeHandle<T> handle) => manager.HasComponent<T>(entity);
@@ -82,10 +82,12 @@ namespace Unity.Entities
     public struct BufferAccessor<T> where T : struct
     {
         private readonly BufferData<T> data;
+        private readonly EntityManager manager;
 
-        internal BufferAccessor(BufferData<T> data)
+        internal BufferAccessor(BufferData<T> data, EntityManager manager)
         {
             this.data = data;
+            this.manager = manager;
         }
 
         public int Length => data == null ? 0 : 1;
@@ -98,7 +100,7 @@ namespace Unity.Entities
                 {
                     throw new System.IndexOutOfRangeException($"BufferAccessor index {index} is out of range.");
                 }
-                return new DynamicBuffer<T>(data);
+                return new DynamicBuffer<T>(data, manager);
             }
         }
     }

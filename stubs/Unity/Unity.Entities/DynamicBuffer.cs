@@ -9,15 +9,23 @@ namespace Unity.Entities
     /// <summary>A handle to one entity's buffer; all copies of the handle see and change the same elements.</summary>
     public struct DynamicBuffer<T> : IQueryTypeParameter, IEnumerable<T> where T : struct
     {
-        internal BufferData<T> data;
+        internal BufferData<T> raw;
+        private readonly EntityManager manager;
+        private readonly int version;
 
-        internal DynamicBuffer(BufferData<T> data)
+        /// <summary>With a manager, the handle dies at its next structural change, as under Unity's safety checks.</summary>
+        internal DynamicBuffer(BufferData<T> data, EntityManager manager = null)
         {
-            this.data = data;
+            raw = data;
+            this.manager = manager;
+            version = manager?.StructuralVersion ?? 0;
         }
 
+        private BufferData<T> data => manager == null || manager.StructuralVersion == version ? raw
+            : throw new InvalidOperationException($"The DynamicBuffer<{typeof(T).Name}> has been deallocated by a structural change, it is not allowed to access it.");
+
         /// <summary>True when the handle points at a buffer.</summary>
-        public bool IsCreated => data != null;
+        public bool IsCreated => raw != null;
 
         /// <summary>Number of elements; setting it resizes (new elements are default).</summary>
         public int Length
@@ -116,25 +124,25 @@ namespace Unity.Entities
             }
         }
 
-        public Enumerator GetEnumerator() => new Enumerator(data);
+        public Enumerator GetEnumerator() => new Enumerator(this);
         IEnumerator<T> IEnumerable<T>.GetEnumerator() => GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
 
         /// <summary>Walks the elements in order.</summary>
         public struct Enumerator : IEnumerator<T>
         {
-            private readonly BufferData<T> data;
+            private readonly DynamicBuffer<T> buffer;
             private int index;
 
-            internal Enumerator(BufferData<T> data)
+            internal Enumerator(DynamicBuffer<T> buffer)
             {
-                this.data = data;
+                this.buffer = buffer;
                 index = -1;
             }
 
-            public T Current => data.Items[index];
+            public T Current => buffer[index];
             object IEnumerator.Current => Current;
-            public bool MoveNext() => ++index < data.Length;
+            public bool MoveNext() => ++index < buffer.Length;
             public void Reset() => index = -1;
             public void Dispose() { }
         }

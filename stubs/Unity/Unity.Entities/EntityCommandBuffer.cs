@@ -97,6 +97,7 @@ namespace Unity.Entities
                 throw new InvalidOperationException("This EntityCommandBuffer was already played back.");
             }
             data.PlayedBack = true;
+            entityManager.StructuralVersion++;
             var playing = new Playing();
             Func<Entity, Entity> map = playing.Map;
             foreach (Action<EntityManager, Func<Entity, Entity>, Playing> command in data.Commands)

@@ -20,6 +20,9 @@ namespace Unity.Entities
         /// <summary>Every store, in creation order.</summary>
         internal readonly List<ComponentStore> StoreList = new List<ComponentStore>();
 
+        /// <summary>Counts structural changes; DynamicBuffer handles fetched before the last one throw.</summary>
+        internal int StructuralVersion;
+
         internal EntityManager(World world)
         {
             World = world;
@@ -84,6 +87,7 @@ namespace Unity.Entities
         /// <summary>Creates an entity with the given components (default values).</summary>
         public Entity CreateEntity(params ComponentType[] types)
         {
+            StructuralVersion++;
             Entity entity = NewEntity();
             if (types != null)
             {
@@ -106,6 +110,7 @@ namespace Unity.Entities
         /// <summary>Destroys the entity and, when it has a LinkedEntityGroup, every member of it.</summary>
         public void DestroyEntity(Entity entity)
         {
+            StructuralVersion++;
             if (!Exists(entity))
             {
                 return;
@@ -158,6 +163,7 @@ namespace Unity.Entities
         /// </summary>
         public Entity Instantiate(Entity source)
         {
+            StructuralVersion++;
             if (!Exists(source))
             {
                 throw new ArgumentException($"Instantiate: {source} does not exist.");
@@ -260,6 +266,7 @@ namespace Unity.Entities
 
         public bool AddComponent(Entity entity, ComponentType type)
         {
+            StructuralVersion++;
             CheckExists(entity);
             ComponentStore store = GetStore(type.Type);
             if (store.Has(entity.Index))
@@ -273,6 +280,7 @@ namespace Unity.Entities
         /// <summary>Adds (or overwrites) the component with the given value.</summary>
         public bool AddComponentData<T>(Entity entity, T data)
         {
+            StructuralVersion++;
             CheckExists(entity);
             ComponentStore<T> store = Store<T>();
             bool added = !store.Has(entity.Index);
@@ -285,6 +293,7 @@ namespace Unity.Entities
 
         public bool RemoveComponent(Entity entity, ComponentType type)
         {
+            StructuralVersion++;
             if (!Exists(entity))
             {
                 return false;
@@ -319,6 +328,7 @@ namespace Unity.Entities
         /// <summary>Adds an empty buffer (clearing one that is already there) and returns it.</summary>
         public DynamicBuffer<T> AddBuffer<T>(Entity entity) where T : struct
         {
+            StructuralVersion++;
             CheckExists(entity);
             BufferStore<T> store = BufferStoreOf<T>();
             if (store.Has(entity.Index))
@@ -326,7 +336,7 @@ namespace Unity.Entities
                 store.Values[entity.Index] = new BufferData<T>();
             }
             store.Add(entity.Index);
-            return new DynamicBuffer<T>(store.Values[entity.Index]);
+            return new DynamicBuffer<T>(store.Values[entity.Index], this);
         }
 
         public DynamicBuffer<T> GetBuffer<T>(Entity entity, bool isReadOnly = false) where T : struct
@@ -337,7 +347,7 @@ namespace Unity.Entities
             {
                 throw new ArgumentException($"{entity} has no buffer {typeof(T).Name}.");
             }
-            return new DynamicBuffer<T>(store.Values[entity.Index]);
+            return new DynamicBuffer<T>(store.Values[entity.Index], this);
         }
 
         // ---- queries ------------------------------------------------------------------------------

@@ -70,7 +70,7 @@ namespace Unity.Entities
 
         private static RefRO<C> MakeRefRO<C>(EntityManager em, Entity e) => new RefRO<C>(em.Store<C>(), e.Index);
 
-        private static DynamicBuffer<C> MakeBuffer<C>(EntityManager em, Entity e) where C : struct => new DynamicBuffer<C>(em.BufferStoreOf<C>().Values[e.Index]);
+        private static DynamicBuffer<C> MakeBuffer<C>(EntityManager em, Entity e) where C : struct => new DynamicBuffer<C>(em.BufferStoreOf<C>().Values[e.Index], em);
 
         private static C MakeComponent<C>(EntityManager em, Entity e) => em.Store<C>().Values[e.Index];
     }

@@ -109,7 +109,7 @@ namespace Unity.Entities
                 {
                     throw new ArgumentException($"BufferLookup<{typeof(T).Name}>: {entity} does not exist or has no such buffer.");
                 }
-                return new DynamicBuffer<T>(store.Values[entity.Index]);
+                return new DynamicBuffer<T>(store.Values[entity.Index], manager);
             }
         }
 
