@@ -23,6 +23,26 @@ public class MenuTests
     }
 
     [Fact]
+    public void ARaceChangeInTheSandboxClearsTheSeatsMarkersAndReturnsTheirBits()
+    {
+        using var run = CombatTests.Match(fast: false);
+        var client = UnityEngine.Object.FindAnyObjectByType<LockstepClient>();
+        var em = World.DefaultGameObjectInjectionWorld.EntityManager;
+        var catalog = em.CreateEntityQuery(typeof(UnitCatalogEntry)).GetSingletonBuffer<UnitCatalogEntry>(true)
+            .ToNativeArray(Unity.Collections.Allocator.Temp).ToArray();
+        byte unit = (byte)System.Array.FindIndex(catalog, c => c.Race == SandboxSeats.Race(0) && c.Tier == 1 && !c.SpawnOnly);
+        client.RequestPlacement(new Unity.Mathematics.int2(15, 0), unit);
+        client.RequestPlacement(new Unity.Mathematics.int2(15, 2), unit);
+        var markers = em.CreateEntityQuery(typeof(SpawnerData));
+        Assert.True(run.StepUntil(() => markers.CalculateEntityCount() == 2, 30), string.Join("\n", run.Log.TakeLast(20)));
+
+        float bits = SandboxSeats.Currency(0);
+        client.SandboxSetRace(0, RaceCatalog.Playable().First(r => r != SandboxSeats.Race(0)));
+        Assert.Equal(0, markers.CalculateEntityCount());
+        Assert.Equal(bits + 2 * catalog[unit].Cost.ToFloat(), SandboxSeats.Currency(0), 2);
+    }
+
+    [Fact]
     public void VersusAiStartsAMatchWhereTheComputerPlaces()
     {
         using var run = new Harness("Game");
