@@ -319,7 +319,7 @@ public partial class VersusAiBrain
         spawnWorth = new float[catalogLength];
         // A spawned or death-dropped unit counts only when it has an override and can attack, so a
         // harmless spawn adds no bodies.
-        Func<int, bool> game_unit = delegate (int idx)
+        Func<int, bool> armedUnit = delegate (int idx)
         {
             return idx >= 0 && idx < catalogLength && idx < overrides.Length && overrides[idx].HasOverride
                    && (overrides[idx].Attack.Ground.CanAttack || overrides[idx].Attack.Air.CanAttack);
@@ -335,7 +335,7 @@ public partial class VersusAiBrain
             UnitAbility innate = ov.InnateAbility;
             if (innate.Type == AbilityType.ThrowSpawn || innate.Type == AbilityType.LobSpawn || innate.Type == AbilityType.SpawnBehind)
             {
-                if (game_unit((int)innate.SpawnUnit))
+                if (armedUnit((int)innate.SpawnUnit))
                 {
                     // Bodies from a timed spawn are those thrown over SpawnWindow seconds;
                     // cooldown is floored at 1 s so a fast spawner cannot run away with the count.
@@ -343,17 +343,17 @@ public partial class VersusAiBrain
                 }
             }
 
-            if (ov.OnDeathCount > 0 && game_unit((int)ov.OnDeathUnit))
+            if (ov.OnDeathCount > 0 && armedUnit((int)ov.OnDeathUnit))
             {
                 bodies += ov.OnDeathCount;
             }
 
-            if (ov.OnDeathCount2 > 0 && game_unit((int)ov.OnDeathUnit2))
+            if (ov.OnDeathCount2 > 0 && armedUnit((int)ov.OnDeathUnit2))
             {
                 bodies += ov.OnDeathCount2;
             }
 
-            if (ov.OnDeathCount3 > 0 && game_unit((int)ov.OnDeathUnit3))
+            if (ov.OnDeathCount3 > 0 && armedUnit((int)ov.OnDeathUnit3))
             {
                 bodies += ov.OnDeathCount3;
             }
