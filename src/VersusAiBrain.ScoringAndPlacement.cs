@@ -123,8 +123,8 @@ public partial class VersusAiBrain
         bool team = t.teamMix > 0f && teamValue > 0f;
         // With team mixing on and a team value present, our share is blended toward the team's by
         // teamMix, capped at 1, so allies' units also fill the role.
-        float have_r = team ? Mathf.Lerp(roleShare[r], teamRoleShare[r], Mathf.Clamp01(t.teamMix)) : roleShare[r];
-        return Mathf.Max(0f, shares[r] / have - have_r);
+        float haveRole = team ? Mathf.Lerp(roleShare[r], teamRoleShare[r], Mathf.Clamp01(t.teamMix)) : roleShare[r];
+        return Mathf.Max(0f, shares[r] / have - haveRole);
     }
 
     // Whether a unit does a thing. Cloak counts when the unit is born cloaked, or its cloak upgrade is owned or planned.
