@@ -155,7 +155,7 @@ public partial class VersusAiBrain {
         BuildFormation(counts, unit, grid);
         int swap = -1;
         var swapCell = default(Unity.Mathematics.int2);  // the cell the other marker holds
-        var swapKind = default(Unity.Mathematics.int2);   // where the other marker goes
+        var swapDest = default(Unity.Mathematics.int2);   // where the other marker goes
         bool swapKnown = false;
         foreach (var c in formationCells[unit]) {
             // The first free, unreserved cell wins outright; no marker needs to move.
@@ -171,7 +171,7 @@ public partial class VersusAiBrain {
                     if (!occupied[o.x + o.y * grid.x] && !FormReservedCell(o.x + o.y * grid.x)) { otherCell = o; known = true; break; }
                 // Prefer a swap whose `otherCell` is a free cell of the displaced kind's
                 // formation; otherwise keep scanning so a later one can win.
-                if (swap < 0 || (known && !swapKnown)) { swap = idx; swapCell = c; swapKind = otherCell; swapKnown = known; if (known) break; }
+                if (swap < 0 || (known && !swapKnown)) { swap = idx; swapCell = c; swapDest = otherCell; swapKnown = known; if (known) break; }
             }
         }
         // No free cell and no displaceable marker means there is nowhere for the new unit.
@@ -184,7 +184,7 @@ public partial class VersusAiBrain {
                 int fore = (byte)team == 0 ? grid.x - 1 - col : col;
                 foreach (int lane in formCenter) {
                     if (!occupied[fore + lane * grid.x] && !FormReservedCell(fore + lane * grid.x)) {
-                        swapKind = new Unity.Mathematics.int2(fore, lane);
+                        swapDest = new Unity.Mathematics.int2(fore, lane);
                         placed = true;
                         break;
                     }
@@ -195,14 +195,14 @@ public partial class VersusAiBrain {
         // formSwapFrom/formSwapTo let the caller issue the move that shoves the other marker
         // before placing on `cell`.
         formSwapPending = true;
-        formSwapFrom = swapKind;   // (where the shoved one's move sends it)
+        formSwapFrom = swapDest;   // (where the shoved one's move sends it)
         formSwapTo = swapCell;    // (the cell it leaves)
         // MarkerInfo is copied out, changed and written back, so the list entry sees the new cell.
         var mine = formMarkers[swap];
-        mine.cell = swapKind;
+        mine.cell = swapDest;
         formMarkers[swap] = mine;
         // The new unit's cell is the one the swap sets up for the displaced marker.
-        cell = swapKind;
+        cell = swapDest;
         return true;
     }
 
