@@ -439,14 +439,14 @@ public partial class VersusAiBrain {
         using (var teams = cloakValueQuery.ToComponentDataArray<UnitTeam>(Allocator.Temp))
         using (var defense = cloakValueQuery.ToComponentDataArray<UnitDefense>(Allocator.Temp))
         using (var health = cloakValueQuery.ToComponentDataArray<UnitHealth>(Allocator.Temp))
-        using (var types0 = cloakValueQuery.ToComponentDataArray<UnitTypeId>(Allocator.Temp))
+        using (var typeIds = cloakValueQuery.ToComponentDataArray<UnitTypeId>(Allocator.Temp))
         using (var owner = cloakValueQuery.ToComponentDataArray<UnitOwner>(Allocator.Temp)) {
             for (int i = 0; i < teams.Length; i++) if (teams[i].Id != team && !health[i].IsDead && defense[i].IsCloaked
-                && types0[i].Value < costs.Length) {
-                value += costs[types0[i].Value];
+                && typeIds[i].Value < costs.Length) {
+                value += costs[typeIds[i].Value];
                 // Keyed by owner slot and kind, so each owner's upgrades for a kind are counted
                 // once.
-                types.Add(owner[i].Slot * catalogLength + types0[i].Value);
+                types.Add(owner[i].Slot * catalogLength + typeIds[i].Value);
             }
         }
         if (types.Count > 0 && !upgradeDefQuery.IsEmptyIgnoreFilter && !ownedQuery.IsEmptyIgnoreFilter) {
