@@ -5,9 +5,9 @@ using Unity.Entities;
     {
         private void UpdateTierPlan(int rel, PlayerEconomy me, float bank, bool trouble)
         {
-            // Funding rate is the change in rel since the last call divided by 60, so the first
+            // The seconds since the last call are the change in rel divided by 60, so the first
             // call (lastFundRel below zero) yields 0. Example: rel 1200 after 1080 gives 2.
-            var fundRate = lastFundRel < 0 ? 0f : (rel - lastFundRel) / 60f;
+            var elapsedSeconds = lastFundRel < 0 ? 0f : (rel - lastFundRel) / 60f;
             lastFundRel = rel;
             tierWantsMiner = false;
             allyTeching = false;
@@ -138,10 +138,10 @@ using Unity.Entities;
             // set they keep their values.
             if (!tierMode)
             {
-                // The held amount grows by the territory share of zone income times the funding
-                // rate, never above the cost or above what the bank holds beyond reserveBase.
+                // The held amount grows by the territory share of zone income times the elapsed
+                // seconds, never above the cost or above what the bank holds beyond reserveBase.
                 tierHold = UnityEngine.Mathf.Min(cost, tierHold
-                    + UnityEngine.Mathf.Clamp01(t.tierTerritoryShare) * zoneRate * fundRate);
+                    + UnityEngine.Mathf.Clamp01(t.tierTerritoryShare) * zoneRate * elapsedSeconds);
                 tierHold = UnityEngine.Mathf.Min(tierHold,
                     UnityEngine.Mathf.Max(0f, bank - reserveBase));
                 // Seconds until the cost is covered from bank above reserve, with income floored
