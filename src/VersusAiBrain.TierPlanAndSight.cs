@@ -131,7 +131,7 @@ using Unity.Entities;
             // Zone income counts only zones past half, scaled by IncomeGain1; the total income
             // adds the base rate and the miner bonus.
             var zoneRate = ZoneControl.IncomeFactor(zones) * config.IncomeGain1.ToFloat();
-            var fundRate2 = config.BaseIncomePerSecond.ToFloat()
+            var incomeRate = config.BaseIncomePerSecond.ToFloat()
                 + config.IncomeBonus(me.IncomeUpgradesPurchased).ToFloat() + zoneRate;
             var wait = 0f;
             // The hold and wait figures are only worked out while not yet saving; once tierMode is
@@ -148,7 +148,7 @@ using Unity.Entities;
                 // at 0.5/s. Example: cost 400, bank 250, reserve 50, income 4/s gives 200 / 4 = 50
                 // s.
                 wait = UnityEngine.Mathf.Max(0f, cost - (bank - reserveBase))
-                    / UnityEngine.Mathf.Max(0.5f, fundRate2);
+                    / UnityEngine.Mathf.Max(0.5f, incomeRate);
                 // A command overrides both the cooldown and the maximum wait.
                 if ((commanded || rel >= tierCooldownUntil)
                     && (commanded || wait <= t.tierMaxWaitSeconds))
@@ -177,7 +177,7 @@ using Unity.Entities;
                     + " bits and I own " + me.IncomeUpgradesPurchased + " bit miner(s). Spending nothing else"
                     + " until the " + UnityEngine.Mathf.RoundToInt(cost) + " bits are there ("
                     + UnityEngine.Mathf.RoundToInt(UnityEngine.Mathf.Max(0f, cost - (bank - reserveBase))) + " short, income "
-                    + fundRate2.ToString("0.0") + "/s" + (zones > 0 ? ", " + zones + " zone(s) past half pay "
+                    + incomeRate.ToString("0.0") + "/s" + (zones > 0 ? ", " + zones + " zone(s) past half pay "
                         + zoneRate.ToString("0.0") + "/s of it" : "") + ")");
             }
         }
