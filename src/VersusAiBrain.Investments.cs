@@ -37,9 +37,7 @@ public partial class VersusAiBrain
                 // The step index is the count already bought, so the price is the next miner's,
                 // not the first's.
                 EconomyConfig config = configQuery.GetSingleton<EconomyConfig>();
-                int mStepIdx = me.IncomeUpgradesPurchased;
-                fp mStepCost = config.CostOfNextIncomeUpgrade(mStepIdx);
-                float cost = mStepCost.ToFloat();
+                float cost = config.CostOfNextIncomeUpgrade(me.IncomeUpgradesPurchased).ToFloat();
                 float horizon = Mathf.Max(SpawnWindow, t.minerHorizonSeconds);
                 // Share of the miner's payback window still left. rel / 60 is seconds elapsed, so
                 // with a 300 s horizon a miner at 150 s keeps half its base score and one at 300 s
