@@ -24,7 +24,7 @@ public partial class VersusAiBrain
         {
             styleSaid = true;
             string intro = StyleIntro(StyleName);
-            if (intro != null && Says.Count < 4)
+            if (intro != null && Says.Count < MaxSays)
                 Says.Add(intro);
         }
         WatchMainBase(rel);
