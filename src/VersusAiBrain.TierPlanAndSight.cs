@@ -562,7 +562,7 @@ using Unity.Entities;
             if (sendHold == 0) StatHoldUnlocks++;
             output.Add(new InputCommand { Team = team, Type = CommandType.SetHoldFormation, ParamA = sendHold });
             // Spoken lines are capped at 4 queued entries.
-            if (Says.Count < 4)
+            if (Says.Count < MaxSays)
                 Says.Add(sendHold == 0 ? "Rushing to assist" : "Returning back to formation");
             Note((sendHold == 0 ? "Hold Formation OFF (wave unlocked): " : "Hold Formation ON (wave locked): ") + why);
         }
