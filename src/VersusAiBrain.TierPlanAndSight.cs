@@ -610,7 +610,7 @@ using Unity.Entities;
                 // The midline is edge 5; the enemy side is judged by whether their end edge lies
                 // above it.
                 mid = zones.Edges[5].ToFloat();
-                theirAtMax = (team == 0 ? zones.Edges[0] : zones.Edges[WhyUpgFields]).ToFloat() > mid;
+                theirAtMax = (team == 0 ? zones.Edges[0] : zones.Edges[ZoneControl.ZoneCount]).ToFloat() > mid;
             }
             using (var teams = enemyQuery.ToComponentDataArray<UnitTeam>(Allocator.Temp))
             using (var typeIds = enemyQuery.ToComponentDataArray<UnitTypeId>(Allocator.Temp))
