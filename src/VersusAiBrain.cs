@@ -500,19 +500,19 @@ public partial class VersusAiBrain
         if (zoneControlQuery.IsEmptyIgnoreFilter) return 0f;
         ZoneControl control = zoneControlQuery.GetSingleton<ZoneControl>();
         // The code counts ten zones in all, so team B owns whatever team A does not own.
-        int mine = team == TeamID.A ? control.ZonesOwnedByA : 10 - control.ZonesOwnedByA;
+        int mine = team == TeamID.A ? control.ZonesOwnedByA : ZoneControl.ZoneCount - control.ZonesOwnedByA;
         // The worth is the difference in income factor between this side's zones past half and the
         // enemy's zones past half. It is expressed in bit-miner units for the note.
         return ZoneControl.IncomeFactor(ZoneControl.ZonesPastHalf(mine))
-             - ZoneControl.IncomeFactor(ZoneControl.ZonesPastHalf(10 - mine));
+             - ZoneControl.IncomeFactor(ZoneControl.ZonesPastHalf(ZoneControl.ZoneCount - mine));
     }
 
     int TerritoryNet()
     {
         if (zoneControlQuery.IsEmptyIgnoreFilter) return 0;
         ZoneControl control = zoneControlQuery.GetSingleton<ZoneControl>();
-        int mine = team == TeamID.A ? control.ZonesOwnedByA : 10 - control.ZonesOwnedByA;
-        return ZoneControl.ZonesPastHalf(mine) - ZoneControl.ZonesPastHalf(10 - mine);
+        int mine = team == TeamID.A ? control.ZonesOwnedByA : ZoneControl.ZoneCount - control.ZonesOwnedByA;
+        return ZoneControl.ZonesPastHalf(mine) - ZoneControl.ZonesPastHalf(ZoneControl.ZoneCount - mine);
     }
 
     bool CanBuyMiner(PlayerEconomy me)
