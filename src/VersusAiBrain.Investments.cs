@@ -545,7 +545,7 @@ public partial class VersusAiBrain
         if (zoneControlQuery.IsEmptyIgnoreFilter) return 0;
         ZoneControl c = zoneControlQuery.GetSingleton<ZoneControl>();
         // The zone count for the other team assumes 10 zones in all.
-        return ZoneControl.ZonesPastHalf(team == TeamID.A ? c.ZonesOwnedByA : 10 - c.ZonesOwnedByA);
+        return ZoneControl.ZonesPastHalf(team == TeamID.A ? c.ZonesOwnedByA : ZoneControl.ZoneCount - c.ZonesOwnedByA);
     }
 
     /// <summary>Null when this AI may save for the next tier; otherwise the reason it should
