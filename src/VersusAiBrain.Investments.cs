@@ -365,7 +365,7 @@ public partial class VersusAiBrain
     {
         // Spacing below 0.5 means not configured, and the slider step is used; otherwise it is
         // rounded and held to 1..4.
-        float step = role[u] == 0 ? t.laneStepTank : role[u] == 2 ? t.laneStepSupport : 0f;
+        float step = role[u] == Tank ? t.laneStepTank : role[u] == Healer ? t.laneStepSupport : 0f;
         return step >= 0.5f ? Mathf.Clamp(Mathf.RoundToInt(step), 1, 4) : laneStep;
     }
 
@@ -386,14 +386,14 @@ public partial class VersusAiBrain
         float v = 1f;
         switch (role[unit])
         {
-            case 0:       // tank, soak damage: defensive readings
+            case Tank:    // tank, soak damage: defensive readings
                 // kind <= 3 here covers armor, health and shield; utility stays neutral.
                 v = kind == 0 ? dip : kind <= 3 ? boost : 1f;
                 break;
-            case 1:       // dps, deal damage: offensive readings
+            case Damage:  // dps, deal damage: offensive readings
                 v = kind == 0 ? boost : kind <= 3 ? dip : 1f;
                 break;
-            case 2:       // support, heal: healing readings; value off its own health and shield
+            case Healer:  // support, heal: healing readings; value off its own health and shield
                 if (kind == 0) v = 1f - 0.7f * lean;
                 else if (kind == 1) v = 1f;
                 else if (kind == 2) v = healPaysShields[unit] ? near : boost;
