@@ -40,7 +40,7 @@ public partial class VersusAiBrain
             Mathf.Clamp01(p.cloakedNow / 5f),
             Mathf.Clamp01(p.detectorsNow / 3f),
             Mathf.Clamp01(lastDotted / 10f),
-            roleShare[0], roleShare[1], roleShare[2], roleShare[3],   // tank, damage, support, control
+            roleShare[Tank], roleShare[Damage], roleShare[Healer], roleShare[Controller],   // tank, damage, support, control
             Mathf.Clamp01(lastBank / 500f),
             Mathf.Clamp01(lastWave / SpawnWindow),
             sit.ahead, sit.momentum, sit.myMini, sit.enemyMini, sit.myMain, sit.enemyMain,
@@ -52,7 +52,7 @@ public partial class VersusAiBrain
             Mathf.Clamp01(p.avgRange / 14f),
             Mathf.Clamp01(p.avgSpeed / 6f),
             Mathf.Clamp01(p.avgHealth / 80f),
-            p.oneShot, p.role[0], p.role[1], p.role[2], p.role[3],
+            p.oneShot, p.role[Tank], p.role[Damage], p.role[Healer], p.role[Controller],
             p.upHealth, p.upAttack, p.upArmor, p.upFlavor,           // the upgrades their fleet carries, by kind
             p.race[0], p.race[1], p.race[2], p.race[3], p.race[4], p.race[5],
             ownAntiAir, ownFlying, ownArmoredShare,           // what we field
@@ -71,7 +71,7 @@ public partial class VersusAiBrain
     }
 
     // The role names, for notes.
-    private static string RoleName(int r) { switch (r) { case 2: return "support"; case 1: return "damage"; case 0: return "tank"; default: return "control"; } }
+    private static string RoleName(int r) { switch (r) { case Healer: return "support"; case Damage: return "damage"; case Tank: return "tank"; default: return "control"; } }
 
     // --- The four roles.
     //     0 tank    soaks, sits up close, keeps what is behind it standing
@@ -94,13 +94,13 @@ public partial class VersusAiBrain
         float[] shares = new float[] { t.targetTank, t.targetDamage, t.targetSupport, t.targetControl };
         float have = 0f;
         for (int r = 0; r < 4; r++) if (roleAvailable[r]) have += shares[r];
-        if (have <= 0.01f || !roleAvailable[2]) return 0f;
+        if (have <= 0.01f || !roleAvailable[Healer]) return 0f;
         // The support target is renormalised over the roles this race has; with tank 0.3 and
         // support 0.2 only, the aim is 0.2 / 0.5 = 0.4.
-        float aim = shares[2] / have;
+        float aim = shares[Healer] / have;
         if (aim <= 0.001f) return 0f;
         // A shortfall of 0.2 against an aim of 0.4 gives 0.5; a role already at its share gives 0.
-        return Mathf.Clamp01(RoleNeed(2) / aim);
+        return Mathf.Clamp01(RoleNeed(Healer) / aim);
     }
 
     // How many of its fielded units mend.
@@ -336,7 +336,7 @@ public partial class VersusAiBrain
         float conf = p.conf;
         // A healer that cannot attack ground starts from zero and is only lifted while the support
         // role is short.
-        if (!canGround[u] && hasHeal[u] && role[u] == 2) s += Why(why, "its army needs a healer: it mends", t.baseOther * HealFactor(u) * SupportQuotaOpen());
+        if (!canGround[u] && hasHeal[u] && role[u] == Healer) s += Why(why, "its army needs a healer: it mends", t.baseOther * HealFactor(u) * SupportQuotaOpen());
         if (spawnWorth != null && spawnWorth[u] > 0f && t.spawnBonus > 0f) s += Why(why, "it brings more fighters: spawns", t.spawnBonus * spawnWorth[u]);
 
         if (canAir[u] && p.air > t.airMin)
@@ -380,24 +380,24 @@ public partial class VersusAiBrain
         if (canGround[u])
         {
             // A tank when we are behind or our mini-base is in danger.
-            if (role[u] == 0 && (sit.ahead < t.sitBehind || sit.myMini < 0.5f)) s += Why(why, "it is behind or in danger: sturdy", t.behindTankBonus);
+            if (role[u] == Tank && (sit.ahead < t.sitBehind || sit.myMini < 0.5f)) s += Why(why, "it is behind or in danger: sturdy", t.behindTankBonus);
             // Damage when the enemy's mini-base is low enough to finish.
-            if (role[u] == 1 && sit.enemyMini < t.finishBelow) s += Why(why, "the enemy's mini-base is low: finish it", t.finishDamageBonus);
+            if (role[u] == Damage && sit.enemyMini < t.finishBelow) s += Why(why, "the enemy's mini-base is low: finish it", t.finishDamageBonus);
             // The player's own ping, when it asks a thing of these units.
             if (orderKind >= 0)
             {
-                if (role[u] == 1 && OrderAttackOn()) s += Why(why, "you pinged Attack: damage units", 6f * orderStrength);
-                if (role[u] == 0 && OrderIs(PingKind.Defend)) s += Why(why, "you pinged Defend: front-line units", 6f * orderStrength);
-                if (role[u] == 0 && OrderIs(PingKind.Danger)) s += Why(why, "you pinged Danger: sturdy units", 8f * orderStrength);
+                if (role[u] == Damage && OrderAttackOn()) s += Why(why, "you pinged Attack: damage units", 6f * orderStrength);
+                if (role[u] == Tank && OrderIs(PingKind.Defend)) s += Why(why, "you pinged Defend: front-line units", 6f * orderStrength);
+                if (role[u] == Tank && OrderIs(PingKind.Danger)) s += Why(why, "you pinged Danger: sturdy units", 8f * orderStrength);
             }
         }
         // A Flying ping asks for flying units, whatever their role.
         if (orderKind >= 0 && OrderIs(PingKind.Flying) && flying[u]) s += Why(why, "you pinged Flying: flying units", 8f * orderStrength);
         // A teammate is saving for a tier: hold the line with tanks meanwhile.
-        if (allyTeching && canGround[u] && role[u] == 0) s += Why(why, "a teammate is saving for a tier: hold the line", t.soakBonus);
+        if (allyTeching && canGround[u] && role[u] == Tank) s += Why(why, "a teammate is saving for a tier: hold the line", t.soakBonus);
 
         // What the army, or the team, is short of by role.
-        if (canGround[u] || (hasHeal[u] && role[u] == 2)) s += Why(why, (t.teamMix > 0f ? "its team needs more " : "its army needs more ") + RoleName(role[u]), t.roleBonus * RoleNeed(role[u]) * Mathf.Clamp01((t.teamMix > 0f ? Mathf.Lerp(ownValue, teamValue, Mathf.Clamp01(t.teamMix)) : ownValue) / 250f));
+        if (canGround[u] || (hasHeal[u] && role[u] == Healer)) s += Why(why, (t.teamMix > 0f ? "its team needs more " : "its army needs more ") + RoleName(role[u]), t.roleBonus * RoleNeed(role[u]) * Mathf.Clamp01((t.teamMix > 0f ? Mathf.Lerp(ownValue, teamValue, Mathf.Clamp01(t.teamMix)) : ownValue) / 250f));
 
         // What the plan wants: each trait the unit has adds what the army is still short of it.
         if (t.traitBonus > 0f)
@@ -422,7 +422,7 @@ public partial class VersusAiBrain
         }
 
         // Too much spent on one-shot units: damage that keeps fighting is worth more.
-        if (canGround[u] && !consumable[u] && role[u] == 1) s += Why(why, "too much spent on one-shot units: it needs units that keep fighting", t.sustainBonus * consumableShare);
+        if (canGround[u] && !consumable[u] && role[u] == Damage) s += Why(why, "too much spent on one-shot units: it needs units that keep fighting", t.sustainBonus * consumableShare);
 
         // One-shot units fade as their share of the spending nears the cap; early on the opening volley raises that cap.
         bool volleying = t.volleyBonus > 0.01f && lastRel < t.volleyMinutes * 60 * 60;
