@@ -39,8 +39,8 @@ public partial class VersusAiBrain {
         // back to it.
         int role = tableRole[u] >= 0 ? tableRole[u] : this.role[u];
         // Support: healers are group 1, other support group 2.
-        if (role == 2) return !(subRole[u] ?? "").Contains("Heals") && ((subRole[u] ?? "") != "" || !hasHeal[u]) ? 2 : 1;
-        if (role == 3) return 3;
+        if (role == Healer) return !(subRole[u] ?? "").Contains("Heals") && ((subRole[u] ?? "") != "" || !hasHeal[u]) ? 2 : 1;
+        if (role == Controller) return 3;
         // Everything else, split by range in BuildFormation.
         return 4;
     }
