@@ -177,7 +177,7 @@ public partial class AutoUpdater : MonoBehaviour
 
                 if (latest == null || !latest.available)
                     SetBuild("up to date", Good);
-                else if (latest.protocol != 114)
+                else if (latest.protocol != GameVersion.Protocol)
                     SetBuild("update available (new version)", Warn);
                 else
                     SetBuild("update available", Warn);
@@ -504,7 +504,7 @@ public partial class AutoUpdater : MonoBehaviour
         titleLabel.text = stage == Stage.Failed ? "UPDATE FAILED" : offering ? "A NEW VERSION IS AVAILABLE" : "UPDATING CYBERSTRIKE";
         string installedBy = string.IsNullOrEmpty(installed.version_name) ? installed.built_at : installed.version_name + " version, build " + installed.built_at;
         versionLabel.text = "You have: " + installedBy + "\nLatest:   " + latest.version +
-            (offering && required ? string.Format("\nThe newest version is a different game version ({0}; yours is {1}), so it plays on servers running that version and not on yours. You can keep playing on your own version: in Play Online, the Compatible versions only switch shows the servers that match it.", latest.protocol, 114) : string.Empty);
+            (offering && required ? string.Format("\nThe newest version is a different game version ({0}; yours is {1}), so it plays on servers running that version and not on yours. You can keep playing on your own version: in Play Online, the Compatible versions only switch shows the servers that match it.", latest.protocol, GameVersion.Protocol) : string.Empty);
         statusLabel.text = stage == Stage.Failed ? failure : offering ? "Nothing is downloaded until you choose Update now." : status;
         barFill.style.width = Length.Percent(stage == Stage.Failed || offering ? 0f : progress * 100f);
         updateButton.style.display = offering ? DisplayStyle.Flex : DisplayStyle.None;
