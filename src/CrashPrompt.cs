@@ -103,9 +103,9 @@ public static class CrashPrompt {
         // With no account client in the scene the send counts as failed straight away.
         if (acct == null) { done?.Invoke(false); return; }
         // The JSON is built by hand, so the report text must go through ReportForm.Esc; the other
-        // fields are fixed, with 114 given as the protocol number.
+        // fields are fixed, with this build's protocol given as the protocol number.
         var body = "{" + string.Format("\"category\":\"crash\",\"text\":\"{0}\",\"game_id\":\"\",\"protocol\":{1},\"race\":\"\",\"team\":\"\",\"seconds\":0,\"result\":\"crash\",\"name\":\"\"",
-            ReportForm.Esc(report), 114) + "}";
+            ReportForm.Esc(report), GameVersion.Protocol) + "}";
         // Only status 200 counts as success; any other code is reported as a failure.
         acct.Call("POST", "/api/report", body, (code, _) => done?.Invoke(code == 200));
     }
