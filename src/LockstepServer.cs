@@ -653,7 +653,7 @@ public class LockstepServer : MonoBehaviour
             {
                 GameId = GameId,
                 MatchId = matchId,
-                Protocol = 114,
+                Protocol = GameVersion.Protocol,
                 EndedUnix = record.EndedUnix,
                 StartedUnix = record.EndedUnix - (long)record.PlayedSeconds,
                 PlayersPerTeam = record.PlayersPerTeam,
@@ -662,7 +662,7 @@ public class LockstepServer : MonoBehaviour
                 Reason = record.Reason,
                 Players = record.Players,
             };
-            string dir = ReplayFile.ServerVersionFolder(114);
+            string dir = ReplayFile.ServerVersionFolder(GameVersion.Protocol);
             Directory.CreateDirectory(dir);
             string path = Path.Combine(dir, ReplayFile.FileNameFor(GameId));
             ReplayFile.Write(path, header, ticks);
@@ -689,7 +689,7 @@ public class LockstepServer : MonoBehaviour
             VsAi = AnyBot(),
             QueueMatchId = QueueMatchId ?? string.Empty,
             PlayedSeconds = runningSince >= 0f ? Time.realtimeSinceStartup - runningSince : 0f,
-            Protocol = 114,
+            Protocol = GameVersion.Protocol,
             Desynced = desyncTick >= 0,
             DesyncTick = desyncTick,
         };
@@ -756,10 +756,10 @@ public class LockstepServer : MonoBehaviour
         var ticket = stream.Length - stream.GetBytesRead() >= 2
             ? StringWire.ReadLongString(ref stream) : string.Empty;
         int clientProtocol = stream.Length - stream.GetBytesRead() >= 4 ? stream.ReadInt() : 0;
-        if (clientProtocol != 114)
+        if (clientProtocol != GameVersion.Protocol)
         {
             Reject(conn, AuthRejectReason.WrongVersion,
-                $"client protocol {clientProtocol}, this server runs {114}");
+                $"client protocol {clientProtocol}, this server runs {GameVersion.Protocol}");
             return;
         }
         bool wantsBot = stream.Length - stream.GetBytesRead() >= 1 && stream.ReadByte() != 0;
