@@ -39,7 +39,7 @@ public class LockstepClient : MonoBehaviour
     const int MaxTicksAhead = 20;
     int catchUpTarget;
     const int MaxCatchUpTicksPerFrame = 200;
-    const int ProtocolVersion = 114;
+    const int ProtocolVersion = GameVersion.Protocol;
 
     PanelRenderer hudPanelRenderer;
     Label connectionPlayerLabel;
