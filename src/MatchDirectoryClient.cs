@@ -213,7 +213,7 @@ public class MatchDirectoryClient : MonoBehaviour
 
     private void SendPendingRequest()
     {
-        // Every request ends with the same trailing int 114 after the ticket. The create request
+        // Every request ends with this build's protocol number after the ticket. The create request
         // also carries the name, team size and flags ahead of the ticket. The field order must
         // match the server's reader exactly.
         if (pendingRequest == PendingRequest.GameList)
@@ -221,7 +221,7 @@ public class MatchDirectoryClient : MonoBehaviour
             driver.BeginSend(reliablePipeline, connection, out var writer);
             writer.WriteByte((byte)7);
             StringWire.WriteLongString(ref writer, pendingListTicket);
-            writer.WriteInt(114);
+            writer.WriteInt(GameVersion.Protocol);
             driver.EndSend(writer);
         }
         else if (pendingRequest == PendingRequest.WatchList)
@@ -229,7 +229,7 @@ public class MatchDirectoryClient : MonoBehaviour
             driver.BeginSend(reliablePipeline, connection, out var writer);
             writer.WriteByte((byte)30);
             StringWire.WriteLongString(ref writer, pendingListTicket);
-            writer.WriteInt(114);
+            writer.WriteInt(GameVersion.Protocol);
             driver.EndSend(writer);
         }
         else if (pendingRequest == PendingRequest.CreateGame)
@@ -242,7 +242,7 @@ public class MatchDirectoryClient : MonoBehaviour
             // match is never requested, so the value sent is 0, 1 or 2.
             writer.WriteByte((byte)((pendingCreatePrivate ? 1 : 0) | (pendingCreateQueue ? 2 : 0)));
             StringWire.WriteLongString(ref writer, pendingCreateTicket);
-            writer.WriteInt(114);
+            writer.WriteInt(GameVersion.Protocol);
             driver.EndSend(writer);
         }
     }
