@@ -23,7 +23,7 @@ public class MatchDirectoryServer : MonoBehaviour
     /// Sent back in every UpdateRequired reply and written to the status file; a game-list,
     /// watch-list or CreateGame request carrying any other value is refused.
     /// </summary>
-    private const int CurrentProtocol = 114;
+    private const int CurrentProtocol = GameVersion.Protocol;
 
     private NetworkDriver driver;
     private NetworkPipeline reliablePipeline;
