@@ -159,14 +159,14 @@ public class ServerBrowser : MonoBehaviour
                     + row.Info.held.reason + "." : string.Empty;
                 // A newer server needs a game update. For an older one, a client download may be
                 // on file.
-                if (row.Info.protocol > 114)
+                if (row.Info.protocol > GameVersion.Protocol)
                 {
                     return "That server runs a newer game version (" + row.Info.protocol
-                        + "; yours is " + 114 + "). "
+                        + "; yours is " + GameVersion.Protocol + "). "
                         + "Update the game to play there." + held;
                 }
                 return "That server runs an older game version (" + row.Info.protocol
-                    + "; yours is " + 114 + "). "
+                    + "; yours is " + GameVersion.Protocol + "). "
                     + (string.IsNullOrEmpty(row.Info.client)
                         ? "No copy of that client is on file." :
                         "Use Get game version " + row.Info.protocol + " to play there.") + held;
@@ -416,7 +416,7 @@ public class ServerBrowser : MonoBehaviour
 
         public bool OtherVersion
         {
-            get { return Info.protocol != 0 && Info.protocol != 114; }
+            get { return Info.protocol != 0 && Info.protocol != GameVersion.Protocol; }
         }
 
         public State Status
@@ -425,7 +425,7 @@ public class ServerBrowser : MonoBehaviour
             {
                 // A server reporting no version at all predates the check and is
                 // assumed to run the same build; the game's own check still catches it.
-                if (Info.protocol != 0 && Info.protocol != 114) return State.NeedsUpdate;
+                if (Info.protocol != 0 && Info.protocol != GameVersion.Protocol) return State.NeedsUpdate;
                 // -1 is the pinger's no-answer result, while -2 (PingUnknown) means not yet
                 // measured. Only -1 counts as NoResponse, so an unmeasured row can still be Ok.
                 if (PingMs == -1) return State.NoResponse;
@@ -499,7 +499,7 @@ public class ServerPickerView
         {
             cardSub.text = !browser.Loaded ? "Looking for servers..."
                 : (browser.OtherVersionCount > 0 && OnlineSettings.CompatibleOnly)
-                    ? "No server runs your game version (" + 114 + "). "
+                    ? "No server runs your game version (" + GameVersion.Protocol + "). "
                       + browser.OtherVersionCount + " run another one: open Change and turn off "
                       + "Compatible versions only to see them."
                     : "No server is available right now.";
@@ -679,7 +679,7 @@ public class ServerPickerView
         if (row.Status == ServerBrowser.State.NeedsUpdate)
         {
             return region + (row.Info.protocol > 0
-                ? "game version " + row.Info.protocol + " (you have " + 114 + ")"
+                ? "game version " + row.Info.protocol + " (you have " + GameVersion.Protocol + ")"
                 : "other game version") + held
                 + (string.IsNullOrEmpty(row.Info.client) ? " - no client on file" : string.Empty);
         }
