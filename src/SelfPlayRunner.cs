@@ -1194,7 +1194,7 @@ public class SelfPlayRunner : MonoBehaviour
             var header = new ReplayHeader
             {
                 GameId = id, MatchId = string.IsNullOrEmpty(label) ? id : label,
-                Protocol = 114,
+                Protocol = GameVersion.Protocol,
                 StartedUnix = unix - replayTicks.Count / 60, EndedUnix = unix,
                 PlayersPerTeam = team3 ? perTeam : 1,   // read back by the verifier's team mapping
                 WinnerTeam = result.winner == "A" ? 0 : result.winner == "B" ? 1 : -1,
