@@ -13,7 +13,7 @@ using UnityEngine.UIElements;
 public class ReplayMenu
 {
     // The replay protocol this build plays.
-    const int BuildProtocol = 114;
+    const int BuildProtocol = GameVersion.Protocol;
 
     readonly VisualElement menuRoot;
     readonly VisualElement mainPanel;
