@@ -272,7 +272,7 @@ public class ReportForm {
             string when = h.StartedUnix > 0 ? DateTimeOffset.FromUnixTimeSeconds(h.StartedUnix).ToLocalTime().ToString("MM-dd HH:mm") : "";
             // Replays recorded under a protocol other than the one the report sends get their
             // version name appended.
-            string version = h.Protocol == 114 ? "" : "  (" + GameVersion.NameOf(h.Protocol) + ")";
+            string version = h.Protocol == GameVersion.Protocol ? "" : "  (" + GameVersion.NameOf(h.Protocol) + ")";
             choices.Add($"{h.GameId}  {when}  {seconds / 60}:{seconds % 60:00}{version}");
             replayPaths.Add(file);
             // Only the first (newest) replay matching the game ID is preselected, compared
@@ -366,7 +366,7 @@ public class ReportForm {
         // Every free-text value goes through Esc. The category id comes from the fixed CategoryIds
         // table, so it is inserted as is.
         string body = "{" +
-            $"\"category\":\"{CategoryIds[category]}\",\"text\":\"{Esc(text)}\",\"game_id\":\"{Esc(context.GameId)}\",\"protocol\":{114}," +
+            $"\"category\":\"{CategoryIds[category]}\",\"text\":\"{Esc(text)}\",\"game_id\":\"{Esc(context.GameId)}\",\"protocol\":{GameVersion.Protocol}," +
             $"\"race\":\"{Esc(context.Race)}\",\"team\":\"{Esc(context.Team)}\",\"seconds\":{context.Seconds},\"result\":\"{Esc(context.Result)}\",\"name\":\"{Esc(nameField.value)}\"{replayField}{ids}" +
             "}";
         sending = true;
