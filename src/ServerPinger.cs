@@ -107,7 +107,7 @@ public class ServerPinger : MonoBehaviour
                 probe.Driver.BeginSend(probe.Pipeline, probe.Connection, out DataStreamWriter writer);
                 writer.WriteByte((byte)MessageType.RequestGameList);
                 StringWire.WriteLongString(ref writer, string.Empty);
-                writer.WriteInt(114);
+                writer.WriteInt(GameVersion.Protocol);
                 probe.Driver.EndSend(writer);
                 probe.SentAt = Stopwatch.GetTimestamp();
             }
