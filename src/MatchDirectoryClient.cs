@@ -219,7 +219,7 @@ public class MatchDirectoryClient : MonoBehaviour
         if (pendingRequest == PendingRequest.GameList)
         {
             driver.BeginSend(reliablePipeline, connection, out var writer);
-            writer.WriteByte((byte)7);
+            writer.WriteByte((byte)MessageType.RequestGameList);
             StringWire.WriteLongString(ref writer, pendingListTicket);
             writer.WriteInt(GameVersion.Protocol);
             driver.EndSend(writer);
@@ -227,7 +227,7 @@ public class MatchDirectoryClient : MonoBehaviour
         else if (pendingRequest == PendingRequest.WatchList)
         {
             driver.BeginSend(reliablePipeline, connection, out var writer);
-            writer.WriteByte((byte)30);
+            writer.WriteByte((byte)MessageType.RequestWatchList);
             StringWire.WriteLongString(ref writer, pendingListTicket);
             writer.WriteInt(GameVersion.Protocol);
             driver.EndSend(writer);
@@ -235,7 +235,7 @@ public class MatchDirectoryClient : MonoBehaviour
         else if (pendingRequest == PendingRequest.CreateGame)
         {
             driver.BeginSend(reliablePipeline, connection, out var writer);
-            writer.WriteByte((byte)9);
+            writer.WriteByte((byte)MessageType.CreateGame);
             StringWire.WriteString(ref writer, pendingCreateName);
             writer.WriteInt(pendingCreatePlayersPerTeam);
             // Flags byte: bit 1 means party-only and bit 2 means quick match. A party-only quick
