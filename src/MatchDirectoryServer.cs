@@ -507,7 +507,7 @@ public class MatchDirectoryServer : MonoBehaviour
             writer.WriteInt(m.Port);
             // flags: 1 = queue match, 2 = spectator seats full
             writer.WriteByte((byte)((relay.IsQueueMatch ? 1 : 0)
-                | (relay.SpectatorCount >= 8 ? 2 : 0)));
+                | (relay.SpectatorCount >= LockstepServer.MaxSpectators ? 2 : 0)));
             writer.WriteInt((int)relay.SecondsPlayed);
             writer.WriteByte((byte)relay.SpectatorCount);
             writer.WriteUShort((ushort)relay.SpectatorDelaySeconds);
