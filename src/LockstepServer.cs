@@ -1450,7 +1450,7 @@ public class LockstepServer : MonoBehaviour
         byte kind = stream.ReadByte();
         float x = stream.ReadFloat();
         float y = stream.ReadFloat();
-        if ((kind & ~0x80) >= 8 || float.IsNaN(x) || float.IsNaN(y)
+        if ((kind & ~PingRules.OrderFlag) >= PingRules.KindCount || float.IsNaN(x) || float.IsNaN(y)
             || float.IsInfinity(x) || float.IsInfinity(y)) return;
 
         float realtime = Time.realtimeSinceStartup;
