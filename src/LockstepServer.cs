@@ -704,7 +704,7 @@ public class LockstepServer : MonoBehaviour
 
             if (!everJoined[i] || !rosterBroadcast) continue;
             var races = RaceCatalog.All;
-            int race = previewKnown[i] ? previewSelected[i] : 255;
+            int race = previewKnown[i] ? previewSelected[i] : RaceLimits.Unchosen;
             record.Players.Add(new PlayerRecord
             {
                 Slot = i,
@@ -1173,7 +1173,7 @@ public class LockstepServer : MonoBehaviour
         var races = RaceCatalog.All;
         var candidates = new List<int>();
         var notConflicting = new List<int>();
-        for (int r = 0; r < races.Length && r < 8; r++)
+        for (int r = 0; r < races.Length && r < RaceLimits.MaxRaces; r++)
         {
             if (!races[r].implemented) continue;
             candidates.Add(r);
@@ -1187,11 +1187,11 @@ public class LockstepServer : MonoBehaviour
             if (!conflicts) notConflicting.Add(r);
         }
         if (notConflicting.Count == 0) notConflicting = candidates; // no eligible race free of a teammate
-        byte race = candidates.Count == 0 ? (byte)255
+        byte race = candidates.Count == 0 ? RaceLimits.Unchosen
             : (byte)notConflicting[UnityEngine.Random.Range(0, notConflicting.Count)];
         // Stored as if picked and hidden, so the match record has the pick even if
         // the client never announces it again.
-        if (race != 255)
+        if (race != RaceLimits.Unchosen)
         {
             previewSelected[playerId] = race;
             previewHidden[playerId] = true;
@@ -1222,8 +1222,8 @@ public class LockstepServer : MonoBehaviour
         // A seat that was locked in and then left would otherwise still
         // look committed to everyone else.
         previewKnown[i] = false;
-        previewHovered[i] = 255;
-        previewSelected[i] = 255;
+        previewHovered[i] = RaceLimits.Unchosen;
+        previewSelected[i] = RaceLimits.Unchosen;
         previewLocked[i] = 0;
         previewHidden[i] = false;
         for (int j = 0; j < 6; j++)
@@ -1273,8 +1273,8 @@ public class LockstepServer : MonoBehaviour
         seatMutedUntil[from] = 0;
         seatPartySize[from] = 0;
         previewKnown[from] = false;
-        previewHovered[from] = 255;
-        previewSelected[from] = 255;
+        previewHovered[from] = RaceLimits.Unchosen;
+        previewSelected[from] = RaceLimits.Unchosen;
         previewLocked[from] = 0;
         previewHidden[from] = false;
 
@@ -1480,8 +1480,8 @@ public class LockstepServer : MonoBehaviour
         writer.WriteByte((byte)MessageType.RacePreviewBroadcast);
         writer.WriteByte((byte)aboutPlayer);
         // A hidden pick is sent as nothing; only whether it is locked is shown.
-        writer.WriteByte(previewHidden[aboutPlayer] ? (byte)255 : previewHovered[aboutPlayer]);
-        writer.WriteByte(previewHidden[aboutPlayer] ? (byte)255 : previewSelected[aboutPlayer]);
+        writer.WriteByte(previewHidden[aboutPlayer] ? RaceLimits.Unchosen : previewHovered[aboutPlayer]);
+        writer.WriteByte(previewHidden[aboutPlayer] ? RaceLimits.Unchosen : previewSelected[aboutPlayer]);
         writer.WriteByte(previewLocked[aboutPlayer]);
         driver.EndSend(writer);
     }
