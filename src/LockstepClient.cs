@@ -1744,7 +1744,7 @@ public class LockstepClient : MonoBehaviour
         SandboxUnlimited = unlimited;
         if (!SandboxReady) return;
         for (int seat = 0; seat < 6; seat++)
-            SandboxSeats.SetStartingBits(seat, unlimited ? 30000f : SandboxBits);
+            SandboxSeats.SetStartingBits(seat, unlimited ? SandboxSeats.UnlimitedBank : SandboxBits);
     }
 
     // ---------------------------------------------------------------
