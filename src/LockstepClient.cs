@@ -1688,7 +1688,7 @@ public class LockstepClient : MonoBehaviour
     /// </summary>
     public void SandboxPlaceAs(int seat)
     {
-        if (!SandboxReady || seat < 0 || seat >= 6 || !SandboxSeatActive(seat)) return;
+        if (!SandboxReady || seat < 0 || seat >= SandboxSeats.Seats || !SandboxSeatActive(seat)) return;
         SandboxFlush();
         PlayerId = (byte)seat;
         LocalTeam = SandboxSeats.TeamOf(seat);
@@ -1743,7 +1743,7 @@ public class LockstepClient : MonoBehaviour
         SandboxBits = Mathf.Max(0f, bits);
         SandboxUnlimited = unlimited;
         if (!SandboxReady) return;
-        for (int seat = 0; seat < 6; seat++)
+        for (int seat = 0; seat < SandboxSeats.Seats; seat++)
             SandboxSeats.SetStartingBits(seat, unlimited ? SandboxSeats.UnlimitedBank : SandboxBits);
     }
 
@@ -1775,7 +1775,7 @@ public class LockstepClient : MonoBehaviour
         // The entering counts are rebuilt from the replay's mask, so they agree with the override
         // the rest of the sandbox reads.
         SandboxPlayers[0] = SandboxPlayers[1] = 0;
-        for (int seat = 0; seat < 6; seat++)
+        for (int seat = 0; seat < SandboxSeats.Seats; seat++)
             if ((absentees & (1 << seat)) == 0) SandboxPlayers[seat / 3]++;
 
         SandboxReady = true;
@@ -1840,7 +1840,7 @@ public class LockstepClient : MonoBehaviour
             // mask, not a smaller config.
             WriteLocalMatchConfig(3);
             ApplyDisconnectMask(SandboxMask());
-            for (int player = 0; player < 6; player++)
+            for (int player = 0; player < SandboxSeats.Seats; player++)
                 ProcessCommand(new InputCommand { Team = SandboxSeats.TeamOf(player), Type = CommandType.SelectRace, ParamA = 0 }, player);
             sandboxStarted = true;
         }
@@ -1876,7 +1876,7 @@ public class LockstepClient : MonoBehaviour
 
         // Unlimited bits: every player is refilled each frame.
         if (SandboxUnlimited)
-            for (int seat = 0; seat < 6; seat++) SandboxSeats.TopUp(seat);
+            for (int seat = 0; seat < SandboxSeats.Seats; seat++) SandboxSeats.TopUp(seat);
 
         bool held = !SandboxGo || SandboxPaused;
         int steps;
