@@ -14,7 +14,7 @@ public class DedicatedServerBootstrap : MonoBehaviour
 
     void Awake()
     {
-        ushort port = 7777;
+        ushort port = NetworkConstants.Port;
 
         // Sign-in tickets. Without the file the server still runs, it just does not know the
         // players.
