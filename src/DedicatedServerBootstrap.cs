@@ -27,8 +27,8 @@ public class DedicatedServerBootstrap : MonoBehaviour
         string statusFile = "/var/lib/cyberstrike/server_status.json";
         string controlFile = "";
         string matchSlot = "";
-        ushort firstMatchPort = 8000;
-        ushort lastMatchPort = 8100;
+        ushort firstMatchPort = NetworkConstants.MatchPortRangeStart;
+        ushort lastMatchPort = NetworkConstants.MatchPortRangeEnd;
         float bindRetrySeconds = 0f;
         // Arguments are read in order, so a repeated option takes its last valid value. Unknown or
         // unparsable options are skipped without a message, except -matchports.
