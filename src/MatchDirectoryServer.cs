@@ -45,7 +45,7 @@ public class MatchDirectoryServer : MonoBehaviour
     private string controlFile = "";
     private string statusFile = "/var/lib/cyberstrike/server_status.json";
     private string slotName = "";
-    private ushort directoryPort = 7777;
+    private ushort directoryPort = NetworkConstants.Port;
     private ushort matchPortStart = 8000;
     private ushort matchPortEnd = 8100;
     private bool wantListening;
