@@ -40,14 +40,14 @@ public class MatchDirectoryServer : MonoBehaviour
     /// The next never-used port of the pool; it only grows, so freed ports come back solely through
     /// freedPorts.
     /// </summary>
-    private ushort nextMatchPort = 8000;
+    private ushort nextMatchPort = NetworkConstants.MatchPortRangeStart;
     private string drainFile = "/var/lib/cyberstrike/drain";
     private string controlFile = "";
     private string statusFile = "/var/lib/cyberstrike/server_status.json";
     private string slotName = "";
     private ushort directoryPort = NetworkConstants.Port;
-    private ushort matchPortStart = 8000;
-    private ushort matchPortEnd = 8100;
+    private ushort matchPortStart = NetworkConstants.MatchPortRangeStart;
+    private ushort matchPortEnd = NetworkConstants.MatchPortRangeEnd;
     private bool wantListening;
     private bool retired;
     private bool exiting;
