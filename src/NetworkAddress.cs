@@ -18,7 +18,7 @@ public static class NetworkAddress
     {
         // A null or empty host always gets 7777.
         return !string.IsNullOrEmpty(host) && directoryPorts.TryGetValue(host, out ushort port)
-            ? port : (ushort) 7777;
+            ? port : NetworkConstants.Port;
     }
 
     /// Sets the host's directory port override; a port outside 1024..65535, or the default
@@ -29,7 +29,7 @@ public static class NetworkAddress
             return;
         // Storing 7777 would change nothing, so it is removed instead, keeping the table to real
         // overrides only.
-        if (port >= 1024 && port <= 65535 && port != 7777)
+        if (port >= 1024 && port <= 65535 && port != NetworkConstants.Port)
             directoryPorts[host] = (ushort) port;
         else
             directoryPorts.Remove(host);
