@@ -12,7 +12,7 @@ public class NetworkClient : MonoBehaviour
     {
         driver = NetworkDriver.Create();
         // A loopback test against the default directory port.
-        NetworkEndpoint endpoint = NetworkEndpoint.LoopbackIpv4.WithPort(7777);
+        NetworkEndpoint endpoint = NetworkEndpoint.LoopbackIpv4.WithPort(NetworkConstants.Port);
         connection = driver.Connect(endpoint);
     }
 
