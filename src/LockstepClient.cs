@@ -1324,15 +1324,15 @@ public class LockstepClient : MonoBehaviour
         try
         {
             using var zones = q.ToComponentDataArray<PlacementZone>(Allocator.Temp);
-            foreach (var z2 in zones)
+            foreach (var zone in zones)
             {
                 // An area with zero or negative size has not been laid out yet, and is skipped.
-                if (z2.Size.x <= 0 || z2.Size.y <= 0) continue;
-                if (x < z2.Origin.x || x > z2.Origin.x + z2.Size.x) continue;
-                if (z < z2.Origin.y || z > z2.Origin.y + z2.Size.y) continue;
+                if (zone.Size.x <= 0 || zone.Size.y <= 0) continue;
+                if (x < zone.Origin.x || x > zone.Origin.x + zone.Size.x) continue;
+                if (z < zone.Origin.y || z > zone.Origin.y + zone.Size.y) continue;
                 // Team B areas are offset by 3 to give the seat number: slot 1 of team B is seat
                 // 4.
-                return (z2.Team == TeamID.B ? 3 : 0) + z2.PlayerSlot;
+                return (zone.Team == TeamID.B ? 3 : 0) + zone.PlayerSlot;
             }
         }
         finally { q.Dispose(); }
