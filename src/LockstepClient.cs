@@ -1501,13 +1501,13 @@ public class LockstepClient : MonoBehaviour
         if (computers.Count == 0) return;
 
         // First processed tick at which every race has been chosen; the computers start thinking from it.
-        World w0 = World.DefaultGameObjectInjectionWorld;
+        World world = World.DefaultGameObjectInjectionWorld;
         // Set once, on the first frame after the scene exists and every race has been chosen.
-        if (computerBase < 0 && w0 != null && SimSceneReady())
+        if (computerBase < 0 && world != null && SimSceneReady())
         {
             if (!computerPhaseQueryMade)
             {
-                computerPhaseQuery = w0.EntityManager.CreateEntityQuery(ComponentType.ReadOnly<MatchPhase>());
+                computerPhaseQuery = world.EntityManager.CreateEntityQuery(ComponentType.ReadOnly<MatchPhase>());
                 computerPhaseQueryMade = true;
             }
             if (!computerPhaseQuery.IsEmptyIgnoreFilter &&
