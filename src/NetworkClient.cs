@@ -42,8 +42,8 @@ public class NetworkClient : MonoBehaviour
             else if (cmd == NetworkEvent.Type.Data)
             {
                 // Assumes every reply is one fixed string, as the hello is.
-                FixedString128Bytes received128 = stream.ReadFixedString128();
-                Debug.Log($"[Client] Recived reply: {received128}");
+                FixedString128Bytes reply = stream.ReadFixedString128();
+                Debug.Log($"[Client] Recived reply: {reply}");
             }
         }
     }
