@@ -357,7 +357,7 @@ public class SelfPlayRunner : MonoBehaviour
         // Tear the whole ECS world down and rebuild it, with ZERO rendered frames in between.
         // A time-scale-based full reset crashed (ProfilerStats): destroying the first world left
         // Unity's native AsyncReadManager job in a semaphore that the second, concurrent world's
-        // code then hung behind, freezing Unity until the watchdog fired (batch 58e2cda3).
+        // code then hung behind, freezing Unity until the watchdog fired.
         foreach (GameObject go in gameScene.GetRootGameObjects()) { go.SetActive(false); }
         yield return null;   // let the frame finish and the async readback drain before anything dies
         yield return null;
