@@ -157,7 +157,7 @@ public class SelfPlayRunner : MonoBehaviour
 
     // --- AI modes ---
     bool aiMode;              // both teams are played by the brain
-    bool team3;               // a 2v2 or 3v3: the two race arguments carry one race per seat ("AI3:a,b,c")
+    bool teamMatch;           // a 2v2 or 3v3: the two race arguments carry one race per seat ("AI3:a,b,c")
     int perTeam = 1;          // seats per team
     VersusAiBrain brainA, brainB;
     readonly VersusAiBrain[] seatBrain = new VersusAiBrain[6];
@@ -326,7 +326,7 @@ public class SelfPlayRunner : MonoBehaviour
         seen.Clear();
         brainA = brainB = null;
         for (int s = 0; s < 6; s++) { seatBrain[s] = null; }
-        team3 = false;
+        teamMatch = false;
         perTeam = 1;
         aiMode = false;
         miniStartA = miniStartB = -1;
@@ -546,12 +546,12 @@ public class SelfPlayRunner : MonoBehaviour
         byte bRace = 0;
         // 3v3 announces itself through the team strings: "AI3:a,b,c" for each team. AI2 is the same
         // machinery with two seats per team.
-        team3 = (picksAText.StartsWith("AI3:") && picksBText.StartsWith("AI3:")) || (picksAText.StartsWith("AI2:") && picksBText.StartsWith("AI2:"));
+        teamMatch = (picksAText.StartsWith("AI3:") && picksBText.StartsWith("AI3:")) || (picksAText.StartsWith("AI2:") && picksBText.StartsWith("AI2:"));
         // The seat count is the digit after "AI": "AI3:..." gives '3' - '0' = 3 and "AI2:..."
-        // gives 2. This only holds because team3 was just set from those two prefixes.
-        perTeam = team3 ? picksAText[2] - '0' : 1;
-        aiMode = team3 || (picksAText.StartsWith("AI:") && picksBText.StartsWith("AI:"));
-        if (team3)
+        // gives 2. This only holds because teamMatch was just set from those two prefixes.
+        perTeam = teamMatch ? picksAText[2] - '0' : 1;
+        aiMode = teamMatch || (picksAText.StartsWith("AI:") && picksBText.StartsWith("AI:"));
+        if (teamMatch)
         {
             string[] rA = picksAText.Substring(4).Split(',');
             string[] rB = picksBText.Substring(4).Split(',');
@@ -636,7 +636,7 @@ public class SelfPlayRunner : MonoBehaviour
         if (!hasConfig)
         {
             Entity configEntity = em.CreateEntity(ComponentType.ReadWrite<MatchConfig>());
-            em.SetComponentData(configEntity, new MatchConfig { PlayersPerTeam = team3 ? perTeam : 1, LayoutReady = false });
+            em.SetComponentData(configEntity, new MatchConfig { PlayersPerTeam = teamMatch ? perTeam : 1, LayoutReady = false });
         }
 
         setupDone = true;
@@ -735,7 +735,7 @@ public class SelfPlayRunner : MonoBehaviour
     {
         get
         {
-            if (!team3) { return EmptySlotMask1v1; }
+            if (!teamMatch) { return EmptySlotMask1v1; }
             byte mask = 0;
             // A team seat is marked empty when its place in the team is not played. A 2v2 marks
             // seats 2 and 5, which gives 4 + 32 = 36.
@@ -815,7 +815,7 @@ public class SelfPlayRunner : MonoBehaviour
         if (!racesSent)
         {
             // both match players pick a race, which is what releases both formations
-            if (team3)
+            if (teamMatch)
             {
                 // one race pick per seat: seat index 0-2 is team A, 3-5 is team B; the 2v2 empties seats 2 and 5
                 for (int s = 0; s < 6; s++) { if (s % 3 < perTeam) { Issue(new InputCommand { Team = s < 3 ? TeamID.A : TeamID.B, Type = CommandType.SelectRace, ParamA = seatRace[s] }, s); } }
@@ -887,9 +887,9 @@ public class SelfPlayRunner : MonoBehaviour
         // typed picks: mini-base falls are tracked every tick; with -spStopAtMini the first one ends the match
         if (!aiMode && TrackMiniFall(since) && stopAtMini) { over = true; }
         // 1v1 AI mode: the first mini-base fall ends the match, and the result names the side that lost it
-        if (aiMode && !over && !toMain && !team3 && since % SampleEveryTicks == 0 && CheckMiniBases(since)) { over = true; }
+        if (aiMode && !over && !toMain && !teamMatch && since % SampleEveryTicks == 0 && CheckMiniBases(since)) { over = true; }
         // 2v2 / 3v3 AI mode only records when each team first lost a mini base
-        if (aiMode && team3 && since % SampleEveryTicks == 0) { TrackMiniFall(since); }
+        if (aiMode && teamMatch && since % SampleEveryTicks == 0) { TrackMiniFall(since); }
         // The match ends on the game's own end, a mini-base stop, or maxTicks counted from the
         // start tick. Ticks spent before the races locked in are not counted.
         if (over || since >= maxTicks) { Finish(false); }
@@ -899,7 +899,7 @@ public class SelfPlayRunner : MonoBehaviour
     void StepAi()
     {
         int since = tick - startTick;
-        if (team3)
+        if (teamMatch)
         {
             for (int s = 0; s < 6; s++)
             {
@@ -1196,11 +1196,11 @@ public class SelfPlayRunner : MonoBehaviour
                 GameId = id, MatchId = string.IsNullOrEmpty(label) ? id : label,
                 Protocol = GameVersion.Protocol,
                 StartedUnix = unix - replayTicks.Count / 60, EndedUnix = unix,
-                PlayersPerTeam = team3 ? perTeam : 1,   // read back by the verifier's team mapping
+                PlayersPerTeam = teamMatch ? perTeam : 1,   // read back by the verifier's team mapping
                 WinnerTeam = result.winner == "A" ? 0 : result.winner == "B" ? 1 : -1,
                 Reason = "Versus AI self-play" + (miniDown.Length > 0 ? " (ended when a mini-base fell)" : ""),
             };
-            if (team3)
+            if (teamMatch)
             {
                 // one synthetic player per played seat
                 for (int s = 0; s < 6; s++)
@@ -1223,7 +1223,7 @@ public class SelfPlayRunner : MonoBehaviour
             {
                 // The pool names come from seats 0 and 3, even in a 2v2 or 3v3.
                 var file = new AiThoughtFile { startTick = startTick, raceA = race, raceB = raceB, poolA = brainA.PoolNames, poolB = brainB.PoolNames, featureNames = AiFeatures.Names };
-                if (team3)
+                if (teamMatch)
                 {
                     // Each seat's looks are appended in seat order, team A's seats first.
                     foreach (VersusAiBrain b in seatBrain) { if (b != null) { file.looks.AddRange(b.Looks); } }
@@ -1435,8 +1435,8 @@ public class SelfPlayRunner : MonoBehaviour
                 for (int s = 0; s < 6; s++)
                 {
                     // In a 1v1 only seats 0 and 3 have a brain, so every other seat is skipped.
-                    VersusAiBrain bSeat = team3 ? seatBrain[s] : (s == PlayerA ? brainA : null);
-                    if (!team3 && s == PlayerB) { bSeat = brainB; }
+                    VersusAiBrain bSeat = teamMatch ? seatBrain[s] : (s == PlayerA ? brainA : null);
+                    if (!teamMatch && s == PlayerB) { bSeat = brainB; }
                     if (bSeat == null) { continue; }
                     bSeat.AddWhyNotTo(s < 3 ? whyA : whyB);
                     bSeat.AddWhyUpgTo(s < 3 ? whyUpA : whyUpB);
