@@ -50,11 +50,11 @@ using UnityEngine;
                 .WithEntityAccess())
             {
                 if (!hp.ValueRO.IsDead) continue;
-                bool lordFalls = keepBases && objectiveLookup.HasComponent(entity);
+                bool baseFalls = keepBases && objectiveLookup.HasComponent(entity);
                 // A fallen objective keeps its dead health and is seen again on every later step;
                 // without this skip it would be re-tagged, re-hidden and pay its bounty again each
                 // step.
-                if (lordFalls && fallenLookup.HasComponent(entity)) continue; // already fallen
+                if (baseFalls && fallenLookup.HasComponent(entity)) continue; // already fallen
                 if (!SimDiag.Quiet)
                 {
                     // Missing components are logged as -1, or as 0 for the position. "by"
@@ -63,7 +63,7 @@ using UnityEngine;
                         $"team={(teamLookup.HasComponent(entity) ? (byte)teamLookup[entity].Id : -1)} x={(posLookup.HasComponent(entity) ? posLookup[entity].Value.x.Raw : 0)} y={(posLookup.HasComponent(entity) ? posLookup[entity].Value.y.Raw : 0)} " +
                         $"by={hp.ValueRO.LastHitUnitPlusOne - 1} kind={hp.ValueRO.LastHitKind}");
                 }
-                if (lordFalls)
+                if (baseFalls)
                 {
                     // Tag as fallen and hide the model; the entity itself stays.
                     ecb.AddComponent<FallenBase>(entity);
@@ -87,12 +87,12 @@ using UnityEngine;
                     && SystemAPI.HasSingleton<PlayerEconomy>())
                 {
                     var victim = teamLookup[entity].Id;
-                    var be = SystemAPI.HasSingleton<EconomyConfig>()
+                    var config = SystemAPI.HasSingleton<EconomyConfig>()
                         ? SystemAPI.GetSingleton<EconomyConfig>() : default;
                     // The bounty is fixed at 180 unless the economy config turns it off. Without
                     // an EconomyConfig singleton the default has NoMiniBounty false, so the bounty
                     // is still paid.
-                    fp bounty = be.NoMiniBounty ? fp.zero : fp.FromFloat(180f);
+                    fp bounty = config.NoMiniBounty ? fp.zero : fp.FromFloat(180f);
                     var economies = SystemAPI.GetSingletonBuffer<PlayerEconomy>();
                     for (int i = 0; i < economies.Length; i++)
                     {
