@@ -92,7 +92,7 @@ using UnityEngine;
                     // The bounty is fixed at 180 unless the economy config turns it off. Without
                     // an EconomyConfig singleton the default has NoMiniBounty false, so the bounty
                     // is still paid.
-                    fp bounty = config.NoMiniBounty ? fp.zero : fp.FromFloat(180f);
+                    fp bounty = config.NoMiniBounty ? fp.zero : fp.FromFloat(ZoneControl.MiniBaseKillBonus);
                     var economies = SystemAPI.GetSingletonBuffer<PlayerEconomy>();
                     for (int i = 0; i < economies.Length; i++)
                     {
@@ -112,7 +112,7 @@ using UnityEngine;
                 // Queue a death effect for presentation.
                 if (!objectiveLookup.HasComponent(entity)
                     && !untargetableLookup.HasComponent(entity)
-                    && ltLookup.HasComponent(entity) && deathEvents.Length < 4096)
+                    && ltLookup.HasComponent(entity) && deathEvents.Length < DeathDebrisSystem.MaxQueued)
                 {
                     // A unit without a collider is treated as having radius 0.4. The height is 2.2
                     // times the radius, kept between 0.5 and 2.5, so radius 0.4 gives 0.88 and
