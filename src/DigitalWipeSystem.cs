@@ -56,7 +56,7 @@ public partial struct DigitalWipeSystem : ISystem
             var t = team.ValueRO.Id;
             if (!((t == TeamID.A && wipeA) || (t == TeamID.B && wipeB))) continue;
             toDestroy.Add(entity);
-            if (deathEvents.Length < 4096 && transforms.HasComponent(entity))
+            if (deathEvents.Length < DeathDebrisSystem.MaxQueued && transforms.HasComponent(entity))
             {
                 // Units without a collider use a 0.4 radius. Height is 2.2 times the radius,
                 // clamped to 0.5–2.5; for example, radius 0.4 gives 0.88.
