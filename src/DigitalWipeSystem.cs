@@ -32,7 +32,7 @@ public partial struct DigitalWipeSystem : ISystem
         for (int i = 0; i < pending.Length; i++)
         {
             // Any victim team other than A is treated as B.
-            if ((TeamID)pending[i].VictimTeam == TeamID.A) wipeA = true;
+            if (pending[i].VictimTeam == TeamID.A) wipeA = true;
             else wipeB = true;
         }
         // Cleared before the match-over check, so requests raised after the match ends are
