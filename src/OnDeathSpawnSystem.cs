@@ -267,12 +267,11 @@ using static CombatSystem;
                 // keeps the payload units of one parent distinct on the frozen order key, and
                 // every peer advances the counter the same way.
                 counter.Next++;
-                fp2 launchPos3 = origin;
-                var launchFloat3 = launchPos3.ToFloat2();
-                ecb.AddComponent(e, new SimPosition { Value = launchPos3 });
+                var launchXz = origin.ToFloat2();
+                ecb.AddComponent(e, new SimPosition { Value = origin });
                 // Sim position is 2D (x, y). The render transform maps y onto the world z axis at
                 // ground height.
-                ecb.AddComponent(e, LocalTransform.FromPosition(launchFloat3.x, 0f, launchFloat3.y));
+                ecb.AddComponent(e, LocalTransform.FromPosition(launchXz.x, 0f, launchXz.y));
                 ecb.AddComponent(e, default(LocalToWorld));
             }
             return true;
