@@ -67,7 +67,7 @@ using static CombatSystem;
 
             var candidates = new NativeList<UnitSnapshot>(Allocator.Temp);
             var grid = new NativeParallelMultiHashMap<int, int>(1, Allocator.Temp);
-            fp cellSize = fp.FromFloat(20f);
+            fp cellSize = fp.FromFloat(GridCellWorldSize);
             bool targetingBuilt = false;
 
             var lookup = SystemAPI.GetComponentLookup<Objective>(true);
@@ -110,7 +110,7 @@ using static CombatSystem;
                     }
 
                     var childOv = UnitSpawnUtil.WithHealthMult(overrides[entry.UnitType], entry.ChildHealthMult);
-                    float childHeightOffset = childOv.Flight.IsFlying ? 3f : 0f;
+                    float childHeightOffset = childOv.Flight.IsFlying ? SimulationConstants.FlyingHeight : 0f;
 
                     // Launch: "the units start next to each other and immediately start flying towards whatever
                     // target was in range" -- spawn as a flying projectile aimed at the nearest enemy
