@@ -71,8 +71,8 @@ public partial struct SeedSpawnSystem : ISystem
                     continue;
                 }
                 UnitStatOverride stats = UnitSpawnUtil.WithHealthMult(catStats[e.PayloadUnit], e.PayloadHealthMult);
-                // Flying payloads get a cooldown of 3; ground payloads get none.
-                float cd = stats.Flight.IsFlying ? 3f : 0f;
+                // Flying payloads spawn at flight height; ground payloads on the ground.
+                float spawnHeight = stats.Flight.IsFlying ? 3f : 0f;
                 // Magnitude is floored, so 2.9 yields two copies, and anything below 1 (including
                 // zero or negative) still yields one.
                 int count = math.max(1, fp.FloorToInt(e.Magnitude));
@@ -81,7 +81,7 @@ public partial struct SeedSpawnSystem : ISystem
                 for (int z = 0; z < count && z < DirX.Length; z++)
                 {
                     fp2 position = pos + new fp2(fp.FromFloat(DirX[z]), fp.FromFloat(DirY[z])) * fp.FromFloat(Spread);
-                    UnitSpawnUtil.SpawnUnit(ref ecb, catalog[e.PayloadUnit].Prefab, e.PayloadUnit, true, stats, cd, team, position, ref counter, stats.Attack, stats.InnateAbility, stats.InnateOnHit);
+                    UnitSpawnUtil.SpawnUnit(ref ecb, catalog[e.PayloadUnit].Prefab, e.PayloadUnit, true, stats, spawnHeight, team, position, ref counter, stats.Attack, stats.InnateAbility, stats.InnateOnHit);
                 }
             }
         }
