@@ -72,7 +72,7 @@ public partial struct SeedSpawnSystem : ISystem
                 }
                 UnitStatOverride stats = UnitSpawnUtil.WithHealthMult(catStats[e.PayloadUnit], e.PayloadHealthMult);
                 // Flying payloads spawn at flight height; ground payloads on the ground.
-                float spawnHeight = stats.Flight.IsFlying ? 3f : 0f;
+                float spawnHeight = stats.Flight.IsFlying ? SimulationConstants.FlyingHeight : 0f;
                 // Magnitude is floored, so 2.9 yields two copies, and anything below 1 (including
                 // zero or negative) still yields one.
                 int count = math.max(1, fp.FloorToInt(e.Magnitude));
