@@ -105,7 +105,7 @@ public partial struct SpawningSystem : ISystem
         bool haveEconomy = SystemAPI.HasSingleton<PlayerEconomy>();
         var economy = haveEconomy ? SystemAPI.GetSingletonBuffer<PlayerEconomy>(isReadOnly: true) : default;
 
-        // [doc:team-comp-hold-formation] Two-phase: the planning pass records
+        // Two-phase: the planning pass records
         // every unit to spawn while it resolves each team's slowest movement
         // speed among held units; the spawn pass afterwards knows the whole
         // team's move speed before any of its units exist.
@@ -201,7 +201,7 @@ public partial struct SpawningSystem : ISystem
                 OnHit = onHit,
                 Hold = formationMember,
             });
-            // [doc:team-comp-hold-formation] This unit's upgraded movement
+            // This unit's upgraded movement
             // speed, folded into the team's slowest record.
             if (formationMember && ov.Movement.Value > 0f)
             {
@@ -219,7 +219,7 @@ public partial struct SpawningSystem : ISystem
         for (int i = 0; i < spawnPlan.Length; i++)
         {
             var p = spawnPlan[i];
-            // [doc:team-comp-hold-formation] Held members get the team's
+            // Held members get the team's
             // slowest held move speed; non-held units, and any held unit
             // whose own speed is 0, keep their own behavior.
             fp moveCap = p.Hold && p.Ov.Movement.Value > 0f
