@@ -135,8 +135,8 @@ public partial struct SpawningSystem : ISystem
         for (int oi = 0; oi < spawnerBag.Length; oi++)
         {
             var dataRO = dataLookup.GetRefRO(spawnerBag[oi].Entity);
-            int wave = dataRO.ValueRO.TeamId == TeamID.A ? teamASlotForWave : teamBSlotForWave;
-            if (dataRO.ValueRO.PlayerSlot != wave) continue;
+            int slotForWave = dataRO.ValueRO.TeamId == TeamID.A ? teamASlotForWave : teamBSlotForWave;
+            if (dataRO.ValueRO.PlayerSlot != slotForWave) continue;
 
             var spawner = dataRO.ValueRO;
 
