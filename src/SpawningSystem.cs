@@ -148,7 +148,7 @@ public partial struct SpawningSystem : ISystem
                 ? overrides[utype].Flight.IsFlying
                 : flights.HasComponent(spawner.UnitPrefab) && flights[spawner.UnitPrefab].IsFlying;
             // Flying units spawn 3 units up; everything else spawns at ground height.
-            float height = flying ? 3f : 0f;
+            float height = flying ? SimulationConstants.FlyingHeight : 0f;
 
             // Fold this soldier's owned upgrades onto a per-spawn copy of
             // the prefab defaults — ownership is per slot, so copying once
