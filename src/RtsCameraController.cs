@@ -400,7 +400,7 @@ public class RtsCameraController : MonoBehaviour
         // The model-top term is clamped to [0.5, 2.5]: radius 0.3 gives 0.66, so the eye sits at
         // 3.16, or 6.16 while flying; any radius from about 1.14 up caps at 5 (8 flying).
         float eyeUp = Mathf.Clamp(radius * 2.2f, 0.5f, EyeAboveModel)
-            + (flying ? 3f : 0f) + EyeAboveModel;          // eye = model top, maybe + flight height
+            + (flying ? SimulationConstants.FlyingHeight : 0f) + EyeAboveModel;          // eye = model top, maybe + flight height
         Vector3 itemPt = new Vector3(p.x, eyeUp, p.z) - fwd.normalized * (radius * 0.5f);  // pulled back half a radius so the model sits just ahead
 
         // aim: nearest alive enemy within this unit's attack range (simulation data only)
