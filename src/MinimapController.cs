@@ -158,7 +158,7 @@ public class MinimapController : MonoBehaviour
         foreach (var anchor in anchors)
         {
             // Simulation positions are fixed-point and only converted to float here, for display.
-            float2 p = ((fp2)anchor.Value).ToFloat2();
+            float2 p = anchor.Value.ToFloat2();
             min = math.min(min, p);
             max = math.max(max, p);
         }
