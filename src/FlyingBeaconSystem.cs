@@ -100,7 +100,7 @@ public partial struct FlyingBeaconSystem : ISystem
 
         // Material index 0 is used for TeamID.A and index 1 for every other team, matching the
         // order of the materials array in BuildRenderMeshArray.
-        int materialIndex = (byte)team == (byte)TeamID.A ? 0 : 1;
+        int materialIndex = team == TeamID.A ? 0 : 1;
         RenderMeshUtility.AddComponents(
             beacon, em, in rmd,
             renderMeshArray,
