@@ -50,7 +50,7 @@ public partial struct MarkerAbilitySystem : ISystem
         {
             // Flattens team and slot into one row index: team A keeps its slot, and any other team
             // is offset by 3. For example, team B slot 1 becomes 4.
-            int teamSlot = (byte)c.Team == (byte)TeamID.A ? c.PlayerSlot : c.PlayerSlot + 3;
+            int teamSlot = c.Team == TeamID.A ? c.PlayerSlot : c.PlayerSlot + 3;
             Entity match = Entity.Null;
             SpawnerData spawner = default;
             foreach (var (sp, e) in
