@@ -681,7 +681,7 @@ using Unity.Transforms;
                 Remaining = distance,
                 Speed = fp.FromFloat(KnockbackSpeed),
                 Source = source,
-                Kind = 2     // knockback
+                Kind = ForcedMoveKind.Push     // knockback
             };
         }
 
