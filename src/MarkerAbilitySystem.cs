@@ -90,7 +90,7 @@ public partial struct MarkerAbilitySystem : ISystem
                     continue;
                 }
             }
-            else if (c.Choice != -2 && c.Choice != -1)
+            else if (c.Choice != AbilityChoices.Auto && c.Choice != AbilityChoices.None)
             {
                 Debug.LogWarning($"[MarkerAbility] REJECTED bad-choice choice={c.Choice}");
                 continue;
