@@ -254,7 +254,7 @@ public partial struct MarkerPlacementSystem : ISystem
                 Position = spawnPos,
                 UnitType = placement.UnitType,
                 Cell = placement.CellIndex,
-                AbilityChoice = -2,
+                AbilityChoice = AbilityChoices.Auto,
             });
 
             // The board plane is XZ, so the 2D y becomes world z and height is 0.
