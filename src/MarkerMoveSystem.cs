@@ -6,8 +6,8 @@ using UnityEngine;
 /// <summary>
 /// Drains marker-move requests. A move NEVER deletes or recreates a
 /// marker — the SAME entity is repositioned, preserving its
-/// <see cref="SpawnerData.CooldownRemaining"/> (ROOK-SPEED-3 acceptance:
-/// "moving a marker must not reset its cooldown"). Both the grid cell
+/// <see cref="SpawnerData.CooldownRemaining"/> (moving a marker must not
+/// reset its cooldown). Both the grid cell
 /// and the world position are rewritten from the immutable generation
 /// layout, so any later interval authority reads the NEW blocked
 /// state. Null/out-of-zone requests are rejected without changes.
