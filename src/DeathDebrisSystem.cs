@@ -52,8 +52,8 @@ public partial struct DeathDebrisSystem : ISystem
             {
                 return;
             }
-            var flyingBeacons = SystemAPI.GetSingleton<FlyingBeaconConfig>();
-            var gpuShader = flyingBeacons.UnlitShader.Value;
+            var config = SystemAPI.GetSingleton<FlyingBeaconConfig>();
+            var gpuShader = config.UnlitShader.Value;
             if (gpuShader == null)
             {
                 queue.Clear();
