@@ -7,22 +7,21 @@ using Unity.Transforms;
 using UnityEngine;
 using UnityEngine.Rendering;
 
-// OD-S2 slice 7 — the ramping beam, drawn. This is the stage-3 visual already sitting
-// on four existing numbers: `CombatState.FocusTime` ramping (`:513-527`), `AttackProfile
-// .FocusRampMax` (`:962-964`), where the shot comes from (`UnitAttackEvent.Origin`, set
-// at `:548-553`) and where it lands (`CombatState.Target`). `DualBarrel` already hard-
-// codes the "double the rate" headline (`AttackSystem.cs:941`) on top of the same
-// ramping model, so this slice is purely visible and writes nothing the simulation reads.
+// The ramping beam, drawn. This is the stage-3 visual already sitting
+// on four existing numbers: `CombatState.FocusTime` ramping, `AttackProfile
+// .FocusRampMax`, where the shot comes from (`UnitAttackEvent.Origin`)
+// and where it lands (`CombatState.Target`). `DualBarrel` already hard-
+// codes the "double the rate" headline on top of the same
+// ramping model, so this system is purely visible and writes nothing the simulation reads.
 //
 // Two things this must improve on the Task Force's `DualBarrelVisualSystem`:
-//   1. It must NOT key off `UnitAttackEvent`, which is consumed every fixed step
-//      (`OD_S1_DevelopmentPlan.md:250-266`); every working effect that keys off it does
+//   1. It must NOT key off `UnitAttackEvent`, which is consumed every fixed step;
+//      every working effect that keys off it does
 //      the same. It keys off `CombatState` every frame instead, which is steady.
 //   2. It uses the gun's ACTUAL muzzle and the target's ACTUAL position, where DualBarrel
-//      fell back to `SimPosition` because its `CombatState` was stale (dilemma 7.6 in
-//      `TheyMovedTheMountains.md:233-249` -- reading it now stops that from repeating).
+//      fell back to `SimPosition` because its `CombatState` was stale.
 //
-// It also reads AIR vs GROUND as distinct "enemy classes" (OD-M2 §5) the way
+// It also reads AIR vs GROUND as distinct "enemy classes" the way
 // `AttackSystem` does, so the presentation cannot disagree with the behaviour about
 // which row of the attack profile is engaged.
 public partial struct RampBeamVisualSystem : ISystem
@@ -32,17 +31,16 @@ public partial struct RampBeamVisualSystem : ISystem
     private const float MaxWidth = 0.3f;         // a full ramp
     private const float ShimmerAmount = 0.1f;    // width wobble, fraction of width
     private const float ShimmerSpeed = 38f;      // rad/s
-    // Both from gun-mounts-on-source (OD-M3 §10), and the same way: CTF keeps the body
+    // Both from gun-mounts-on-source, and the same way: CTF keeps the body
     // point and ADDS `Muzzle`, so today's Destroyer still fires from (0, 0.85, 0.6).
     private const float MuzzleHeight = 0.85f;    // world up: ~ the gun on the hull (body fallback)
     private const float MuzzleForward = 0.6f;    // world forward, past the pivot (body fallback)
-    private const float TargetHeight = 0.55f;    // the hull's middle, like AttackSystem.cs:703
+    private const float TargetHeight = 0.55f;    // the hull's middle
 
     // ramp fraction at which the orb visual reads as "full" (no authored point at 1)
     private const float FullCharge = 0.98f;
     // The destroyer's highlight orb. The two numbers that make the old race read
-    // leisurely -- so these are what "+20 move speed" CANNOT buy back (0.9375s/circuit,
-    // in `definition.md`, measured from the compiled DLL in October).
+    // leisurely -- so these are what "+20 move speed" CANNOT buy back.
     private const float OrbTravelSpeed = 1.4f;   // circuits per second
     private const float OrbTurns = 2f;           // twists around the beam's length per circuit
 
@@ -53,8 +51,7 @@ public partial struct RampBeamVisualSystem : ISystem
     private static bool loggedBaseBeam;
     private bool built;
 
-    // A mount gun's own size, not the body's: the body's numbers were the ONLY numbers
-    // there were until OD-M3.
+    // A mount gun's own size, not the body's.
     private const float MountMinWidth = 0.14f;
     private const float MountMaxWidth = 0.55f;
 
@@ -141,9 +138,9 @@ public partial struct RampBeamVisualSystem : ISystem
             // beam at full width instead of dividing by it.
             float width = max > 0f ? math.saturate(fraction / max) : 1f;
 
-            // The REAL muzzle (OD-M3 §10 — gun offsets on the source). A CTF profile
+            // The REAL muzzle (gun offsets on the source). A CTF profile
             // reads (0, 0.85, 0.6, 0): `MuzzleSide == 0` even though the host rotates,
-            // so the selector takes the point it always took -- 1d89705's point, exactly.
+            // so the selector takes the point it always took.
             var xf = localTransform.ValueRO;
             // Any non-zero authored muzzle component means the whole offset is taken in the host's
             // rotated frame. Only an all-zero profile falls back to the body point, where the
@@ -165,9 +162,9 @@ public partial struct RampBeamVisualSystem : ISystem
             });
         }
 
-        // F5 — the race lock, BOTH guns. Drawn for every `WeaponMount` that is Locked, on
+        // The race lock, BOTH guns. Drawn for every `WeaponMount` that is Locked, on
         // any unit, regardless of `CombatState` or the body-side `CrossFire` gate: a locked
-        // mount gun of the race IS firing (that is what OD-M5-10 means), and is likewise
+        // mount gun of the race IS firing, and is likewise
         // body-free of `CombatState` state (`AttackStatStamping`). Restricted (deliberately)
         // to BASE mounts (`WeaponMount.Kind == 0`) — the Destroyer's DUAL gun keeps its single
         // mount-socket frame below, and its own body beam too. Same sim truth as
@@ -186,8 +183,8 @@ public partial struct RampBeamVisualSystem : ISystem
                     continue;
                 }
 
-                // World XZ + explicit height — the body-attack convention
-                // (`unit-footprint.md` §7): no host-body-up at authoring scale.
+                // World XZ + explicit height — the body-attack convention:
+                // no host-body-up at authoring scale.
                 float2 mountXz = mount.Offset.ToFloat2();
                 // The height is VisualHeight taken as an absolute world Y, not added to the host's
                 // own height. Only the XZ offset is added to the host's SimPosition, and that
@@ -230,7 +227,7 @@ public partial struct RampBeamVisualSystem : ISystem
             GrowPool(entityManager, pool, beams.Length);
         }
 
-        // Must NOT depend on `presentationDelta` (OD-S1 dilemma §10-4: that resets to
+        // Must NOT depend on `presentationDelta` (that resets to
         // ZERO on a paused presentation frame) — a frozen colour here is exactly what
         // a frozen game looks like, which would defeat the pause.
         var worldTime = state.WorldUnmanaged;
