@@ -204,7 +204,7 @@ public partial struct RampBeamVisualSystem : ISystem
                 if (!loggedBaseBeam)
                 {
                     loggedBaseBeam = true;
-                    Debug.Log($"[OS2 Beam] a base beam is being drawn: from ({start.x:0.0}, {start.y:0.0}, {start.z:0.0}) to ({end.x:0.0}, {end.y:0.0}, {end.z:0.0}).");
+                    Debug.Log($"[RampBeam] a base beam is being drawn: from ({start.x:0.0}, {start.y:0.0}, {start.z:0.0}) to ({end.x:0.0}, {end.y:0.0}, {end.z:0.0}).");
                 }
 
                 beams.Add(new BeamInfo
