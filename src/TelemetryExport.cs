@@ -82,22 +82,22 @@ public static class TelemetryExport
             for (int p = 0; p < matchStats.Length; p++)
             {
                 PlayerMatchStat ms = matchStats[p];
-                AddStat(events, matchLength, p, 1, ms.UnitsFielded);
-                AddStat(events, matchLength, p, 2, ms.UnitsLost);
-                AddStat(events, matchLength, p, 3, ms.Kills);
-                AddStat(events, matchLength, p, 4, PointsOf(ms.DamageDealt));
-                AddStat(events, matchLength, p, 5, PointsOf(ms.HealingDone));
-                AddStat(events, matchLength, p, 6, PointsOf(ms.BitsEarned));
-                AddStat(events, matchLength, p, 7, PointsOf(ms.BitsSpent));
-                AddStat(events, matchLength, p, 90, ms.ShotsLanded);
+                AddStat(events, matchLength, p, TelemetryStat.UnitsFielded, ms.UnitsFielded);
+                AddStat(events, matchLength, p, TelemetryStat.UnitsLost, ms.UnitsLost);
+                AddStat(events, matchLength, p, TelemetryStat.Kills, ms.Kills);
+                AddStat(events, matchLength, p, TelemetryStat.Damage, PointsOf(ms.DamageDealt));
+                AddStat(events, matchLength, p, TelemetryStat.Healing, PointsOf(ms.HealingDone));
+                AddStat(events, matchLength, p, TelemetryStat.BitsEarned, PointsOf(ms.BitsEarned));
+                AddStat(events, matchLength, p, TelemetryStat.BitsSpent, PointsOf(ms.BitsSpent));
+                AddStat(events, matchLength, p, TelemetryStat.ShotsLanded, ms.ShotsLanded);
                 if (ms.BalanceSamples > 0)
-                    AddStat(events, matchLength, p, 92,
+                    AddStat(events, matchLength, p, TelemetryStat.BankAverage,
                         (int)(ms.BalanceSum / ms.BalanceSamples >> 16));
-                AddNonZero(events, matchLength, p, 93, ms.BalancePeak);
+                AddNonZero(events, matchLength, p, TelemetryStat.BankPeak, ms.BalancePeak);
                 if (ms.WaveBankSamples > 0)
-                    AddStat(events, matchLength, p, 94,
+                    AddStat(events, matchLength, p, TelemetryStat.WaveBankAverage,
                         (int)(ms.WaveBankSum / ms.WaveBankSamples >> 16));
-                AddStat(events, matchLength, p, 91, ms.ShotsWasted);
+                AddStat(events, matchLength, p, TelemetryStat.ShotsWasted, ms.ShotsWasted);
             }
         }
 
@@ -116,16 +116,16 @@ public static class TelemetryExport
                 AddNonZero(events, matchLength, p, TelemetryStat.DamageCell(type, target, 2), PointsOf(c.Applied));
                 AddNonZero(events, matchLength, p, TelemetryStat.DamageCell(type, target, 3), PointsOf(c.Optimal));
                 AddNonZero(events, matchLength, p, TelemetryStat.DamageCell(type, target, 4), PointsOf(c.Shield));
-                AddNonZero(events, matchLength, p, TelemetryStat.DamageCell(type, target, 5), c.Hits);
-                AddNonZero(events, matchLength, p, TelemetryStat.DamageCell(type, target, 6), c.Floored);
+                AddNonZero(events, matchLength, p, TelemetryStat.DamageCell(type, target, TelemetryStat.DamageMetricHits), c.Hits);
+                AddNonZero(events, matchLength, p, TelemetryStat.DamageCell(type, target, TelemetryStat.DamageMetricFloored), c.Floored);
             }
         }
 
         if (econ.IsCreated)
             for (int p = 0; p < econ.Length; p++)
             {
-                AddStat(events, matchLength, p, 8, econ[p].HighestTierUnlocked);
-                AddStat(events, matchLength, p, 9, econ[p].IncomeUpgradesPurchased);
+                AddStat(events, matchLength, p, TelemetryStat.FinalTier, econ[p].HighestTierUnlocked);
+                AddStat(events, matchLength, p, TelemetryStat.Miners, econ[p].IncomeUpgradesPurchased);
             }
 
         if (bankSamples.IsCreated)
@@ -134,10 +134,10 @@ public static class TelemetryExport
             {
                 // Only waves 1 to 900 are encoded, so the stat id 20000 + wave stays within
                 // 20001..20900.
-                if (sample.Wave < 1 || sample.Wave > 900) continue;
+                if (sample.Wave < 1 || sample.Wave > TelemetryStat.BankWaveCap) continue;
                 for (int p = 0; p < sample.Bits.Length; p++)
                     AddNonZero(events, matchLength, p,
-                        (ushort)(20000 + sample.Wave), sample.Bits[p]);
+                        (ushort)(TelemetryStat.BankBase + sample.Wave), sample.Bits[p]);
             }
         }
 
@@ -158,8 +158,8 @@ public static class TelemetryExport
                     // Counts are copied as they are; senStat values are converted from ticks at 60
                     // per unit with rounding, e.g. 90 raw becomes 2; the rest are fixed-point
                     // points.
-                    bool countStat = stat == 5 || stat == 11;
-                    bool senStat = stat == 12 || (stat >= 14 && stat <= 19);
+                    bool countStat = stat == UnitStatCell.MetricKills || stat == UnitStatCell.MetricDeaths;
+                    bool senStat = stat == UnitStatCell.MetricAliveTicks || (stat >= UnitStatCell.MetricSlowTicks && stat <= UnitStatCell.MetricBuffTicks);
                     int value = countStat
                         ? (int)System.Math.Min(raw, int.MaxValue)
                         : senStat
@@ -186,9 +186,9 @@ public static class TelemetryExport
         {
             // Kind 7 stat ids from 1000 up pack a unit type in blocks of 48, so id 1100 refers to
             // unit 2.
-            if (evt.Kind == 7 && evt.A >= 1000 && (evt.A - 1000) / 48 < units.Length
-                && keepSet.Add((evt.A - 1000) / 48))
-                keep.Add((evt.A - 1000) / 48);
+            if (evt.Kind == 7 && evt.A >= TelemetryStat.UnitBase && (evt.A - TelemetryStat.UnitBase) / 48 < units.Length
+                && keepSet.Add((evt.A - TelemetryStat.UnitBase) / 48))
+                keep.Add((evt.A - TelemetryStat.UnitBase) / 48);
             if ((evt.Kind == 1 || evt.Kind == 2 || evt.Kind == 5 || evt.Kind == 6)
                 && evt.A < units.Length && keepSet.Add((int)evt.A))
                 keep.Add((int)evt.A);
