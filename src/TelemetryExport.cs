@@ -155,14 +155,14 @@ public static class TelemetryExport
                 {
                     long raw = c.Get(stat);
                     if (raw == 0) continue;
-                    // Counts are copied as they are; senStat values are converted from ticks at 60
+                    // Counts are copied as they are; tickStat values are converted from ticks at 60
                     // per unit with rounding, e.g. 90 raw becomes 2; the rest are fixed-point
                     // points.
                     bool countStat = stat == UnitStatCell.MetricKills || stat == UnitStatCell.MetricDeaths;
-                    bool senStat = stat == UnitStatCell.MetricAliveTicks || (stat >= UnitStatCell.MetricSlowTicks && stat <= UnitStatCell.MetricBuffTicks);
+                    bool tickStat = stat == UnitStatCell.MetricAliveTicks || (stat >= UnitStatCell.MetricSlowTicks && stat <= UnitStatCell.MetricBuffTicks);
                     int value = countStat
                         ? (int)System.Math.Min(raw, int.MaxValue)
-                        : senStat
+                        : tickStat
                         ? (int)System.Math.Min((raw + 30) / 60, int.MaxValue)
                         : PointsOf(raw);
                     AddNonZero(events, matchLength, s, TelemetryStat.UnitStat(type, stat), value);
