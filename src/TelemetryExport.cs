@@ -146,10 +146,10 @@ public static class TelemetryExport
             for (int i = 0; i < unitStats.Length; i++)
             {
                 UnitStatCell c = unitStats[i];
-                // Unit stat cells hold 256 unit types per player; cell 515 is player 2, type 3.
+                // Unit stat cells hold 256 unit types per side (side * 256 + type); cell 259 is side 1, type 3.
                 int p = i / 256;
                 int type = i % 256;
-                // Unit stats are reported against the player's slot scaled by three.
+                // Unit stats are reported against the side's first seat: 0 for side 0, 3 for side 1.
                 int s = p * 3;
                 for (int stat = 0; stat < 33; stat++)
                 {
