@@ -278,7 +278,7 @@ public class StatusHud {
             timerCaption.text = "MATCH STARTS IN";
             timerLabel.text = Mathf.CeilToInt(countdown / 60f).ToString();
             timerFill.style.width = Length.Percent(Mathf.Clamp01(
-                1f - countdown / 300f) * 100f);
+                1f - countdown / (float)MatchPhase.CountdownTicks) * 100f);
             timerPanel.EnableInClassList("status-timer-urgent", true);
         } else {
             // The floor stops a zero interval from causing division by zero in the bar and clamp
@@ -320,7 +320,7 @@ public class StatusHud {
         float interval2 = wave.Interval.ToFloat();
 
         // Clamped to 0..3, which matches the three bit pips and the three IncomeGain steps below.
-        int level = Mathf.Clamp(economy.IncomeUpgradesPurchased, 0, 3);
+        int level = Mathf.Clamp(economy.IncomeUpgradesPurchased, 0, EconomyConfig.MaxIncomeUpgrades);
         if (soundIncome >= 0 && level > soundIncome) Sfx.Play(SoundId.IncomeUpgrade);
         soundIncome = level;
         if (soundTier >= 0 && economy.HighestTierUnlocked > soundTier) Sfx.Play(SoundId.TierUnlocked);
@@ -342,12 +342,12 @@ public class StatusHud {
         if (booting) {
             SetInfo(bitInfo, "BOOTING " + Clock(economy.IncomeBootTicks) + "  NO INCOME",
                 Affordability.Booting);
-        } else if (calibrating && level < 3) {
+        } else if (calibrating && level < EconomyConfig.MaxIncomeUpgrades) {
             SetInfo(bitInfo, "CALIBRATING " + Clock(economy.IncomeCalibrateTicks),
                 Affordability.Calibrating);
-        } else if (level >= 3) {
+        } else if (level >= EconomyConfig.MaxIncomeUpgrades) {
             fp maxIncome = config.BaseIncomePerSecond
-                           + config.IncomeBonus(3);
+                           + config.IncomeBonus(EconomyConfig.MaxIncomeUpgrades);
             // Per-wave income is the per-second rate times the wave interval; for example, 2
             // bits/s over a 30 s interval shows 60/wave.
             float maxPerWave = maxIncome.ToFloat() * interval2;
@@ -419,9 +419,9 @@ public class StatusHud {
         int owned = zoneQuery.GetSingleton<ZoneControl>().ZonesOwnedByA;
         // There are always 10 zones, and team B holds whatever team A does not; A holding 7 shows
         // B as 3/10.
-        int mine = localTeam == TeamID.A ? owned : 10 - owned;
+        int mine = localTeam == TeamID.A ? owned : ZoneControl.ZoneCount - owned;
         int past = ZoneControl.ZonesPastHalf(mine);
-        string text = string.Format("Zones {0}/{1}", mine, 10);
+        string text = string.Format("Zones {0}/{1}", mine, ZoneControl.ZoneCount);
         if (past > 0 && !configQuery.IsEmptyIgnoreFilter) {
             EconomyConfig config = configQuery.GetSingleton<EconomyConfig>();
             // The zone bonus is scaled from the first income step, then turned into bits per wave
