@@ -317,7 +317,7 @@ public class StatusHud {
 
         stack.style.display = DisplayStyle.Flex;
         EconomyConfig config = configQuery.GetSingleton<EconomyConfig>();
-        float interval2 = wave.Interval.ToFloat();
+        float waveInterval = wave.Interval.ToFloat();
 
         // Clamped to 0..3, which matches the three bit pips and the three IncomeGain steps below.
         int level = Mathf.Clamp(economy.IncomeUpgradesPurchased, 0, EconomyConfig.MaxIncomeUpgrades);
@@ -350,12 +350,12 @@ public class StatusHud {
                            + config.IncomeBonus(EconomyConfig.MaxIncomeUpgrades);
             // Per-wave income is the per-second rate times the wave interval; for example, 2
             // bits/s over a 30 s interval shows 60/wave.
-            float maxPerWave = maxIncome.ToFloat() * interval2;
+            float maxPerWave = maxIncome.ToFloat() * waveInterval;
             SetInfo(bitInfo, string.Format("MAX  {0:F0}/wave", maxPerWave), Affordability.Maxed);
         } else {
             fp cost = config.CostOfNextIncomeUpgrade(level);
             fp gain = level == 0 ? config.IncomeGain1 : level == 1 ? config.IncomeGain2 : config.IncomeGain3;
-            float gainPerWave = gain.ToFloat() * interval2;
+            float gainPerWave = gain.ToFloat() * waveInterval;
             bool canAfford = economy.Currency >= cost;
             SetInfo(bitInfo, string.Format("{0:F0} bits  +{1:F0}/wave", cost.ToFloat(), gainPerWave),
                 canAfford ? Affordability.Yes : Affordability.No);
