@@ -923,8 +923,8 @@ public class TutorialController {
         });
         // The step count is also stated in TutorialPlan; this only warns, so a mismatch still runs
         // with whatever steps were built.
-        if (steps.Count != 43) {
-            Debug.LogWarning("[Tutorial] the plan says " + 43 + " steps but " + steps.Count + " are built: fix TutorialPlan.");
+        if (steps.Count != TutorialPlan.StepCount) {
+            Debug.LogWarning("[Tutorial] the plan says " + TutorialPlan.StepCount + " steps but " + steps.Count + " are built: fix TutorialPlan.");
         }
     }
 
