@@ -1057,13 +1057,13 @@ public class TutorialController {
         // The icon back colour matches the card, so transparent icon edges blend into it.
         VisualElement line = CardStatusIcon.Inline(markup, "", 16f, CardBack, wrap, new Color(0.95f, 0.97f, 1f), 15f);
         line.style.marginBottom = 2f;
-        var reading3 = new Label(reading);
-        reading3.style.whiteSpace = WhiteSpace.Normal;
-        reading3.style.fontSize = 13;
-        reading3.style.color = new Color(0.85f, 0.90f, 0.95f);
-        reading3.pickingMode = PickingMode.Ignore;
+        var readingLabel = new Label(reading);
+        readingLabel.style.whiteSpace = WhiteSpace.Normal;
+        readingLabel.style.fontSize = 13;
+        readingLabel.style.color = new Color(0.85f, 0.90f, 0.95f);
+        readingLabel.pickingMode = PickingMode.Ignore;
         row.Add(line);
-        row.Add(reading3);
+        row.Add(readingLabel);
         box.Add(row);
     }
 
