@@ -491,11 +491,11 @@ public class ZoneGridRenderer : MonoBehaviour
             return new PumpState { Go = model3d, Animator = model3d.GetComponent<PumpjackAnimator>(), Glow = cells[glowSlot] };
         }
         model3d.AddComponent<MeshFilter>().sharedMesh = template.mesh;
-        var mr3 = model3d.AddComponent<MeshRenderer>();
+        var meshRenderer = model3d.AddComponent<MeshRenderer>();
         // Tier chips share the template materials, since they never change per cell.
-        mr3.sharedMaterials = template.materials;
-        mr3.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
-        mr3.receiveShadows = false;
+        meshRenderer.sharedMaterials = template.materials;
+        meshRenderer.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
+        meshRenderer.receiveShadows = false;
         return null;
     }
 
