@@ -391,9 +391,9 @@ public class ZoneWaveFx
                 float ad = Mathf.Abs(d);
                 // Same reach as seamReach; the glow fades from full at 0.6 half-widths to nothing
                 // at 2.4.
-                if (ad < seamHalf * 2.4f)
+                if (ad < seamReach)
                 {
-                    float fade = 0.9f * waveA * (1f - Smooth(seamHalf * 0.6f, seamHalf * 2.4f, ad));
+                    float fade = 0.9f * waveA * (1f - Smooth(seamHalf * 0.6f, seamReach, ad));
                     Over(ref r, ref g, ref b, ref a, 1f, 1f, 1f, fade);
                 }
 
