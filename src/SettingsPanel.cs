@@ -820,7 +820,7 @@ public class SettingsPanel
         controlsTab.Add(Section("Camera"));
         // This loop relies on the camera actions from CameraUp up to value 6 being contiguous in
         // GameAction.
-        for (var action = GameAction.CameraUp; (int)action <= 6; action++)
+        for (var action = GameAction.CameraUp; action <= GameAction.RecenterBase; action++)
         {
             controlsTab.Add(KeyRow(action));
         }
@@ -843,7 +843,7 @@ public class SettingsPanel
         cardRow.style.alignSelf = Align.Center;
         // The command card is the actions from Slot1 to value 15; every action value must stay
         // below 26 to fit keyButtons.
-        for (var action = GameAction.Slot1; (int)action <= 15; action++)
+        for (var action = GameAction.Slot1; action <= GameAction.Slot9; action++)
         {
             cardRow.Add(KeyButton(action, 100f));
         }
