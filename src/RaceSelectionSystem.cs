@@ -102,9 +102,9 @@ public partial struct RaceSelectionSystem : ISystem
         phase.RacesChosen = true;
         // Placement stays open the whole time; the gates for everything else start here, and everyone
         // gets a heads-up window to finish setting up before creeps move.
-        phase.StartCountdownTicks = 300;
+        phase.StartCountdownTicks = MatchPhase.CountdownTicks;
         SystemAPI.SetComponent(phaseEntity, phase);
-        UnityEngine.Debug.Log($"[RaceSelect] All connected players locked in -- placing is open now; economy and wave timer start after the {5}s countdown.");
+        UnityEngine.Debug.Log($"[RaceSelect] All connected players locked in -- placing is open now; economy and wave timer start after the {MatchPhase.CountdownSeconds}s countdown.");
 
         // The catalog dump is a one-time log at lock-in, listing index, name, race and spawn-only
         // flag.
