@@ -393,9 +393,9 @@ public static class SandboxSeats
         var ent = phaseQuery.GetSingletonEntity();
         var phase = em.GetComponentData<MatchPhase>(ent);
         // 300 ticks is the full countdown window that this method restores.
-        if (!phase.RacesChosen || phase.StartCountdownTicks >= 300)
+        if (!phase.RacesChosen || phase.StartCountdownTicks >= MatchPhase.CountdownTicks)
             return;
-        phase.StartCountdownTicks = 300;
+        phase.StartCountdownTicks = MatchPhase.CountdownTicks;
         em.SetComponentData(ent, phase);
     }
 
