@@ -28,7 +28,7 @@ public class TugOfWarField
     const float LanePadding = 5f;        // world units of dead zone past each strip, both ways
     const float PumpGlowIntensity = 2f;  // multiplies over the team color on the machine's glow copy
     const float FrontSmoothTime = 0.3f;
-    const int ZoneCount = 10;
+    const int ZoneCount = ZoneControl.ZoneCount;
 
     static readonly Color TeamAColor = new Color(1.00f, 0.25f, 0.20f);
     static readonly Color TeamBColor = new Color(0.20f, 0.60f, 1.00f);
