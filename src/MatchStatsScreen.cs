@@ -593,7 +593,7 @@ public class MatchStatsScreen {
         for (int i = 0; i < samples.Length; i++) points.Add(samples[i]);
         var evs = new List<IncomeEvent>();
         for (int i = 0; i < events.Length; i++)
-            if (events[i].Kind == 2) evs.Add(events[i]); // tier unlocked
+            if (events[i].Kind == IncomeEventKind.TierUnlock) evs.Add(events[i]); // tier unlocked
 
         // Without the final sample, the x axis would stop early; taking the larger value makes it
         // run to the match end. The caller only builds this graph when there are at least 2
@@ -1013,7 +1013,7 @@ public class MatchStatsScreen {
         DynamicBuffer<PlayerMatchStat> players, MatchStatsData data, List<Row> rows) {
         var evs = new List<IncomeEvent>();
         for (int i = 0; i < events.Length; i++)
-            if (events[i].Kind == 0 || events[i].Kind == 1) evs.Add(events[i]); // Bit Miner bought, mini-base destroyed
+            if (events[i].Kind == IncomeEventKind.Miner || events[i].Kind == IncomeEventKind.MiniBase) evs.Add(events[i]); // Bit Miner bought, mini-base destroyed
 
         // The series starts with a zero point at tick 0, so both the running total and the rate
         // begin from zero income.
@@ -1127,7 +1127,7 @@ public class MatchStatsScreen {
             return "Player " + (slot + 1);
         }
         // A Bit Miner takes its buyer's colour in the per-player view; everything else its team's.
-        Color EventColor(IncomeEvent e) => e.Kind == 0 && byPlayer ? PlayerColors[e.Slot % PlayerColors.Length]
+        Color EventColor(IncomeEvent e) => e.Kind == IncomeEventKind.Miner && byPlayer ? PlayerColors[e.Slot % PlayerColors.Length]
             : e.Team == 0 ? TeamLineA : TeamLineB;
         Vector2 EventPos(IncomeEvent e, float w, float h) => new Vector2(
             w * e.Tick / lastTick, e.Team == 0 ? h * 0.25f : h * 0.75f);
@@ -1164,7 +1164,7 @@ public class MatchStatsScreen {
                 var ev = evs[hoverEvent];
                 AddTipLine(Clock(ev.Tick / 60), default, true);
                 string team = ev.Team == 0 ? "Team A" : "Team B";
-                string what = ev.Kind == 1
+                string what = ev.Kind == IncomeEventKind.MiniBase
                     ? team + " mini-base destroyed"
                     : PlayerName(ev.Slot) + " bought a Bit Miner (" + team + ")";
                 AddTipLine(what, EventColor(ev));
@@ -1289,7 +1289,7 @@ public class MatchStatsScreen {
             if (hoverTick >= 0) DrawGuide(p, w * hoverTick / lastTick, h);
             for (int i = 0; i < evs.Count; i++) {
                 var pos = EventPos(evs[i], w, h);
-                if (evs[i].Kind == 1) DrawMiniBaseIcon(p, pos, EventColor(evs[i]), i == hoverEvent);
+                if (evs[i].Kind == IncomeEventKind.MiniBase) DrawMiniBaseIcon(p, pos, EventColor(evs[i]), i == hoverEvent);
                 else DrawMinerIcon(p, pos, EventColor(evs[i]), i == hoverEvent);
             }
         };
