@@ -471,8 +471,7 @@ public class MatchStatsScreen {
         var top = new VisualElement();
         top.style.flexDirection = FlexDirection.Row;
         top.style.alignItems = Align.Center;
-        var t1 = new Label(title) { style = { fontSize = 11, marginRight = 6, color = new Color(0.55f, 0.65f, 0.75f) } };
-        top.Add(t1);
+        top.Add(new Label(title) { style = { fontSize = 11, marginRight = 6, color = new Color(0.55f, 0.65f, 0.75f) } });
         var h = new Label(headline) { style = { fontSize = 13, unityFontStyleAndWeight = FontStyle.Bold,
             color = headlineColor ?? new Color(0.88f, 0.95f, 1f) } };
         // Player names are shown as literal text, so tags inside a name are not rendered as
