@@ -987,11 +987,11 @@ public class Encyclopedia
             content.Add(SubHeading(d.Title));
             foreach (LoreText.Block block in d.Blocks)
             {
-                Label l = Para(block.Text, block.Kind == 0);
+                Label l = Para(block.Text, block.Kind == LoreText.Header);
                 // Lore text carries rich-text tags; search strips the same tags before matching.
                 l.enableRichText = true;
-                if (block.Kind == 0) l.style.unityFontStyleAndWeight = FontStyle.Bold;
-                else if (block.Kind == 2)
+                if (block.Kind == LoreText.Header) l.style.unityFontStyleAndWeight = FontStyle.Bold;
+                else if (block.Kind == LoreText.Note)
                 {
                     l.style.color = Gold;
                     l.style.unityFontStyleAndWeight = FontStyle.Italic;
