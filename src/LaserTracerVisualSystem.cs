@@ -276,7 +276,7 @@ public partial struct LaserTracerVisualSystem : ISystem
             // speed, so the body RaceShotFx drives and the streaks arrive together. Keep the two
             // in step.
             float bodyTime = math.max(NeedleWidth, math.length(to - from) / bodySpeed);
-            if (evt.ShotPath != 0)
+            if (evt.ShotPath != ShotPaths.Straight)
             {
                 bodyTime = math.max(bodyTime, 0.35f);
             }
@@ -490,7 +490,7 @@ public partial struct LaserTracerVisualSystem : ISystem
         // The flight time is the shot length divided by the speed. For example, a range of 35 at a
         // speed of 70 gives 0.5 seconds.
         float duration = math.max(NeedleWidth, math.length(evt.To - evt.From) / speed);
-        if (evt.ShotPath != 0)
+        if (evt.ShotPath != ShotPaths.Straight)
         {
             // Shots on a curved path get a minimum flight time.
             duration = math.max(duration, 0.35f);
@@ -514,7 +514,7 @@ public partial struct LaserTracerVisualSystem : ISystem
             PathWidth = evt.PathWidth,
             PathCycle = evt.PathCycle,
             Side = side,
-            Trail = trail && evt.ShotPath != 0,
+            Trail = trail && evt.ShotPath != ShotPaths.Straight,
             TrailColor = TracerPalette.TeamColor(evt.Team)
         });
         // The lifetime covers the delay, the whole flight and a 0.05-second margin.
@@ -961,7 +961,7 @@ public partial struct LaserTracerVisualSystem : ISystem
     {
         float3 dir = (t.To - t.From) / total;
         float3 point = t.From + dir * distance;
-        if (t.ShotPath == 0)
+        if (t.ShotPath == ShotPaths.Straight)
         {
             return point;
         }
