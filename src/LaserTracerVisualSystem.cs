@@ -278,7 +278,7 @@ public partial struct LaserTracerVisualSystem : ISystem
             float bodyTime = math.max(NeedleWidth, math.length(to - from) / bodySpeed);
             if (evt.ShotPath != ShotPaths.Straight)
             {
-                bodyTime = math.max(bodyTime, 0.35f);
+                bodyTime = math.max(bodyTime, ShotPaths.MinDrawnFlightSeconds);
             }
 
             RaceShotFx.QueueBody(in evt,
@@ -493,7 +493,7 @@ public partial struct LaserTracerVisualSystem : ISystem
         if (evt.ShotPath != ShotPaths.Straight)
         {
             // Shots on a curved path get a minimum flight time.
-            duration = math.max(duration, 0.35f);
+            duration = math.max(duration, ShotPaths.MinDrawnFlightSeconds);
         }
 
         em.AddComponentData(streak, LocalTransform.FromPositionRotationScale(evt.From, quaternion.identity,
