@@ -509,7 +509,7 @@ public class RaceShotFx
                 : total / 0.09f;
             // Shots on a path: cap their effective speed so the path plays out instead
             // of snapping in one tick.
-            if (p.ShotPath != 0) speed = Mathf.Min(speed, total / 0.35f);
+            if (p.ShotPath != 0) speed = Mathf.Min(speed, total / ShotPaths.MinDrawnFlightSeconds);
             var flight = new Flight
             {
                 Race = race, Style = p.Style, TeamA = p.TeamA,
