@@ -190,7 +190,7 @@ public class BaseShieldFx
         {
             if (cam.name.ToLowerInvariant().Contains("minimap"))
             {
-                cam.cullingMask &= ~(1 << 12);
+                cam.cullingMask &= ~(1 << ShieldLayer);
             }
         }
         // The flag is set even when no camera matched. A minimap camera created later keeps
