@@ -891,7 +891,7 @@ public class BaseShieldFx
 
                 float pop = 0f, sink = 0f, scale = 1f;
                 bool vanished = false, falling = false;
-                Quaternion spn = Quaternion.identity;
+                Quaternion spin = Quaternion.identity;
                 Vector3 centre = set.C[c];
 
                 if (cell.FallT >= 0f)
@@ -912,7 +912,7 @@ public class BaseShieldFx
                         // own gravity per cell.
                         centre.y += 0.5f * cell.Gravity * cell.FallT * cell.FallT;
                         float angle = cell.Spin.magnitude * cell.FallT;
-                        if (angle > 0f) spn = Quaternion.AngleAxis(angle * Mathf.Rad2Deg, cell.Spin.normalized);
+                        if (angle > 0f) spin = Quaternion.AngleAxis(angle * Mathf.Rad2Deg, cell.Spin.normalized);
                         scale = 1f - 0.55f * u;
                         sink = Mathf.Pow(1f - u, 1.4f);
                         rip = Mathf.Max(rip, 1.2f * (1f - u));
@@ -983,7 +983,7 @@ public class BaseShieldFx
                 // its face.
                 int end = cell.VStart + (1 + cell.K) + 4 * cell.K; // rim follows the face
                 for (int v = cell.VStart; v < end; v++)
-                    vertices[v] = origin + centre + spn * (local[v] * scale);
+                    vertices[v] = origin + centre + spin * (local[v] * scale);
             }
 
             // the ground pulse lives on the ring pixel
