@@ -113,7 +113,7 @@ public class CreepVisual
         float w = maxX + LanePadding - x0, h = maxZ + LanePadding - z0;
         // The resolution is capped so that neither side exceeds 1024 pixels. For a 300 by 60 lane:
         // min(4, 1024/300 ≈ 3.41, 1024/60 ≈ 17) gives 3.41 px per unit, so 1024 by 205 pixels.
-        pixelsPerUnit = Mathf.Min(MaxPixelsPerUnit, 1024 / w, 1024 / h);
+        pixelsPerUnit = Mathf.Min(MaxPixelsPerUnit, MaxTextureSide / w, MaxTextureSide / h);
         width = Mathf.Max(8, Mathf.CeilToInt(w * pixelsPerUnit));
         height = Mathf.Max(8, Mathf.CeilToInt(h * pixelsPerUnit));
 
