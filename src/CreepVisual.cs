@@ -148,9 +148,9 @@ public class CreepVisual
         quad = new Mesh { name = "CreepSheetQuad" };
         // The quad edges come from the rounded-up pixel counts rather than the padded bounds, so
         // each texel maps exactly to 1/pixelsPerUnit world units.
-        float maxX2 = x0 + width / pixelsPerUnit, maxZ2 = z0 + height / pixelsPerUnit;
+        float quadMaxX = x0 + width / pixelsPerUnit, quadMaxZ = z0 + height / pixelsPerUnit;
         quad.SetVertices(new[] {
-            new Vector3(x0, 0f, z0), new Vector3(maxX2, 0f, z0), new Vector3(maxX2, 0f, maxZ2), new Vector3(x0, 0f, maxZ2),
+            new Vector3(x0, 0f, z0), new Vector3(quadMaxX, 0f, z0), new Vector3(quadMaxX, 0f, quadMaxZ), new Vector3(x0, 0f, quadMaxZ),
         });
         quad.SetUVs(0, new[] { new Vector2(0f, 0f), new Vector2(1f, 0f), new Vector2(1f, 1f), new Vector2(0f, 1f) });
         quad.SetTriangles(new[] { 0, 2, 1, 0, 3, 2 }, 0);
