@@ -35,7 +35,7 @@ public partial struct MatchStatsSystem : ISystem
 
         var perPlayer = em.AddBuffer<PlayerMatchStat>(statsEntity);
         // Six fixed slots, one per player, all starting at zero.
-        for (var i = 0; i < 6; i++)
+        for (var i = 0; i < Slots; i++)
         {
             perPlayer.Add(default);
         }
