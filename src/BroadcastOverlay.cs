@@ -587,13 +587,13 @@ public class BroadcastOverlay
         for (int i = 0; i < pips.Length; i++)
             pips[i].style.backgroundColor = i < oursZones ? ColA : ColB;
 
-        zonesText.text = $"zones held {oursZones} - {10 - oursZones}";
+        zonesText.text = $"zones held {oursZones} - {ZoneControl.ZoneCount - oursZones}";
 
         // zones held beyond the first five raise that side's income
         const int start = 5;
         // This holds the zones beyond five for each side: red holding 7 gives {2, 0}, and red
         // holding 3 gives {0, 2}.
-        int[] heads = { Mathf.Max(0, oursZones - start), Mathf.Max(0, 10 - oursZones - start) };
+        int[] heads = { Mathf.Max(0, oursZones - start), Mathf.Max(0, ZoneControl.ZoneCount - oursZones - start) };
 
         // ---- what a unit is worth, and what each base pays out this wave
         float[] unitValue = System.Array.Empty<float>();
