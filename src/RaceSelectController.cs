@@ -227,8 +227,7 @@ public partial class RaceSelectController : MonoBehaviour
         openButton.style.marginRight = 0;
         foreach (var (label, act, enabled) in items)
         {
-            var fn = act;
-            Button b = PanelButton(label, () => { DropdownOverlay.Close(); fn?.Invoke(); });
+            Button b = PanelButton(label, () => { DropdownOverlay.Close(); act?.Invoke(); });
             b.SetEnabled(enabled);
             b.style.marginRight = 0;
             menu.Add(b);
