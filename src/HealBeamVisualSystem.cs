@@ -66,9 +66,9 @@ public partial struct HealBeamVisualSystem : ISystem
 
                 // Beam targets alternate between the left and right barrels by index, so
                 // consecutive beams from one healer don't start at the same point.
-                float siderX = j % 2 == 0 ? OrificeSideOffset : -OrificeSideOffset;
+                float sideX = j % 2 == 0 ? OrificeSideOffset : -OrificeSideOffset;
                 float3 defaultOrifice = flyingTransform.Position
-                    + math.mul(flyingTransform.Rotation, new float3(siderX, OrificeHeight, 0.05f));
+                    + math.mul(flyingTransform.Rotation, new float3(sideX, OrificeHeight, 0.05f));
                 // A tip published by UnitPartVisualSystem takes precedence; the rotated barrel
                 // offset is used only when this healer has no entry.
                 float3 from = UnitPartVisualSystem.BeamTips.TryGetValue(e, out float3 tip) ? tip : defaultOrifice;
@@ -76,7 +76,7 @@ public partial struct HealBeamVisualSystem : ISystem
                 float3 to = transformLookup[target].Position + new float3(0f, TargetHeight, 0f);
                 // Phase offsets each beam's wiggle so beams from one healer don't move in
                 // lockstep; e.g. j=1 on the right barrel gives 1.7 - 0.84 = 0.86.
-                beams.Add(new BeamInfo { From = from, To = to, Phase = j * 1.7f + siderX * 3f });
+                beams.Add(new BeamInfo { From = from, To = to, Phase = j * 1.7f + sideX * 3f });
             }
         }
 
