@@ -6,15 +6,15 @@ using Unity.Collections;
 public struct DamageTally
 {
     /// <summary>
-    /// Raw fp values summed as ints; a Length below Size means nothing has been added yet.
+    /// Raw fp values summed as longs; a Length below Size means nothing has been added yet.
     /// </summary>
-    public FixedList128Bytes<int> Cells;   // 25 slots, built on first add
+    public FixedList256Bytes<long> Cells;  // 25 slots, built on first add
     public int WeaponHits;                 // analyzer: weapon hits landed
     public int WeaponFloored;              // analyzer: weapon hits the per-hit minimum lifted
     // The per-(target, source) damage ledger. Each distinct attacker who landed a hit leaves one row:
     // the unit type id plus the channel it came on. Raw offered, what survived armor and minimum, what the pool ate,
     // and the bonus those hits carried all accumulate in separate fields.
-    public FixedList128Bytes<UnitDealt> Dealt;
+    public FixedList256Bytes<UnitDealt> Dealt;
     public const int Size = 25;
 
     /// <summary>

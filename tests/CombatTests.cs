@@ -235,6 +235,26 @@ public class CombatTests
     }
 
     [Fact]
+    public void ABaseUnderALongSiegeTalliesAllTheDamageItTook()
+    {
+        using var run = Match();
+        var bases = Em.CreateEntityQuery(typeof(BaseTag), typeof(Objective)).ToEntityArray(Allocator.Temp).ToArray();
+        var main = bases.First(e => Get<UnitTeam>(e).Id == TeamID.B && Get<Objective>(e).IsMainBase);
+        var health = Health(main);
+
+        // 400 hits of 100 from one unit type, its shields refilled between them as their regen does over a long
+        // match: 40,000 offered and, past armor 1, 39,600 taken, more than an int of 16.16 raw holds.
+        for (int i = 0; i < 400; i++)
+        {
+            CombatDamage.Apply(ref health, fp.FromFloat(100f), 1, Get<UnitDefense>(main).Armor, byUnitPlusOne: 1);
+            health.ShieldCurrent = health.ShieldMax;
+        }
+        Assert.Equal(40000f, health.Tally.Cells[DamageMetric.Raw] / 65536f, 0);
+        Assert.Equal(39600f, health.Tally.Cells[DamageMetric.Applied] / 65536f, 0);
+        Assert.Equal(40000f, health.Tally.Dealt[0].Raw / 65536f, 0);
+    }
+
+    [Fact]
     public void HealingAndPoisonCountForTheUnitAndSeatThatDidThem()
     {
         using var run = Match();

@@ -1,4 +1,4 @@
-// Stands in for Unity (Unity.Collections: FixedList32Bytes, FixedList64Bytes, FixedList128Bytes).
+// Stands in for Unity (Unity.Collections: FixedList32Bytes, FixedList64Bytes, FixedList128Bytes, FixedList256Bytes).
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -297,5 +297,40 @@ namespace Unity.Collections
         public override bool Equals(object obj) => obj is FixedList128Bytes<T> other && Equals(other);
 
         public override int GetHashCode() => FixedStringUtf8.Hash(FixedListOps<T>.Used(length, ref buffer[0]));
+    }
+
+    /// <summary>
+    /// A list of unmanaged T stored inline in 256 bytes (a 2-byte length then the elements).
+    /// Copying the struct copies the content. Capacity is (256 - 2 - padding) / sizeof(T).
+    /// </summary>
+    [Serializable]
+    public unsafe struct FixedList256Bytes<T> : IEnumerable<T> where T : unmanaged
+    {
+        ushort length;
+        fixed byte buffer[254];
+
+        public int Length
+        {
+            get => length;
+            set => FixedListOps<T>.SetLength(ref length, ref buffer[0], 256, value);
+        }
+
+        public int Capacity => FixedListLayout.Capacity<T>(256);
+
+        public T this[int index]
+        {
+            get => FixedListOps<T>.ElementAt(length, ref buffer[0], 256, index);
+            set => FixedListOps<T>.ElementAt(length, ref buffer[0], 256, index) = value;
+        }
+
+        public void Add(in T value) => FixedListOps<T>.Add(ref length, ref buffer[0], 256, value);
+
+        public T[] ToArray() => FixedListOps<T>.ToArray(length, ref buffer[0]);
+
+        public FixedListEnumerator<T> GetEnumerator() => new FixedListEnumerator<T>(ToArray());
+
+        IEnumerator<T> IEnumerable<T>.GetEnumerator() => GetEnumerator();
+
+        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 }
